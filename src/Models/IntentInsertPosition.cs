@@ -1,0 +1,11 @@
+namespace CommercializationOfStardewValley.Models
+{
+    /// <summary>
+    /// Front is zero, so default(IntentInsertPosition) inserts at the front.
+    /// </summary>
+    public enum IntentInsertPosition
+    {
+        Front,
+        Back
+    }
+}
