@@ -894,7 +894,7 @@ public sealed class ModEntry : Mod
         }
         else if (e.Button == config.OpenCheckoutButton)
         {
-            services.Customers.TryCompleteWaitingCheckoutAutomatically(cancelIfPlayerCannotPay: true);
+            services.Customers.TryCompleteWaitingCheckoutAutomatically();
         }
     }
 

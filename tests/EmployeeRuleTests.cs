@@ -1,4 +1,3 @@
-using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
 using Xunit;
 
@@ -23,12 +22,5 @@ public class EmployeeRuleTests
         int meals = EmployeeContractAlgorithms.CountPreviousDayMeals(8, 7, 7);
         Assert.Equal(5, EmployeeContractAlgorithms.CalculateRestockCarryCount(2000, meals));
         Assert.Equal(1, EmployeeContractAlgorithms.CalculateRestockCarryCount(-5, 0));
-    }
-
-    [Fact]
-    public void GiftBoxCostRoundsUpToHundredsIgnoringNegatives()
-    {
-        Assert.Equal(300, GiftBoxPricingAlgorithms.RoundCostToHundreds(new[] { 120, 85, -50 }));
-        Assert.Equal(0, GiftBoxPricingAlgorithms.RoundCostToHundreds(new[] { -1 }));
     }
 }

@@ -18,6 +18,7 @@ namespace CommercializationOfStardewValley.Models
         Festival,
         ItemTag,
         Debug,
-        Migration
+        Migration,
+        TrafficSimulation
     }
 }

@@ -16,6 +16,11 @@ public sealed class ShopTypeDef
     /// </summary>
     public string ProductForm { get; set; } = "Loose";
     public ShopLevelEffectDef[] LevelEffects { get; set; } = Array.Empty<ShopLevelEffectDef>();
+    /// <summary>
+    /// A negative value keeps sales from earning experience for this shop type; 0 or more lets
+    /// them.
+    /// </summary>
+    public int SellingExperiencePerUnit { get; set; }
 }
 
 public sealed class ShopLevelEffectDef

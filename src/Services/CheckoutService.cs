@@ -44,7 +44,7 @@ public sealed class CheckoutService
     {
         var identity = restaurantCheckout
             ? (valid: services.Restaurant.IsRestaurantCustomer(customer) && customer.Phase == MirrorCustomerPhase.RestaurantSettling, message: "restaurant-auto-settlement")
-            : services.Customers.ValidateCheckoutCustomerIdentity(customer);
+            : ((bool valid, string message))services.Customers.ValidateCheckoutCustomerIdentity(customer);
         var checkoutIdentityValid = identity.valid;
         var checkoutIdentityMessage = identity.message;
         services.Monitor.Log($"COS customer checkout identity: valid={checkoutIdentityValid}, cart={customer.Cart.Count}, {checkoutIdentityMessage}", checkoutIdentityValid ? StardewModdingAPI.LogLevel.Info : StardewModdingAPI.LogLevel.Error);

@@ -6,11 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Reflection.Emit;
 using System.Text.Json;
-using CommercializationOfStardewValley.Domain;
-using CommercializationOfStardewValley.Infrastructure;
-using CommercializationOfStardewValley.Integrations.GenericModConfigMenu;
-using CommercializationOfStardewValley.Integrations.SpaceCore;
-using CommercializationOfStardewValley.Integrations.ToolbarIcons;
 using CommercializationOfStardewValley.Services;
 using HarmonyLib;
 using Microsoft.Xna.Framework;
@@ -501,12 +496,20 @@ namespace CommercializationOfStardewValley.Services
             return Point.Zero;
         }
 
-        private Stack<Point>? TryFindCustomerPath(GameLocation location, Point start, Point target, NPC npc, int limit, string? exceptCustomerId = null, bool requireUnreservedTarget = false, CustomerSourceRouteDiagnostics? diagnostics = null, string diagnosticStage = "")
+        private Stack<Point>? TryFindCustomerPath(GameLocation location, Point start, Point target, NPC npc, int limit = MaxPathSearchIterations, string? exceptCustomerId = null, bool requireUnreservedTarget = false, CustomerSourceRouteDiagnostics? diagnostics = null, string diagnosticStage = "",
+            string? diagnosticsStage = null, bool skipRuntimeReservationCheck = false, bool allowBlockedFallback = false, IReadOnlyCollection<string>? plannedLocations = null, string plannerReason = "")
         {
+            // diagnosticsStage, and plannerReason when no stage is given, name the stage; skipRuntimeReservationCheck drops the
+            // target reservation check; allowBlockedFallback lets a blocked target go to the path search instead of failing the
+            // precheck; plannedLocations, when given, are the only locations this plan may search.
+            diagnosticStage = diagnosticsStage ?? (string.IsNullOrWhiteSpace(diagnosticStage) ? plannerReason : diagnosticStage);
+            requireUnreservedTarget &= !skipRuntimeReservationCheck;
             // Reset on every call because callers read this flag right after the call to tell
             // "deferred, try again later" from "no path"; a stale true would stop the route search
             // at the wrong candidate.
             lastRoutePathBuildDeferred = false;
+            if (plannedLocations is not null && !plannedLocations.Contains(location.NameOrUniqueName, StringComparer.OrdinalIgnoreCase))
+                return null;
             var cursor = activeSourceRouteProbeCursor;
             var probeKey = cursor is not null ? GetSourcePathProbeKey(location, start, target) : string.Empty;
             var effectiveSearchLimit = cursor?.GetPathSearchLimit(probeKey) ?? limit;
@@ -517,7 +520,7 @@ namespace CommercializationOfStardewValley.Services
                 return cachedFailure ? null : cachedPath;
             }
 
-            if (!location.isTileOnMap(start.ToVector2()) || !IsSafePathEndpoint(location, target, npc))
+            if (!location.isTileOnMap(start.ToVector2()) || (!allowBlockedFallback && !IsSafePathEndpoint(location, target, npc)))
             {
                 if (cursor is not null)
                 {
@@ -535,7 +538,7 @@ namespace CommercializationOfStardewValley.Services
             var staticReachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, start, target);
             // Paths judged too slow for now are deferred, not failed, so they are not marked
             // unreachable.
-            if (staticReachability == StaticRouteReachability.NeedsSlowBudget)
+            if (staticReachability == StaticRouteReachability.Deferred)
             {
                 lastRoutePathBuildDeferred = true;
                 cursor?.MarkDeferred(diagnosticStage, location, start, target);

@@ -571,7 +571,7 @@ public sealed partial class CustomerService
 
             scan.AggregateStatus = MergeDemandTargetSelectionStatus(
                 scan.AggregateStatus,
-                standStatus == ShelfStandSearchStatus.Reachable
+                standStatus == ShelfStandSearchStatus.Selected
                     ? DemandTargetSelectionStatus.Found
                     : standStatus == ShelfStandSearchStatus.TemporarilyBlocked
                     ? DemandTargetSelectionStatus.TemporarilyBlocked

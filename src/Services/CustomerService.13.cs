@@ -59,7 +59,7 @@ public sealed partial class CustomerService
                 standTile);
             // The index is not advanced here, so the same tile is probed again when the scan
             // resumes after the route budget refreshes.
-            if (reachability == StaticRouteReachability.BudgetExceeded)
+            if (reachability == StaticRouteReachability.Deferred)
             {
                 status = ShelfStandSearchStatus.Deferred;
                 return false;
@@ -391,8 +391,9 @@ public sealed partial class CustomerService
         MirrorCustomerState state,
         StardewValley.NPC npc,
         ShelfState shelf,
-        bool frontOnly = false)
-        => GetBestReachableStandForShelf(state, npc, shelf, out _, frontOnly);
+        bool frontOnly = false,
+        bool includeFallbackProbe = false)
+        => GetBestReachableStandForShelf(state, npc, shelf, out _, frontOnly, includeFallbackProbe);
 
     /// <summary>
     /// Synchronous counterpart of AdvanceDemandShelfStandScan. It scores all stand tiles of one
@@ -403,7 +404,8 @@ public sealed partial class CustomerService
         StardewValley.NPC npc,
         ShelfState shelf,
         out ShelfStandSearchStatus status,
-        bool frontOnly = false)
+        bool frontOnly = false,
+        bool includeFallbackProbe = false)
     {
         if (npc.currentLocation is null)
         {
@@ -465,7 +467,9 @@ public sealed partial class CustomerService
                 npc.currentLocation,
                 npc.TilePoint,
                 standTile);
-            if (reachability == StaticRouteReachability.BudgetExceeded)
+            // includeFallbackProbe: a tile the static probe put off is tried with a path search before it counts as deferred.
+            if (reachability == StaticRouteReachability.Deferred
+                && !(includeFallbackProbe && TryFindCustomerPath(npc.currentLocation, npc.TilePoint, standTile, npc, MaxPathSearchIterations, state.Id) is not null))
             {
                 // Unlike the resumable scan, this path carries on to the remaining tiles at the
                 // same priority.
@@ -556,6 +560,6 @@ public sealed partial class CustomerService
         return services.Save.Current.MirrorCustomers.Count(customer =>
             !customer.Id.Equals(exceptCustomerId, StringComparison.OrdinalIgnoreCase)
             && customer.TargetShelfInstanceId.Equals(shelfInstanceId, StringComparison.OrdinalIgnoreCase)
-            && customer.Phase is MirrorCustomerPhase.WalkToShelfStand or MirrorCustomerPhase.BrowseShelf);
+            && customer.Phase is MirrorCustomerPhase.WalkingToShelf or MirrorCustomerPhase.InspectingShelf);
     }
 }

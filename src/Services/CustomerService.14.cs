@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.Networking;
 using StardewValley;
 
 namespace CommercializationOfStardewValley.Services;
@@ -119,7 +118,7 @@ public sealed partial class CustomerService
 
         var premiumBonus = services.ShopProfiles.GetPremiumAcceptanceBonusPercent(state.LocationName, activeOrderLine, candidate.Value.Batch);
         var marketDecision = services.Store.EvaluateShopOrderPurchase(candidate.Value.Batch, candidate.Value.Item, acceptanceBonusPercent: premiumBonus, locationName: state.LocationName);
-        if (marketDecision.Outcome != MarketEvaluationOutcome.Accept)
+        if (marketDecision.Outcome != MarketPurchaseOutcome.BuyFromPlayer)
         {
             services.Reviews.CaptureRejectedPrice(state, candidate.Value.Batch, candidate.Value.Item);
             // The rejected shelf item is marked visited, so the same priced-out item is not picked
@@ -498,8 +497,8 @@ public sealed partial class CustomerService
             // Checking out with an empty cart, or failing to join the queue, sends the customer to
             // leave instead.
             state.Phase = state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-                ? MirrorCustomerPhase.QueuingForRegister
-                : MirrorCustomerPhase.LeavingRestaurant;
+                ? MirrorCustomerPhase.WaitingForCheckout
+                : MirrorCustomerPhase.LeavingStore;
             return;
         }
 
@@ -528,14 +527,14 @@ public sealed partial class CustomerService
             var nextOrder = services.ShopProfiles.GetActiveLine(state.Order);
             state.DemandActive = nextOrder is not null;
             state.Phase = state.DemandActive
-                ? MirrorCustomerPhase.ClosingDemand
+                ? MirrorCustomerPhase.Wandering
                 : state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-                    ? MirrorCustomerPhase.QueuingForRegister
-                    : MirrorCustomerPhase.LeavingRestaurant;
+                    ? MirrorCustomerPhase.WaitingForCheckout
+                    : MirrorCustomerPhase.LeavingStore;
             return;
         }
         state.Phase = state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-            ? MirrorCustomerPhase.QueuingForRegister
-            : MirrorCustomerPhase.LeavingRestaurant;
+            ? MirrorCustomerPhase.WaitingForCheckout
+            : MirrorCustomerPhase.LeavingStore;
     }
 }

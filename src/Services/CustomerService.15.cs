@@ -28,7 +28,7 @@ public sealed partial class CustomerService
         if(line == null || !line.ProductForm.Equals("ExhibitVisit",StringComparison.OrdinalIgnoreCase) || line.RemainingQuantity <= 0)
         {
             state.LastDecisionReason="antique-visit-line-unavailable";
-            state.Phase=TryAdvanceShopOrder(state)?MirrorCustomerPhase.Wandering:MirrorCustomerPhase.LeavingStore;
+            state.Phase=TryAdvanceShopOrder(state,true)?MirrorCustomerPhase.Wandering:MirrorCustomerPhase.LeavingStore;
             return;
         }
         var requested=line.RemainingQuantity;
@@ -41,7 +41,7 @@ public sealed partial class CustomerService
         {
             // Only artifacts, minerals and board game items count as exhibits; other goods on the
             // same shelf are skipped.
-            if(item.Category is not CosItemCategory.Artifact and not CosItemCategory.BoardgameEntertainment and not CosItemCategory.Mineral and not CosItemCategory.BoardgamePiece)continue;
+            if(item.Category is not CosItemCategory.Artifact and not CosItemCategory.Entertainment and not CosItemCategory.Mineral)continue;
             if(batch.Quantity<=0||sold>=requested)continue;
             // Each batch contributes at most its own quantity and never more than the visits still
             // requested, so 3 requested against batches of 2 and 5 counts 2 then 1.

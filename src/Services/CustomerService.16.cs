@@ -338,8 +338,8 @@ public sealed partial class CustomerService
         // Route phases use their route location when it resolves and otherwise fall through to the
         // phase table.
         if ((state.Phase == MirrorCustomerPhase.WalkingToStoreDoor
-                || state.Phase == MirrorCustomerPhase.WaitingForSourceRoute
-                || state.Phase == MirrorCustomerPhase.SourceRouteUnavailable)
+                || state.Phase == MirrorCustomerPhase.Spawning
+                || state.Phase == MirrorCustomerPhase.Spawning)
             && !string.IsNullOrWhiteSpace(state.RouteLocationName))
         {
             GameLocation? routeLocation = Game1.getLocationFromName(state.RouteLocationName);
@@ -389,8 +389,8 @@ public sealed partial class CustomerService
         }
 
         if ((state.Phase == MirrorCustomerPhase.WalkingToStoreDoor
-                || state.Phase == MirrorCustomerPhase.WaitingForSourceRoute
-                || state.Phase == MirrorCustomerPhase.SourceRouteUnavailable)
+                || state.Phase == MirrorCustomerPhase.Spawning
+                || state.Phase == MirrorCustomerPhase.Spawning)
             && state.RouteTile != Point.Zero
             && location.isTileOnMap(state.RouteTile.ToVector2()))
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommercializationOfStardewValley.Content;
 using CommercializationOfStardewValley.Models;
 using Microsoft.Xna.Framework;
 using StardewValley;
@@ -386,8 +385,11 @@ public sealed partial class CustomerService
     /// Per-customer path keys start with the customer id, so prefix matching clears every phase at
     /// once. Any id that starts with this id's text would be cleared as well.
     /// </summary>
-    private void ClearPath(MirrorCustomerState state, bool preservePreparedPath = false)
+    private void ClearPath(MirrorCustomerState state, bool preservePreparedPath = false, bool allowRepicking = true, bool keepFailureReason = false, bool clearFailureReason = true, bool preserveArrival = true)
     {
+        // allowRepicking: false keeps the route's target and location, so the path is dropped without a new target being
+        // picked; keepFailureReason or clearFailureReason: false keep the recorded path reasons; preserveArrival: false
+        // also forgets that the customer had arrived at its shelf stand.
         if (!preservePreparedPath)
         {
             preparedCustomerPaths.Remove(state.Id);
@@ -400,15 +402,15 @@ public sealed partial class CustomerService
             npc.willDestroyObjectsUnderfoot = false;
             npc.Halt();
         }
-        foreach (string key in activePathTargets.Keys.Where(key => key.StartsWith(state.Id, StringComparison.OrdinalIgnoreCase)).ToArray())
+        foreach (string key in activePathTargets.Keys.Where(key => allowRepicking && key.StartsWith(state.Id, StringComparison.OrdinalIgnoreCase)).ToArray())
         {
             activePathTargets.Remove(key);
         }
-        foreach (string key in activePathLocations.Keys.Where(key => key.StartsWith(state.Id, StringComparison.OrdinalIgnoreCase)).ToArray())
+        foreach (string key in activePathLocations.Keys.Where(key => allowRepicking && key.StartsWith(state.Id, StringComparison.OrdinalIgnoreCase)).ToArray())
         {
             activePathLocations.Remove(key);
         }
-        foreach (string key in activePathReasons.Keys.Where(key => key.StartsWith(state.Id, StringComparison.OrdinalIgnoreCase)).ToArray())
+        foreach (string key in activePathReasons.Keys.Where(key => clearFailureReason && !keepFailureReason && key.StartsWith(state.Id, StringComparison.OrdinalIgnoreCase)).ToArray())
         {
             activePathReasons.Remove(key);
         }
@@ -442,6 +444,8 @@ public sealed partial class CustomerService
         state.PathNodeIndex = 0;
         state.PathBlockedTicks = 0;
         state.RouteIntent = "";
+        if (!preserveArrival)
+            (state.HasArrivedAtShelfStand, state.ShelfArrivalTick) = (false, -1);
         ClearOffscreenRoute(state);
         ResetRouteStall(state);
     }
@@ -451,10 +455,12 @@ public sealed partial class CustomerService
     /// phase does not stop a live walk. Retry and failure counts stay unless clearFailureState is
     /// set, which keeps the give-up limit working across repaths.
     /// </summary>
-    private void ClearPathForPhase(MirrorCustomerState state, MirrorCustomerPhase phase, bool clearFailureState)
+    private void ClearPathForPhase(MirrorCustomerState state, MirrorCustomerPhase phase, bool clearFailureState = false, bool clearString = true, bool resetProtectedMovement = true, bool preserveArrival = true)
     {
+        // clearString: false keeps the stored route (plan, nodes, intent) while the controller is dropped;
+        // resetProtectedMovement: false leaves the NPC's own movement alone; preserveArrival: false resets the shelf arrival.
         preparedCustomerPaths.Remove(state.Id);
-        if (phase == state.Phase && runtimeCustomers.TryGetValue(state.Id, out NPC? npc))
+        if (resetProtectedMovement && phase == state.Phase && runtimeCustomers.TryGetValue(state.Id, out NPC? npc))
         {
             npc.controller = null;
             npc.temporaryController = null;
@@ -482,12 +488,16 @@ public sealed partial class CustomerService
             state.PathBlockedTicks = 0;
             ResetRouteStall(state);
         }
+        if (!preserveArrival)
+            (state.HasArrivedAtShelfStand, state.ShelfArrivalTick) = (false, -1);
+        ClearOffscreenRoute(state);
+        if (!clearString)
+            return;
         state.PathPlanId = "";
         state.PathSegmentKind = "";
         state.PathNodes.Clear();
         state.PathNodeIndex = 0;
         state.RouteIntent = "";
-        ClearOffscreenRoute(state);
     }
 
     /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommercializationOfStardewValley.Core;
-using CommercializationOfStardewValley.Helpers;
 using CommercializationOfStardewValley.Models;
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
@@ -441,7 +439,7 @@ namespace CommercializationOfStardewValley.Services
                     QueueCount = services.Save.Current.MirrorCustomers.Count(customer => !customer.Id.Equals(state.Id, StringComparison.OrdinalIgnoreCase)
                         && customer.LocationName.Equals(state.LocationName, StringComparison.OrdinalIgnoreCase)
                         && customer.RegisterInstanceId.Equals(candidate.InstanceId, StringComparison.OrdinalIgnoreCase)
-                        && customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingInRegisterQueue
+                        && customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout
                         && customer.RegisterQueueIndex >= 0)
                 })
                 .Where(candidate => candidate.QueueCount < Math.Max(1, queueTuning.MaxQueueLength))

@@ -1,7 +1,4 @@
-using CommercializationOfStardewValley.Content;
-using CommercializationOfStardewValley.Economy;
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.NetworkExtensions;
 using StardewModdingAPI;
 using StardewModdingAPI.Events;
 using StardewValley;
@@ -57,7 +54,7 @@ public sealed partial class CustomerService
                 ClearInvalidRegisterQueue(customer, "register-queue-register-removed");
             }
 
-            foreach (var customer in group.Where(state => state.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForRegister))
+            foreach (var customer in group.Where(state => state.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout))
             {
                 // This is a greedy balance: counts come from the group's current bindings, which
                 // this loop keeps changing. A customer already bound to a register counts toward
@@ -77,7 +74,7 @@ public sealed partial class CustomerService
                 // A 阶段“已到达队列尾排队”的也是结账顾客。
                 // 只把 Waiting 视作队列成员会在 B 阶段追赶到 Point.Zero 时丢位次，
                 // 后续顾客会围绕错误瓦片继续追赶，形成栏位堵塞。
-                .Where(candidate => (candidate.Phase is MirrorCustomerPhase.WaitingForRegister or MirrorCustomerPhase.QueuedAtRegister) &&
+                .Where(candidate => (candidate.Phase is MirrorCustomerPhase.WaitingForCheckout or MirrorCustomerPhase.WalkingToRegister) &&
                                     StardewIdentity.Matches(candidate.RegisterInstanceId, register.InstanceId))
                 .OrderBy(candidate => candidate.RegisterQueueIndex)
                 .ThenBy(candidate => candidate.DisplayName, StringComparer.OrdinalIgnoreCase)
@@ -115,7 +112,7 @@ public sealed partial class CustomerService
                 // The `or` pattern binds tighter than `&&`, so this reads as `changed && (Phase is
                 // Walking or Waiting)`. Customers already QueuedAtRegister keep their phase and
                 // path even when their slot moves.
-                if (changed && customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForRegister)
+                if (changed && customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout)
                 {
                     customer.CheckoutReadyNotified = false;
                     customer.Phase = MirrorCustomerPhase.WalkingToRegister;
@@ -142,7 +139,7 @@ public sealed partial class CustomerService
                 observedRegisterIndexVersion = storeVersion;
                 var locationsToInspect = new HashSet<string>();
                 foreach (var customer in services.Save.Current.MirrorCustomers)
-                    if (customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForRegister)
+                    if (customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout)
                         locationsToInspect.Add(customer.LocationName);
                 foreach (var locationName in locationsToInspect)
                 {
@@ -164,7 +161,7 @@ public sealed partial class CustomerService
             nextRegisterQueueBlockedRetryTick = services.WorldSimulationClock.Tick + 30;
             foreach (var customer in services.Save.Current.MirrorCustomers)
             {
-                if (customer.Phase is not (MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForRegister))
+                if (customer.Phase is not (MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout))
                     continue;
                 if (customer.RegisterQueueTile == Point.Zero)
                     MarkRegisterQueueDirty(customer.LocationName);
@@ -224,7 +221,7 @@ public sealed partial class CustomerService
             customer.QueuedAtRegisterTick = -1;
             customer.CheckoutReadyNotified = false;
             customer.LastRouteFailureReason = reason;
-            if (customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForRegister)
+            if (customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout)
                 customer.Phase = MirrorCustomerPhase.WalkingToRegister;
             ClearPath(customer, keepFailureReason: false);
         }
@@ -260,7 +257,7 @@ public sealed partial class CustomerService
                 var reachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, npc.TilePoint, candidate);
                 if (reachability == StaticRouteReachability.Reachable || IsAtTile(npc, candidate))
                     return candidate;
-                if (reachability == StaticRouteReachability.TemporarilyBlocked)
+                if (reachability == StaticRouteReachability.Deferred)
                 {
                     // 静态结账路线探针超预算只表示这一帧不能继续深挖。
                     // 它不是“目标不可用”的证据，不能因为一次预算耗尽就把顾客踢离队列。
@@ -325,7 +322,7 @@ public sealed partial class CustomerService
             return GetFacingTowardTile(npc.TilePoint, interactTile, Game1.down);
         }
 
-        private int GetFacingTowardTile(Point from, Point to, int fallback)
+        private int GetFacingTowardTile(Point from, Point to, int fallback = Game1.down)
         {
             var dx = to.X - from.X;
             var dy = to.Y - from.Y;
@@ -411,10 +408,10 @@ public sealed partial class CustomerService
     private bool ShouldShowCustomerWorldHud(MirrorCustomerState state)
     {
         return state.IndoorNeedShown && state.Phase is
-            MirrorCustomerPhase.Browsing or
-            MirrorCustomerPhase.WaitingForShelfSlot or
-            MirrorCustomerPhase.MovingToDepartForClosed or
+            MirrorCustomerPhase.Wandering or
+            MirrorCustomerPhase.WalkingToShelf or
+            MirrorCustomerPhase.LeavingStore or
             MirrorCustomerPhase.WalkingToRegister or
-            MirrorCustomerPhase.WaitingForRegister;
+            MirrorCustomerPhase.WaitingForCheckout;
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StardewModdingAPI;
@@ -493,8 +492,8 @@ namespace CommercializationOfStardewValley.Services
         private static bool CanShortcutLongOffscreenRoute(MirrorCustomerPhase phase)
         {
             return phase == MirrorCustomerPhase.WalkingToStoreDoor
-                || phase == MirrorCustomerPhase.Entering
-                || phase == MirrorCustomerPhase.Queueing;
+                || phase == MirrorCustomerPhase.EnteringStore
+                || phase == MirrorCustomerPhase.Spawning;
         }
 
         private void LogLongOffscreenRoute(MirrorCustomerState state, GameLocation location, Point from, Point target, int pathCount)

@@ -657,12 +657,16 @@ public sealed partial class CustomerService
 
     // 多张桌子的压测会同时出现很多入队/离队。这里先记录涉及的餐厅，
     // 然后把真正的后厨序列计算留给下一次小更新，避免同一秒重算多次。
-    private void MarkRestaurantQueueDirty(string? locationName, bool force = false)
+    private void MarkRestaurantQueueDirty(string? locationName, bool force = false, bool notifyStructure = false)
     {
         if (string.IsNullOrWhiteSpace(locationName))
         {
             return;
         }
+
+        // notifyStructure: the queue's layout or a held queue tile changed, so route reservations are told at once.
+        if (notifyStructure)
+            services.RuntimeRoutes.InvalidateReservations();
 
         // A location with a pending retry tick is only marked again once that tick has passed.
         // Passing force skips this wait.

@@ -241,7 +241,7 @@ public sealed partial class CustomerService
         {
             if (!other.LocationName.Equals(locationName, StringComparison.OrdinalIgnoreCase)
                 || other.RestaurantOrder.PickupSlotIndex < 0
-                || other.Phase is not (MirrorCustomerPhase.WalkingToPickup or MirrorCustomerPhase.WaitingForPickupPosition or MirrorCustomerPhase.WaitingForPickup or MirrorCustomerPhase.RestaurantTasting or MirrorCustomerPhase.ReturningFromRestaurantTasting))
+                || other.Phase is not (MirrorCustomerPhase.WalkingToPickup or MirrorCustomerPhase.WaitingForPickupPosition or MirrorCustomerPhase.WaitingForMeal or MirrorCustomerPhase.RestaurantTasting or MirrorCustomerPhase.RestaurantSettling))
             {
                 continue;
             }
@@ -333,7 +333,7 @@ public sealed partial class CustomerService
             || tile == Point.Zero
             || !this.IsSafePathEndpoint(location, tile, npc)
             || !this.services.RuntimeRoutes.IsRuntimeNpcTileAvailable(location, tile, npc, state.Id)
-            || (state.DoorTile != Point.Zero && this.Distance(tile, state.DoorTile) <= 1))
+            || (state.DoorTile != Point.Zero && Distance(tile, state.DoorTile) <= 1))
         {
             return false;
         }
@@ -364,8 +364,8 @@ public sealed partial class CustomerService
                     && other.LocationName.Equals(state.LocationName, StringComparison.OrdinalIgnoreCase)
                     && other.RestaurantOrder.PickupCounterInstanceId.Equals(counter.InstanceId, StringComparison.OrdinalIgnoreCase)
                     && other.RestaurantOrder.PickupSlotIndex == slotIndex
-                    && other.Phase is MirrorCustomerPhase.WalkingToPickup or MirrorCustomerPhase.WaitingForPickupPosition or MirrorCustomerPhase.WaitingForPickup
-                        or MirrorCustomerPhase.RestaurantTasting or MirrorCustomerPhase.ReturningFromRestaurantTasting);
+                    && other.Phase is MirrorCustomerPhase.WalkingToPickup or MirrorCustomerPhase.WaitingForPickupPosition or MirrorCustomerPhase.WaitingForMeal
+                        or MirrorCustomerPhase.RestaurantTasting or MirrorCustomerPhase.RestaurantSettling);
                 if (occupied)
                     continue;
 
@@ -447,7 +447,7 @@ public sealed partial class CustomerService
             && other.RestaurantOrder.PickupSlotIndex == state.RestaurantOrder.PickupSlotIndex
             && other.RestaurantOrder.QueueSequence < state.RestaurantOrder.QueueSequence
             && other.Phase is MirrorCustomerPhase.WalkingToPickup or MirrorCustomerPhase.WaitingForPickupPosition
-                or MirrorCustomerPhase.WaitingForPickup or MirrorCustomerPhase.RestaurantTasting);
+                or MirrorCustomerPhase.WaitingForMeal or MirrorCustomerPhase.RestaurantTasting);
     }
 
     private static void AlignRestaurantPickupPosition(NPC npc, Point routeTile, int exactCenterX)

@@ -73,7 +73,7 @@ public sealed partial class CustomerService
     private string GetRejectReasonText(CustomerPurchaseCandidate candidate)
     {
         string item = services.Store.GetItemDisplayName(candidate.Item);
-        if (candidate.Batch.Price.Band is PriceBand.Premium or PriceBand.Luxury)
+        if (candidate.Batch.Price.Band is PriceBand.Premium or PriceBand.VeryPremium)
         {
             string[] keys =
             [
@@ -215,8 +215,8 @@ public sealed partial class CustomerService
         // leaving, going home or finished.
         return !services.Restaurant.IsRestaurantCustomer(customer)
             && customer.Phase is not (MirrorCustomerPhase.Leaving
-                or MirrorCustomerPhase.ReturningHome
-                or MirrorCustomerPhase.Finished);
+                or MirrorCustomerPhase.ReturningToRealNpc
+                or MirrorCustomerPhase.WalkingOutFarm);
     }
 
     private sealed class CustomerRedirectRequest
@@ -420,7 +420,7 @@ public sealed partial class CustomerService
             Point target,
             bool success,
             int pathLength,
-            string failureReason)
+            string failureReason = "")
         {
             string normalizedStage = NormalizeStage(stage, this.currentStage);
             this.currentStage = normalizedStage;

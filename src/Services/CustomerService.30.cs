@@ -1,17 +1,4 @@
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.Localization;
-using CommercializationOfStardewValley.Helpers;
-using CommercializationOfStardewValley.Services.Presentation;
-using CommercializationOfStardewValley.Services.CustomerCore;
-using CommercializationOfStardewValley.Services.BudgetNarrative;
-using CommercializationOfStardewValley.Services.Contracts;
-using CommercializationOfStardewValley.Services.AI;
-using CommercializationOfStardewValley.Services.ShelfPoints;
-using CommercializationOfStardewValley.Services.ShelfReservation;
-using CommercializationOfStardewValley.Services.ShelfTransfer;
-using CommercializationOfStardewValley.Services.EmotionDrivenShopping;
-using CommercializationOfStardewValley.Services.Store;
-using CommercializationOfStardewValley.Services.Maintenance;
 using StardewValley;
 using StardewModdingAPI;
 using StardewValley.GameData;
@@ -59,7 +46,7 @@ namespace CommercializationOfStardewValley.Services
         /// </summary>
         private readonly record struct RouteExitCandidate : IEquatable<RouteExitCandidate>
         {
-            public RouteExitCandidate(string NextLocationName, Point ExitTile, bool ReleaseAtEntrance)
+            public RouteExitCandidate(string NextLocationName, Point ExitTile, bool ReleaseAtEntrance = false)
             {
                 this.NextLocationName = NextLocationName;
                 this.ExitTile = ExitTile;
@@ -92,7 +79,7 @@ namespace CommercializationOfStardewValley.Services
                 string NextLocationName,
                 Point ExitTile,
                 Point ApproachTile,
-                bool ReleaseAtEntrance)
+                bool ReleaseAtEntrance = false)
             {
                 this.NextLocationName = NextLocationName;
                 this.ExitTile = ExitTile;

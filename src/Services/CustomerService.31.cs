@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 
 namespace CommercializationOfStardewValley.Services {
     public sealed partial class CustomerService {
-        private readonly partial struct SourceRouteProbeResult : IEquatable<SourceRouteProbeResult> {
+        private readonly partial record struct SourceRouteProbeResult : IEquatable<SourceRouteProbeResult> {
             /// <summary>
             /// Lets callers unpack a probe result positionally, as in var (status, source, reason,
             /// retry) = result. The out parameters are filled in declaration order, so reordering
@@ -43,7 +43,7 @@ namespace CommercializationOfStardewValley.Services {
         /// Return trip split into an in-location leg and an optional exterior leg. The exterior
         /// fields only mean something when ExteriorLocationName is non-null.
         /// </summary>
-        private readonly record struct ReturnSourceRoutePlan(
+        private sealed record ReturnSourceRoutePlan(
             string LocationName,
             Point Target,
             Point ExitApproach,

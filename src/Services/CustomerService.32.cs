@@ -11,16 +11,7 @@ namespace CommercializationOfStardewValley.Services
         /// NextAttemptTick can run later than EnqueuedTick, so a request can wait past its queue
         /// time.
         /// </summary>
-        private readonly record struct SourceRoutePrewarmRequest(
-            string RealNpcName,
-            string SourceLocationName,
-            Point SourceTile,
-            string StoreExteriorLocationName,
-            Point StoreExteriorDoor,
-            Point FarmEntryTile,
-            int EnqueuedTick,
-            int NextAttemptTick,
-            string PriorityReason);
+        private readonly partial record struct SourceRoutePrewarmRequest;
 
         private readonly record struct SourceRoutePrewarmFailure(int FailedTick, string Reason);
 
@@ -60,7 +51,7 @@ namespace CommercializationOfStardewValley.Services
         /// <summary>
         /// Day ties the entry to one in-game day; an entry from another day is stale.
         /// </summary>
-        private readonly record struct StoreRouteAnchorCacheEntry(
+        private readonly partial record struct StoreRouteAnchorCacheEntry(
             int Day,
             string StoreLocationName,
             string ExteriorLocationName,

@@ -27,7 +27,7 @@ public sealed partial class CustomerService
         StaticUnreachable,
         TemporarilyBlocked,
         Deferred,
-        Reachable
+        Selected
     }
 
     private enum RestaurantPickupAssignmentResult

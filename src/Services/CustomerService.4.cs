@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using static CommercializationOfStardewValley.Constants.ModConstants;
 using Object = StardewValley.Object;
 using StardewGameLocation = StardewValley.GameLocation;
 

@@ -189,7 +189,7 @@ public sealed partial class CustomerService
             save.CustomerTraffic.Day.ToString(),
             save.CustomerTraffic.GeneratedCustomerCount - 1,
             save.CustomerTraffic.GeneratedCustomerCount,
-            new GameplayChangeSource(spawnReason, spawnReason.Contains("debug", StringComparison.OrdinalIgnoreCase) ? GameplayChangeSourceType.Debug : GameplayChangeSourceType.TrafficSimulation, customerId: mirror.Id),
+            new GameplayChangeSource(spawnReason, spawnReason.Contains("debug", StringComparison.OrdinalIgnoreCase) ? GameplayChangeSourceType.Debug : GameplayChangeSourceType.TrafficSimulation, CustomerId: mirror.Id),
             "customer-spawned");
         // A fresh exterior path is set only when no cached offscreen route took over and the
         // runtime already stands in the store's exterior location. If no walk-start tile is

@@ -156,9 +156,9 @@ public sealed partial class CustomerService
             || !state.LocationName.Equals(location.NameOrUniqueName, StringComparison.OrdinalIgnoreCase)
             || state.Phase
                 is MirrorCustomerPhase.WalkingToStoreDoor
-                or MirrorCustomerPhase.ExitingToOuterDoor
-                or MirrorCustomerPhase.LeavingAreaToFarmhouse
-                or MirrorCustomerPhase.LeavingFarmhouse)
+                or MirrorCustomerPhase.WalkingOutFarm
+                or MirrorCustomerPhase.ReturningToRealNpc
+                or MirrorCustomerPhase.Spawning)
         {
             return false;
         }

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommercializationOfStardewValley.Constants;
-using CommercializationOfStardewValley.Domain;
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.Services.Commerce;
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
 using StardewValley;
@@ -243,7 +240,7 @@ public sealed partial class CustomerService
             return;
         }
 
-        if (targetSelectionStatus is DemandTargetSelectionStatus.TemporarilyUnreachable
+        if (targetSelectionStatus is DemandTargetSelectionStatus.TemporarilyBlocked
             or DemandTargetSelectionStatus.Deferred)
         {
             // Only real stock/path conflicts are cached. Deferred is a route-probe

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using StardewModdingAPI;
 using StardewValley;
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.Utilities;
 
 namespace CommercializationOfStardewValley.Services;
 
@@ -420,7 +419,7 @@ public sealed partial class CustomerService
         string previousLocation = activePathLocations.GetValueOrDefault(pendingKey, "");
         bool hadPreviousRoute = previousTarget != Point.Zero && !string.IsNullOrWhiteSpace(previousLocation);
         CustomerRouteAttemptResult result = TryRouteTowardLocation(state, npc, anchorLocation, MirrorCustomerPhase.ReturningToRealNpc);
-        if (result == CustomerRouteAttemptResult.Found)
+        if (result == CustomerRouteAttemptResult.Handled)
         {
             Point currentTarget = activePathTargets.GetValueOrDefault(pendingKey);
             string currentLocation = activePathLocations.GetValueOrDefault(pendingKey, "");
@@ -483,7 +482,7 @@ public sealed partial class CustomerService
 
         string pendingKey = GetPendingRouteCursorKey(state, MirrorCustomerPhase.ReturningToRealNpc, anchorLocation);
         ulong fingerprint = services.RuntimeRoutes.GetRouteTopologyFingerprint(anchorLocation);
-        if (pendingRouteCursors.TryGetValue(pendingKey, out PendingRouteCursor? cached))
+        if (pendingRouteCursors.TryGetValue(pendingKey, out PendingRouteCursor cached))
         {
             // A cached cursor is reused when its fingerprint matches, it starts within one tile of
             // the landing and ends within four tiles of the anchor; any other cached cursor is

@@ -354,7 +354,7 @@ public sealed partial class CustomerService
         var router = this.services.CustomerPaths.ForLocation(npc.currentLocation);
         // On a map with a player present, a path longer than the visible window is run one window
         // at a time. If no slice starts, it falls through to a single full controller.
-        if (!usesManualStepper && this.CanShortcutLongOffscreenRoute(phase) &&
+        if (!usesManualStepper && CanShortcutLongOffscreenRoute(phase) &&
             npc.currentLocation.farmers.Any() &&
             path.Count > VisibleRouteWindowNodeCount)
         {

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Microsoft.Xna.Framework;
-using CommercializationOfStardewValley.Domain.Shared;
 using CommercializationOfStardewValley.Models;
 using StardewModdingAPI;
 using StardewValley;

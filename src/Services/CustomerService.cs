@@ -142,7 +142,7 @@ namespace CommercializationOfStardewValley.Services
         {
             // Distinct stops a progression shared by several scopes from being averaged more than
             // once.
-            foreach (ProgressionState data in GetActiveTrafficScopes().Select(scope => scope.Progression).Distinct())
+            foreach (ProgressionState data in GetActiveTrafficScopes().Select(scope => scope.Progress).Distinct())
             {
                 // A scope without traffic state gets a throwaway object, so nothing is written
                 // back for it.
@@ -178,11 +178,11 @@ namespace CommercializationOfStardewValley.Services
             // left out of the count.
             return services.Save.Current.MirrorCustomers.Count(customer =>
                 customer.LocationName.Equals(locationName, StringComparison.OrdinalIgnoreCase) &&
-                customer.Phase is MirrorCustomerPhase.Browsing
-                    or MirrorCustomerPhase.WaitingAtShelf
-                    or MirrorCustomerPhase.WaitingForRegister
-                    or MirrorCustomerPhase.Checkout
-                    or MirrorCustomerPhase.ReturningToStation
+                customer.Phase is MirrorCustomerPhase.Wandering
+                    or MirrorCustomerPhase.InspectingShelf
+                    or MirrorCustomerPhase.WaitingForCheckout
+                    or MirrorCustomerPhase.WalkingToRegister
+                    or MirrorCustomerPhase.WalkingToShelf
                     or MirrorCustomerPhase.LeavingStore);
         }
 

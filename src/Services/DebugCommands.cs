@@ -513,8 +513,8 @@ public sealed class DebugCommands
 
         var result = this.services.Customers.SpawnCustomersForStressDebug(count);
         this.services.Monitor.Log(
-            $"COS customer stress command: requested={result.Requested}, all={isAll}, eligible={result.Eligible}, spawned={result.Spawned}, sourcePrewarmPending={result.PrewarmPending}, failed={result.Failed}",
-            result.Spawned > 0 || result.PrewarmPending > 0 ? LogLevel.Info : LogLevel.Warn);
+            $"COS customer stress command: requested={result.Requested}, all={isAll}, eligible={result.Candidates}, spawned={result.Spawned}, sourcePrewarmPending={result.SourcePrewarmPending}, failed={result.Failed}",
+            result.Spawned > 0 || result.SourcePrewarmPending > 0 ? LogLevel.Info : LogLevel.Warn);
     }
 
     private void HandleSimulationStressCommand(string[] args)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommercializationOfStardewValley.Constants;
 using CommercializationOfStardewValley.Models;
 using Microsoft.Xna.Framework;
 using Netcode;
@@ -31,9 +30,7 @@ namespace CommercializationOfStardewValley.Services
                 employee,
                 npc,
                 store,
-                target,
-                requireReachable: false,
-                requireDoorApproach: false);
+                target);
             // A tile that fails the availability check may clear later, so the same target is kept
             // and retried in 30 ticks.
             if (!tileAvailability.Equals("ok", StringComparison.OrdinalIgnoreCase))
@@ -49,7 +46,7 @@ namespace CommercializationOfStardewValley.Services
                 target);
             // The static reachability data is not built yet. Setting the deferred flag and
             // retrying next tick keeps the cursor on this target instead of skipping it.
-            if (reachability == StaticRouteReachability.NotReady)
+            if (reachability == StaticRouteReachability.Deferred)
             {
                 lastEmployeeRoutePathBuildDeferred = true;
                 cursor.RetryTick = tick + 1;
@@ -715,9 +712,9 @@ namespace CommercializationOfStardewValley.Services
                     store.NameOrUniqueName,
                     target,
                     npc.Name,
-                    ignoreCustomerId: null,
-                    ignoreEmployeeId: employee.Id,
-                    allowOverride: false))
+                    exceptCustomerId: null,
+                    exceptEmployeeId: employee.Id,
+                    ignoreCustomerReservations: false))
             {
                 return "runtime-reserved";
             }
@@ -748,7 +745,7 @@ namespace CommercializationOfStardewValley.Services
             // being retried every tick for the rest of the window.
             if (employee.LastLunchDay != today && employee.LastLunchMissedDay != today)
             {
-                if (TryRunMealRoutine(employee, npc, deductWage: true, mealLabel: "lunch"))
+                if (TryRunMealRoutine(employee, npc, force: true, forcedPeriod: "lunch"))
                 {
                     return true;
                 }
@@ -880,7 +877,7 @@ namespace CommercializationOfStardewValley.Services
 
             if (employee.LastDinnerDay != today
                 && employee.LastDinnerMissedDay != today
-                && TryRunMealRoutine(employee, npc, deductWage: true, mealLabel: "dinner"))
+                && TryRunMealRoutine(employee, npc, force: true, forcedPeriod: "dinner"))
             {
                 // While dinner is neither eaten nor recorded as missed, the meal is still going
                 // and the trip home waits.

@@ -1,5 +1,4 @@
 using System.Reflection;
-using CommercializationOfStardewValley.Framework;
 using CommercializationOfStardewValley.Models;
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;

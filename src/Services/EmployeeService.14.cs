@@ -126,7 +126,7 @@ public sealed partial class EmployeeService
 
         // Point.Zero is the "no tile found" sentinel throughout this class, so tile (0,0) can
         // never be used as a target.
-        Point target = FindRandomWalkableTile(store, npc, employee, allowCollisionTiles: true, requireFarPoint: false);
+        Point target = FindRandomWalkableTile(store, npc, employee);
         if (target == Point.Zero)
         {
             return false;
@@ -587,7 +587,7 @@ public sealed partial class EmployeeService
                 || employee.Phase.Equals("chatting", StringComparison.OrdinalIgnoreCase))
             && employee.TargetTile != Point.Zero
             && npc.TilePoint == employee.TargetTile
-            && restAreaAssignments.TryGetValue(employee.Id, out EmployeeRestAssignment? restAssignment)
+            && restAreaAssignments.TryGetValue(employee.Id, out EmployeeRestAssignment restAssignment)
             && restAssignment.Day == Game1.Date.TotalDays
             && restAssignment.LocationName.Equals(store.NameOrUniqueName, StringComparison.OrdinalIgnoreCase)
             && restAssignment.TargetTile == npc.TilePoint;

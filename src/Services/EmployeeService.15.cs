@@ -163,7 +163,7 @@ public sealed partial class EmployeeService
     /// Facing codes are 0 up, 1 right, 2 down, 3 left. The dominant axis wins, and a tie goes to
     /// the vertical axis, e.g. dx=2, dy=-2 gives 0.
     /// </summary>
-    private int GetFacingToward(Point from, Point target, int fallback)
+    private int GetFacingToward(Point from, Point target, int fallback = 2)
     {
         // Zero target means unknown, so the fallback is kept rather than facing toward tile (0,0).
         if (target == Point.Zero || from == target)
@@ -424,7 +424,7 @@ public sealed partial class EmployeeService
 
         var nearest = candidates
             .DistinctBy(candidate => candidate.Tile)
-            .OrderBy(candidate => candidate.Back + (preferredTarget == Point.Zero ? 0 : this.Distance(candidate.Tile, preferredTarget)))
+            .OrderBy(candidate => candidate.Back + (preferredTarget == Point.Zero ? 0 : Distance(candidate.Tile, preferredTarget)))
             .Select(candidate => candidate.Tile)
             .FirstOrDefault(candidate => this.services.Store.IsNpcPathTileWalkable(farm, candidate, Game1.player));
         if (nearest != Point.Zero)
@@ -501,7 +501,7 @@ public sealed partial class EmployeeService
 
                     // The full-map fallback picks the closest tile by this.Distance, in contrast
                     // to the scan above.
-                    int distance = this.Distance(candidate, target);
+                    int distance = Distance(candidate, target);
                     if (distance < bestDistance)
                     {
                         best = candidate;

@@ -274,17 +274,24 @@ public sealed partial class EmployeeService
         int finalFacingDirection,
         out PathFindController? controller,
         out string failureReason,
-        string workKind,
-        bool requireUnreservedTarget,
-        bool useCharacterBoundsEndpoint = false)
+        string workKind = "",
+        bool requireUnreservedTarget = false,
+        bool useCharacterBoundsEndpoint = false,
+        string? tracePrefix = null, bool stopOnBlocked = false, bool allowCharacterBoundsReachability = false, bool allowSlowCriticalMove = false)
     {
+        // Other names callers use: tracePrefix for workKind, stopOnBlocked (a reserved target stops the search) for
+        // requireUnreservedTarget, allowCharacterBoundsReachability for useCharacterBoundsEndpoint. allowSlowCriticalMove lets a
+        // move that must happen build its path even when this tick's path budget is spent.
+        workKind = tracePrefix ?? workKind;
+        requireUnreservedTarget |= stopOnBlocked;
+        useCharacterBoundsEndpoint |= allowCharacterBoundsReachability;
         controller = null;
         failureReason = "";
         UpdateEmployeeRouteWorkFrame();
         // The static reachability probe runs before the budget check, so a statically unreachable
         // target fails without spending a path build.
         var staticReachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, npc.TilePoint, target);
-        if (staticReachability == StaticRouteReachability.BudgetDeferred)
+        if (staticReachability == StaticRouteReachability.Deferred)
         {
             lastEmployeeRoutePathBuildDeferred = true;
             failureReason = "static-reachability-deferred";
@@ -299,7 +306,7 @@ public sealed partial class EmployeeService
 
         // Capacity is passed in rather than tested here. The route service decides whether to
         // defer, and pathWork reports the outcome for accounting.
-        var pathBudgetAvailable = HasEmployeeRoutePathBuildCapacity();
+        var pathBudgetAvailable = HasEmployeeRoutePathBuildCapacity() || allowSlowCriticalMove;
         var created = useCharacterBoundsEndpoint
             ? services.RuntimeRoutes.TryCreateBudgetedControllerWithCharacterBoundsEndpoint(
                 npc,
@@ -346,7 +353,7 @@ public sealed partial class EmployeeService
         path = null;
         failureReason = "";
         var staticReachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, npc.TilePoint, target);
-        if (staticReachability == StaticRouteReachability.BudgetDeferred)
+        if (staticReachability == StaticRouteReachability.Deferred)
         {
             lastEmployeeRoutePathBuildDeferred = true;
             failureReason = "static-reachability-deferred";
@@ -504,7 +511,7 @@ public sealed partial class EmployeeService
         if (!location.farmers.Any())
         {
             var unseenResult = TryStartUnseenEmployeeRouteSegment(employee, npc, location, target, phase, reason);
-            if (unseenResult != EmployeeOutdoorPathResult.None)
+            if (unseenResult != EmployeeOutdoorPathResult.NotApplicable)
             {
                 return unseenResult;
             }
@@ -638,7 +645,7 @@ public sealed partial class EmployeeService
                     return EmployeeOffscreenRouteDriveResult.Active;
                 }
 
-                RevealOffscreenEmployeeRoute(employee, npc, location, triggerControlledVisualAnnouncement: false, reason: "offscreen-reveal");
+                RevealOffscreenEmployeeRoute(employee, npc, location, reason: "offscreen-reveal");
             }
 
             if (!employee.OffscreenRouteActive)

@@ -26,7 +26,7 @@ public sealed partial class EmployeeService
         // The static probe comes first so that an unreachable or deferred target returns before
         // any budgeted controller build is spent.
         StaticRouteReachability staticReachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, npc.TilePoint, target);
-        if (staticReachability == StaticRouteReachability.BudgetDeferred)
+        if (staticReachability == StaticRouteReachability.Deferred)
         {
             lastEmployeeRoutePathBuildDeferred = true;
             return false;
@@ -46,10 +46,8 @@ public sealed partial class EmployeeService
             SharedSimulationBudgetDomain.Employee,
             HasEmployeeRoutePathBuildCapacity(),
             10000,
-            ownerName: null,
             employeeId: employee.Id,
-            npcSchedule: true,
-            indoorDoorFallback: false);
+            npcSchedule: true);
         // Path work is stored and recorded even when the route is rejected below, so budget
         // accounting includes failed builds.
         lastPreparedRandomWalkPathWork = pathWork;
@@ -84,7 +82,7 @@ public sealed partial class EmployeeService
         controller = null;
         // The prepared route is removed whether or not it matches, so each preparation is used at
         // most once and a stale one never stays behind.
-        if (!preparedRandomWalkRoutes.Remove(employee.Id, out PreparedEmployeeRoute? prepared)
+        if (!preparedRandomWalkRoutes.Remove(employee.Id, out PreparedEmployeeRoute prepared)
             || !prepared.LocationName.Equals(location.NameOrUniqueName, StringComparison.OrdinalIgnoreCase)
             || prepared.StartTile != npc.TilePoint
             || prepared.TargetTile != target
@@ -216,7 +214,7 @@ public sealed partial class EmployeeService
         }
 
         StaticRouteReachability reachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, start, target);
-        if (reachability == StaticRouteReachability.BudgetDeferred)
+        if (reachability == StaticRouteReachability.Deferred)
         {
             reason = "static-reachability-deferred";
             return RestockPathProbeResult.BudgetDeferred;
@@ -239,9 +237,7 @@ public sealed partial class EmployeeService
             SharedSimulationBudgetDomain.Employee,
             HasEmployeeRoutePathBuildCapacity(),
             10000,
-            employeeId: employee.Id,
-            logFullTrace: false,
-            indoorDoorFallback: false);
+            employeeId: employee.Id);
         RecordEmployeeRoutePathWork(employee, npc, location, "restock-plan-" + stage, pathWork);
         // A deferred build has produced no usable path yet. It is reported as BudgetDeferred
         // rather than Unreachable so the caller can retry later instead of dropping this stand
@@ -530,7 +526,7 @@ public sealed partial class EmployeeService
         }
 
         StaticRouteReachability reachability = services.RuntimeRoutes.ProbeStaticReachability(npc, location, npc.TilePoint, target);
-        if (reachability == StaticRouteReachability.BudgetDeferred)
+        if (reachability == StaticRouteReachability.Deferred)
         {
             lastEmployeeRoutePathBuildDeferred = true;
         }
@@ -577,7 +573,8 @@ public sealed partial class EmployeeService
         GameLocation location,
         Point target,
         bool allowUnreservedShelfStand = false,
-        bool allowUnreservedCashierStand = false)
+        bool allowUnreservedCashierStand = false,
+        bool allowOccupiedTiles = false)
     {
         if (target == Point.Zero)
         {
@@ -623,7 +620,8 @@ public sealed partial class EmployeeService
             return "ok";
         }
 
-        if (character is NPC reservationNpc && services.RuntimeRoutes.IsRuntimeNpcTileReserved(location.NameOrUniqueName, target, reservationNpc.Name, employeeId: employee?.Id))
+        // allowOccupiedTiles: a tile another runtime NPC holds still counts as available.
+        if (!allowOccupiedTiles && character is NPC reservationNpc && services.RuntimeRoutes.IsRuntimeNpcTileReserved(location.NameOrUniqueName, target, reservationNpc.Name, employeeId: employee?.Id))
         {
             return "runtime-reserved";
         }
@@ -643,7 +641,7 @@ public sealed partial class EmployeeService
         foreach (ShelfState register in services.Store.GetRegistersForLocation(location.NameOrUniqueName))
         {
             Rectangle footprint = services.Store.GetShelfFootprintTiles(register);
-            if (GetCashierStationCandidate(register, footprint).tile == target)
+            if (GetCashierStationCandidate(register, footprint).Tile == target)
             {
                 return true;
             }

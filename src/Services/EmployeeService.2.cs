@@ -181,7 +181,7 @@ public sealed partial class EmployeeService
 
     public IReadOnlyList<EmployeeStoreChoice> GetContractStoreChoices()
     {
-        return GetEmployeeStoreCandidates(initializeMissingFranchiseStores: false)
+        return GetEmployeeStoreCandidates(preferOpenStores: false)
             .Select(locationName => new EmployeeStoreChoice(
                 locationName,
                 GetEmployeeStoreDisplayName(locationName),

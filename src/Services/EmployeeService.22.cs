@@ -332,7 +332,7 @@ public sealed partial class EmployeeService
         return true;
     }
 
-    public bool StopDebugStressEmployees(bool force = false)
+    public bool StopDebugStressEmployees(bool force = false, bool restoreWork = true)
     {
         if (!this.debugStressEmployeeSessionActive && this.debugStressEmployees.Count == 0)
         {
@@ -375,8 +375,10 @@ public sealed partial class EmployeeService
         this.debugStressEmployeeSessionActive = false;
         this.debugStressEmployeeRequestedCount = 0;
         this.debugStressEmployeeRouteFailureCount = 0;
-        // -1 makes the next sync run at once, so runtime staff match the now-normal roster.
-        this.nextRuntimeEmployeeSyncTick = -1;
+        // -1 makes the next sync run at once, so runtime staff match the now-normal roster. Without restoreWork the
+        // regular staff come back at the next scheduled sync instead.
+        if (restoreWork)
+            this.nextRuntimeEmployeeSyncTick = -1;
         this.services.Monitor.Log("COS employee stress stopped.", LogLevel.Info);
         return true;
     }

@@ -1,5 +1,4 @@
 using System.Reflection;
-using CommercializationOfStardewValley.Core;
 using CommercializationOfStardewValley.Models;
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
@@ -46,5 +45,5 @@ public sealed partial class EmployeeService
     /// Holds a path controller built ahead of time together with the location, start and target it
     /// was computed for.
     /// </summary>
-    private readonly record struct PreparedEmployeeRoute(string LocationName, Point StartTile, Point TargetTile, PathFindController Controller);
+    private readonly partial record struct PreparedEmployeeRoute;
 }

@@ -21,6 +21,11 @@ namespace CommercializationOfStardewValley.Services
                 this.Controller = Controller;
             }
 
+            public string LocationName { get; init; }
+            public Point StartTile { get; init; }
+            public Point TargetTile { get; init; }
+            public PathFindController Controller { get; init; }
+
             public void Deconstruct(out string LocationName, out Point StartTile, out Point TargetTile, out PathFindController Controller)
             {
                 LocationName = this.LocationName;
@@ -144,33 +149,35 @@ namespace CommercializationOfStardewValley.Services
         private sealed class EmployeeCommutePrewarmRequest
         {
             public EmployeeCommutePrewarmRequest(
-                string key,
-                string employeeId,
-                EmployeeCommutePrewarmKind kind,
-                string phase,
-                string locationName,
-                string destinationLocationName,
-                Point startTile,
-                Point exitTile,
-                Point targetTile,
-                ulong topologyFingerprint,
-                int enqueuedTick,
-                int nextAttemptTick,
-                string reason)
+                string Key,
+                string EmployeeId,
+                EmployeeCommutePrewarmKind Kind,
+                string Phase,
+                string LocationName,
+                string DestinationLocationName,
+                Point StartTile,
+                Point ExitTile,
+                Point TargetTile,
+                ulong ReplacementEpoch,
+                int QueuedTick,
+                int ExpiresTick,
+                string Reason)
             {
-                Key = key;
-                EmployeeId = employeeId;
-                Kind = kind;
-                Phase = phase;
-                LocationName = locationName;
-                DestinationLocationName = destinationLocationName;
-                StartTile = startTile;
-                ExitTile = exitTile;
-                TargetTile = targetTile;
-                TopologyFingerprint = topologyFingerprint;
-                EnqueuedTick = enqueuedTick;
-                NextAttemptTick = nextAttemptTick;
-                Reason = reason;
+                this.Key = Key;
+                this.EmployeeId = EmployeeId;
+                this.Kind = Kind;
+                this.Phase = Phase;
+                this.LocationName = LocationName;
+                this.DestinationLocationName = DestinationLocationName;
+                this.StartTile = StartTile;
+                this.ExitTile = ExitTile;
+                this.TargetTile = TargetTile;
+                // The callers name the topology fingerprint the replacement epoch, the enqueue tick the
+                // queued tick, and the first attempt tick the expiry tick.
+                TopologyFingerprint = ReplacementEpoch;
+                EnqueuedTick = QueuedTick;
+                NextAttemptTick = ExpiresTick;
+                this.Reason = Reason;
             }
 
             public string Key { get; }

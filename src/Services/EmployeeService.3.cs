@@ -9,7 +9,6 @@ using StardewValley.Objects;
 using StardewValley.Pathfinding;
 using StardewValley.Quests;
 using System.Collections;
-using CommercializationOfStardewValley.GameContent;
 using CommercializationOfStardewValley.Models;
 using StardewFurniture = StardewValley.Objects.Furniture;
 namespace CommercializationOfStardewValley.Services;
@@ -100,7 +99,7 @@ public sealed partial class EmployeeService
             // is unique rest tiles, not candidates per item.
             int adjacentRestTargets = furniture
                 .SelectMany(GetFurnitureAdjacentSeatCandidates)
-                .Select(candidate => candidate.TilePoint)
+                .Select(candidate => candidate.Tile)
                 .Distinct()
                 .Count();
             string shelfText = shelves.Count == 0 ? "none"

@@ -314,7 +314,7 @@ public sealed partial class EmployeeService
         if (approach != routeStep.ApproachTile)
         {
             EmployeeRouteStepState repairedStep = routeStep;
-            repairedStep.ApproachTile = approach;
+            repairedStep = repairedStep with { ApproachTile = approach };
             routeStep = repairedStep;
             // The repaired approach is written back to the step cache so later lookups from this
             // tile reuse the reachable tile.

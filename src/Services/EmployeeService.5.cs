@@ -1,7 +1,3 @@
-using CommercializationOfStardewValley.Compatibility;
-using CommercializationOfStardewValley.Content;
-using CommercializationOfStardewValley.Core;
-using CommercializationOfStardewValley.Items;
 using CommercializationOfStardewValley.Models;
 using HarmonyLib;
 using Microsoft.Xna.Framework;
@@ -451,11 +447,12 @@ public sealed partial class EmployeeService
              employee.NpcName.Equals(selector, StringComparison.OrdinalIgnoreCase)));
     }
 
-    private void EnsureRuntimeEmployees(bool force = false)
+    private void EnsureRuntimeEmployees(bool force = false, bool warp = false)
     {
         if (Game1.currentLocation == null)
             return;
-        if (!force && services.WorldSimulationClock.Tick < nextRuntimeEmployeeSyncTick)
+        // warp: the employees are to be put in place now, so the sync is not put off either.
+        if (!force && !warp && services.WorldSimulationClock.Tick < nextRuntimeEmployeeSyncTick)
             return;
 
         // Unforced syncs run at most once every 30 simulation ticks.

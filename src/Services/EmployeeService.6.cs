@@ -1,6 +1,4 @@
 using Microsoft.Xna.Framework;
-using CommercializationOfStardewValley.Framework.Catalog;
-using CommercializationOfStardewValley.Framework.Speech;
 using CommercializationOfStardewValley.Models;
 using StardewModdingAPI;
 using StardewValley;
@@ -238,7 +236,7 @@ namespace CommercializationOfStardewValley.Services
             this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + EmployeeRestockPlanCheckIntervalTicks;
 
             RestockPlanProbeResult planProbe = this.TryPrepareRestockPlan(employee, npc, location, out string reason);
-            if (planProbe != RestockPlanProbeResult.Succeeded)
+            if (planProbe != RestockPlanProbeResult.Found)
             {
                 // Pending results mean the probe is spread over several ticks, so resume on the
                 // next tick and return true to keep the employee busy. A plain failure returns

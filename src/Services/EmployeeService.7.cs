@@ -245,7 +245,7 @@ namespace CommercializationOfStardewValley.Services
                         cursor.LastWarehouseFailure = $"chest={candidate.Position};stand={candidateStandTile};path={warehousePathFailure}";
                         // After a warehouse path is proven, the call returns. Shelf probing starts
                         // on the next call, which keeps each call to about one path build.
-                        if (warehousePathResult == RestockPathProbeResult.Found)
+                        if (warehousePathResult == RestockPathProbeResult.Reachable)
                         {
                             standTile = candidateStandTile;
                             cursor.ReachableWarehouseStands[warehouseKey] = candidateStandTile;
@@ -366,7 +366,7 @@ namespace CommercializationOfStardewValley.Services
 
                     cursor.NextShelfStandIndex++;
                     cursor.LastShelfFailure = $"shelf={candidate.Shelf.ShelfDefId}@{candidate.Shelf.TileX},{candidate.Shelf.TileY};from={standTile};stand={shelfStandTile};path={shelfPathFailure}";
-                    if (shelfPathResult == RestockPathProbeResult.Found)
+                    if (shelfPathResult == RestockPathProbeResult.Reachable)
                     {
                         cursor.SawReachableShelfStand = true;
                         ApplyRestockPlan(

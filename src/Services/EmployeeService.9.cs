@@ -15,8 +15,10 @@ using System.Linq;
 namespace CommercializationOfStardewValley.Services;
 public sealed partial class EmployeeService
 {
-    private bool RebalanceEmployeeWorkLocations(bool preferOpenStores, bool routeActiveEmployees)
+    private bool RebalanceEmployeeWorkLocations(bool preferOpenStores = true, bool routeActiveEmployees = true, bool assignGaps = true, bool warpExisting = true)
     {
+        // assignGaps: false leaves an employee whose store is still a candidate where it is; warpExisting: false leaves
+        // spawned employees where they stand (only the saved assignment changes).
         if (!Context.IsWorldReady)
         {
             return false;
@@ -62,7 +64,7 @@ public sealed partial class EmployeeService
                 continue;
             }
 
-            string selectedLocationName = SelectEmployeeStoreForAssignment(employee, candidates, counts);
+            string selectedLocationName = assignGaps || !counts.ContainsKey(employee.WorkLocationName) ? SelectEmployeeStoreForAssignment(employee, candidates, counts) : employee.WorkLocationName;
             // The store is counted before the location lookup so the later employees see it as
             // filled even if the move below is skipped.
             counts[selectedLocationName].Add(employee.Role);
@@ -77,7 +79,7 @@ public sealed partial class EmployeeService
                 continue;
             }
 
-            AssignEmployeeToStore(employee, selectedStore, routeActiveEmployee: routeActiveEmployees);
+            AssignEmployeeToStore(employee, selectedStore, routeActiveEmployee: routeActiveEmployees && warpExisting);
             changed = true;
         }
 
@@ -259,9 +261,11 @@ public sealed partial class EmployeeService
         employee.RouteUpdatedTick = services.WorldSimulationClock.Tick;
     }
 
-    private List<string> GetEmployeeStoreCandidates(bool preferOpenStores)
+    private List<string> GetEmployeeStoreCandidates(bool preferOpenStores = false, bool requireOpen = false, bool includeCurrentLocation = false)
     {
-        if (preferOpenStores)
+        // requireOpen: only today's open stores, even when there are none; includeCurrentLocation: the player's current
+        // location comes first when a store can open there.
+        if (preferOpenStores || requireOpen)
         {
             // Open stores win only when at least one remains valid; otherwise every planned branch
             // is a candidate, so this list is empty only when no branch is planned.
@@ -272,7 +276,7 @@ public sealed partial class EmployeeService
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(locationName => locationName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            if (openStoreLocations.Count > 0)
+            if (openStoreLocations.Count > 0 || requireOpen)
             {
                 return openStoreLocations;
             }
@@ -281,6 +285,8 @@ public sealed partial class EmployeeService
         return services.Store.GetPlannedStoreBranches()
             .Where(branch => !string.IsNullOrWhiteSpace(branch.LocationName))
             .Select(branch => branch.LocationName)
+            .Prepend(includeCurrentLocation && Game1.currentLocation is { } current && services.Store.CanOpenStoreInLocation(current.NameOrUniqueName) ? current.NameOrUniqueName : null)
+            .OfType<string>()
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -344,11 +350,11 @@ public sealed partial class EmployeeService
         }
     }
 
-    private bool BeginEmployeeCommute(EmployeeState employee, StardewValley.GameLocation store, bool force)
+    private bool BeginEmployeeCommute(EmployeeState employee, StardewValley.GameLocation store, bool force = false, bool fromSleep = false)
     {
         int today = Game1.Date.TotalDays;
-        // Only one commute may start per game day unless it is forced.
-        if (!force && employee.CommuteStartDay == today)
+        // Only one commute may start per game day unless it is forced or starts the day after a sleep.
+        if (!force && !fromSleep && employee.CommuteStartDay == today)
         {
             return false;
         }
@@ -771,7 +777,7 @@ public sealed partial class EmployeeService
                 candidate);
             // When the probe runs out of budget, the same candidate is retried on the next tick
             // without advancing.
-            if (reachability == StaticRouteReachability.BudgetExceeded)
+            if (reachability == StaticRouteReachability.Deferred)
             {
                 lastEmployeeRoutePathBuildDeferred = true;
                 cursor.RetryTick = currentTick + 1;

@@ -592,7 +592,7 @@ namespace CommercializationOfStardewValley.Services
         {
             // The NPC's current tile is checked with the viewport rule disabled. The window tiles
             // themselves still have to pass the normal check.
-            if (!IsEmployeeOutdoorRouteTileSafe(employee, npc, location, ((Character)npc).TilePoint, ignoreViewport: true))
+            if (!IsEmployeeOutdoorRouteTileSafe(employee, npc, location, ((Character)npc).TilePoint))
                 return false;
             foreach (var tile in windowNodes)
             {

@@ -18,7 +18,7 @@ public sealed class GameplayConsistencyValidator
     /// <summary>
     /// 执行一致性校验；只有显式 repair=true 时才会变更存档或运行态镜像。
     /// </summary>
-    public IReadOnlyList<GameplayConsistencyIssue> Validate(string boundary, bool repair)
+    public IReadOnlyList<GameplayConsistencyIssue> Validate(string boundary, bool repair = false)
     {
         List<GameplayConsistencyIssue> issues = new();
         // Each shelf's authoritative count sums only non-negative batch quantities, so a negative

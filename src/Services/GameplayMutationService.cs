@@ -10,7 +10,7 @@ public sealed class GameplayMutationService
     public GameplayMutationService(ServiceHub services) { this.services = services; }
 
     public MutationResult ChangeItemDemand(CosItemDef item, int delta, GameplayChangeSource source, string reason, bool countAsDayAdjustment = true) => RetiredMutation();
-    public MutationResult ChangeMarketFamilyDemand(DailyMarketFamilyState state, int delta, GameplayChangeSource source, string reason, bool countAsDayAdjustment = true) => RetiredMutation();
+    public MutationResult ChangeMarketFamilyDemand(DailyMarketFamilyState state, int delta, GameplayChangeSource source, string reason, bool countAsDayAdjustment = true, bool forceControlledDemand = false) => RetiredMutation();
 
     public MutationResult ConsumeItemDemand(CosItemDef item, int quantity, bool allowOverDemand, GameplayChangeSource source, string reason) => RetiredMutation();
     public MutationResult ConsumeItemDemand(CosItemDef item, ShelfStockBatchState batch, int quantity, bool allowOverDemand, GameplayChangeSource source, string reason) => RetiredMutation();

@@ -404,7 +404,7 @@ public sealed class GiftBoxService
 
         if (!ConsumeOneHeldItem(who, held))
         {
-            services.Store.DiscardGeneratedGiftBoxOutput(counter, restoreShelfState: true);
+            services.Store.DiscardGeneratedGiftBoxOutput(counter, persist: true);
             return false;
         }
 
@@ -566,7 +566,7 @@ public sealed class GiftBoxService
         GiftBoxPackagingStationState state = ReadPackagingState(counter);
         if (state.IsPacking)
         {
-            services.Store.DiscardGeneratedGiftBoxOutput(counter, restoreShelfState: false);
+            services.Store.DiscardGeneratedGiftBoxOutput(counter, persist: false);
         }
         foreach (StorageBagVariantSnapshot ingredient in state.Ingredients)
         {

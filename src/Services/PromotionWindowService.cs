@@ -503,7 +503,7 @@ public sealed class PromotionWindowService
         {
             foreach ((ShelfStockBatchState shelfBatch, CosItemDef shelfItem) in this.services.Store.EnumerateShelfBatches(shelf))
             {
-                if (shelfBatch.Quantity <= 0 || !this.SameItemKey(itemKey, this.GetItemKey(shelfItem, shelfBatch)))
+                if (shelfBatch.Quantity <= 0 || !SameItemKey(itemKey, this.GetItemKey(shelfItem, shelfBatch)))
                     continue;
                 // The gift goes through the normal purchase path at a price of zero. The first
                 // shelf batch that succeeds ends the search.
@@ -514,7 +514,7 @@ public sealed class PromotionWindowService
                     BatchId = shelfBatch.BatchId,
                     UnitPriceOverride = 0,
                     IsPromotionalGift = true,
-                    Source = new GameplayChangeSource("promotion-gift", GameplayChangeSourceType.Event, itemId: shelfBatch.ItemId)
+                    Source = new GameplayChangeSource("promotion-gift", GameplayChangeSourceType.Event, ItemId: shelfBatch.ItemId)
                 });
                 if (result.Succeeded && result.CartItem is not null)
                     return true;

@@ -270,7 +270,7 @@ public sealed class RestaurantService
                     services.Store.GetCurrentShelfMarketPrice(entry.Batch)),
                 MenuBatchSnapshot = CartInventoryRecoveryAlgorithms.CloneBatch(
                     entry.Batch,
-                    sourceStackSize: 1)
+                    quantity: 1)
             })];
         customer.RestaurantOrder.MenuRevealed = true;
         // This assumes the restaurant line is the first order line. AcceptedItemIds may repeat an
@@ -600,9 +600,9 @@ public sealed class RestaurantService
         };
         services.Customers.AddCustomerCartItem(
             customer,
-            who: null,
+            counter,
             cartItem,
-            announce: true);
+            demandSatisfied: true);
         services.ShopProfiles.RecordPurchase(customer.Order, 1);
         DropDirtyPlate(counter, obj, customer.RestaurantOrder.PickupSlotIndex);
         completedDish = requested;

@@ -707,9 +707,14 @@ public sealed class RuntimeNpcRouteService
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
         bool requireUnreservedTarget = false,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        int? maximumSearchNodes = null, string? ownerServiceLabel = null, string? employeeId = null, bool npcSchedule = true)
     {
-        return TryCreateControllerCore(
+        // Other names callers use: maximumSearchNodes for searchLimit; employeeId or ownerServiceLabel (the employee asking) for
+        // exceptEmployeeId.
+        searchLimit = maximumSearchNodes ?? searchLimit;
+        exceptEmployeeId ??= employeeId ?? ownerServiceLabel;
+        bool created = TryCreateControllerCore(
             npc,
             location,
             target,
@@ -724,6 +729,10 @@ public sealed class RuntimeNpcRouteService
             exceptEmployeeId,
             requireUnreservedTarget,
             ignoreCustomerReservations);
+        // npcSchedule: false makes a plain walk instead of a schedule-style one.
+        if (controller is not null)
+            controller.NPCSchedule = npcSchedule;
+        return created;
     }
 
     public bool TryCreateControllerWithCharacterBoundsEndpoint(
@@ -770,8 +779,12 @@ public sealed class RuntimeNpcRouteService
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
         bool requireUnreservedTarget = false,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        int? maximumSearchNodes = null, string? ownerServiceLabel = null)
     {
+        // maximumSearchNodes is another name for searchLimit; ownerServiceLabel (the employee asking) for exceptEmployeeId.
+        searchLimit = maximumSearchNodes ?? searchLimit;
+        exceptEmployeeId ??= ownerServiceLabel;
         return TryCreateControllerWithCharacterBoundsEndpointCore(
             npc,
             location,
@@ -1008,8 +1021,11 @@ public sealed class RuntimeNpcRouteService
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
         bool requireUnreservedTarget = false,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        bool dynamicChecks = true)
     {
+        // dynamicChecks: false leaves out the live reservation check on the target.
+        requireUnreservedTarget &= dynamicChecks;
         return TryFindVanillaPathFrom(
             npc,
             location,
@@ -1067,8 +1083,14 @@ public sealed class RuntimeNpcRouteService
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
         bool requireUnreservedTarget = false,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        bool dynamicChecks = true, int? maximumSearchNodes = null, string? ownerServiceLabel = null)
     {
+        // dynamicChecks: false leaves out the live reservation check on the target; maximumSearchNodes is another name for
+        // searchLimit, and ownerServiceLabel (the employee asking) for exceptEmployeeId.
+        requireUnreservedTarget &= dynamicChecks;
+        searchLimit = maximumSearchNodes ?? searchLimit;
+        exceptEmployeeId ??= ownerServiceLabel;
         return TryFindBudgetedVanillaPathFrom(
             npc,
             location,
@@ -1100,8 +1122,11 @@ public sealed class RuntimeNpcRouteService
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
         bool requireUnreservedTarget = false,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        string? employeeId = null)
     {
+        // employeeId is another name for exceptEmployeeId.
+        exceptEmployeeId ??= employeeId;
         return TryFindVanillaPathFromCore(
             npc,
             location,
@@ -1345,16 +1370,20 @@ public sealed class RuntimeNpcRouteService
         Character character,
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        string? employeeId = null, bool skipEmployeeOccupancyCheck = false)
     {
+        // employeeId is another name for exceptEmployeeId; skipEmployeeOccupancyCheck leaves out the reservation and occupancy
+        // check, so only walkability counts.
+        exceptEmployeeId ??= employeeId;
         return IsNpcPathTileWalkable(location, tile, character)
-            && !IsRuntimeNpcTileReserved(
+            && (skipEmployeeOccupancyCheck || !IsRuntimeNpcTileReserved(
                 location.NameOrUniqueName,
                 tile,
                 character.Name,
                 exceptCustomerId,
                 exceptEmployeeId,
-                ignoreCustomerReservations);
+                ignoreCustomerReservations));
     }
 
     public bool IsRuntimeNpcTileReserved(
@@ -1363,8 +1392,11 @@ public sealed class RuntimeNpcRouteService
         string? exceptRuntimeName = null,
         string? exceptCustomerId = null,
         string? exceptEmployeeId = null,
-        bool ignoreCustomerReservations = false)
+        bool ignoreCustomerReservations = false,
+        string? employeeId = null)
     {
+        // employeeId is another name for exceptEmployeeId.
+        exceptEmployeeId ??= employeeId;
         // Point.Zero means "no tile". AddReservation never stores it, so it is never reported as
         // reserved.
         if (tile == Point.Zero)
@@ -1433,15 +1465,15 @@ public sealed class RuntimeNpcRouteService
         {
             // A customer heading to or browsing a shelf holds both its target stand tile and its
             // reserved stand tile when they differ. This stops another NPC from taking either one.
-            if (customer.Phase is MirrorCustomerPhase.MovingToTarget or MirrorCustomerPhase.BrowsingShelf)
+            if (customer.Phase is MirrorCustomerPhase.WalkingToShelf or MirrorCustomerPhase.InspectingShelf)
             {
                 AddCustomerReservation(customer, customer.TargetShelfStandTile);
                 if (customer.ReservedStandTile != customer.TargetShelfStandTile)
                     AddCustomerReservation(customer, customer.ReservedStandTile);
             }
-            if (customer.Phase is MirrorCustomerPhase.GoingToRegisterQueue or MirrorCustomerPhase.QueueingAtRegister)
+            if (customer.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout)
                 AddCustomerReservation(customer, customer.RegisterQueueTile);
-            if (customer.Phase is MirrorCustomerPhase.GoingToRestaurantOrderQueue or MirrorCustomerPhase.QueueingForFoodOrder)
+            if (customer.Phase is MirrorCustomerPhase.WalkingToOrderCounter or MirrorCustomerPhase.WaitingToOrder)
                 AddCustomerReservation(customer, customer.RestaurantOrder.OrderQueueTile);
             if (customer.Phase == MirrorCustomerPhase.WaitingForPickupPosition)
             {
@@ -1452,7 +1484,7 @@ public sealed class RuntimeNpcRouteService
                     : customer.RestaurantOrder.OrderQueueTile;
                 AddCustomerReservation(customer, pickupStand);
             }
-            if (customer.Phase is MirrorCustomerPhase.GoingToPickupFood or MirrorCustomerPhase.ReturningWithFood or MirrorCustomerPhase.RestaurantTasting)
+            if (customer.Phase is MirrorCustomerPhase.WalkingToPickup or MirrorCustomerPhase.WaitingForMeal or MirrorCustomerPhase.RestaurantTasting)
                 AddCustomerReservation(customer, customer.RestaurantOrder.PickupRouteTile);
         }
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CommercializationOfStardewValley.Constants;
 using CommercializationOfStardewValley.Models;
 using StardewModdingAPI;
 using StardewValley;

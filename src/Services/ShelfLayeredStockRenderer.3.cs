@@ -267,10 +267,15 @@ public sealed partial class ShelfLayeredStockRenderer
         int shelfHeight,
         ShelfItemSprite sourceSprite,
         Point referencePoint,
-        int sliceHeight,
-        bool alignRight,
-        bool flipVertical)
+        int sliceHeight = int.MaxValue,
+        bool alignRight = false,
+        bool flipVertical = false,
+        int? maxHeight = null,
+        bool clearFirst = false,
+        bool clearToSurface = false)
     {
+        // maxHeight is the same limit as sliceHeight: how many rows of the item show above the water.
+        sliceHeight = maxHeight ?? sliceHeight;
         // Flipping recomputes ContentBounds, so the slice below is taken from the top of the
         // flipped image.
         ShelfItemSprite sprite = flipVertical ? FlipSpriteVertical(sourceSprite) : sourceSprite;
@@ -311,6 +316,10 @@ public sealed partial class ShelfLayeredStockRenderer
         // The indices match because itemCanvas and shelfCanvas share the same width and height.
         for (int i = 0; i < itemCanvas.Length; i++)
         {
+            // clearFirst clears what lies under the item's own pixels before it is laid on, so it replaces an earlier item
+            // there instead of blending over it; clearToSurface does the same down to the surface outline row as well.
+            if ((clearFirst && itemMask[i]) || (clearToSurface && itemCanvas[i].A > 0))
+                shelfCanvas[i] = Color.Transparent;
             if (itemCanvas[i].A > 0)
             {
                 shelfCanvas[i] = BlendOver(itemCanvas[i], shelfCanvas[i]);

@@ -7,27 +7,18 @@ namespace CommercializationOfStardewValley.Services
     public sealed partial class ShelfLayeredStockRenderer
     {
         #region Shelf displayed item revision
-        private readonly partial struct ShelfStockRenderRevision : IEquatable<ShelfStockRenderRevision>
+        private readonly partial record struct ShelfStockRenderRevision : IEquatable<ShelfStockRenderRevision>
         {
-            /// <summary>
-            /// Defers to the typed overload so both paths agree; null or any other type gives
-            /// false.
-            /// </summary>
-            public override bool Equals(object obj)
-            {
-                return obj is ShelfStockRenderRevision other && Equals(other);
-            }
-
             /// <summary>
             /// Equality covers exactly these four fields, so a field added to the struct but not
             /// compared here would let differing revisions match.
             /// </summary>
             public bool Equals(ShelfStockRenderRevision other)
             {
-                return gvc == other.gvc
-                    && gvd == other.gvd
-                    && gve == other.gve
-                    && gvf == other.gvf;
+                return Primary == other.Primary
+                    && Secondary == other.Secondary
+                    && Quantity == other.Quantity
+                    && BatchCount == other.BatchCount;
             }
 
             public void Deconstruct(out ulong Primary, out ulong Secondary, out int Quantity, out int BatchCount)

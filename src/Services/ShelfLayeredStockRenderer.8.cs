@@ -9,20 +9,15 @@ namespace CommercializationOfStardewValley.Services;
 
 public sealed partial class ShelfLayeredStockRenderer
 {
-    private readonly partial struct RowDrawPlan : IEquatable<RowDrawPlan>
+    private readonly partial record struct RowDrawPlan : IEquatable<RowDrawPlan>
     {
-        public override bool Equals(object obj)
-        {
-            return obj is RowDrawPlan other && Equals(other);
-        }
-
         public bool Equals(RowDrawPlan other)
         {
             // Arrays compare by reference through the default comparer, so two plans are equal
             // only when they share the same placement array instances, not merely equal contents.
-            return EqualityComparer<ShelfLayeredRenderRow>.Default.Equals(gwd, other.gwd)
-                && EqualityComparer<ItemPlacement[]>.Default.Equals(gwe, other.gwe)
-                && EqualityComparer<ItemPlacement[]>.Default.Equals(gwf, other.gwf);
+            return EqualityComparer<ShelfLayeredRenderRow>.Default.Equals(Row, other.Row)
+                && EqualityComparer<ItemPlacement[]>.Default.Equals(LowerPlacements, other.LowerPlacements)
+                && EqualityComparer<ItemPlacement[]>.Default.Equals(UpperPlacements, other.UpperPlacements);
         }
 
         /// <summary>

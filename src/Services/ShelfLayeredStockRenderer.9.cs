@@ -61,5 +61,8 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         public int Width { get; init; }
+        public int Height { get; init; }
+        public Color[] Pixels { get; init; }
+        public MarkerBounds CropMarker { get; init; }
     }
 }

@@ -14,11 +14,11 @@ public static class ShopProfileAlgorithms
     /// </summary>
     public static int CalculateShopLevel(
         int experience,
-        bool licenseUnlocked,
+        bool licensed,
         int experiencePerLevel,
         int maxLevel)
     {
-        if (!licenseUnlocked)
+        if (!licensed)
             return 0;
         var normalizedExperience = Math.Max(0, experience);
         if (normalizedExperience <= 0)

@@ -402,7 +402,7 @@ public sealed partial class ShopProfileService
             .Where(shopType => shopType.SellingExperiencePerUnit >= 0
                 && (shopType.Id.Equals("grocery_shop", StringComparison.OrdinalIgnoreCase)
                     ? services.Store.IsGroceryShopExperienceSale(item, effectiveCategories, productForm)
-                    : effectiveCategories.Contains(shopType.TagScope)))
+                    : shopType.AcceptedCategories.Any(effectiveCategories.Contains)))
             .Select(shopType => shopType.Id)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();

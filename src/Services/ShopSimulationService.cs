@@ -131,7 +131,7 @@ public sealed class ShopSimulationService
         bool aquarium = productForm.Equals("AquariumVisit", StringComparison.OrdinalIgnoreCase);
         return new CustomerIntent
         {
-            Type = aquarium ? CustomerIntentType.VisitAquariumArea : string.IsNullOrWhiteSpace(need.TargetItemId)
+            Type = aquarium ? CustomerIntentType.UseEntertainment : string.IsNullOrWhiteSpace(need.TargetItemId)
                 ? CustomerIntentType.PurchaseCategory
                 : CustomerIntentType.PurchaseItem,
             TargetCategoryId = need.TargetCategory.ToString(),
@@ -201,7 +201,7 @@ public sealed class ShopSimulationService
     }
 
     public ShopRuleResolution Publish(ShopEventType eventType, MirrorCustomerState customer,
-        ShelfState? shelf, string itemId, int quantity)
+        ShelfState? shelf = null, string itemId = "", int quantity = 0)
     {
         // Rule contexts are pooled to avoid allocating one per event. The finally block resets the
         // context and returns it even when a rule throws, with at most MaxPooledRuleContexts kept.

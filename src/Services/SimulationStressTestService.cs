@@ -186,7 +186,7 @@ namespace CommercializationOfStardewValley.Services
                         pendingCustomers,
                         failedCustomers) = services.Customers.SpawnCustomersForStressDebug(
                             requestedCustomers,
-                            specificDebugCustomer: false,
+                            saveImmediately: false,
                             out customerSessionId);
                 }
 

@@ -1,6 +1,4 @@
-using CommercializationOfStardewValley.Api;
 using CommercializationOfStardewValley.Models;
-using CommercializationOfStardewValley.Utilities;
 using StardewModdingAPI;
 using StardewValley;
 using StardewValley.Menus;

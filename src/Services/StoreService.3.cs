@@ -304,7 +304,7 @@ public sealed partial class StoreService
             unitCost = Math.Max(1, (int)MathF.Round(unitCost * keepPercent / 100f));
         }
         // 最终保护：不管合同折扣/供给位置怎么叠，进货成本都不能低于物品估值给出的最低进货成本。
-        ItemValuation quoteValuation = GetItemValuation(item);
+        ItemValuationSnapshot quoteValuation = GetItemValuationSnapshot(item);
         // The minimum supplier cost from the item's valuation comes after every discount and
         // position shift. Only the later market-above-supplier step can still move the two prices.
         unitCost = Math.Max(unitCost, quoteValuation.MinimumSupplierCost);
@@ -328,7 +328,7 @@ public sealed partial class StoreService
         };
     }
 
-    public IReadOnlyList<ValueTagDef> GetValueTagCatalog(CosItemCategory? category, bool unlockedOnly)
+    public IReadOnlyList<ValueTagDef> GetValueTagCatalog(CosItemCategory? category = null, bool unlockedOnly = false)
     {
         IEnumerable<ValueTagDef> tags = services.Data.ValueTags.Values;
         if (category.HasValue)

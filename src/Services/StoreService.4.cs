@@ -687,7 +687,7 @@ public sealed partial class StoreService
         services.GameplayMutations.ChangeMarketFamilyDemand(
             state,
             Math.Max(0, scaled) - state.MarketDemand,
-            new GameplayChangeSource(source, GameplayChangeSourceType.Poster, familyId: family.Id),
+            new GameplayChangeSource(source, GameplayChangeSourceType.Poster, FamilyId: family.Id),
             "effect-market-demand",
             forceControlledDemand: true);
         state.GenerationSource = string.IsNullOrWhiteSpace(source)

@@ -241,7 +241,7 @@ public sealed partial class StoreService
             return;
         // Only crop, fruit, flower and forage definitions get crop facts. Anything else is left
         // untouched.
-        if (def.Category is not (CosItemCategory.Crop or CosItemCategory.Fruit or CosItemCategory.Flower or CosItemCategory.Forage))
+        if (def.Category is not (CosItemCategory.Vegetable or CosItemCategory.Fruit or CosItemCategory.Flower or CosItemCategory.Forage))
             return;
         // The facts are applied through a temporary source scope that keeps the outer event id and
         // type. Since AwardsPearl and AwardsBrewExtra default to false there, crop items never
@@ -476,22 +476,4 @@ public sealed partial class StoreService
         public StardewValley.Item? IconItem { get; init; }
         public Microsoft.Xna.Framework.Color CategoryColor { get; init; }
     }
-
-    private readonly partial record struct TooltipInfoRevision(
-        int ProgressRevision,
-        ulong DeliveryReliabilityMask,
-        string Economy,
-        string Resources,
-        int TotalDay,
-        string NumberFormatCulture,
-        string LocalViewerId,
-        string ReleasedRecords,
-        string CurrentSeason,
-        string Weather,
-        string ChestInventory,
-        string ShelfContents,
-        string Ownership,
-        string Progress,
-        string Pity,
-        string Debt);
 }

@@ -27,7 +27,23 @@ public sealed partial class StoreService
         string ValueTags,
         string ValueTagData,
         string SourceTag,
-        string ShowValueTagValues);
+        string ShowValueTagValues,
+        int ProgressRevision,
+        ulong DeliveryReliabilityMask,
+        string Economy,
+        string Resources,
+        int TotalDay,
+        string NumberFormatCulture,
+        string LocalViewerId,
+        string ReleasedRecords,
+        string CurrentSeason,
+        string Weather,
+        string ChestInventory,
+        string ShelfContents,
+        string Ownership,
+        string Progress,
+        string Pity,
+        string Debt);
 
     /// <summary>
     /// Caches a negative result too: HasInfo false with a null Info means the item was checked and

@@ -13,17 +13,6 @@ namespace CommercializationOfStardewValley.Services
 {
     public sealed partial class StoreService
     {
-        private readonly partial record struct MarketPriceCacheKey(
-            string ItemId,
-            string QualifiedItemId,
-            string StardewObjectId,
-            CosItemCategory Category,
-            bool BatchScoped,
-            string PreserveType,
-            string PreservedItemId,
-            int ObjectPrice,
-            int Quality) : IEquatable<MarketPriceCacheKey>;
-
         /// <summary>
         /// Pairs a market state with its position so lookups can return where a state sits in the
         /// ordered list, not just the state itself.

@@ -43,10 +43,10 @@ public sealed class TakeoutNavigationService
         adjacencyCache.Clear();
     }
 
-    public void InvalidateContentCaches(bool routeTopologyChanged)
+    public void InvalidateContentCaches(bool invalidateRouteTopology)
     {
         pointerTexture = null;
-        if (routeTopologyChanged)
+        if (invalidateRouteTopology)
         {
             ResetRuntime();
         }
@@ -56,7 +56,7 @@ public sealed class TakeoutNavigationService
     {
         TakeoutOrderState? order = services.Takeout.GetVisibleOrder();
         GameLocation? current = Game1.currentLocation;
-        if (order?.Status != TakeoutOrderStatus.Picked || current is null || Game1.player is null
+        if (order?.Status != TakeoutOrderStatus.Active || current is null || Game1.player is null
             || string.IsNullOrWhiteSpace(order.TargetLocationName))
         {
             return;

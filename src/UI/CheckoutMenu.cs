@@ -154,7 +154,7 @@ public sealed class CheckoutMenu : IClickableMenu
                     _ => visual.DisplayTotal.ToString()
                 };
                 float scale = visual.Stage >= 2 ? 1.25f : 1f;
-                UiText.DrawBounded(b, Game1.smallFont, text, new Rectangle((int)visual.Position.X - 16, (int)visual.Position.Y - 34, 96, 28), Color.White, scale, minScale: 0.55f, alignment: UiTextAlignment.Center, verticalAlignment: UiTextVerticalAlignment.Center, maxLines: 1, false);
+                UiText.DrawBounded(b, Game1.smallFont, text, new Rectangle((int)visual.Position.X - 16, (int)visual.Position.Y - 34, 96, 28), Color.White, scale, minScale: 0.55f, alignment: UiTextAlignment.Center, verticalAlignment: UiTextVerticalAlignment.Center, maxLines: 1, showOverflowTooltip: false);
             }
         }
 

@@ -818,7 +818,7 @@ internal sealed class ComprehensiveShowcasePage
     {
         UiText.DrawBounded(
             b: b,
-            spriteFont: Game1.smallFont,
+            font: Game1.smallFont,
             text: text,
             bounds: bounds,
             color: color,

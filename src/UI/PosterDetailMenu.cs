@@ -40,6 +40,12 @@ public sealed class PosterDetailMenu : IClickableMenu
     {
     }
 
+    /// <summary>A rack's poster, with its remaining days and the met or unmet state of each condition.</summary>
+    public PosterDetailMenu(ServiceHub services, PosterRackState rack)
+        : this(services, services.Data.Posters.GetValueOrDefault(rack.PosterId), rack)
+    {
+    }
+
     private PosterDetailMenu(ServiceHub services, PosterDef? poster, PosterRackState? rack)
         : base(0, 0, Game1.uiViewport.Width, Game1.uiViewport.Height, true)
     {
@@ -257,7 +263,7 @@ public sealed class PosterDetailMenu : IClickableMenu
                 horizontalAlignment: UiTextAlignment.Center,
                 verticalAlignment: UiTextVerticalAlignment.Center,
                 maxLines: 1,
-                false);
+                showOverflowTooltip: false);
             y += DrawWrappedText(
                 b,
                 I18n.Get(condition.TextKey),

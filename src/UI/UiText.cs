@@ -67,8 +67,16 @@ namespace CommercializationOfStardewValley.UI
         /// <summary>
         /// Draws text inside its bounds with a fixed scale. Returns true when lines or measured height were clipped.
         /// </summary>
-        public static bool DrawBounded(SpriteBatch b, SpriteFont font, string text, Rectangle bounds, Color color, float preferredScale = 1f, float minimumScale = 0.55f, UiTextAlignment alignment = UiTextAlignment.Left, UiTextVerticalAlignment verticalAlignment = UiTextVerticalAlignment.Center, int maxLines = 1, bool showOverflowTooltip = true, float layerDepth = 1f)
+        public static bool DrawBounded(SpriteBatch b, SpriteFont font, string text, Rectangle bounds, Color color, float preferredScale = 1f, float minimumScale = 0.55f, UiTextAlignment alignment = UiTextAlignment.Left, UiTextVerticalAlignment verticalAlignment = UiTextVerticalAlignment.Center, int maxLines = 1, bool showOverflowTooltip = true, float layerDepth = 1f,
+            float? scale = null, float? baseScale = null, float? maxScale = null, float? minScale = null, float? grow = null, UiTextAlignment? horizontalAlignment = null, UiTextVerticalAlignment? vertical = null, int? maximumLines = null, int? maxLinesOverride = null, bool shadow = false, float lineSpacing = 1f)
         {
+            // Other names callers give the same settings: scale, baseScale and maxScale for the preferred scale; minScale and
+            // grow for the minimum scale; horizontalAlignment, vertical, maximumLines and maxLinesOverride.
+            preferredScale = scale ?? baseScale ?? maxScale ?? preferredScale;
+            minimumScale = minScale ?? grow ?? minimumScale;
+            alignment = horizontalAlignment ?? alignment;
+            verticalAlignment = vertical ?? verticalAlignment;
+            maxLines = maximumLines ?? maxLinesOverride ?? maxLines;
             if (string.IsNullOrWhiteSpace(text) || bounds.Width <= 0 || bounds.Height <= 0 || maxLines <= 0)
                 return false;
             // A bounded draw marks the current tick even when nothing is queued, so a hover left
@@ -76,7 +84,7 @@ namespace CommercializationOfStardewValley.UI
             ResetPendingHoverForCurrentTick();
 
             string source = text.Trim();
-            float scale = GetScaledScale(preferredScale);
+            float drawScale = GetScaledScale(preferredScale);
             string displayText;
             bool overflow;
             if (maxLines == 1)
@@ -85,18 +93,21 @@ namespace CommercializationOfStardewValley.UI
                 // spaces instead of a break.
                 displayText = source.Replace('\r', ' ').Replace('\n', ' ');
                 string measuredText = displayText;
-                displayText = TrimToWidth(displayText, font, bounds.Width, scale);
+                displayText = TrimToWidth(displayText, font, bounds.Width, drawScale);
                 // Overflow also covers a glyph height taller than the box, which TrimToWidth can't
                 // shorten.
                 overflow = !displayText.Equals(measuredText, StringComparison.Ordinal)
-                    || font.MeasureString(measuredText).Y * scale > bounds.Height + .5f;
+                    || font.MeasureString(measuredText).Y * drawScale > bounds.Height + .5f;
             }
             else
             {
-                (displayText, overflow) = WrapAtFixedScale(font, source, bounds, scale, maxLines);
+                (displayText, overflow) = WrapAtFixedScale(font, source, bounds, drawScale, maxLines, lineSpacing);
             }
 
-            Vector2 size = font.MeasureString(displayText) * scale;
+            // lineSpacing multiplies the advance from one drawn line to the next (1 = the font's own spacing).
+            string[] drawnLines = SplitLines(displayText);
+            float lineAdvance = font.LineSpacing * drawScale * lineSpacing;
+            Vector2 size = font.MeasureString(displayText) * drawScale + new Vector2(0f, (drawnLines.Length - 1) * (lineAdvance - font.LineSpacing * drawScale));
             float x = alignment switch
             {
                 UiTextAlignment.Center => bounds.Center.X - size.X / 2f,
@@ -109,8 +120,13 @@ namespace CommercializationOfStardewValley.UI
                 UiTextVerticalAlignment.Bottom => bounds.Bottom - size.Y,
                 _ => bounds.Y
             };
-            if (!string.IsNullOrEmpty(displayText))
-                b.DrawString(font, displayText, new Vector2(x, y), color, 0f, Vector2.Zero, scale, SpriteEffects.None, layerDepth);
+            for (int line = 0; !string.IsNullOrEmpty(displayText) && line < drawnLines.Length; line++)
+            {
+                // A shadow is the same line two pixels down and right in translucent black, drawn first.
+                if (shadow)
+                    b.DrawString(font, drawnLines[line], new Vector2(x + 2, y + 2 + line * lineAdvance), Color.Black * 0.35f, 0f, Vector2.Zero, drawScale, SpriteEffects.None, layerDepth);
+                b.DrawString(font, drawnLines[line], new Vector2(x, y + line * lineAdvance), color, 0f, Vector2.Zero, drawScale, SpriteEffects.None, layerDepth);
+            }
             if (overflow && showOverflowTooltip)
                 QueueOverflowTooltip(bounds, source);
             return overflow;
@@ -243,13 +259,13 @@ namespace CommercializationOfStardewValley.UI
         }
 
         /// <summary>Wraps to the bounds at the chosen scale, clips the final visible line, and reports visible or invisible overflow.</summary>
-        private static (string Text, bool Overflow) WrapAtFixedScale(SpriteFont font, string text, Rectangle bounds, float scale, int maxLines)
+        private static (string Text, bool Overflow) WrapAtFixedScale(SpriteFont font, string text, Rectangle bounds, float scale, int maxLines, float lineSpacing = 1f)
         {
             // Wrapping width is in unscaled font units. At scale 2 a 200 px box wraps at 100, and
             // Max keeps the width at least 1.
             string wrapped = Game1.parseText(text, font, Math.Max(1, (int)MathF.Floor(bounds.Width / scale)));
             string[] lines = SplitLines(wrapped);
-            float lineHeight = Math.Max(1, font.LineSpacing * scale);
+            float lineHeight = Math.Max(1, font.LineSpacing * scale * lineSpacing);
             // At least one line is always allowed, even when the box is shorter than one line
             // height.
             int heightLines = Math.Max(1, (int)MathF.Floor(bounds.Height / lineHeight));

@@ -1,0 +1,285 @@
+// Stand-in for the game (StardewValley): a new game for the host's part (the world, the player, villagers) and the game's per-tick world update, day change, placement and tile actions.
+using Microsoft.Xna.Framework;
+using StardewValley.Buildings;
+using StardewValley.GameData.Characters;
+using StardewValley.ItemTypeDefinitions;
+using StardewValley.Locations;
+using StardewValley.Menus;
+
+namespace StardewValley;
+
+/// <summary>
+/// Builds the stand-in world and advances it as the game's loop would. The host's part calls
+/// <see cref="CreateNewGame"/> once, then <see cref="UpdateTick"/> per update tick,
+/// <see cref="StartNewDay"/> when a day ends, <see cref="PlaceHeldItem"/> and
+/// <see cref="ActionOnTile"/> for the player's acts.
+/// </summary>
+public static class StandInWorld
+{
+    /// <summary>Game-time milliseconds per 10 minutes of the clock (7 seconds).</summary>
+    public const int MillisecondsPerTenMinutes = 7000;
+
+    /// <summary>The names of the villagers placed in town.</summary>
+    public static readonly string[] VillagerNames = { "Alex", "Emily", "Haley", "Pierre" };
+
+    private static double clockMilliseconds;
+
+    /// <summary>Raised after the player moves to another location (from, to).</summary>
+    public static event Action<GameLocation, GameLocation>? PlayerWarped;
+
+    /// <summary>The farm building whose interior can hold a store.</summary>
+    public static Building StoreBuilding { get; private set; } = null!;
+
+    internal static void OnPlayerWarped(GameLocation from, GameLocation to)
+    {
+        PlayerWarped?.Invoke(from, to);
+    }
+
+    /// <summary>
+    /// A new game: the farm (with the farm house's door and a shed whose interior can hold a
+    /// store), the bus stop and the town joined by warps, a few villagers in town, and the
+    /// player on the farm with some items and money. Day 1 of spring, year 1, 6:00.
+    /// </summary>
+    public static Farmer CreateNewGame(int seed = 1, int startingMoney = 5000)
+    {
+        Game1.random = new Random(seed);
+        Game1.uniqueIDForThisGame = (ulong)(uint)seed * 100_003UL + 1UL;
+        Game1.year = 1;
+        Game1.season = Season.Spring;
+        Game1.dayOfMonth = 1;
+        Game1.timeOfDay = 600;
+        Game1.ticks = 0;
+        Game1.currentGameTime = new GameTime();
+        Game1.whichFarm = 0;
+        Game1.activeClickableMenu = null;
+        Game1.onScreenMenus.Clear();
+        Game1.hudMessages.Clear();
+        Game1.delayedActions.Clear();
+        Game1.soundsPlayed.Clear();
+        Game1.locations.Clear();
+        clockMilliseconds = 0;
+
+        RegisterData();
+
+        // The farm: the bus stop is off its east edge, the farm house door and a shed stand on it.
+        var farm = new Farm("Farm", 80, 65);
+        var farmHouse = new FarmHouse { Name = "FarmHouse", IsOutdoors = false, map = GameLocation.CreateBlankMap("FarmHouse", 12, 12) };
+        farmHouse.mapPath.Value = "Maps\\FarmHouse";
+        var busStop = new GameLocation("BusStop", 35, 30, true);
+        var town = new GameLocation("Town", 60, 60, true);
+
+        farm.warps.Add(new Warp(79, 17, "BusStop", 1, 23, false));
+        busStop.warps.Add(new Warp(0, 23, "Farm", 78, 17, false));
+        busStop.warps.Add(new Warp(34, 23, "Town", 1, 54, false));
+        town.warps.Add(new Warp(0, 54, "BusStop", 33, 23, false));
+
+        farm.doors[new Point(64, 14)] = "FarmHouse";
+        farmHouse.warps.Add(new Warp(3, 11, "Farm", 64, 15, false));
+
+        var shedInterior = new GameLocation("Shed", 13, 13, false) { uniqueName = "Shed" + Guid.NewGuid().ToString("N") };
+        shedInterior.warps.Add(new Warp(6, 12, "Farm", 53, 23, false));
+        var shed = new Building("Shed", new Vector2(50, 20), 7, 3);
+        shed.humanDoor.Value = new Point(3, 2);
+        shed.indoors.Value = shedInterior;
+        shedInterior.ParentBuilding = shed;
+        farm.buildings.Add(shed);
+        farm.doors[shed.getPointForHumanDoor()] = shedInterior.NameOrUniqueName;
+        StoreBuilding = shed;
+
+        Game1.locations.Add(farm);
+        Game1.locations.Add(farmHouse);
+        Game1.locations.Add(busStop);
+        Game1.locations.Add(town);
+
+        // The villagers stand in a row in town.
+        for (int i = 0; i < VillagerNames.Length; i++)
+        {
+            string name = VillagerNames[i];
+            var villager = new NPC(new AnimatedSprite("Characters\\" + name, 0, 16, 32), new Vector2(20 + i * 4, 30) * 64f, "Town", 2, name, false, null)
+            {
+                Gender = name is "Alex" or "Pierre" ? Gender.Male : Gender.Female,
+            };
+            town.addCharacter(villager);
+        }
+
+        // The player, on the farm in front of the house.
+        var player = new Farmer { Name = "Player", displayName = "Player", MaxItems = 36 };
+        Game1.player = player;
+        player.Money = startingMoney;
+        player.currentLocation = farm;
+        player.setTileLocation(new Vector2(64, 16));
+        player.faceDirection(Game1.down);
+        Game1.currentLocation = farm;
+        player.addItemToInventory(ItemRegistry.Create("(O)24", 15)!);
+        player.addItemToInventory(ItemRegistry.Create("(O)388", 50)!);
+        player.addItemToInventory(ItemRegistry.Create("(O)390", 30)!);
+        player.addItemToInventory(ItemRegistry.Create("(BC)130", 2)!);
+        Game1.hudMessages.Clear();
+        return player;
+    }
+
+    /// <summary>The item types and game data the new game uses.</summary>
+    private static void RegisterData()
+    {
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)24", InternalName = "Parsnip", DisplayName = "Parsnip", Description = "A spring tuber.", Category = Object.VegetableCategory }, price: 35, edibility: 10);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)388", InternalName = "Wood", DisplayName = "Wood", Description = "A sturdy material.", Category = -16 }, price: 2);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)390", InternalName = "Stone", DisplayName = "Stone", Description = "A common material.", Category = -16 }, price: 2);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)382", InternalName = "Coal", DisplayName = "Coal", Description = "A fuel.", Category = -15 }, price: 15);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)176", InternalName = "Egg", DisplayName = "Egg", Description = "A white egg.", Category = Object.EggCategory }, price: 50, edibility: 10);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)194", InternalName = "Fried Egg", DisplayName = "Fried Egg", Description = "Sunny side up.", Category = Object.CookingCategory }, price: 35, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)130", InternalName = "Chest", DisplayName = "Chest", Description = "A place to store items.", Category = Object.BigCraftableCategory }, price: 50);
+        ItemContextTagManager.AddBaseTag("(O)388", "not_giftable");
+        ItemContextTagManager.AddBaseTag("(O)390", "not_giftable");
+
+        var characters = new Dictionary<string, CharacterData>(StringComparer.Ordinal);
+        foreach (string name in VillagerNames)
+            characters[name] = new CharacterData();
+        Game1.content.Add("Data\\Characters", characters);
+        Game1.content.Add("Data\\CookingRecipes", new Dictionary<string, string> { ["Fried Egg"] = "(O)176 1/(O)194/Fried Egg" });
+        Game1.content.Add("Data\\animationDescriptions", new Dictionary<string, string>());
+        Game1.content.Add("Data\\AquariumFish", new Dictionary<string, string>());
+        Game1.content.Add("Data\\Fish", new Dictionary<string, string>());
+        Game1.content.Add("Data\\Crops", new Dictionary<string, StardewValley.GameData.Crops.CropData>());
+        CraftingRecipe.cookingRecipes = null;
+    }
+
+    /// <summary>
+    /// One update tick (1/60 s): delayed actions, characters walking, the player picking up
+    /// items next to them, HUD messages fading, and the clock (10 minutes every 7 seconds while
+    /// time passes, up to 2:00). Returns true when the time of day changed.
+    /// </summary>
+    public static bool UpdateTick()
+    {
+        var elapsed = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
+        Game1.currentGameTime = new GameTime(Game1.currentGameTime.TotalGameTime + elapsed, elapsed);
+        GameTime time = Game1.currentGameTime;
+        Game1.ticks++;
+
+        foreach (DelayedAction action in Game1.delayedActions.ToList())
+        {
+            if (action.update(time))
+                Game1.delayedActions.Remove(action);
+        }
+
+        foreach (GameLocation location in AllLocations())
+            location.UpdateWhenCurrentLocation(time);
+
+        if (Game1.player is { currentLocation: { } here } player)
+        {
+            player.update(time, here);
+            foreach (Debris debris in here.debris.ToList())
+            {
+                if (Vector2.Distance(debris.Position, player.getStandingPosition()) <= 96f && debris.collect(player))
+                    here.debris.Remove(debris);
+            }
+        }
+
+        for (int i = Game1.hudMessages.Count - 1; i >= 0; i--)
+        {
+            if (Game1.hudMessages[i].update(time))
+                Game1.hudMessages.RemoveAt(i);
+        }
+
+        if (!Game1.shouldTimePass() || Game1.timeOfDay >= 2600)
+            return false;
+        clockMilliseconds += elapsed.TotalMilliseconds;
+        if (clockMilliseconds < MillisecondsPerTenMinutes)
+            return false;
+        clockMilliseconds -= MillisecondsPerTenMinutes;
+        Game1.timeOfDay = Utility.ModifyTime(Game1.timeOfDay, 10);
+        return true;
+    }
+
+    /// <summary>The next day at 6:00 (28 days a season, four seasons a year); the villagers go home and the day's gift counts reset.</summary>
+    public static void StartNewDay()
+    {
+        Game1.dayOfMonth++;
+        if (Game1.dayOfMonth > WorldDate.DaysPerSeason)
+        {
+            Game1.dayOfMonth = 1;
+            if (Game1.season == Season.Winter)
+            {
+                Game1.season = Season.Spring;
+                Game1.year++;
+            }
+            else
+            {
+                Game1.season++;
+            }
+        }
+
+        Game1.timeOfDay = 600;
+        clockMilliseconds = 0;
+        foreach (Farmer farmer in Game1.getAllFarmers())
+        {
+            foreach (Friendship friendship in farmer.friendshipData.Values)
+            {
+                friendship.GiftsToday = 0;
+                if (Game1.Date.DayOfWeek == DayOfWeek.Monday)
+                    friendship.GiftsThisWeek = 0;
+            }
+        }
+
+        foreach (NPC npc in Utility.getAllCharacters())
+        {
+            npc.controller = null;
+            npc.temporaryController = null;
+            if (!string.IsNullOrEmpty(npc.DefaultMap) && Game1.getLocationFromName(npc.DefaultMap) is { } home)
+                Game1.warpCharacter(npc, home, npc.DefaultPosition / 64f);
+        }
+
+        foreach (GameLocation location in AllLocations())
+        {
+            foreach (Object obj in location.objects.Values)
+            {
+                if (obj.heldObject.Value is not null && obj.MinutesUntilReady > 0)
+                {
+                    obj.MinutesUntilReady = 0;
+                    obj.readyForHarvest.Value = true;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Places the held item on a tile of the player's location as the game does: the placement
+    /// check, then the object's placement action, then one of the held stack is used up. Returns
+    /// the placed object, or null when it could not be placed.
+    /// </summary>
+    public static Object? PlaceHeldItem(int tileX, int tileY)
+    {
+        Farmer player = Game1.player;
+        GameLocation location = player.currentLocation!;
+        if (player.ActiveObject is not { } held)
+            return null;
+        int x = tileX * 64 + 32;
+        int y = tileY * 64 + 32;
+        if (!Utility.playerCanPlaceItemHere(location, held, x, y, player))
+            return null;
+        Object placed = held.Stack > 1 ? (Object)held.getOne() : held;
+        if (!placed.placementAction(location, x, y, player))
+            return null;
+        player.reduceActiveItemByOne();
+        return placed;
+    }
+
+    /// <summary>The player's action on a tile of the current location (the game's checkAction). True when something handled it.</summary>
+    public static bool ActionOnTile(int tileX, int tileY)
+    {
+        Farmer player = Game1.player;
+        player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
+        return player.currentLocation!.checkAction(new xTile.Dimensions.Location(tileX, tileY), Game1.viewport, player);
+    }
+
+    /// <summary>Every location, building interiors included.</summary>
+    public static List<GameLocation> AllLocations()
+    {
+        var all = new List<GameLocation>();
+        Utility.ForEachLocation(location =>
+        {
+            all.Add(location);
+            return true;
+        });
+        return all;
+    }
+}
