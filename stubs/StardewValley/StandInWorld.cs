@@ -1,10 +1,12 @@
 // Stand-in for the game (StardewValley): a new game for the host's part (the world, the player, villagers) and the game's per-tick world update, day change, placement and tile actions.
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using StardewValley.Buildings;
 using StardewValley.GameData.Characters;
 using StardewValley.ItemTypeDefinitions;
 using StardewValley.Locations;
 using StardewValley.Menus;
+using StardewValley.Objects;
 
 namespace StardewValley;
 
@@ -188,6 +190,24 @@ public static class StandInWorld
         clockMilliseconds -= MillisecondsPerTenMinutes;
         Game1.timeOfDay = Utility.ModifyTime(Game1.timeOfDay, 10);
         return true;
+    }
+
+    /// <summary>
+    /// The world part of a frame, as the game draws it: the current location's placed objects and
+    /// furniture, its villagers and the player, each through its own draw method.
+    /// </summary>
+    public static void DrawWorld(SpriteBatch b)
+    {
+        if (Game1.currentLocation is not { } location)
+            return;
+        foreach ((Vector2 tile, Object obj) in location.objects.Pairs)
+            obj.draw(b, (int)tile.X, (int)tile.Y);
+        foreach (Furniture furniture in location.furniture)
+            furniture.draw(b, (int)furniture.TileLocation.X, (int)furniture.TileLocation.Y);
+        foreach (NPC npc in location.characters)
+            npc.draw(b);
+        if (Game1.player?.currentLocation == location)
+            Game1.player.draw(b);
     }
 
     /// <summary>The next day at 6:00 (28 days a season, four seasons a year); the villagers go home and the day's gift counts reset.</summary>
