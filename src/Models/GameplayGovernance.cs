@@ -10,7 +10,8 @@ public sealed record GameplayChangeSource(
     string ItemId = "",
     string CustomerId = "",
     string ShelfId = "",
-    string TransactionId = "");
+    string TransactionId = "",
+    string FamilyId = "");
 
 public sealed class GameplayVariableDefinition<T> : IGameplayVariableDefinition
 {

@@ -112,6 +112,8 @@ namespace CommercializationOfStardewValley.Models
         public int TileX { get; set; }
         public int TileY { get; set; }
         public int FacingDirection { get; set; } = 2;
+        /// <summary>Orders registers that tie on queue length; lower first.</summary>
+        public int ShopQueueOrder { get; set; }
         public string ItemId { get; set; } = "";
         public int Quantity { get; set; }
         public PriceState Price { get; set; } = new();

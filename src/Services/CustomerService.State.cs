@@ -533,11 +533,4 @@ public sealed partial class CustomerService
             : Array.Empty<CosItemCategory>();
         cartItem.ReviewCategoryId = line.AcceptedCategories.FirstOrDefault(itemCategories.Contains, line.AcceptedCategories[0]).ToString();
     }
-
-    /// <summary>Instance ids match case-insensitively, and a blank id matches nothing.</summary>
-    private static class StardewIdentity
-    {
-        public static bool Matches(string? left, string? right)
-            => !string.IsNullOrWhiteSpace(left) && string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
-    }
 }

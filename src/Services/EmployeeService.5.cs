@@ -2,6 +2,7 @@ using CommercializationOfStardewValley.Models;
 using HarmonyLib;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using StardewModdingAPI;
 using StardewValley;
 using StardewValley.Buffs;
 using StardewValley.Characters;

@@ -77,7 +77,7 @@ namespace CommercializationOfStardewValley.Services
             {
                 foreach (var chestEntry in services.Store.GetChestEntriesInArea(area))
                 {
-                    var position = chestEntry.Position;
+                    var position = chestEntry.TilePoint;
                     var chest = chestEntry.Chest;
                     // A chest can belong to more than one warehouse area. The set counts each
                     // chest once. It also keeps the first area that lists it as the only one used

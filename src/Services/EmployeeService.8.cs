@@ -104,7 +104,7 @@ public sealed partial class EmployeeService
         {
             bool inWarehouseArea = services.Store.GetAreasByGroup(store.NameOrUniqueName, WarehouseAreaGroupId)
                 .SelectMany(services.Store.GetChestEntriesInArea)
-                .Any(entry => ReferenceEquals(entry.Chest, sourceChest) && entry.Tile == employee.WarehouseChestTile);
+                .Any(entry => ReferenceEquals(entry.Chest, sourceChest) && entry.TilePoint == employee.WarehouseChestTile);
             if (!inWarehouseArea)
             {
                 failureReason = "planned-chest-outside-warehouse-area";

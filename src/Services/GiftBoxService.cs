@@ -11,6 +11,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Netcode;
 using StardewModdingAPI;
 using StardewValley;
+using Object = StardewValley.Object;
 using StardewValley.GameData.Machines;
 using StardewValley.Menus;
 

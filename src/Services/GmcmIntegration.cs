@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CommercializationOfStardewValley.UI;
+using GenericModConfigMenu;
 using StardewModdingAPI;
 
 namespace CommercializationOfStardewValley.Services;

@@ -299,7 +299,7 @@ public sealed class MultiplayerFactService
         worldRevision++;
         world.Revision = worldRevision;
         services.Helper.Multiplayer.SendMessage(world, WorldFactsMessageType, [services.Manifest.UniqueID], peers);
-        services.NetworkDiagnostics.RecordSent("world-facts", 1, peers.Length);
+        services.NetworkDiagnostics.RecordSent("world-facts", peers.Length, peers.Length);
         lastWorldFactsJson = json;
         return true;
     }

@@ -1,5 +1,6 @@
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.UI;
+using StardewModdingAPI;
 using StardewValley;
 
 namespace CommercializationOfStardewValley.Services;

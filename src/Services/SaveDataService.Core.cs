@@ -115,7 +115,8 @@ public sealed partial class SaveDataService
     /// migrations, settlement, payment) is written right away. While ordinary saves are held for
     /// the game's save, the state reaches disk with it.
     /// </summary>
-    public void Save(bool userInitiated = true)
+    /// <remarks>Callers pass refresh: false or forceNpcRebuild: false to say the save must neither refresh nor rebuild anything; a save does neither.</remarks>
+    public void Save(bool userInitiated = true, bool refresh = true, bool forceNpcRebuild = true)
     {
         MarkDirty(DirtyDomains.Progression | DirtyDomains.Shelves);
         if (!Context.IsMainPlayer)

@@ -1501,6 +1501,26 @@ public sealed partial class ShopProfileService
         return ShopProfileAlgorithms.IsShopTypeActive(level, present, hasVisibleNpc);
     }
 
+    /// <summary>
+    /// Whether the location's placed shelves hold stock of the shop type's categories, and whether
+    /// one of them is a shelf for those categories under the shop type's license.
+    /// </summary>
+    private (bool HasMatchingStock, bool HasLicensedShelf) GetShopTypePresence(string locationName, ShopTypeDef shopType)
+    {
+        bool licensed = string.IsNullOrWhiteSpace(shopType.RequiredLicenseId)
+            || services.ProgressScopes.GetForBranch(locationName).UnlockedBusinessLicenseIds.Contains(shopType.RequiredLicenseId, StringComparer.OrdinalIgnoreCase);
+        bool hasMatchingStock = false;
+        bool hasLicensedShelf = false;
+        foreach (ShelfState shelf in services.Save.Current.Shelves.Where(shelf => shelf.LocationName.Equals(locationName, StringComparison.OrdinalIgnoreCase) && services.Store.IsShelfBoundToPlacedObject(shelf)))
+        {
+            hasMatchingStock |= services.Store.EnumerateShelfBatches(shelf).Any(entry => entry.Batch.Quantity > 0 && shopType.AcceptedCategories.Contains(entry.Item.Category));
+            hasLicensedShelf |= licensed
+                && services.Data.Shelves.TryGetValue(shelf.ShelfDefId, out ShelfDef? shelfDef)
+                && shelfDef.AllowedCategories.Any(shopType.AcceptedCategories.Contains);
+        }
+        return (hasMatchingStock, hasLicensedShelf);
+    }
+
     public int GetRestaurantReviewTipPerStar(string locationName)
     {
         int level = GetShopTypeLevel(locationName, "food_shop");

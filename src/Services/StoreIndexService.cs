@@ -21,6 +21,7 @@ public sealed class StoreIndexService
     private readonly Dictionary<string, List<IndexEntry>> entriesByLocation = new(StringComparer.OrdinalIgnoreCase);
     private SaveData? indexedSave;
     private bool built;
+    private bool building;
     private int indexedStructureFingerprint;
     private int indexedStockFingerprint;
     private long version;
@@ -58,8 +59,8 @@ public sealed class StoreIndexService
     public void Rebuild()
     {
         SaveData save = services.Save.Current;
-        ComputeFingerprints(save, out int structure, out int stock);
-        Build(save, structure, stock, force: true);
+        ComputeFingerprints(save, out int structure, out _);
+        Build(save, structure, force: true);
     }
 
     /// <summary>
@@ -143,6 +144,10 @@ public sealed class StoreIndexService
 
     private void EnsureCurrent()
     {
+        // A store call made while the index is being built answers from what is built so far
+        // rather than starting another build.
+        if (building)
+            return;
         SaveData save = services.Save.Current;
         ComputeFingerprints(save, out int structure, out int stock);
         if (built
@@ -152,7 +157,7 @@ public sealed class StoreIndexService
         {
             return;
         }
-        Build(save, structure, stock, force: false);
+        Build(save, structure, force: false);
     }
 
     /// <summary>
@@ -218,7 +223,20 @@ public sealed class StoreIndexService
         return hash.ToHashCode();
     }
 
-    private void Build(SaveData save, int structure, int stock, bool force)
+    private void Build(SaveData save, int structure, bool force)
+    {
+        building = true;
+        try
+        {
+            BuildEntries(save, structure, force);
+        }
+        finally
+        {
+            building = false;
+        }
+    }
+
+    private void BuildEntries(SaveData save, int structure, bool force)
     {
         bool structureChanged = !built
             || !ReferenceEquals(save, indexedSave)
@@ -237,8 +255,9 @@ public sealed class StoreIndexService
             // an id is indexed.
             if (shelf is null || string.IsNullOrWhiteSpace(shelf.InstanceId) || entriesById.ContainsKey(shelf.InstanceId))
                 continue;
-            int shelfStock = ComputeShelfStockFingerprint(shelf);
             IndexEntry entry = BuildEntry(shelf, heats);
+            // Taken after the store read the shelf, as reading may fill in its slots.
+            int shelfStock = ComputeShelfStockFingerprint(shelf);
             entry.StockFingerprint = shelfStock;
             // A shelf whose stock did not change keeps its summary version, so per-shelf caches
             // stay valid across rebuilds caused by other shelves.
@@ -260,9 +279,12 @@ public sealed class StoreIndexService
         foreach (List<IndexEntry> entries in entriesByLocation.Values)
             LinkAdjacentShelves(entries);
 
+        // Fingerprinted again for the same reason, so the next lookup does not rebuild for what
+        // this build itself filled in.
+        ComputeFingerprints(save, out int builtStructure, out int builtStock);
         indexedSave = save;
-        indexedStructureFingerprint = structure;
-        indexedStockFingerprint = stock;
+        indexedStructureFingerprint = builtStructure;
+        indexedStockFingerprint = builtStock;
         built = true;
     }
 

@@ -275,6 +275,18 @@ public sealed partial class StoreService
     }
 
     /// <summary>
+    /// Today's shelf-life state of a stocked batch; goods outside the shelf-life mechanic have none. As for the fruit-shop
+    /// tip, a batch with no stocked day counts as stocked today and a shelf life is at least one day.
+    /// </summary>
+    public string GetShelfLifeState(ShelfStockBatchState batch, CosItemDef item)
+    {
+        if (!ItemUsesShelfLifeMechanic(item))
+            return "";
+        int today = Game1.Date.TotalDays;
+        return GetShelfLifeState(ShelfLifeAlgorithms.CalculateAge(today, batch.StockedDay < 0 ? today : batch.StockedDay, Math.Max(1, batch.ShelfLifeDays)));
+    }
+
+    /// <summary>
     /// Checks run in order, so age 0 counts as same-day even if already expired, and expired takes
     /// precedence over fresh. Anything past 1 day with more than 2 days left gets an empty state.
     /// </summary>

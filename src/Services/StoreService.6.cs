@@ -52,6 +52,15 @@ public sealed partial class StoreService
     }
 
     /// <summary>
+    /// Item debris the game creates while a production scope is open belongs to the innermost scope.
+    /// </summary>
+    public void RegisterValueTagProductionDebris(StardewValley.Debris debris)
+    {
+        if (this.valueTagProductionScopes.Count > 0)
+            RegisterValueTagProductionDebris(this.valueTagProductionScopes.Peek(), debris);
+    }
+
+    /// <summary>
     /// Contains guards against adding the same debris twice if it is reported more than once.
     /// </summary>
     private static void RegisterValueTagProductionDebris(ValueTagProductionScopeState scope, StardewValley.Debris debris)

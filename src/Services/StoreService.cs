@@ -192,7 +192,7 @@ public sealed partial class StoreService
         // When the caller passes full transparency but a color with partial alpha, the color's
         // alpha becomes the opacity instead.
         var effectiveOpacity = transparency == 1f && color.A < 255 ? color.A / 255f : transparency;
-        return services.ShelfStockRenderer.TryDrawDirectionalRegisterItem(b, shelfDef, pendingRegisterFacingDirection, location, scaleSize, effectiveOpacity, color, layerDepth);
+        return services.ShelfStockRenderer.TryDrawDirectionalRegisterItem(b, shelfDef, pendingRegisterFacingDirection, location, scaleSize, effectiveOpacity, color, layerDepth, menuDraw: true);
     }
 
     public bool TryDrawRegisterItemWhenHeld(StardewValley.Object obj, SpriteBatch b, Vector2 objectPosition, float layerDepth)

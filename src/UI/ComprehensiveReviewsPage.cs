@@ -10,7 +10,7 @@ using StardewValley.Menus;
 
 namespace CommercializationOfStardewValley.UI;
 
-internal sealed class ComprehensiveReviewsPage : IDisposable
+internal sealed partial class ComprehensiveReviewsPage : IDisposable
 {
     private const int PixelScale = 4;
     private const float TextScale = 1f;

@@ -15,7 +15,7 @@ namespace CommercializationOfStardewValley.UI;
 /// - Left: card browsing area (2 columns, 2 rows visible) for promotion window items
 /// - Right: player inventory (3 columns, 6 rows visible, scrollbar)
 /// </summary>
-internal sealed class ComprehensiveShowcasePage
+internal sealed partial class ComprehensiveShowcasePage
 {
     private const int PixelScale = 4;
 

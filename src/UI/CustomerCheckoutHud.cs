@@ -7,6 +7,7 @@ using CommercializationOfStardewValley.Services;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using SObject = StardewValley.Object;
+using StardewModdingAPI;
 using StardewValley;
 
 namespace CommercializationOfStardewValley.UI;

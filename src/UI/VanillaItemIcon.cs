@@ -2,6 +2,7 @@ using CommercializationOfStardewValley.Models;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StardewValley;
+using Object = StardewValley.Object;
 
 namespace CommercializationOfStardewValley.UI;
 

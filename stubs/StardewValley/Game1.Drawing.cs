@@ -202,10 +202,14 @@ public partial class Game1
     }
 
     /// <summary>Wraps text at spaces (and inside words longer than the width) so no line measures wider than the width.</summary>
-    public static string parseText(string text, SpriteFont whichFont, int width)
+    public static string parseText(string text, SpriteFont? whichFont = null, int width = -1)
     {
         if (string.IsNullOrEmpty(text))
             return "";
+        // With no font or width, the text is wrapped for the dialogue box.
+        whichFont ??= dialogueFont;
+        if (width < 0)
+            width = uiViewport.Width - 128;
 
         var result = new System.Text.StringBuilder();
         foreach (string paragraph in text.Replace("\r", "").Split('\n'))
