@@ -28,8 +28,8 @@ public sealed class Host
     {
         Game1.InitializeGraphics();
         StandInWorld.CreateNewGame();
-        Constants.CurrentSavePath = Path.Combine(Path.GetTempPath(), "mod-example-save", Game1.uniqueIDForThisGame.ToString());
-        Directory.CreateDirectory(Constants.CurrentSavePath);
+        // A new game has a save folder of its own, so no earlier run's save data is loaded into it.
+        Constants.CurrentSavePath = Directory.CreateTempSubdirectory("mod-example-save-").FullName;
 
         var registry = new ModRegistryHelper();
         registry.Register("spacechase0.GenericModConfigMenu", this.configMenu);
