@@ -1,0 +1,94 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewModdingAPI;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>The mod's two copies: the primary copy kept with the game's save, and its own durable file.</summary>
+public class SaveDataTests
+{
+    private static SaveDataService Save => ServiceHub.Active!.Save;
+
+    private static string DurablePath => $"data/saves/{Path.GetFileName(Constants.CurrentSavePath)}.json";
+
+    private static long? DurableRevision(Host host) => host.Mod.Helper.Data.ReadJsonFile<SaveData>(DurablePath)?.PersistenceRevision;
+
+    private static long? PrimaryRevision(Host host) => host.Mod.Helper.Data.ReadSaveData<SaveData>("save-data")?.PersistenceRevision;
+
+    [Fact]
+    public void SavedStateComesBackAfterResetAndLoad()
+    {
+        GameThread.Run(host =>
+        {
+            Save.Current.SharedProgression.TotalRevenue = 1234;
+            Save.Save(userInitiated: false);
+            Save.Reset();
+            Assert.Equal(0, Save.Current.SharedProgression.TotalRevenue);
+            Save.Load();
+            Assert.Equal(1234, Save.Current.SharedProgression.TotalRevenue);
+
+            // Shelves are loaded from the copy kept with the game's save.
+            Save.Current.Shelves.Add(new ShelfState { InstanceId = "save-test", Slots = { new ShelfSlotState { ItemId = "(O)24", Quantity = 3, Batches = { new ShelfStockBatchState { BatchId = "b1", ItemId = "(O)24", Quantity = 3 } } } } });
+            host.Mod.Helper.Events.GameLoop.RaiseSaving();
+            host.Mod.Helper.Events.GameLoop.RaiseSaved();
+            Save.Reset();
+            Save.Load();
+            Assert.Equal(3, Save.Current.Shelves.Single(shelf => shelf.InstanceId == "save-test").Slots[0].Batches[0].Quantity);
+            Save.Current.Shelves.RemoveAll(shelf => shelf.InstanceId == "save-test");
+        });
+    }
+
+    [Fact]
+    public void TheGamesSaveStagesTheModCopyThenCommitsItOrPutsThePreviousBack()
+    {
+        GameThread.Run(host =>
+        {
+            var events = host.Mod.Helper.Events.GameLoop;
+            Save.Save(userInitiated: false);
+            long? written = DurableRevision(host);
+
+            // A change that must wait for the game's save holds ordinary saves back.
+            Save.RequireVanillaSaveBeforeOrdinaryPersist("test");
+            Save.Current.SharedProgression.TotalRevenue += 10;
+            Save.Save(userInitiated: false);
+            Assert.Equal(written, DurableRevision(host));
+
+            events.RaiseSaving();
+            long staged = Save.Current.PersistenceRevision;
+            Assert.Equal(staged, PrimaryRevision(host));
+            Assert.Equal(written, DurableRevision(host));
+            events.RaiseSaved();
+            Assert.Equal(staged, DurableRevision(host));
+
+            // A game save that never follows: the next tick cancels the staging.
+            Save.Current.SharedProgression.TotalRevenue += 10;
+            events.RaiseSaving();
+            Assert.True(PrimaryRevision(host) > staged);
+            host.Execute("tick 1");
+            Assert.Equal(staged, PrimaryRevision(host));
+        });
+    }
+
+    [Fact]
+    public void APlayersSaveIsWrittenOnceAtTheEndOfTheTick()
+    {
+        GameThread.Run(host =>
+        {
+            Save.Save(userInitiated: false);
+            long? written = DurableRevision(host);
+
+            Save.Current.SharedProgression.TotalRevenue += 5;
+            Save.Save();
+            Save.Save();
+            Assert.Equal(written, DurableRevision(host));
+            host.Execute("tick 1");
+            Assert.Equal(Save.Current.PersistenceRevision, DurableRevision(host));
+
+            File.Delete(Path.Combine(host.Mod.Helper.DirectoryPath, DurablePath));
+            host.Execute("tick 2");
+            Assert.Null(DurableRevision(host));
+            Save.Save(userInitiated: false);
+        });
+    }
+}
