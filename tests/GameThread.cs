@@ -17,6 +17,9 @@ public static class GameThread
     /// <summary>Everything written to standard output since the boot: the mod's log and the host's lines.</summary>
     public static StringWriter Log { get; } = new();
 
+    /// <summary>What the boot wrote: the mod's Entry and the first day's events.</summary>
+    public static string BootLog { get; private set; } = "";
+
     static GameThread()
     {
         var thread = new Thread(() =>
@@ -68,6 +71,8 @@ public static class GameThread
         // The user's config: debug mode lets the mod's info lines through its log filter.
         File.WriteAllText(Path.Combine(folder, "config.json"), "{ \"ConfigVersion\": 2, \"DebugMode\": true }");
         Console.SetOut(Log);
-        return new Host(folder);
+        var booted = new Host(folder);
+        BootLog = Log.ToString();
+        return booted;
     }
 }

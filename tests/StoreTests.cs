@@ -1,0 +1,105 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+using Xunit;
+
+namespace Tests;
+
+public class StoreTests
+{
+    private static StoreService Store => ServiceHub.Active!.Store;
+
+    [Fact]
+    public void AShelfTakesLicensedFittingItemsOfOneKindUntilFull()
+    {
+        GameThread.Run(host =>
+        {
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            CosItemDef parsnip = ServiceHub.Active!.Data.Items["parsnip"];
+            TestStore.License("vegetable_sales", held: false);
+            Assert.False(Store.TryCanShelfAcceptItem(shelf, parsnip));
+
+            TestStore.License("vegetable_sales", held: true);
+            TestStore.License("food_sales", held: true);
+            Assert.False(Store.TryCanShelfAcceptItem(shelf, ServiceHub.Active.Data.Items["fried_egg"]));
+            Item held = ItemRegistry.Create("(O)24", 30)!;
+            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, held));
+
+            Assert.Equal(6, held.Stack);
+            Assert.True(Store.IsShelfFull(shelf));
+            Assert.False(Store.TryCanShelfAcceptItem(shelf, parsnip));
+            Assert.False(Store.TryStockShelfFromHeldItem(shelf, parsnip, held));
+        });
+    }
+
+    [Fact]
+    public void ASingleItemShelfRefusesASecondKind()
+    {
+        GameThread.Run(host =>
+        {
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            TestStore.License("vegetable_sales", held: true);
+            Assert.True(Store.TryStockShelfFromHeldItem(shelf, ServiceHub.Active!.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 2)!));
+            Assert.False(Store.TryCanShelfAcceptItem(shelf, ServiceHub.Active.Data.Items["potato"]));
+        });
+    }
+
+    [Fact]
+    public void StoreIndexMovesItsStructureVersionOnlyWhenShelvesChange()
+    {
+        GameThread.Run(host =>
+        {
+            StoreIndexService index = ServiceHub.Active!.ShopSimulation.StoreIndex;
+            long structure = index.StructureVersion;
+            long version = index.Version;
+
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            Assert.True(index.StructureVersion > structure);
+            Assert.Contains(index.GetShelves(TestStore.Shed.NameOrUniqueName), indexed => indexed.InstanceId == shelf.InstanceId);
+
+            structure = index.StructureVersion;
+            version = index.Version;
+            TestStore.License("vegetable_sales", held: true);
+            Store.TryStockShelfFromHeldItem(shelf, ServiceHub.Active.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 3)!);
+            Assert.True(index.Version > version);
+            Assert.Equal(structure, index.StructureVersion);
+            Assert.True(index.TryGetSummary(shelf.InstanceId, out _));
+        });
+    }
+
+    [Fact]
+    public void ValueTagsMultiplyPricesOncePerExclusiveGroupUnlessAnInheritedFactorReplacesThem()
+    {
+        GameThread.Run(_ =>
+        {
+            var none = new Dictionary<string, string>();
+            Assert.Equal(1.32m, Store.GetCombinedValueTagPriceMultiplier(new[] { "organic", "chopped" }, none));
+            Assert.Equal(1.2m, Store.GetCombinedValueTagPriceMultiplier(new[] { "handpicked", "organic" }, none));
+            Assert.Equal(1.5m, Store.GetCombinedValueTagPriceMultiplier(new[] { "organic", "inherited_multiplier" }, new Dictionary<string, string> { ["inherited_multiplier"] = "1.5" }));
+        });
+    }
+
+    [Fact]
+    public void TheSimulationClockStandsStillWhileTheGameIsPaused()
+    {
+        GameThread.Run(host =>
+        {
+            WorldSimulationClock clock = ServiceHub.Active!.WorldSimulationClock;
+            int tick = clock.Tick;
+            Game1.paused = true;
+            try
+            {
+                host.Execute("tick 30");
+                Assert.Equal(tick, clock.Tick);
+                Assert.False(clock.IsAdvancing);
+            }
+            finally
+            {
+                Game1.paused = false;
+            }
+            host.Execute("tick 30");
+            Assert.Equal(tick + 30, clock.Tick);
+            Assert.True(clock.IsAdvancing);
+        });
+    }
+}

@@ -1,0 +1,40 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+
+namespace Tests;
+
+/// <summary>Set-up through the host's lines: the player in the shed, a fixture placed on a free tile.</summary>
+internal static class TestStore
+{
+    public static GameLocation Shed => StandInWorld.StoreBuilding.indoors.Value!;
+
+    /// <summary>Puts the fixture (a big craftable of the mod) in the shed as the player places it, and returns its shelf.</summary>
+    public static ShelfState Place(Host host, string bigCraftable)
+    {
+        host.Execute($"warp {Shed.NameOrUniqueName} 6 11");
+        host.Execute($"add (BC)bratelio.COS.{bigCraftable}");
+        host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == $"(BC)bratelio.COS.{bigCraftable}")}");
+        var before = ServiceHub.Active!.Store.GetPlacedShelves(Shed.NameOrUniqueName).Select(shelf => shelf.InstanceId).ToHashSet();
+        for (int y = 1; y < 10; y += 2)
+        {
+            for (int x = 1; x < 12; x += 3)
+            {
+                host.Execute($"place {x} {y}");
+                ShelfState? added = ServiceHub.Active.Store.GetPlacedShelves(Shed.NameOrUniqueName).FirstOrDefault(shelf => !before.Contains(shelf.InstanceId));
+                if (added is not null)
+                    return added;
+            }
+        }
+        throw new InvalidOperationException($"no free tile in the shed for {bigCraftable}");
+    }
+
+    /// <summary>Grants or takes away a business license of the player.</summary>
+    public static void License(string licenseId, bool held)
+    {
+        var unlocked = ServiceHub.Active!.ProgressScopes.GetForViewer().UnlockedBusinessLicenseIds;
+        unlocked.RemoveAll(id => id.Equals(licenseId, StringComparison.OrdinalIgnoreCase));
+        if (held)
+            unlocked.Add(licenseId);
+    }
+}
