@@ -14,6 +14,13 @@ public class SaveDataTests
 
     private static long? DurableRevision(Host host) => host.Mod.Helper.Data.ReadJsonFile<SaveData>(DurablePath)?.PersistenceRevision;
 
+    /// <summary>The game's save done: no copy staged and no ordinary save held back by an earlier test's change.</summary>
+    private static void AfterTheGamesSave(Host host)
+    {
+        host.Mod.Helper.Events.GameLoop.RaiseSaving();
+        host.Mod.Helper.Events.GameLoop.RaiseSaved();
+    }
+
     private static long? PrimaryRevision(Host host) => host.Mod.Helper.Data.ReadSaveData<SaveData>("save-data")?.PersistenceRevision;
 
     [Fact]
@@ -21,6 +28,7 @@ public class SaveDataTests
     {
         GameThread.Run(host =>
         {
+            AfterTheGamesSave(host);
             Save.Current.SharedProgression.TotalRevenue = 1234;
             Save.Save(userInitiated: false);
             Save.Reset();
@@ -30,8 +38,7 @@ public class SaveDataTests
 
             // Shelves are loaded from the copy kept with the game's save.
             Save.Current.Shelves.Add(new ShelfState { InstanceId = "save-test", Slots = { new ShelfSlotState { ItemId = "(O)24", Quantity = 3, Batches = { new ShelfStockBatchState { BatchId = "b1", ItemId = "(O)24", Quantity = 3 } } } } });
-            host.Mod.Helper.Events.GameLoop.RaiseSaving();
-            host.Mod.Helper.Events.GameLoop.RaiseSaved();
+            AfterTheGamesSave(host);
             Save.Reset();
             Save.Load();
             Assert.Equal(3, Save.Current.Shelves.Single(shelf => shelf.InstanceId == "save-test").Slots[0].Batches[0].Quantity);
@@ -44,6 +51,7 @@ public class SaveDataTests
     {
         GameThread.Run(host =>
         {
+            AfterTheGamesSave(host);
             var events = host.Mod.Helper.Events.GameLoop;
             Save.Save(userInitiated: false);
             long? written = DurableRevision(host);
@@ -75,6 +83,7 @@ public class SaveDataTests
     {
         GameThread.Run(host =>
         {
+            AfterTheGamesSave(host);
             Save.Save(userInitiated: false);
             long? written = DurableRevision(host);
 

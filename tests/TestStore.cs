@@ -15,15 +15,14 @@ internal static class TestStore
         host.Execute($"warp {Shed.NameOrUniqueName} 6 11");
         host.Execute($"add (BC)bratelio.COS.{bigCraftable}");
         host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == $"(BC)bratelio.COS.{bigCraftable}")}");
-        var before = ServiceHub.Active!.Store.GetPlacedShelves(Shed.NameOrUniqueName).Select(shelf => shelf.InstanceId).ToHashSet();
+        int count = Shed.objects.Count();
         for (int y = 1; y < 10; y += 2)
         {
             for (int x = 1; x < 12; x += 3)
             {
                 host.Execute($"place {x} {y}");
-                ShelfState? added = ServiceHub.Active.Store.GetPlacedShelves(Shed.NameOrUniqueName).FirstOrDefault(shelf => !before.Contains(shelf.InstanceId));
-                if (added is not null)
-                    return added;
+                if (Shed.objects.Count() > count)
+                    return ServiceHub.Active!.Save.Current.Shelves.Last(shelf => shelf.LocationName == Shed.NameOrUniqueName && shelf.TileX == x && shelf.TileY == y);
             }
         }
         throw new InvalidOperationException($"no free tile in the shed for {bigCraftable}");

@@ -1,0 +1,83 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>The customer job: an open store with a stocked shelf, customers coming over time, a checkout.</summary>
+public class CustomerJobTests
+{
+    /// <summary>
+    /// Opens the shed's store with a register and a shelf of parsnips, invites the villagers, and
+    /// lets time pass until a customer waits first at the register with an item in the cart.
+    /// </summary>
+    private static MirrorCustomerState CustomerWaitingAtTheRegister(Host host)
+    {
+        ServiceHub services = ServiceHub.Active!;
+        TestStore.Place(host, "CashRegister");
+        ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+        services.Store.UnlockBusinessLicense("vegetable_sales");
+        Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 10)!));
+        host.Execute("cos_customer_invite_all");
+        // The shop type needs experience before customers bring orders for it. Nothing credits a
+        // stocked shelf's experience yet (ShopProfileService.ClaimShelfExperience has no caller), so it is given here.
+        host.Execute("cos_shop_xp vegetable_shop 10");
+        host.Execute("time 900");
+        if (!services.Store.IsStoreOpenInLocation(TestStore.Shed.NameOrUniqueName))
+            services.Store.ToggleOpenForCurrentLocation();
+        Assert.True(services.Store.IsStoreOpenInLocation(TestStore.Shed.NameOrUniqueName));
+
+        for (int i = 0; i < 40; i++)
+        {
+            host.Execute("tick 300");
+            MirrorCustomerState? waiting = services.Save.Current.MirrorCustomers.FirstOrDefault(customer =>
+                customer.Phase == MirrorCustomerPhase.WaitingForCheckout && customer.RegisterQueueIndex == 0 && customer.Cart.Count > 0);
+            if (waiting is not null)
+                return waiting;
+        }
+        throw new Xunit.Sdk.XunitException("no customer came to the register with an item");
+    }
+
+    [Fact]
+    public void ACustomerComesToTheOpenStoreTakesAnItemAndChecksOut()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            MirrorCustomerState customer = CustomerWaitingAtTheRegister(host);
+            CustomerCartItem taken = customer.Cart.First(item => item.ItemId == "parsnip");
+            ShelfState source = services.Save.Current.Shelves.Single(shelf => shelf.InstanceId == taken.SourceShelfInstanceId);
+            Assert.True(source.Slots.Sum(slot => slot.Quantity) < services.Data.Shelves[source.ShelfDefId].Capacity);
+            int checkouts = services.ProgressScopes.GetForViewer().CheckoutSnapshots.Count;
+
+            host.Execute("press F6");
+
+            Assert.Empty(customer.Cart);
+            Assert.NotEqual(MirrorCustomerPhase.WaitingForCheckout, customer.Phase);
+            CheckoutSnapshotState receipt = services.ProgressScopes.GetForViewer().CheckoutSnapshots.Skip(checkouts).Single(snapshot => snapshot.Items.Count > 0);
+            Assert.Contains(receipt.Items, item => item.ItemId == "parsnip");
+            Assert.True(receipt.Total > 0);
+        });
+    }
+
+    [Fact]
+    public void ACheckoutThePlayerRingsUpIsCreditedToTheirContribution()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            MirrorCustomerState customer = CustomerWaitingAtTheRegister(host);
+            long before = services.Contributions.Get(Game1.player).CheckoutRevenue;
+            int total = services.Checkout.CalculateCustomerCheckoutTotal(customer);
+            int storeTip = customer.ReviewVisit.TipAmount;
+            Assert.True(total > storeTip);
+
+            // As the checkout HUD settles the total its receipt shows.
+            Assert.True(services.Customers.CompleteHudCheckout(customer.Id, total));
+
+            // The player is credited the sale; the store's review tip stays out of the split.
+            Assert.Equal(before + total - storeTip, services.Contributions.Get(Game1.player).CheckoutRevenue);
+        });
+    }
+}
