@@ -80,4 +80,27 @@ public class CustomerJobTests
             Assert.Equal(before + total - storeTip, services.Contributions.Get(Game1.player).CheckoutRevenue);
         });
     }
+
+    [Fact]
+    public void ACustomerWhoBoughtLeavesAReviewCountedInTheRating()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            MirrorCustomerState customer = CustomerWaitingAtTheRegister(host);
+            var (good, neutral, bad) = services.Reviews.GetReviewCounts();
+            int reviews = services.ProgressScopes.GetForViewer().StoreReviews.Count;
+            host.Execute("press F6");
+
+            for (int i = 0; i < 20 && !customer.ReviewVisit.ExitPublished; i++)
+                host.Execute("tick 300");
+
+            // Other customers may leave theirs meanwhile: each new review is counted once.
+            var counts = services.Reviews.GetReviewCounts();
+            var added = services.ProgressScopes.GetForViewer().StoreReviews.Skip(reviews).ToList();
+            Assert.Contains(added, review => review.ReviewerNpcName == customer.RealNpcName);
+            Assert.Equal(good + neutral + bad + added.Count, counts.Good + counts.Neutral + counts.Bad);
+            Assert.NotNull(services.Reviews.GetDisplayedStoreRating());
+        });
+    }
 }
