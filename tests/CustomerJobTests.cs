@@ -8,25 +8,11 @@ namespace Tests;
 /// <summary>The customer job: an open store with a stocked shelf, customers coming over time, a checkout.</summary>
 public class CustomerJobTests
 {
-    /// <summary>
-    /// Opens the shed's store with a register and a shelf of parsnips, invites the villagers, and
-    /// lets time pass until a customer waits first at the register with an item in the cart.
-    /// </summary>
+    /// <summary>Opens the store and lets time pass until a customer waits first at the register with an item in the cart.</summary>
     private static MirrorCustomerState CustomerWaitingAtTheRegister(Host host)
     {
         ServiceHub services = ServiceHub.Active!;
-        TestStore.Place(host, "CashRegister");
-        ShelfState shelf = TestStore.Place(host, "WoodenShelf");
-        services.Store.UnlockBusinessLicense("vegetable_sales");
-        Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 10)!));
-        host.Execute("cos_customer_invite_all");
-        // The shop type needs experience before customers bring orders for it. Nothing credits a
-        // stocked shelf's experience yet (ShopProfileService.ClaimShelfExperience has no caller), so it is given here.
-        host.Execute("cos_shop_xp vegetable_shop 10");
-        host.Execute("time 900");
-        if (!services.Store.IsStoreOpenInLocation(TestStore.Shed.NameOrUniqueName))
-            services.Store.ToggleOpenForCurrentLocation();
-        Assert.True(services.Store.IsStoreOpenInLocation(TestStore.Shed.NameOrUniqueName));
+        TestStore.OpenStockedStore(host);
 
         for (int i = 0; i < 40; i++)
         {

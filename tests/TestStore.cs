@@ -1,6 +1,7 @@
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
 using StardewValley;
+using Xunit;
 
 namespace Tests;
 
@@ -35,5 +36,26 @@ internal static class TestStore
         unlocked.RemoveAll(id => id.Equals(licenseId, StringComparison.OrdinalIgnoreCase));
         if (held)
             unlocked.Add(licenseId);
+    }
+
+    /// <summary>
+    /// Opens the shed's store with a register and a shelf of parsnips, the villagers invited, at 9:00.
+    /// </summary>
+    public static void OpenStockedStore(Host host)
+    {
+        ServiceHub services = ServiceHub.Active!;
+        Place(host, "CashRegister");
+        ShelfState shelf = Place(host, "WoodenShelf");
+        services.Store.UnlockBusinessLicense("vegetable_sales");
+        Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 10)!));
+        host.Execute("cos_customer_invite_all");
+        // The shop type needs experience before customers bring orders for it. Nothing credits a
+        // stocked shelf's experience yet (ShopProfileService.ClaimShelfExperience has no caller), so it is given here.
+        host.Execute("cos_shop_xp vegetable_shop 10");
+        host.Execute("time 900");
+        if (!services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName))
+            services.Store.ToggleOpenForCurrentLocation();
+        Assert.True(services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName));
+
     }
 }
