@@ -22,7 +22,8 @@ public class CustomerJobTests
             if (waiting is not null)
                 return waiting;
         }
-        throw new Xunit.Sdk.XunitException("no customer came to the register with an item");
+        throw new Xunit.Sdk.XunitException("no customer came to the register with an item; customers: "
+            + string.Join(", ", services.Save.Current.MirrorCustomers.Select(customer => $"{customer.RealNpcName} {customer.Phase} {customer.LastDecisionReason}")));
     }
 
     [Fact]

@@ -52,6 +52,8 @@ internal static class TestStore
         // The shop type needs experience before customers bring orders for it. Nothing credits a
         // stocked shelf's experience yet (ShopProfileService.ClaimShelfExperience has no caller), so it is given here.
         host.Execute("cos_shop_xp vegetable_shop 10");
+        // Customers arrive on their own (the customer debug commands pause that).
+        services.Save.Current.CustomerAutoSpawnPaused = false;
         host.Execute("time 900");
         if (!services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName))
             services.Store.ToggleOpenForCurrentLocation();
