@@ -58,6 +58,5 @@ internal static class TestStore
         if (!services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName))
             services.Store.ToggleOpenForCurrentLocation();
         Assert.True(services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName));
-
     }
 }
