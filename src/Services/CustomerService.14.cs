@@ -497,7 +497,7 @@ public sealed partial class CustomerService
             // Checking out with an empty cart, or failing to join the queue, sends the customer to
             // leave instead.
             state.Phase = state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-                ? MirrorCustomerPhase.WaitingForCheckout
+                ? MirrorCustomerPhase.WalkingToRegister
                 : MirrorCustomerPhase.LeavingStore;
             return;
         }
@@ -529,12 +529,12 @@ public sealed partial class CustomerService
             state.Phase = state.DemandActive
                 ? MirrorCustomerPhase.Wandering
                 : state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-                    ? MirrorCustomerPhase.WaitingForCheckout
+                    ? MirrorCustomerPhase.WalkingToRegister
                     : MirrorCustomerPhase.LeavingStore;
             return;
         }
         state.Phase = state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-            ? MirrorCustomerPhase.WaitingForCheckout
+            ? MirrorCustomerPhase.WalkingToRegister
             : MirrorCustomerPhase.LeavingStore;
     }
 }

@@ -116,7 +116,7 @@ public sealed partial class CustomerService
         state.Phase=state.DemandActive
             ?MirrorCustomerPhase.Wandering
             :state.Cart.Count>0&&TryEnterOrWaitForRegisterQueue(state,npc)
-                ?MirrorCustomerPhase.WaitingForCheckout
+                ?MirrorCustomerPhase.WalkingToRegister
                 :MirrorCustomerPhase.LeavingStore;
     }
 
@@ -179,7 +179,7 @@ public sealed partial class CustomerService
         {
             QueueCustomerBubble(state,npc,GetShoppingStopText(state,state.Memory.CompletedPurchaseCount>=GetCustomerPurchaseLimit(state)));
             state.Phase=state.Cart.Count>0&&TryEnterOrWaitForRegisterQueue(state,npc)
-                ?MirrorCustomerPhase.WaitingForCheckout
+                ?MirrorCustomerPhase.WalkingToRegister
                 :MirrorCustomerPhase.LeavingStore;
         }
     }

@@ -76,7 +76,7 @@ public sealed partial class CustomerService
                 // 后续顾客会围绕错误瓦片继续追赶，形成栏位堵塞。
                 .Where(candidate => (candidate.Phase is MirrorCustomerPhase.WaitingForCheckout or MirrorCustomerPhase.WalkingToRegister) &&
                                     StardewIdentity.Matches(candidate.RegisterInstanceId, register.InstanceId))
-                .OrderBy(candidate => candidate.RegisterQueueIndex)
+                .OrderBy(candidate => candidate.RegisterQueueIndex < 0 ? int.MaxValue : candidate.RegisterQueueIndex)
                 .ThenBy(candidate => candidate.DisplayName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 

@@ -188,7 +188,7 @@ public sealed partial class CustomerService
             // Because of short-circuiting, an empty cart never joins a queue and goes straight to
             // leaving.
             state.Phase = state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-                ? MirrorCustomerPhase.WaitingForCheckout
+                ? MirrorCustomerPhase.WalkingToRegister
                 : MirrorCustomerPhase.LeavingStore;
             ClearPath(state);
             return;
@@ -500,7 +500,7 @@ public sealed partial class CustomerService
             // A customer who stops shopping queues at checkout. If no queue slot is available, it
             // leaves with the cart.
             state.Phase = shouldStopShopping
-                ? TryEnterOrWaitForRegisterQueue(state, npc) ? MirrorCustomerPhase.WaitingForCheckout : MirrorCustomerPhase.LeavingStore
+                ? TryEnterOrWaitForRegisterQueue(state, npc) ? MirrorCustomerPhase.WalkingToRegister : MirrorCustomerPhase.LeavingStore
                 : MirrorCustomerPhase.Wandering;
         }
         else
@@ -519,7 +519,7 @@ public sealed partial class CustomerService
                 state.Phase = MirrorCustomerPhase.Wandering;
             else
                 state.Phase = state.Cart.Count > 0 && TryEnterOrWaitForRegisterQueue(state, npc)
-                    ? MirrorCustomerPhase.WaitingForCheckout : MirrorCustomerPhase.LeavingStore;
+                    ? MirrorCustomerPhase.WalkingToRegister : MirrorCustomerPhase.LeavingStore;
         }
 
         ClearPath(state);
