@@ -55,7 +55,8 @@ public class PathFindController
     }
 
     /// <summary>
-    /// Breadth-first search over the location's passable tiles from the start until
+    /// Shortest-path search (A*, steps weighed by the distance still to go to
+    /// <paramref name="endPoint"/>) over the location's passable tiles from the start until
     /// <paramref name="endFunction"/> accepts a node, expanding at most <paramref name="limit"/> nodes.
     /// The result has the start on top and the tile the search ended on at the bottom; null when
     /// nothing was found.
@@ -65,13 +66,14 @@ public class PathFindController
         if (location is null)
             return null;
 
-        var open = new Queue<PathNode>();
+        int Remaining(Point tile) => Math.Abs(tile.X - endPoint.X) + Math.Abs(tile.Y - endPoint.Y);
+        var open = new PriorityQueue<(PathNode Node, int Steps), int>();
         var seen = new HashSet<Point> { startPoint };
-        open.Enqueue(new PathNode(startPoint.X, startPoint.Y, null));
+        open.Enqueue((new PathNode(startPoint.X, startPoint.Y, null), 0), Remaining(startPoint));
         int expanded = 0;
         while (open.Count > 0 && expanded < limit)
         {
-            PathNode node = open.Dequeue();
+            (PathNode node, int steps) = open.Dequeue();
             expanded++;
             if (endFunction(node, endPoint, location, character))
                 return reconstructPath(node);
@@ -81,7 +83,7 @@ public class PathFindController
                 var next = new Point(node.x + step.X, node.y + step.Y);
                 if (!seen.Add(next) || !isTilePassableFor(location, next, character))
                     continue;
-                open.Enqueue(new PathNode(next.X, next.Y, node));
+                open.Enqueue((new PathNode(next.X, next.Y, node), steps + 1), steps + 1 + Remaining(next));
             }
         }
 
