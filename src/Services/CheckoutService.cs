@@ -136,6 +136,10 @@ public sealed class CheckoutService
             }
 
             services.Store.RecordSoldCartItems(group.items, group.ownerPlayerId);
+            // Each sold line (not fees or gifts, as RecordSoldCartItems counts them) earns its shop
+            // types the sales experience AddSalesExperienceForItem computes per unit.
+            foreach (var item in group.items.Where(item => !item.IsServiceFee && !item.IsPromotionalGift))
+                services.ShopProfiles.AddSalesExperienceForItem(item, item.Quantity, group.locationName, group.ownerPlayerId);
             // Each group's share is credited to the claimant separately, so a claimant receives
             // the whole checkout spread across groups.
             if (claimantPlayerId != 0 && sales > 0)

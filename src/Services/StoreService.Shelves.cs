@@ -1425,6 +1425,11 @@ public sealed partial class StoreService
             return false;
 
         progression.UnlockedBusinessLicenseIds.Add(licenseId);
+        // On each shop branch now holding the license, its shop cards get 1 XP: the smallest
+        // positive grant, which lifts a licensed card to level one.
+        foreach (var profile in services.Save.Current.ShopBranchProfiles.ToList())
+            if (services.ProgressScopes.GetForBranch(profile.LocationName).UnlockedBusinessLicenseIds.Contains(licenseId, StringComparer.OrdinalIgnoreCase))
+                services.ShopProfiles.AddExperienceForLicenses(new[] { licenseId }, 1, profile.LocationName);
         return true;
     }
 
@@ -1653,6 +1658,12 @@ public sealed partial class StoreService
             });
         }
 
+        // Each stocked batch is a shelf-placed object: the shop types accepting its category claim
+        // 1 XP for it once (the smallest grant, which lifts a licensed card to level one).
+        var stockedBatchId = (existing ?? slot.Batches[^1]).BatchId;
+        services.ShopProfiles.ClaimShelfExperience(shelf.LocationName, services.Data.ShopTypes.Values
+            .Where(shopType => shopType.AcceptedCategories.Contains(item.Category))
+            .Select(shopType => (shopType.Id, stockedBatchId, 1)));
         GetShelfSlot(shelf);
         shelfHudEntryCache.Remove(shelf.InstanceId);
         return units;
