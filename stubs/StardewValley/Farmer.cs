@@ -326,5 +326,8 @@ public class Farmer : Character
             Color.White,
             0f,
             this);
+        // A held object is carried above the head.
+        if (this.ActiveObject is { } held)
+            held.drawWhenHeld(b, this.getLocalPosition(Game1.viewport) + new Vector2(0f, -128f), this);
     }
 }

@@ -179,6 +179,13 @@ public static class StandInWorld
             }
         }
 
+        // The open menu updates and follows the cursor.
+        if (Game1.activeClickableMenu is { } menu)
+        {
+            menu.update(time);
+            menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
+        }
+
         for (int i = Game1.hudMessages.Count - 1; i >= 0; i--)
         {
             if (Game1.hudMessages[i].update(time))
@@ -210,7 +217,12 @@ public static class StandInWorld
         foreach (NPC npc in location.characters)
             npc.draw(b);
         if (Game1.player?.currentLocation == location)
+        {
             Game1.player.draw(b);
+            // With no menu open, the held object shows where it would be placed.
+            if (Game1.activeClickableMenu is null && Game1.player.ActiveObject is { } held)
+                held.drawPlacementBounds(b, location);
+        }
     }
 
     /// <summary>The next day at 6:00 (28 days a season, four seasons a year); the villagers go home and the day's gift counts reset.</summary>

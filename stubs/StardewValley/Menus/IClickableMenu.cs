@@ -231,6 +231,10 @@ public abstract class IClickableMenu
         CraftingRecipe? craftingIngredients = null,
         int moneyAmountToShowAtBottom = -1)
     {
+        // Food and drink show the buffs they give.
+        string[]? buffIcons = hoveredItem is Object { Edibility: not Object.inedible } food
+            ? food.GetFoodOrDrinkBuffs().Select(buff => buff.id).ToArray()
+            : null;
         drawHoverText(
             b,
             hoverText,
@@ -240,7 +244,7 @@ public abstract class IClickableMenu
             moneyAmountToShowAtBottom,
             hoverTitle,
             healAmountToDisplay,
-            null,
+            buffIcons,
             hoveredItem,
             currencySymbol,
             extraItemToShowIndex,
@@ -341,12 +345,16 @@ public abstract class IClickableMenu
             return;
 
         string body = text.ToString();
+        // An item's tooltip names its category under the title, in the category's colour.
+        string? category = hoveredItem?.getCategoryName();
+        Color categoryColor = hoveredItem?.getCategoryColor() ?? Color.Black;
+        Vector2 categorySize = string.IsNullOrEmpty(category) ? Vector2.Zero : font.MeasureString(category);
         string? money = moneyAmountToDisplayAtBottom > -1 ? moneyAmountToDisplayAtBottom + "g" : null;
         Vector2 bodySize = font.MeasureString(body);
         Vector2 titleSize = string.IsNullOrEmpty(boldTitleText) ? Vector2.Zero : Game1.dialogueFont.MeasureString(boldTitleText);
         Vector2 moneySize = money is null ? Vector2.Zero : font.MeasureString(money);
         int width = (int)Math.Max(bodySize.X, Math.Max(titleSize.X, moneySize.X)) + 32;
-        int height = (int)(bodySize.Y + titleSize.Y + moneySize.Y) + 32 + (titleSize.Y > 0 ? 16 : 0) + (money is null ? 0 : 8);
+        int height = (int)(bodySize.Y + titleSize.Y + categorySize.Y + moneySize.Y) + 32 + (titleSize.Y > 0 ? 16 : 0) + (money is null ? 0 : 8);
         if (boxWidthOverride != -1)
             width = boxWidthOverride;
         if (boxHeightOverride != -1)
@@ -377,6 +385,12 @@ public abstract class IClickableMenu
         {
             b.DrawString(Game1.dialogueFont, boldTitleText, new Vector2(x + 16, lineY), color);
             lineY += (int)titleSize.Y + 16;
+        }
+
+        if (categorySize.Y > 0)
+        {
+            b.DrawString(font, category, new Vector2(x + 16, lineY), categoryColor * alpha);
+            lineY += (int)categorySize.Y + 8;
         }
 
         b.DrawString(font, body, new Vector2(x + 16, lineY), color);

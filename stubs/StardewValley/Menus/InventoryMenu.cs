@@ -1,6 +1,7 @@
 // Stand-in for the game (StardewValley): a grid of item slots over a list of items (a slot component named by its index for each place in the list); clicks pick up, put down, stack and swap items.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using StardewValley.Tools;
 
 namespace StardewValley.Menus;
 
@@ -64,23 +65,14 @@ public class InventoryMenu : IClickableMenu
         }
 
         this.PlayMoveSound(playSound);
-        if (slotItem is null)
-        {
-            this.actualInventory[index] = toPlace;
-            return null;
-        }
+        return Utility.addItemToInventory(toPlace, index, this.actualInventory);
+    }
 
-        if (slotItem.canStackWith(toPlace))
-        {
-            int left = slotItem.addToStack(toPlace);
-            if (left <= 0)
-                return null;
-            toPlace.Stack = left;
-            return toPlace;
-        }
-
-        this.actualInventory[index] = toPlace;
-        return slotItem;
+    /// <summary>The item in the slot under the point, if any.</summary>
+    public Item? hover(int x, int y, Item? heldItem)
+    {
+        int index = this.GetSlotAt(x, y);
+        return index >= 0 && index < this.actualInventory.Count ? this.actualInventory[index] : null;
     }
 
     /// <summary>
@@ -91,10 +83,19 @@ public class InventoryMenu : IClickableMenu
     public virtual Item? rightClick(int x, int y, Item? toAddTo, bool playSound = true, bool onlyCheckToolAttachments = false)
     {
         int index = this.GetSlotAt(x, y);
-        if (index < 0 || onlyCheckToolAttachments || index >= this.actualInventory.Count)
+        if (index < 0 || index >= this.actualInventory.Count)
             return toAddTo;
 
         Item? slotItem = this.actualInventory[index];
+        // A held object right-clicked onto a tool with attachment slots is attached to it.
+        if (toAddTo is Object held && slotItem is Tool { attachments.Length: > 0 } tool)
+        {
+            this.PlayMoveSound(playSound);
+            return tool.attach(held);
+        }
+
+        if (onlyCheckToolAttachments)
+            return toAddTo;
         if (slotItem is null || !this.highlightMethod(slotItem))
             return toAddTo;
 

@@ -1,6 +1,7 @@
 // Stand-in for the game (StardewValley): the menu that shows a container's items above the player's, moving items between them with the mouse.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using StardewValley.Objects;
 
 namespace StardewValley.Menus;
 
@@ -20,12 +21,19 @@ public class ItemGrabMenu : IClickableMenu
     /// <summary>What the items belong to (a chest, for example).</summary>
     public object? context;
 
+    /// <summary>The button right of the container's items that sorts them.</summary>
+    public ClickableComponent organizeButton;
+
+    /// <summary>The item under the cursor, whose tooltip is drawn.</summary>
+    public Item? hoveredItem;
+
     public ItemGrabMenu(IList<Item> inventory, object? context = null)
         : base(Game1.uiViewport.Width / 2 - 400, Game1.uiViewport.Height / 2 - 300, 800, 600, true)
     {
         this.context = context;
         this.ItemsToGrabMenu = new InventoryMenu(this.xPositionOnScreen + 16, this.yPositionOnScreen + 16, inventory);
         this.inventory = new InventoryMenu(this.xPositionOnScreen + 16, this.yPositionOnScreen + 320, Game1.player.Items);
+        this.organizeButton = new ClickableComponent(new Rectangle(this.xPositionOnScreen + this.width + 16, this.yPositionOnScreen + 16, 64, 64), "organize");
     }
 
     /// <summary>Sorts a list of items by name, joining stacks that can join; empty slots go to the end.</summary>
@@ -58,10 +66,33 @@ public class ItemGrabMenu : IClickableMenu
     public override void receiveLeftClick(int x, int y, bool playSound = true)
     {
         base.receiveLeftClick(x, y, playSound);
+        if (this.organizeButton.containsPoint(x, y))
+        {
+            organizeItemsInList(this.ItemsToGrabMenu.actualInventory);
+            return;
+        }
+
+        bool wasHolding = this.heldItem is not null;
         if (this.ItemsToGrabMenu.isWithinBounds(x, y))
+        {
             this.heldItem = this.ItemsToGrabMenu.leftClick(x, y, this.heldItem, playSound);
+            // A chest's item clicked goes straight into the player's items.
+            if (!wasHolding && this.heldItem is not null && this.context is Chest)
+                this.heldItem = Game1.player.addItemToInventory(this.heldItem);
+        }
         else if (this.inventory.isWithinBounds(x, y))
+        {
             this.heldItem = this.inventory.leftClick(x, y, this.heldItem, playSound);
+            // The player's item clicked goes straight into the chest; what does not fit is held.
+            if (!wasHolding && this.heldItem is not null && this.context is Chest chest)
+                this.heldItem = chest.addItem(this.heldItem);
+        }
+    }
+
+    public override void performHoverAction(int x, int y)
+    {
+        base.performHoverAction(x, y);
+        this.hoveredItem = this.ItemsToGrabMenu.hover(x, y, this.heldItem) ?? this.inventory.hover(x, y, this.heldItem);
     }
 
     public override void receiveRightClick(int x, int y, bool playSound = true)
@@ -81,6 +112,8 @@ public class ItemGrabMenu : IClickableMenu
         base.draw(b);
         Point mouse = Game1.getMousePosition();
         this.heldItem?.drawInMenu(b, new Vector2(mouse.X + 16, mouse.Y + 16), 1f, 1f, 0.9f, StackDrawType.Draw, Color.White, true);
+        if (this.heldItem is null && this.hoveredItem is { } hovered)
+            drawToolTip(b, hovered.getDescription(), hovered.DisplayName, hovered);
         this.drawMouse(b);
     }
 
