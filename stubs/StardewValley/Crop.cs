@@ -30,9 +30,9 @@ public class Crop
         if (ItemRegistry.Create(this.indexOfHarvest.Value, this.harvestStack, 0, allowNull: true) is not { } produce)
             return false;
 
-        if (junimoHarvester?.hutChest is { } hut)
+        if (junimoHarvester is not null)
         {
-            hut.addItem(produce);
+            junimoHarvester.tryToAddItemToHut(produce);
         }
         else if (Game1.player.addItemToInventory(produce) is { } left)
         {

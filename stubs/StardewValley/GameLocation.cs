@@ -25,6 +25,9 @@ public class GameLocation
     /// <summary>Objects placed on tiles.</summary>
     public readonly TileDictionary<Vector2, Object> objects = new();
 
+    /// <summary>Features on the ground of tiles (tilled soil...).</summary>
+    public readonly TileDictionary<Vector2, StardewValley.TerrainFeatures.TerrainFeature> terrainFeatures = new();
+
     public readonly NetCollection<Furniture> furniture = new();
 
     public readonly NetCollection<NPC> characters = new();
@@ -307,6 +310,8 @@ public class GameLocation
         }
 
         if (this.objects.TryGetValue(tile, out Object? obj) && obj.checkForAction(who))
+            return true;
+        if (this.terrainFeatures.TryGetValue(tile, out var feature) && feature.performUseAction(tile))
             return true;
         if (this.GetFurnitureAt(tile) is { } item && item.checkForAction(who))
             return true;

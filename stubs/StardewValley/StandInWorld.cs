@@ -88,6 +88,15 @@ public static class StandInWorld
         farm.doors[shed.getPointForHumanDoor()] = shedInterior.NameOrUniqueName;
         StoreBuilding = shed;
 
+        // A tilled patch on the farm whose parsnips are grown, ready to harvest (tiles 60-62, 25).
+        for (int x = 60; x <= 62; x++)
+        {
+            var parsnips = new Crop();
+            parsnips.indexOfHarvest.Value = "(O)24";
+            parsnips.fullyGrown.Value = true;
+            farm.terrainFeatures[new Vector2(x, 25)] = new StardewValley.TerrainFeatures.HoeDirt { Location = farm, crop = parsnips };
+        }
+
         Game1.locations.Add(farm);
         Game1.locations.Add(farmHouse);
         Game1.locations.Add(busStop);

@@ -10,7 +10,7 @@ public class JunimoHarvester : NPC
 
     /// <summary>Puts a harvested item into the hut's chest (when the junimo has one).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void tryToAddItemToHut(Item i)
+    internal void tryToAddItemToHut(Item i)
     {
         this.hutChest?.addItem(i);
     }

@@ -5,4 +5,10 @@ public class HoeDirt : TerrainFeature
 {
     /// <summary>The crop planted here (null when none).</summary>
     public Crop? crop;
+
+    /// <summary>An action on the soil harvests its crop when it is grown.</summary>
+    public override bool performUseAction(Microsoft.Xna.Framework.Vector2 tileLocation)
+    {
+        return this.crop is { } grown && grown.harvest((int)tileLocation.X, (int)tileLocation.Y, this);
+    }
 }
