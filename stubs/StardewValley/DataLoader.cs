@@ -1,6 +1,7 @@
 // Stand-in for the game (StardewValley): reads the game's data assets from its content ("Data\\...").
 using StardewValley.GameData.Characters;
 using StardewValley.GameData.Crops;
+using StardewValley.GameData.Machines;
 
 namespace StardewValley;
 
@@ -23,4 +24,8 @@ public static class DataLoader
 
     public static Dictionary<string, string> Fish(LocalizedContentManager content)
         => content.Load<Dictionary<string, string>>("Data\\Fish");
+
+    /// <summary>The machines, by the machine's qualified item id.</summary>
+    public static Dictionary<string, MachineData> Machines(LocalizedContentManager content)
+        => content.Load<Dictionary<string, MachineData>>("Data\\Machines");
 }

@@ -309,7 +309,8 @@ public class GameLocation
                 return true;
         }
 
-        if (this.objects.TryGetValue(tile, out Object? obj) && obj.checkForAction(who))
+        if (this.objects.TryGetValue(tile, out Object? obj)
+            && (obj.checkForAction(who) || (who.ActiveObject is { } held && obj.performObjectDropInAction(held, false, who))))
             return true;
         if (this.terrainFeatures.TryGetValue(tile, out var feature) && feature.performUseAction(tile))
             return true;

@@ -273,6 +273,46 @@ public class Object : Item
         return true;
     }
 
+    /// <summary>
+    /// The player puts an item into the placed object: fairy dust finishes a machine's work; a
+    /// machine takes an input its first matching rule (placed-in trigger) asks for and starts on
+    /// its output, using up the input. With <paramref name="probe"/>, only tells whether it would.
+    /// </summary>
+    public virtual bool performObjectDropInAction(Item dropInItem, bool probe, Farmer who, bool returnFalseIfItemConsumed = false)
+    {
+        if (dropInItem is null)
+            return false;
+        if (dropInItem.QualifiedItemId == "(O)872")
+        {
+            if (!this.TryApplyFairyDust(probe))
+                return false;
+            if (!probe)
+                who.ActiveItem = dropInItem.ConsumeStack(1);
+            return true;
+        }
+
+        if (this.heldObject.Value is not null
+            || !DataLoader.Machines(Game1.content).TryGetValue(this.QualifiedItemId, out MachineData? machine)
+            || machine.OutputRules is null)
+            return false;
+        foreach (MachineOutputRule rule in machine.OutputRules)
+        {
+            MachineOutputTriggerRule? trigger = rule.Triggers?.FirstOrDefault(t => t.Trigger == MachineOutputTrigger.ItemPlacedInMachine
+                && (t.RequiredItemId is null || t.RequiredItemId == dropInItem.QualifiedItemId)
+                && (t.RequiredTags is null || t.RequiredTags.All(tag => ItemContextTagManager.HasBaseTag(dropInItem.QualifiedItemId, tag)))
+                && dropInItem.Stack >= t.RequiredCount);
+            if (trigger is null)
+                continue;
+            if (!this.OutputMachine(machine, rule, dropInItem, who, this.Location ?? who.currentLocation!, probe))
+                return false;
+            if (!probe && ReferenceEquals(who.ActiveItem, dropInItem))
+                who.ActiveItem = dropInItem.ConsumeStack(trigger.RequiredCount);
+            return true;
+        }
+
+        return false;
+    }
+
     /// <summary>A tool hits the placed object. Returns true when the object comes off its tile.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool performToolAction(Tool t)

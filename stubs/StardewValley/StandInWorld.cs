@@ -139,6 +139,10 @@ public static class StandInWorld
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)176", InternalName = "Egg", DisplayName = "Egg", Description = "A white egg.", Category = Object.EggCategory }, price: 50, edibility: 10);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)194", InternalName = "Fried Egg", DisplayName = "Fried Egg", Description = "Sunny side up.", Category = Object.CookingCategory }, price: 35, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)130", InternalName = "Chest", DisplayName = "Chest", Description = "A place to store items.", Category = Object.BigCraftableCategory }, price: 50);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)15", InternalName = "Preserves Jar", DisplayName = "Preserves Jar", Description = "Turns vegetables into pickles.", Category = Object.BigCraftableCategory }, price: 50);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)342", InternalName = "Pickles", DisplayName = "Pickles", Description = "A jar of pickled vegetables.", Category = -26 }, price: 100, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)872", InternalName = "Fairy Dust", DisplayName = "Fairy Dust", Description = "Finishes a machine's work at once.", Category = 0 }, price: 500);
+        ItemContextTagManager.AddBaseTag("(O)24", "category_vegetable");
         ItemContextTagManager.AddBaseTag("(O)388", "not_giftable");
         ItemContextTagManager.AddBaseTag("(O)390", "not_giftable");
 
@@ -150,6 +154,26 @@ public static class StandInWorld
         Game1.content.Add("Data\\animationDescriptions", new Dictionary<string, string>());
         Game1.content.Add("Data\\AquariumFish", new Dictionary<string, string>());
         Game1.content.Add("Data\\Fish", new Dictionary<string, string>());
+        // The preserves jar pickles a vegetable in 4000 minutes (ready the next morning).
+        Game1.content.Add("Data\\Machines", new Dictionary<string, StardewValley.GameData.Machines.MachineData>
+        {
+            ["(BC)15"] = new()
+            {
+                HasInput = true,
+                HasOutput = true,
+                AllowFairyDust = true,
+                OutputRules = new()
+                {
+                    new()
+                    {
+                        Id = "Pickles",
+                        Triggers = new() { new() { Trigger = StardewValley.GameData.Machines.MachineOutputTrigger.ItemPlacedInMachine, RequiredTags = new() { "category_vegetable" } } },
+                        OutputItem = new() { new() { ItemId = "(O)342" } },
+                        MinutesUntilReady = 4000,
+                    },
+                },
+            },
+        });
         Game1.content.Add("Data\\Crops", new Dictionary<string, StardewValley.GameData.Crops.CropData>());
         CraftingRecipe.cookingRecipes = null;
     }
