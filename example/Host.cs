@@ -144,9 +144,16 @@ public sealed class Host
         Game1.setMousePositionRaw(x, y);
         var tile = new Vector2((x + Game1.viewport.X) / Game1.tileSize, (y + Game1.viewport.Y) / Game1.tileSize);
         this.Events.Input.RaiseButtonPressed(button, new CursorPosition(new Vector2(x, y), tile));
-        // A suppressed button never reaches the game; otherwise the open menu gets it as the game gives it.
-        if (this.Mod.Helper.Input.IsSuppressed(button) || Game1.activeClickableMenu is not { } menu)
+        // A suppressed button never reaches the game; otherwise the open menu gets it as the game gives it,
+        // and with no menu open a left click uses the held tool on the tile under the cursor.
+        if (this.Mod.Helper.Input.IsSuppressed(button))
             return;
+        if (Game1.activeClickableMenu is not { } menu)
+        {
+            if (button == SButton.MouseLeft)
+                StandInWorld.UseToolOnTile((int)tile.X, (int)tile.Y);
+            return;
+        }
         if (button == SButton.MouseLeft)
             menu.receiveLeftClick(x, y);
         else if (button == SButton.MouseRight)

@@ -342,7 +342,11 @@ public class GameLocation
         if (!obj.performToolAction(t))
             return false;
         this.objects.Remove(tile);
-        Game1.createItemDebris(obj, tile * 64f + new Vector2(32f), -1, this);
+        // A stone broken in the mines drops what the mine gives for it, not itself.
+        if (this is StardewValley.Locations.MineShaft mine && obj.Name == "Stone" && t.getLastFarmerToUse() is { } miner)
+            mine.checkStoneForItems(obj.ItemId, tileX, tileY, miner);
+        else
+            Game1.createItemDebris(obj, tile * 64f + new Vector2(32f), -1, this);
         return true;
     }
 

@@ -123,6 +123,9 @@ public static class ItemRegistry
             type_bigCraftable => new Object(Microsoft.Xna.Framework.Vector2.Zero, localId),
             type_furniture => new Furniture(localId, Microsoft.Xna.Framework.Vector2.Zero, Furniture.other, 1, 1),
             type_weapon => new MeleeWeapon(),
+            type_tool when localId == "WateringCan" => new WateringCan(),
+            type_tool when localId == "FishingRod" => new FishingRod(),
+            type_tool => new Tool(),
             type_object => new Object(localId, 1),
             _ => new Object(localId, 1),
         };

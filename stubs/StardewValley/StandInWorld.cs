@@ -102,6 +102,20 @@ public static class StandInWorld
         Game1.locations.Add(busStop);
         Game1.locations.Add(town);
 
+        // The first level of the mines: three stones to break (tiles 12-14, 10) and a slime that drops coal (tile 10, 14).
+        var mine = new MineShaft("UndergroundMine1", 30, 30);
+        for (int x = 12; x <= 14; x++)
+        {
+            var stone = (Object)ItemRegistry.Create("(O)390")!;
+            stone.placementAction(mine, x * 64, 10 * 64);
+        }
+
+        var slime = new StardewValley.Monsters.Monster { Name = "Green Slime", Health = 3 };
+        slime.Position = new Vector2(10, 14) * 64f;
+        slime.modData["drops"] = "(O)382";
+        mine.addCharacter(slime);
+        Game1.locations.Add(mine);
+
         // The villagers stand in a row in town.
         for (int i = 0; i < VillagerNames.Length; i++)
         {
@@ -337,6 +351,16 @@ public static class StandInWorld
         Farmer player = Game1.player;
         player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
         return player.currentLocation!.checkAction(new xTile.Dimensions.Location(tileX, tileY), Game1.viewport, player);
+    }
+
+    /// <summary>The player uses the held tool on a tile of the current location (the game's tool button). True when a tool was used.</summary>
+    public static bool UseToolOnTile(int tileX, int tileY)
+    {
+        Farmer player = Game1.player;
+        if (player.CurrentTool is not { } tool)
+            return false;
+        player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
+        return tool.beginUsing(player.currentLocation!, tileX * 64 + 32, tileY * 64 + 32, player);
     }
 
     /// <summary>Every location, building interiors included.</summary>
