@@ -128,12 +128,25 @@ public class PathFindController
             }
 
             float step = Math.Max(1, this.character.speed + (int)this.character.addedSpeed);
-            this.character.faceDirection(Math.Abs(offset.X) > Math.Abs(offset.Y)
+            int direction = Math.Abs(offset.X) > Math.Abs(offset.Y)
                 ? (offset.X > 0 ? 1 : 3)
-                : (offset.Y > 0 ? 2 : 0));
-            this.character.Position = offset.Length() <= step
-                ? target
-                : position + Vector2.Normalize(offset) * step;
+                : (offset.Y > 0 ? 2 : 0);
+            this.character.faceDirection(direction);
+            if (offset.Length() <= step)
+            {
+                this.character.Position = target;
+            }
+            else
+            {
+                // A full step is the character's own move towards the next tile, which the location may block.
+                this.character.SetMovingUp(direction == 0);
+                this.character.SetMovingRight(direction == 1);
+                this.character.SetMovingDown(direction == 2);
+                this.character.SetMovingLeft(direction == 3);
+                this.character.MovePosition(time, Game1.viewport, this.location);
+                this.character.Halt();
+            }
+
             GameLocation before = this.location;
             this.handleWarps(this.character.GetBoundingBox());
             if (!ReferenceEquals(before, this.location))
