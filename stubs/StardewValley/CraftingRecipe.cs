@@ -63,6 +63,43 @@ public class CraftingRecipe
         return string.Equals(item.QualifiedItemId, ItemRegistry.QualifyItemId(itemId), StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>The player's items (and the containers') hold every ingredient in the numbers asked.</summary>
+    public bool doesFarmerHaveIngredientsInInventory(IList<Item>? extraToCheck = null)
+    {
+        foreach ((string id, int count) in this.recipeList)
+        {
+            int have = Game1.player.Items.Concat(extraToCheck ?? Array.Empty<Item>())
+                .Where(item => item is not null && ItemMatchesForCrafting(item, id))
+                .Sum(item => item.Stack);
+            if (have < count)
+                return false;
+        }
+
+        return true;
+    }
+
+    /// <summary>Uses up the ingredients: from the player's items first, then the containers'.</summary>
+    public void consumeIngredients(List<StardewValley.Inventories.IInventory>? additionalMaterials)
+    {
+        var lists = new List<IList<Item>> { Game1.player.Items };
+        lists.AddRange(additionalMaterials ?? new List<StardewValley.Inventories.IInventory>());
+        foreach ((string id, int count) in this.recipeList)
+        {
+            int left = count;
+            foreach (IList<Item> list in lists)
+            {
+                for (int i = 0; i < list.Count && left > 0; i++)
+                {
+                    if (list[i] is not { } item || !ItemMatchesForCrafting(item, id))
+                        continue;
+                    int used = Math.Min(left, item.Stack);
+                    left -= used;
+                    list[i] = item.ConsumeStack(used)!;
+                }
+            }
+        }
+    }
+
     /// <summary>A new item of what the recipe makes (null when it makes nothing).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual Item? createItem()

@@ -135,6 +135,7 @@ public static class StandInWorld
         player.setTileLocation(new Vector2(64, 16));
         player.faceDirection(Game1.down);
         Game1.currentLocation = farm;
+        player.cookingRecipes["Fried Egg"] = 0;
         player.addItemToInventory(ItemRegistry.Create("(O)24", 15)!);
         player.addItemToInventory(ItemRegistry.Create("(O)388", 50)!);
         player.addItemToInventory(ItemRegistry.Create("(O)390", 30)!);

@@ -56,11 +56,12 @@ public class CraftingPage : IClickableMenu
         this.heldItem?.drawInMenu(b, new Vector2(mouse.X + 16, mouse.Y + 16), 1f, 1f, 0.9f, StackDrawType.Draw, Color.White, true);
     }
 
-    /// <summary>Crafts the button's recipe: the new item goes onto the cursor, or joins the stack already there.</summary>
+    /// <summary>Crafts the button's recipe when its ingredients are there: the new item goes onto the cursor, or joins the stack already there, and the ingredients are used up.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void clickCraftingRecipe(ClickableTextureComponent c, bool playSound = true)
     {
-        if (!this.recipeButtons.TryGetValue(c, out CraftingRecipe? recipe))
+        if (!this.recipeButtons.TryGetValue(c, out CraftingRecipe? recipe)
+            || !recipe.doesFarmerHaveIngredientsInInventory(this._materialContainers?.SelectMany(container => container).ToList()))
             return;
 
         Item crafted = recipe.createItem();
@@ -77,6 +78,7 @@ public class CraftingPage : IClickableMenu
             return;
         }
 
+        recipe.consumeIngredients(this._materialContainers);
         if (playSound)
             Game1.playSound("coin");
     }
