@@ -85,6 +85,11 @@ public static class StandInWorld
         shed.indoors.Value = shedInterior;
         shedInterior.ParentBuilding = shed;
         farm.buildings.Add(shed);
+
+        // A fish pond with sunfish (tiles 40-44, 30-34); it has something to collect each morning.
+        var pond = new FishPond(new Vector2(40, 30));
+        pond.fishType.Value = "(O)145";
+        farm.buildings.Add(pond);
         farm.doors[shed.getPointForHumanDoor()] = shedInterior.NameOrUniqueName;
         StoreBuilding = shed;
 
@@ -154,6 +159,7 @@ public static class StandInWorld
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)176", InternalName = "Egg", DisplayName = "Egg", Description = "A white egg.", Category = Object.EggCategory }, price: 50, edibility: 10);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)194", InternalName = "Fried Egg", DisplayName = "Fried Egg", Description = "Sunny side up.", Category = Object.CookingCategory }, price: 35, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)130", InternalName = "Chest", DisplayName = "Chest", Description = "A place to store items.", Category = Object.BigCraftableCategory }, price: 50);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)145", InternalName = "Sunfish", DisplayName = "Sunfish", Description = "A common river fish.", Category = Object.FishCategory }, price: 30, edibility: 5);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)15", InternalName = "Preserves Jar", DisplayName = "Preserves Jar", Description = "Turns vegetables into pickles.", Category = Object.BigCraftableCategory }, price: 50);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)342", InternalName = "Pickles", DisplayName = "Pickles", Description = "A jar of pickled vegetables.", Category = -26 }, price: 100, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)872", InternalName = "Fairy Dust", DisplayName = "Fairy Dust", Description = "Finishes a machine's work at once.", Category = 0 }, price: 500);
@@ -313,6 +319,8 @@ public static class StandInWorld
 
         foreach (GameLocation location in AllLocations())
         {
+            foreach (Building building in location.buildings)
+                building.dayUpdate(Game1.dayOfMonth);
             foreach (Object obj in location.objects.Values)
             {
                 if (obj.heldObject.Value is not null && obj.MinutesUntilReady > 0)

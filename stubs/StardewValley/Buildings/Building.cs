@@ -56,4 +56,9 @@ public class Building
     {
         return false;
     }
+
+    /// <summary>The building's update when a new day starts (nothing for a plain building).</summary>
+    public virtual void dayUpdate(int dayOfMonth)
+    {
+    }
 }
