@@ -257,9 +257,17 @@ public class Object : Item
         return true;
     }
 
-    /// <summary>An action on the placed object: a machine hands over its ready output.</summary>
+    /// <summary>An action on the placed object: the forge and sewing machine open, a machine hands over its ready output.</summary>
     public virtual bool checkForAction(Farmer who, bool justCheckingForActivity = false)
     {
+        // The mini-forge and the sewing machine open their menus.
+        if (this.QualifiedItemId is "(BC)MiniForge" or "(BC)247")
+        {
+            if (!justCheckingForActivity)
+                Game1.activeClickableMenu = this.QualifiedItemId == "(BC)247" ? new StardewValley.Menus.TailoringMenu() : new StardewValley.Menus.ForgeMenu();
+            return true;
+        }
+
         if (!this.readyForHarvest.Value || this.heldObject.Value is not { } output)
             return false;
         if (justCheckingForActivity)

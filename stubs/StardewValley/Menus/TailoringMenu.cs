@@ -1,13 +1,9 @@
 // Stand-in for the game (StardewValley): the sewing machine, which makes one item out of two.
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-
 namespace StardewValley.Menus;
 
-public class TailoringMenu : IClickableMenu
+public class TailoringMenu : MenuWithInventory
 {
     public TailoringMenu()
-        : base(Game1.uiViewport.Width / 2 - 400, Game1.uiViewport.Height / 2 - 300, 800, 600, true)
     {
     }
 
@@ -22,10 +18,5 @@ public class TailoringMenu : IClickableMenu
         return result;
     }
 
-    public override void draw(SpriteBatch b)
-    {
-        drawTextureBox(b, this.xPositionOnScreen, this.yPositionOnScreen, this.width, this.height, Color.White);
-        base.draw(b);
-        this.drawMouse(b);
-    }
+    protected override Item? Craft(Item left, Item right, bool forReal) => forReal ? this.CraftItem(left, right) : null;
 }
