@@ -86,6 +86,14 @@ public static class StandInWorld
         shedInterior.ParentBuilding = shed;
         farm.buildings.Add(shed);
 
+        // A pond of water on the farm (tiles 70-74, 40-44) to fish in.
+        xTile.Layers.Layer farmBack = farm.map.GetLayer("Back")!;
+        for (int x = 70; x <= 74; x++)
+        {
+            for (int y = 40; y <= 44; y++)
+                farmBack.Tiles[x, y]!.Properties["Water"] = "T";
+        }
+
         // A fish pond with sunfish (tiles 40-44, 30-34); it has something to collect each morning.
         var pond = new FishPond(new Vector2(40, 30));
         pond.fishType.Value = "(O)145";
