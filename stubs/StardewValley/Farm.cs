@@ -3,6 +3,11 @@ namespace StardewValley;
 
 public class Farm : GameLocation
 {
+    private readonly List<Item> shippingBin = new();
+
+    /// <summary>The items shipped today, sold when the day ends.</summary>
+    public IList<Item> getShippingBin(Farmer who) => this.shippingBin;
+
     public Farm()
     {
     }

@@ -94,6 +94,9 @@ public static class StandInWorld
                 farmBack.Tiles[x, y]!.Properties["Water"] = "T";
         }
 
+        // The shipping bin (tiles 71-72, 14).
+        farm.buildings.Add(new ShippingBin(new Vector2(71, 14)));
+
         // A fish pond with sunfish (tiles 40-44, 30-34); it has something to collect each morning.
         var pond = new FishPond(new Vector2(40, 30));
         pond.fishType.Value = "(O)145";
@@ -290,9 +293,17 @@ public static class StandInWorld
         }
     }
 
-    /// <summary>The next day at 6:00 (28 days a season, four seasons a year); the villagers go home and the day's gift counts reset.</summary>
+    /// <summary>The next day at 6:00 (28 days a season, four seasons a year): shipped items are sold, the villagers go home and the day's gift counts reset.</summary>
     public static void StartNewDay()
     {
+        // What was shipped is sold at the price the store pays.
+        foreach (Farm farm in AllLocations().OfType<Farm>())
+        {
+            IList<Item> shipped = farm.getShippingBin(Game1.player);
+            Game1.player.Money += shipped.Sum(item => item.sellToStorePrice() * item.Stack);
+            shipped.Clear();
+        }
+
         Game1.dayOfMonth++;
         if (Game1.dayOfMonth > WorldDate.DaysPerSeason)
         {
