@@ -94,6 +94,16 @@ public static class StandInWorld
                 farmBack.Tiles[x, y]!.Properties["Water"] = "T";
         }
 
+        // A junimo hut (tiles 20-22, 40-41) with grown parsnips its junimo harvests each morning (tiles 20-22, 44).
+        farm.buildings.Add(new JunimoHut(new Vector2(20, 40)));
+        for (int x = 20; x <= 22; x++)
+        {
+            var parsnips = new Crop();
+            parsnips.indexOfHarvest.Value = "(O)24";
+            parsnips.fullyGrown.Value = true;
+            farm.terrainFeatures[new Vector2(x, 44)] = new StardewValley.TerrainFeatures.HoeDirt { Location = farm, crop = parsnips };
+        }
+
         // The shipping bin (tiles 71-72, 14).
         farm.buildings.Add(new ShippingBin(new Vector2(71, 14)));
 
