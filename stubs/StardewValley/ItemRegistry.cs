@@ -120,6 +120,7 @@ public static class ItemRegistry
         Item item = prefix switch
         {
             type_bigCraftable when known?.InternalName == "Chest" => new Chest(true, Microsoft.Xna.Framework.Vector2.Zero),
+            type_bigCraftable when known?.InternalName == "Cask" => new Cask(Microsoft.Xna.Framework.Vector2.Zero),
             type_bigCraftable => new Object(Microsoft.Xna.Framework.Vector2.Zero, localId),
             type_furniture => new Furniture(localId, Microsoft.Xna.Framework.Vector2.Zero, Furniture.other, 1, 1),
             type_weapon => new MeleeWeapon(),

@@ -184,6 +184,8 @@ public static class StandInWorld
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)MiniForge", InternalName = "Mini-Forge", DisplayName = "Mini-Forge", Description = "Forges and enchants tools.", Category = Object.BigCraftableCategory }, price: 0);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)247", InternalName = "Sewing Machine", DisplayName = "Sewing Machine", Description = "Sews two items into one.", Category = Object.BigCraftableCategory }, price: 0);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)74", InternalName = "Prismatic Shard", DisplayName = "Prismatic Shard", Description = "A rare gem.", Category = -2 }, price: 2000);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)163", InternalName = "Cask", DisplayName = "Cask", Description = "Ages wine.", Category = Object.BigCraftableCategory }, price: 0);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)348", InternalName = "Wine", DisplayName = "Wine", Description = "Drink in moderation.", Category = -26 }, price: 100, edibility: 13);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)15", InternalName = "Preserves Jar", DisplayName = "Preserves Jar", Description = "Turns vegetables into pickles.", Category = Object.BigCraftableCategory }, price: 50);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)342", InternalName = "Pickles", DisplayName = "Pickles", Description = "A jar of pickled vegetables.", Category = -26 }, price: 100, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)872", InternalName = "Fairy Dust", DisplayName = "Fairy Dust", Description = "Finishes a machine's work at once.", Category = 0 }, price: 500);
@@ -199,9 +201,25 @@ public static class StandInWorld
         Game1.content.Add("Data\\animationDescriptions", new Dictionary<string, string>());
         Game1.content.Add("Data\\AquariumFish", new Dictionary<string, string>());
         Game1.content.Add("Data\\Fish", new Dictionary<string, string>());
-        // The preserves jar pickles a vegetable in 4000 minutes (ready the next morning).
+        // The preserves jar pickles a vegetable in 4000 minutes (ready the next morning); the cask ages wine in 14000.
         Game1.content.Add("Data\\Machines", new Dictionary<string, StardewValley.GameData.Machines.MachineData>
         {
+            ["(BC)163"] = new()
+            {
+                HasInput = true,
+                HasOutput = true,
+                AllowFairyDust = true,
+                OutputRules = new()
+                {
+                    new()
+                    {
+                        Id = "AgedWine",
+                        Triggers = new() { new() { Trigger = StardewValley.GameData.Machines.MachineOutputTrigger.ItemPlacedInMachine, RequiredItemId = "(O)348" } },
+                        OutputItem = new() { new() { ItemId = "(O)348" } },
+                        MinutesUntilReady = 14000,
+                    },
+                },
+            },
             ["(BC)15"] = new()
             {
                 HasInput = true,
