@@ -6,6 +6,12 @@ public class FishingRod : Tool
     /// <summary>The fish being held up after a catch (null when none).</summary>
     public Item? caughtItem;
 
+    /// <summary>A rod has two attachment slots (bait and tackle).</summary>
+    public FishingRod()
+    {
+        this.attachments = new Object?[2];
+    }
+
     /// <summary>Using the rod while holding a caught fish up ends the holding; otherwise the rod is cast.</summary>
     public override bool beginUsing(GameLocation location, int x, int y, Farmer who)
     {
