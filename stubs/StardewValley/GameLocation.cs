@@ -25,6 +25,9 @@ public class GameLocation
     /// <summary>Objects placed on tiles.</summary>
     public readonly TileDictionary<Vector2, Object> objects = new();
 
+    /// <summary>Features on the ground of tiles (tilled soil...).</summary>
+    public readonly TileDictionary<Vector2, StardewValley.TerrainFeatures.TerrainFeature> terrainFeatures = new();
+
     public readonly NetCollection<Furniture> furniture = new();
 
     public readonly NetCollection<NPC> characters = new();
@@ -306,7 +309,10 @@ public class GameLocation
                 return true;
         }
 
-        if (this.objects.TryGetValue(tile, out Object? obj) && obj.checkForAction(who))
+        if (this.objects.TryGetValue(tile, out Object? obj)
+            && (obj.checkForAction(who) || (who.ActiveObject is { } held && obj.performObjectDropInAction(held, false, who))))
+            return true;
+        if (this.terrainFeatures.TryGetValue(tile, out var feature) && feature.performUseAction(tile))
             return true;
         if (this.GetFurnitureAt(tile) is { } item && item.checkForAction(who))
             return true;
@@ -336,7 +342,11 @@ public class GameLocation
         if (!obj.performToolAction(t))
             return false;
         this.objects.Remove(tile);
-        Game1.createItemDebris(obj, tile * 64f + new Vector2(32f), -1, this);
+        // A stone broken in the mines drops what the mine gives for it, not itself.
+        if (this is StardewValley.Locations.MineShaft mine && obj.Name == "Stone" && t.getLastFarmerToUse() is { } miner)
+            mine.checkStoneForItems(obj.ItemId, tileX, tileY, miner);
+        else
+            Game1.createItemDebris(obj, tile * 64f + new Vector2(32f), -1, this);
         return true;
     }
 
