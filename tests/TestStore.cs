@@ -1,0 +1,61 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>Set-up through the host's lines: the player in the shed, a fixture placed on a free tile.</summary>
+internal static class TestStore
+{
+    public static GameLocation Shed => StandInWorld.StoreBuilding.indoors.Value!;
+
+    /// <summary>Puts the fixture (a big craftable of the mod) in the shed as the player places it, and returns its shelf.</summary>
+    public static ShelfState Place(Host host, string bigCraftable)
+    {
+        host.Execute($"warp {Shed.NameOrUniqueName} 6 11");
+        host.Execute($"add (BC)bratelio.COS.{bigCraftable}");
+        host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == $"(BC)bratelio.COS.{bigCraftable}")}");
+        int count = Shed.objects.Count();
+        for (int y = 1; y < 10; y += 2)
+        {
+            for (int x = 1; x < 12; x += 3)
+            {
+                host.Execute($"place {x} {y}");
+                if (Shed.objects.Count() > count)
+                    return ServiceHub.Active!.Save.Current.Shelves.Last(shelf => shelf.LocationName == Shed.NameOrUniqueName && shelf.TileX == x && shelf.TileY == y);
+            }
+        }
+        throw new InvalidOperationException($"no free tile in the shed for {bigCraftable}");
+    }
+
+    /// <summary>Grants or takes away a business license of the player.</summary>
+    public static void License(string licenseId, bool held)
+    {
+        var unlocked = ServiceHub.Active!.ProgressScopes.GetForViewer().UnlockedBusinessLicenseIds;
+        unlocked.RemoveAll(id => id.Equals(licenseId, StringComparison.OrdinalIgnoreCase));
+        if (held)
+            unlocked.Add(licenseId);
+    }
+
+    /// <summary>
+    /// Opens the shed's store with a register and a shelf of parsnips, the villagers invited, at 9:00.
+    /// </summary>
+    public static void OpenStockedStore(Host host)
+    {
+        ServiceHub services = ServiceHub.Active!;
+        Place(host, "CashRegister");
+        ShelfState shelf = Place(host, "WoodenShelf");
+        services.Store.UnlockBusinessLicense("vegetable_sales");
+        Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 10)!));
+        host.Execute("cos_customer_invite_all");
+        // The shop type needs experience before customers bring orders for it. Nothing credits a
+        // stocked shelf's experience yet (ShopProfileService.ClaimShelfExperience has no caller), so it is given here.
+        host.Execute("cos_shop_xp vegetable_shop 10");
+        host.Execute("time 900");
+        if (!services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName))
+            services.Store.ToggleOpenForCurrentLocation();
+        Assert.True(services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName));
+
+    }
+}
