@@ -257,9 +257,17 @@ public class Object : Item
         return true;
     }
 
-    /// <summary>An action on the placed object: a machine hands over its ready output.</summary>
+    /// <summary>An action on the placed object: the forge and sewing machine open, a machine hands over its ready output.</summary>
     public virtual bool checkForAction(Farmer who, bool justCheckingForActivity = false)
     {
+        // The mini-forge and the sewing machine open their menus.
+        if (this.QualifiedItemId is "(BC)MiniForge" or "(BC)247")
+        {
+            if (!justCheckingForActivity)
+                Game1.activeClickableMenu = this.QualifiedItemId == "(BC)247" ? new StardewValley.Menus.TailoringMenu() : new StardewValley.Menus.ForgeMenu();
+            return true;
+        }
+
         if (!this.readyForHarvest.Value || this.heldObject.Value is not { } output)
             return false;
         if (justCheckingForActivity)
@@ -271,6 +279,46 @@ public class Object : Item
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// The player puts an item into the placed object: fairy dust finishes a machine's work; a
+    /// machine takes an input its first matching rule (placed-in trigger) asks for and starts on
+    /// its output, using up the input. With <paramref name="probe"/>, only tells whether it would.
+    /// </summary>
+    public virtual bool performObjectDropInAction(Item dropInItem, bool probe, Farmer who, bool returnFalseIfItemConsumed = false)
+    {
+        if (dropInItem is null)
+            return false;
+        if (dropInItem.QualifiedItemId == "(O)872")
+        {
+            if (!this.TryApplyFairyDust(probe))
+                return false;
+            if (!probe)
+                who.ActiveItem = dropInItem.ConsumeStack(1);
+            return true;
+        }
+
+        if (this.heldObject.Value is not null
+            || !DataLoader.Machines(Game1.content).TryGetValue(this.QualifiedItemId, out MachineData? machine)
+            || machine.OutputRules is null)
+            return false;
+        foreach (MachineOutputRule rule in machine.OutputRules)
+        {
+            MachineOutputTriggerRule? trigger = rule.Triggers?.FirstOrDefault(t => t.Trigger == MachineOutputTrigger.ItemPlacedInMachine
+                && (t.RequiredItemId is null || t.RequiredItemId == dropInItem.QualifiedItemId)
+                && (t.RequiredTags is null || t.RequiredTags.All(tag => ItemContextTagManager.HasBaseTag(dropInItem.QualifiedItemId, tag)))
+                && dropInItem.Stack >= t.RequiredCount);
+            if (trigger is null)
+                continue;
+            if (!this.OutputMachine(machine, rule, dropInItem, who, this.Location ?? who.currentLocation!, probe))
+                return false;
+            if (!probe && ReferenceEquals(who.ActiveItem, dropInItem))
+                who.ActiveItem = dropInItem.ConsumeStack(trigger.RequiredCount);
+            return true;
+        }
+
+        return false;
     }
 
     /// <summary>A tool hits the placed object. Returns true when the object comes off its tile.</summary>

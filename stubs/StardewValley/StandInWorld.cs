@@ -85,13 +85,62 @@ public static class StandInWorld
         shed.indoors.Value = shedInterior;
         shedInterior.ParentBuilding = shed;
         farm.buildings.Add(shed);
+
+        // A pond of water on the farm (tiles 70-74, 40-44) to fish in.
+        xTile.Layers.Layer farmBack = farm.map.GetLayer("Back")!;
+        for (int x = 70; x <= 74; x++)
+        {
+            for (int y = 40; y <= 44; y++)
+                farmBack.Tiles[x, y]!.Properties["Water"] = "T";
+        }
+
+        // A junimo hut (tiles 20-22, 40-41) with grown parsnips its junimo harvests each morning (tiles 20-22, 44).
+        farm.buildings.Add(new JunimoHut(new Vector2(20, 40)));
+        for (int x = 20; x <= 22; x++)
+        {
+            var parsnips = new Crop();
+            parsnips.indexOfHarvest.Value = "(O)24";
+            parsnips.fullyGrown.Value = true;
+            farm.terrainFeatures[new Vector2(x, 44)] = new StardewValley.TerrainFeatures.HoeDirt { Location = farm, crop = parsnips };
+        }
+
+        // The shipping bin (tiles 71-72, 14).
+        farm.buildings.Add(new ShippingBin(new Vector2(71, 14)));
+
+        // A fish pond with sunfish (tiles 40-44, 30-34); it has something to collect each morning.
+        var pond = new FishPond(new Vector2(40, 30));
+        pond.fishType.Value = "(O)145";
+        farm.buildings.Add(pond);
         farm.doors[shed.getPointForHumanDoor()] = shedInterior.NameOrUniqueName;
         StoreBuilding = shed;
+
+        // A tilled patch on the farm whose parsnips are grown, ready to harvest (tiles 60-62, 25).
+        for (int x = 60; x <= 62; x++)
+        {
+            var parsnips = new Crop();
+            parsnips.indexOfHarvest.Value = "(O)24";
+            parsnips.fullyGrown.Value = true;
+            farm.terrainFeatures[new Vector2(x, 25)] = new StardewValley.TerrainFeatures.HoeDirt { Location = farm, crop = parsnips };
+        }
 
         Game1.locations.Add(farm);
         Game1.locations.Add(farmHouse);
         Game1.locations.Add(busStop);
         Game1.locations.Add(town);
+
+        // The first level of the mines: three stones to break (tiles 12-14, 10) and a slime that drops coal (tile 10, 14).
+        var mine = new MineShaft("UndergroundMine1", 30, 30);
+        for (int x = 12; x <= 14; x++)
+        {
+            var stone = (Object)ItemRegistry.Create("(O)390")!;
+            stone.placementAction(mine, x * 64, 10 * 64);
+        }
+
+        var slime = new StardewValley.Monsters.Monster { Name = "Green Slime", Health = 3 };
+        slime.Position = new Vector2(10, 14) * 64f;
+        slime.modData["drops"] = "(O)382";
+        mine.addCharacter(slime);
+        Game1.locations.Add(mine);
 
         // The villagers stand in a row in town.
         for (int i = 0; i < VillagerNames.Length; i++)
@@ -112,6 +161,7 @@ public static class StandInWorld
         player.setTileLocation(new Vector2(64, 16));
         player.faceDirection(Game1.down);
         Game1.currentLocation = farm;
+        player.cookingRecipes["Fried Egg"] = 0;
         player.addItemToInventory(ItemRegistry.Create("(O)24", 15)!);
         player.addItemToInventory(ItemRegistry.Create("(O)388", 50)!);
         player.addItemToInventory(ItemRegistry.Create("(O)390", 30)!);
@@ -130,6 +180,16 @@ public static class StandInWorld
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)176", InternalName = "Egg", DisplayName = "Egg", Description = "A white egg.", Category = Object.EggCategory }, price: 50, edibility: 10);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)194", InternalName = "Fried Egg", DisplayName = "Fried Egg", Description = "Sunny side up.", Category = Object.CookingCategory }, price: 35, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)130", InternalName = "Chest", DisplayName = "Chest", Description = "A place to store items.", Category = Object.BigCraftableCategory }, price: 50);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)145", InternalName = "Sunfish", DisplayName = "Sunfish", Description = "A common river fish.", Category = Object.FishCategory }, price: 30, edibility: 5);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)MiniForge", InternalName = "Mini-Forge", DisplayName = "Mini-Forge", Description = "Forges and enchants tools.", Category = Object.BigCraftableCategory }, price: 0);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)247", InternalName = "Sewing Machine", DisplayName = "Sewing Machine", Description = "Sews two items into one.", Category = Object.BigCraftableCategory }, price: 0);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)74", InternalName = "Prismatic Shard", DisplayName = "Prismatic Shard", Description = "A rare gem.", Category = -2 }, price: 2000);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)163", InternalName = "Cask", DisplayName = "Cask", Description = "Ages wine.", Category = Object.BigCraftableCategory }, price: 0);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)348", InternalName = "Wine", DisplayName = "Wine", Description = "Drink in moderation.", Category = -26 }, price: 100, edibility: 13);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)15", InternalName = "Preserves Jar", DisplayName = "Preserves Jar", Description = "Turns vegetables into pickles.", Category = Object.BigCraftableCategory }, price: 50);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)342", InternalName = "Pickles", DisplayName = "Pickles", Description = "A jar of pickled vegetables.", Category = -26 }, price: 100, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)872", InternalName = "Fairy Dust", DisplayName = "Fairy Dust", Description = "Finishes a machine's work at once.", Category = 0 }, price: 500);
+        ItemContextTagManager.AddBaseTag("(O)24", "category_vegetable");
         ItemContextTagManager.AddBaseTag("(O)388", "not_giftable");
         ItemContextTagManager.AddBaseTag("(O)390", "not_giftable");
 
@@ -141,6 +201,42 @@ public static class StandInWorld
         Game1.content.Add("Data\\animationDescriptions", new Dictionary<string, string>());
         Game1.content.Add("Data\\AquariumFish", new Dictionary<string, string>());
         Game1.content.Add("Data\\Fish", new Dictionary<string, string>());
+        // The preserves jar pickles a vegetable in 4000 minutes (ready the next morning); the cask ages wine in 14000.
+        Game1.content.Add("Data\\Machines", new Dictionary<string, StardewValley.GameData.Machines.MachineData>
+        {
+            ["(BC)163"] = new()
+            {
+                HasInput = true,
+                HasOutput = true,
+                AllowFairyDust = true,
+                OutputRules = new()
+                {
+                    new()
+                    {
+                        Id = "AgedWine",
+                        Triggers = new() { new() { Trigger = StardewValley.GameData.Machines.MachineOutputTrigger.ItemPlacedInMachine, RequiredItemId = "(O)348" } },
+                        OutputItem = new() { new() { ItemId = "(O)348" } },
+                        MinutesUntilReady = 14000,
+                    },
+                },
+            },
+            ["(BC)15"] = new()
+            {
+                HasInput = true,
+                HasOutput = true,
+                AllowFairyDust = true,
+                OutputRules = new()
+                {
+                    new()
+                    {
+                        Id = "Pickles",
+                        Triggers = new() { new() { Trigger = StardewValley.GameData.Machines.MachineOutputTrigger.ItemPlacedInMachine, RequiredTags = new() { "category_vegetable" } } },
+                        OutputItem = new() { new() { ItemId = "(O)342" } },
+                        MinutesUntilReady = 4000,
+                    },
+                },
+            },
+        });
         Game1.content.Add("Data\\Crops", new Dictionary<string, StardewValley.GameData.Crops.CropData>());
         CraftingRecipe.cookingRecipes = null;
     }
@@ -179,6 +275,13 @@ public static class StandInWorld
             }
         }
 
+        // The open menu updates and follows the cursor.
+        if (Game1.activeClickableMenu is { } menu)
+        {
+            menu.update(time);
+            menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
+        }
+
         for (int i = Game1.hudMessages.Count - 1; i >= 0; i--)
         {
             if (Game1.hudMessages[i].update(time))
@@ -210,12 +313,25 @@ public static class StandInWorld
         foreach (NPC npc in location.characters)
             npc.draw(b);
         if (Game1.player?.currentLocation == location)
+        {
             Game1.player.draw(b);
+            // With no menu open, the held object shows where it would be placed.
+            if (Game1.activeClickableMenu is null && Game1.player.ActiveObject is { } held)
+                held.drawPlacementBounds(b, location);
+        }
     }
 
-    /// <summary>The next day at 6:00 (28 days a season, four seasons a year); the villagers go home and the day's gift counts reset.</summary>
+    /// <summary>The next day at 6:00 (28 days a season, four seasons a year): shipped items are sold, the villagers go home and the day's gift counts reset.</summary>
     public static void StartNewDay()
     {
+        // What was shipped is sold at the price the store pays.
+        foreach (Farm farm in AllLocations().OfType<Farm>())
+        {
+            IList<Item> shipped = farm.getShippingBin(Game1.player);
+            Game1.player.Money += shipped.Sum(item => item.sellToStorePrice() * item.Stack);
+            shipped.Clear();
+        }
+
         Game1.dayOfMonth++;
         if (Game1.dayOfMonth > WorldDate.DaysPerSeason)
         {
@@ -253,6 +369,8 @@ public static class StandInWorld
 
         foreach (GameLocation location in AllLocations())
         {
+            foreach (Building building in location.buildings)
+                building.dayUpdate(Game1.dayOfMonth);
             foreach (Object obj in location.objects.Values)
             {
                 if (obj.heldObject.Value is not null && obj.MinutesUntilReady > 0)
@@ -292,6 +410,16 @@ public static class StandInWorld
         Farmer player = Game1.player;
         player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
         return player.currentLocation!.checkAction(new xTile.Dimensions.Location(tileX, tileY), Game1.viewport, player);
+    }
+
+    /// <summary>The player uses the held tool on a tile of the current location (the game's tool button). True when a tool was used.</summary>
+    public static bool UseToolOnTile(int tileX, int tileY)
+    {
+        Farmer player = Game1.player;
+        if (player.CurrentTool is not { } tool)
+            return false;
+        player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
+        return tool.beginUsing(player.currentLocation!, tileX * 64 + 32, tileY * 64 + 32, player);
     }
 
     /// <summary>Every location, building interiors included.</summary>
