@@ -57,7 +57,7 @@ public class ModDataTests
         });
     }
 
-    [Fact(Skip = "Fails: PhotoCaptureService loads assets/ui/camera/frame.png, and the mod folder has no assets/ui/camera/frame_zh.png (nor frame.png).")]
+    [Fact]
     public void EveryAssetPathTheCodeLoadsExists()
     {
         GameThread.Run(host =>

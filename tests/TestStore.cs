@@ -49,9 +49,6 @@ internal static class TestStore
         services.Store.UnlockBusinessLicense("vegetable_sales");
         Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 10)!));
         host.Execute("cos_customer_invite_all");
-        // The shop type needs experience before customers bring orders for it. Nothing credits a
-        // stocked shelf's experience yet (ShopProfileService.ClaimShelfExperience has no caller), so it is given here.
-        host.Execute("cos_shop_xp vegetable_shop 10");
         // Customers arrive on their own (the customer debug commands pause that).
         services.Save.Current.CustomerAutoSpawnPaused = false;
         host.Execute("time 900");
