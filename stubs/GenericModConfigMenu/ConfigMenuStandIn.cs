@@ -64,6 +64,8 @@ public sealed class ConfigOption
             object value = this.getValue();
             if (this.Kind == ConfigOptionKind.Text && this.formatAllowedValue is not null && value is string text)
                 return this.formatAllowedValue(text);
+            if (value is SButton button && !Enum.IsDefined(button))
+                return ((Microsoft.Xna.Framework.Input.Keys)button).ToString();
             return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
         }
     }
@@ -89,9 +91,12 @@ public sealed class ConfigOption
                 return true;
 
             case ConfigOptionKind.Keybind:
+                // Any keyboard key can be bound, as the menu's key picker allows: a keyboard button carries MonoGame's key code.
                 if (!Enum.TryParse(text, ignoreCase: true, out SButton button) || !Enum.IsDefined(button) || int.TryParse(text, out _))
+                    button = Enum.TryParse(text, ignoreCase: true, out Microsoft.Xna.Framework.Input.Keys key) && Enum.IsDefined(key) && !int.TryParse(text, out _) ? (SButton)key : SButton.None;
+                if (button == SButton.None && !text.Equals(nameof(SButton.None), StringComparison.OrdinalIgnoreCase))
                 {
-                    error = $"'{text}' is not a button; buttons: {string.Join(", ", Enum.GetNames<SButton>())}.";
+                    error = $"'{text}' is not a button or keyboard key.";
                     return false;
                 }
                 this.setValue(button);

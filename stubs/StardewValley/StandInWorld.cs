@@ -146,7 +146,7 @@ public static class StandInWorld
     }
 
     /// <summary>
-    /// One update tick (1/60 s): delayed actions, characters walking, the player picking up
+    /// One update tick (1/60 s): delayed actions, the open menu, characters walking, the player picking up
     /// items next to them, HUD messages fading, and the clock (10 minutes every 7 seconds while
     /// time passes, up to 2:00). Returns true when the time of day changed.
     /// </summary>
@@ -161,6 +161,13 @@ public static class StandInWorld
         {
             if (action.update(time))
                 Game1.delayedActions.Remove(action);
+        }
+
+        // The open menu gets the cursor's hover and its update each tick, as the game gives them.
+        if (Game1.activeClickableMenu is { } menu)
+        {
+            menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
+            menu.update(time);
         }
 
         foreach (GameLocation location in AllLocations())
