@@ -176,9 +176,12 @@ public static class StandInWorld
         if (Game1.player is { currentLocation: { } here } player)
         {
             player.update(time, here);
-            // The camera follows the player, as the game's viewport does.
-            Game1.viewport.X = Math.Max(0, player.StandingPixel.X - Game1.viewport.Width / 2);
-            Game1.viewport.Y = Math.Max(0, player.StandingPixel.Y - Game1.viewport.Height / 2);
+            // The camera follows the player, as the game's viewport does, unless it is frozen (a menu pans it by hand).
+            if (!Game1.viewportFreeze)
+            {
+                Game1.viewport.X = Math.Max(0, player.StandingPixel.X - Game1.viewport.Width / 2);
+                Game1.viewport.Y = Math.Max(0, player.StandingPixel.Y - Game1.viewport.Height / 2);
+            }
             foreach (Debris debris in here.debris.ToList())
             {
                 if (Vector2.Distance(debris.Position, player.getStandingPosition()) <= 96f && debris.collect(player))
