@@ -242,7 +242,7 @@ public static class StandInWorld
     }
 
     /// <summary>
-    /// One update tick (1/60 s): delayed actions, characters walking, the player picking up
+    /// One update tick (1/60 s): delayed actions, the open menu, characters walking, the player picking up
     /// items next to them, HUD messages fading, and the clock (10 minutes every 7 seconds while
     /// time passes, up to 2:00). Returns true when the time of day changed.
     /// </summary>
@@ -259,15 +259,25 @@ public static class StandInWorld
                 Game1.delayedActions.Remove(action);
         }
 
+        // The open menu gets the cursor's hover and its update each tick, as the game gives them.
+        if (Game1.activeClickableMenu is { } menu)
+        {
+            menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
+            menu.update(time);
+        }
+
         foreach (GameLocation location in AllLocations())
             location.UpdateWhenCurrentLocation(time);
 
         if (Game1.player is { currentLocation: { } here } player)
         {
             player.update(time, here);
-            // The camera follows the player, as the game's viewport does.
-            Game1.viewport.X = Math.Max(0, player.StandingPixel.X - Game1.viewport.Width / 2);
-            Game1.viewport.Y = Math.Max(0, player.StandingPixel.Y - Game1.viewport.Height / 2);
+            // The camera follows the player, as the game's viewport does, unless it is frozen (a menu pans it by hand).
+            if (!Game1.viewportFreeze)
+            {
+                Game1.viewport.X = Math.Max(0, player.StandingPixel.X - Game1.viewport.Width / 2);
+                Game1.viewport.Y = Math.Max(0, player.StandingPixel.Y - Game1.viewport.Height / 2);
+            }
             foreach (Debris debris in here.debris.ToList())
             {
                 if (Vector2.Distance(debris.Position, player.getStandingPosition()) <= 96f && debris.collect(player))
