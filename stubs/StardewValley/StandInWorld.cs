@@ -285,13 +285,6 @@ public static class StandInWorld
             }
         }
 
-        // The open menu updates and follows the cursor.
-        if (Game1.activeClickableMenu is { } menu)
-        {
-            menu.update(time);
-            menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
-        }
-
         for (int i = Game1.hudMessages.Count - 1; i >= 0; i--)
         {
             if (Game1.hudMessages[i].update(time))
