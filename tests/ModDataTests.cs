@@ -87,4 +87,19 @@ public class ModDataTests
             Assert.Empty(stockShelves.Where(shelf => !data.Items.Values.Any(item => Fits(shelf, item))).Select(shelf => shelf.Id));
         });
     }
+
+    [Fact]
+    public void EverySupplierShopShowsFiveDistinctItemsOfItsCategories()
+    {
+        GameThread.Run(_ =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            foreach (var shop in services.Data.SupplierShops.Values)
+            {
+                var items = services.Store.GetSupplierShopSlots(shop).Select(slot => services.Data.Items[slot.ItemId]).ToList();
+                Assert.Equal(5, items.Select(item => item.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+                Assert.All(items, item => Assert.Contains(item.Category.ToString(), shop.Categories));
+            }
+        });
+    }
 }

@@ -19,30 +19,26 @@ public class SupplierTests
     }
 
     [Fact]
-    public void EverySupplierSlotIsQuotedBelowItsMarketAndADiscountLowersTheCost()
+    public void EverySupplierSlotIsQuotedFromItsBasePriceBelowItsMarketAndADiscountNeverGoesBelowTheBasePrice()
     {
         GameThread.Run(_ =>
         {
             ServiceHub services = ServiceHub.Active!;
             foreach (SupplierShopDef shop in services.Data.SupplierShops.Values)
             {
-                services.Store.SetSupplierPerk(shop.Id, "discount", 0);
                 foreach (SupplierShopSlotDef slot in shop.Slots)
                 {
                     CosItemDef item = services.Data.Items[slot.ItemId];
+                    services.Store.SetSupplierPerk(shop.Id, "discount", 0);
                     SupplierPriceQuote quote = services.Store.GetSupplierPriceQuote(shop, slot, item);
-                    Assert.InRange(quote.UnitCost, 1, quote.MarketPrice - 1);
+                    Assert.InRange(quote.UnitCost, quote.OriginalPrice, quote.MarketPrice - 1);
                     Assert.True(quote.DailyLimit > 0);
+                    services.Store.SetSupplierPerk(shop.Id, "discount", 50);
+                    Assert.InRange(services.Store.GetSupplierPriceQuote(shop, slot, item).UnitCost, quote.OriginalPrice, quote.UnitCost);
                 }
-            }
 
-            SupplierShopDef farm = services.Data.SupplierShops["farm_supplier"];
-            SupplierShopSlotDef parsnip = farm.Slots.First(slot => slot.ItemId == "parsnip");
-            int full = services.Store.GetSupplierPriceQuote(farm, parsnip, services.Data.Items["parsnip"]).UnitCost;
-            services.Store.SetSupplierPerk(farm.Id, "discount", 50);
-            int discounted = services.Store.GetSupplierPriceQuote(farm, parsnip, services.Data.Items["parsnip"]).UnitCost;
-            services.Store.SetSupplierPerk(farm.Id, "discount", 0);
-            Assert.True(discounted < full);
+                services.Store.SetSupplierPerk(shop.Id, "discount", 0);
+            }
         });
     }
 }

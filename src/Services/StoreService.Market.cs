@@ -890,12 +890,13 @@ public sealed partial class StoreService
 
     /// <summary>
     /// Valuation floors from the condition's valuation rules that match the item; for each floor
-    /// the highest matching rule wins. A preserved-input rule raises the appraisal to the input's
+    /// the highest matching rule wins. The minimum supplier cost is never below the item's base
+    /// price, so no quote undercuts it. A preserved-input rule raises the appraisal to the input's
     /// base price times its multiplier plus its additive.
     /// </summary>
     private ItemValuationSnapshot GetItemValuationSnapshot(CosItemDef item, ShelfStockBatchState? batch = null)
     {
-        var snapshot = new ItemValuationSnapshot();
+        var snapshot = new ItemValuationSnapshot { MinimumSupplierCost = this.GetBaseItemPrice(item) };
         var applied = new List<string>();
         var tags = this.GetMarketContextTags(item);
         var aliases = this.GetMarketStateItemAliases(item);
