@@ -1,0 +1,232 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using CommercializationOfStardewValley.UI;
+using StardewValley;
+using StardewValley.Buildings;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The mod's patches of the game, each through the host's lines that reach it as the game would:
+/// what the player sees of the patch, not that it ran.
+/// </summary>
+public class PatchTests
+{
+    /// <summary>An item carries a tag of the mod: in its own data, or in a batch of its stack.</summary>
+    private static bool Carries(Item? item, string tag) => item is not null && item.modData.Values.Any(value => value.Contains(tag));
+
+    private static Item? Find(string itemId) => Game1.player.Items.FirstOrDefault(item => item?.QualifiedItemId == itemId);
+
+    private static void Hold(Host host, string itemId) => host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId)}");
+
+    /// <summary>Takes every stack of the item out of the player's inventory, so what the test gains is the only one.</summary>
+    private static void Drop(string itemId)
+    {
+        for (int i = 0; i < Game1.player.Items.Count; i++)
+        {
+            if (Game1.player.Items[i]?.QualifiedItemId == itemId)
+                Game1.player.Items[i] = null!;
+        }
+    }
+
+    /// <summary>Places an item the player is given on the farm, on the first free tile of those given.</summary>
+    private static void PlaceOnFarm(Host host, string itemId, params (int X, int Y)[] tiles)
+    {
+        host.Execute("warp Farm 60 24");
+        host.Execute($"add {itemId}");
+        Hold(host, itemId);
+        foreach (var (x, y) in tiles)
+        {
+            if (Game1.currentLocation.objects.TryGetValue(new(x, y), out var placed) && placed.QualifiedItemId == itemId)
+                return;
+            host.Execute($"place {x} {y}");
+            if (Game1.currentLocation.objects.ContainsKey(new(x, y)))
+                return;
+        }
+        throw new InvalidOperationException($"no free tile for {itemId}");
+    }
+
+    [Fact]
+    public void APlacedShelfIsRegisteredAndASecondActionOnItOpensItsStockingScreen()
+    {
+        GameThread.Run(host =>
+        {
+            List<ShelfState> shelves = ServiceHub.Active!.Save.Current.Shelves;
+            int count = shelves.Count;
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            Assert.Equal(count + 1, shelves.Count);
+
+            // With nothing the shelf takes in hand, the first action selects the shelf, the second opens it.
+            host.Execute("add (O)388");
+            Hold(host, "(O)388");
+            try
+            {
+                host.Execute($"action {shelf.TileX} {shelf.TileY}");
+                Assert.Null(Game1.activeClickableMenu);
+                host.Execute($"action {shelf.TileX} {shelf.TileY}");
+                Assert.IsType<ShelfStockingMenu>(Game1.activeClickableMenu);
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+            }
+        });
+    }
+
+    [Fact]
+    public void AHarvestedCropJoinsAPlainStackKeepingItsValueTags()
+    {
+        GameThread.Run(host =>
+        {
+            Drop("(O)24");
+            host.Execute("add (O)24");
+            host.Execute("warp Farm 60 24");
+            host.Execute("action 60 25");
+
+            Item parsnips = Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24")!;
+            Assert.Equal(2, parsnips.Stack);
+            Assert.True(Carries(parsnips, "hand_harvested"));
+            Assert.True(Carries(parsnips, "Source.OutdoorFarm"));
+        });
+    }
+
+    [Fact]
+    public void AJunimosHarvestGoesIntoItsHutWithItsValueTags()
+    {
+        GameThread.Run(host =>
+        {
+            host.Execute("day");
+            var hut = (JunimoHut)Game1.getFarm().buildings.First(building => building is JunimoHut);
+            Assert.Contains(hut.output.Items, item => item?.QualifiedItemId == "(O)24" && Carries(item, "Source.OutdoorFarm"));
+        });
+    }
+
+    [Fact]
+    public void AMachineOutputFinishedWithFairyDustIsTaggedWithBoth()
+    {
+        GameThread.Run(host =>
+        {
+            PlaceOnFarm(host, "(BC)15", (58, 20), (58, 18), (56, 18));
+            var jar = Game1.currentLocation.objects.Values.First(placed => placed.QualifiedItemId == "(BC)15" && placed.heldObject.Value is null);
+            Drop("(O)342");
+            host.Execute("add (O)24");
+            Hold(host, "(O)24");
+            host.Execute($"action {jar.TileLocation.X} {jar.TileLocation.Y}");
+            host.Execute("add (O)872");
+            Hold(host, "(O)872");
+            host.Execute($"action {jar.TileLocation.X} {jar.TileLocation.Y}");
+            Hold(host, "(O)24");
+            host.Execute($"action {jar.TileLocation.X} {jar.TileLocation.Y}");
+
+            Item pickles = Find("(O)342")!;
+            Assert.True(Carries(pickles, "Method.Machine"));
+            Assert.True(Carries(pickles, "Method.FairyDust"));
+        });
+    }
+
+    [Fact]
+    public void AFishPondsOutputIsTaggedAsFromTheFishPond()
+    {
+        GameThread.Run(host =>
+        {
+            Drop("(O)145");
+            host.Execute("day");
+            host.Execute("warp Farm 42 35");
+            host.Execute("action 42 34");
+            Assert.True(Carries(Find("(O)145"), "Source.FishPond"));
+        });
+    }
+
+    [Fact]
+    public void AFishCaughtWithTheRodIsTaggedAsFished()
+    {
+        GameThread.Run(host =>
+        {
+            Drop("(O)145");
+            host.Execute("add (T)FishingRod");
+            Hold(host, "(T)FishingRod");
+            host.Execute("warp Farm 72 39");
+            host.Execute("tick 1");
+            host.Execute("press MouseLeft 618 466");
+            host.Execute("press MouseLeft 618 466");
+            Assert.True(Carries(Find("(O)145"), "Source.Fishing"));
+        });
+    }
+
+    [Fact]
+    public void AMinedStoneIsTaggedAsFromTheMineAndTheWeaponCountsItsKill()
+    {
+        GameThread.Run(host =>
+        {
+            Drop("(O)390");
+            Drop("(W)0");
+            host.Execute("add (W)0");
+            Hold(host, "(W)0");
+            host.Execute("warp UndergroundMine1 10 10");
+            host.Execute("tick 1");
+            host.Execute("press MouseLeft 746 338");
+            for (int i = 0; i < 3; i++)
+                host.Execute("press MouseLeft 618 594");
+            host.Execute("warp UndergroundMine1 12 10");
+            host.Execute("tick 2");
+
+            Assert.True(Carries(Find("(O)390"), "Source.Mine"));
+            Assert.True(Carries(Find("(W)0"), "weapon_kills=1"));
+        });
+    }
+
+    [Fact]
+    public void AWeaponEnchantedAtTheForgeIsTaggedEnchanted()
+    {
+        GameThread.Run(host =>
+        {
+            PlaceOnFarm(host, "(BC)MiniForge", (57, 20), (57, 18), (55, 18));
+            var forge = Game1.currentLocation.objects.Values.First(placed => placed.QualifiedItemId == "(BC)MiniForge");
+            Drop("(W)0");
+            host.Execute("add (W)0");
+            host.Execute("add (O)74");
+            host.Execute($"action {forge.TileLocation.X} {forge.TileLocation.Y}");
+            try
+            {
+                // The player's slot i is at (266 + 64 (i % 12), 390 + 68 (i / 12)) in the forge menu.
+                foreach (string itemId in new[] { "(W)0", "(O)74" })
+                {
+                    int slot = Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId);
+                    host.Execute($"press MouseLeft {266 + 64 * (slot % 12)} {390 + 68 * (slot / 12)}");
+                }
+                host.Execute("press MouseLeft 570 134");
+                Assert.True(Carries(Find("(W)0"), "Condition.Enchanted"));
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+            }
+        });
+    }
+
+    [Fact]
+    public void AVillagerShownTheOpeningPosterIsInvited()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            List<string> invited = services.ProgressScopes.GetForViewer().InvitedCustomerNpcNames;
+            invited.RemoveAll(name => name == "Alex");
+            host.Execute("cos_poster give grand-opening");
+            Hold(host, "(O)bratelio.COS.Poster.grand-opening");
+            host.Execute("warp Town 20 33");
+            host.Execute("tick 1");
+            try
+            {
+                host.Execute("action 20 30");
+                Assert.Contains("Alex", invited);
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+                Game1.dialogueUp = false;
+            }
+        });
+    }
+}
