@@ -75,6 +75,57 @@ public class PatchTests
     }
 
     [Fact]
+    public void ARegisterTurnedInHandIsPlacedFacingThatWay()
+    {
+        GameThread.Run(host =>
+        {
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 6 11");
+            host.Execute("add (BC)bratelio.COS.CashRegister 2");
+            Hold(host, "(BC)bratelio.COS.CashRegister");
+            // A right click with the register in hand turns it from facing down (2) to facing left (3).
+            host.Execute("press MouseRight 100 100");
+            try
+            {
+                Assert.Equal(3, TestStore.Place(host, "CashRegister").FacingDirection);
+            }
+            finally
+            {
+                // Turned back to facing down for the registers other tests place.
+                Hold(host, "(BC)bratelio.COS.CashRegister");
+                for (int i = 0; i < 3; i++)
+                    host.Execute("press MouseRight 100 100");
+            }
+        });
+    }
+
+    [Fact]
+    public void AStockedShelfKnockedOffItsTileAndPlacedAgainKeepsItsStock()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            TestStore.License("vegetable_sales", held: true);
+            Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 5)!));
+            var (x, y) = (shelf.TileX, shelf.TileY);
+            Drop("(BC)bratelio.COS.WoodenShelf");
+            host.Execute("add (W)0");
+            Hold(host, "(W)0");
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {x} {y + 2}");
+            host.Execute("tick 1");
+            host.Execute($"press MouseLeft {x * 64 - Game1.viewport.X + 10} {y * 64 - Game1.viewport.Y + 10}");
+            Assert.DoesNotContain(services.Save.Current.Shelves, state => state.InstanceId == shelf.InstanceId);
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {x} {y}");
+            host.Execute("tick 2");
+
+            Hold(host, "(BC)bratelio.COS.WoodenShelf");
+            host.Execute($"place {x} {y}");
+            ShelfState placed = services.Save.Current.Shelves.Last(state => state.LocationName == TestStore.Shed.NameOrUniqueName && state.TileX == x && state.TileY == y);
+            Assert.Equal(5, placed.Slots.Sum(slot => slot.Quantity));
+        });
+    }
+
+    [Fact]
     public void AHarvestedCropJoinsAPlainStackKeepingItsValueTags()
     {
         GameThread.Run(host =>
