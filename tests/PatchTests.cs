@@ -257,6 +257,27 @@ public class PatchTests
     }
 
     [Fact]
+    public void ADishCookedInTheKitchenIsTaggedHandcrafted()
+    {
+        GameThread.Run(host =>
+        {
+            host.Execute("add (O)176");
+            host.Execute("warp FarmHouse 8 3");
+            host.Execute("action 8 2");
+            try
+            {
+                host.Execute("press MouseLeft 282 102");
+                var kitchen = Assert.IsType<StardewValley.Menus.CraftingPage>(Game1.activeClickableMenu);
+                Assert.True(Carries(kitchen.heldItem, "Method.Handcrafted"));
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+            }
+        });
+    }
+
+    [Fact]
     public void AVillagerShownTheOpeningPosterIsInvited()
     {
         GameThread.Run(host =>
