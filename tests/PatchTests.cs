@@ -3,6 +3,7 @@ using CommercializationOfStardewValley.Services;
 using CommercializationOfStardewValley.UI;
 using StardewValley;
 using StardewValley.Buildings;
+using StardewValley.Objects;
 using Xunit;
 
 namespace Tests;
@@ -30,19 +31,18 @@ public class PatchTests
         }
     }
 
-    /// <summary>Places an item the player is given on the farm, on the first free tile of those given.</summary>
-    private static void PlaceOnFarm(Host host, string itemId, params (int X, int Y)[] tiles)
+    /// <summary>Places an item the player is given on the farm, on the first free tile of those given, and returns it.</summary>
+    private static StardewValley.Object PlaceOnFarm(Host host, string itemId, params (int X, int Y)[] tiles)
     {
         host.Execute("warp Farm 60 24");
         host.Execute($"add {itemId}");
         Hold(host, itemId);
         foreach (var (x, y) in tiles)
         {
+            if (!Game1.currentLocation.objects.ContainsKey(new(x, y)))
+                host.Execute($"place {x} {y}");
             if (Game1.currentLocation.objects.TryGetValue(new(x, y), out var placed) && placed.QualifiedItemId == itemId)
-                return;
-            host.Execute($"place {x} {y}");
-            if (Game1.currentLocation.objects.ContainsKey(new(x, y)))
-                return;
+                return placed;
         }
         throw new InvalidOperationException($"no free tile for {itemId}");
     }
@@ -158,8 +158,7 @@ public class PatchTests
     {
         GameThread.Run(host =>
         {
-            PlaceOnFarm(host, "(BC)15", (58, 20), (58, 18), (56, 18));
-            var jar = Game1.currentLocation.objects.Values.First(placed => placed.QualifiedItemId == "(BC)15" && placed.heldObject.Value is null);
+            var jar = PlaceOnFarm(host, "(BC)15", (58, 20), (58, 18), (56, 18));
             Drop("(O)342");
             host.Execute("add (O)24");
             Hold(host, "(O)24");
@@ -232,8 +231,7 @@ public class PatchTests
     {
         GameThread.Run(host =>
         {
-            PlaceOnFarm(host, "(BC)MiniForge", (57, 20), (57, 18), (55, 18));
-            var forge = Game1.currentLocation.objects.Values.First(placed => placed.QualifiedItemId == "(BC)MiniForge");
+            var forge = PlaceOnFarm(host, "(BC)MiniForge", (57, 20), (57, 18), (55, 18));
             Drop("(W)0");
             host.Execute("add (W)0");
             host.Execute("add (O)74");
@@ -269,6 +267,33 @@ public class PatchTests
                 host.Execute("press MouseLeft 282 102");
                 var kitchen = Assert.IsType<StardewValley.Menus.CraftingPage>(Game1.activeClickableMenu);
                 Assert.True(Carries(kitchen.heldItem, "Method.Handcrafted"));
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+            }
+        });
+    }
+
+    [Fact]
+    public void SortingAChestJoinsAnItemsTaggedAndPlainStacksIntoOneBagKeepingTheTags()
+    {
+        GameThread.Run(host =>
+        {
+            var chest = (Chest)PlaceOnFarm(host, "(BC)130", (60, 20), (62, 20), (64, 20));
+            Item organic = ItemRegistry.Create("(O)24", 3)!;
+            ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
+            chest.Items.Clear();
+            chest.Items.Add(organic);
+            chest.Items.Add(ItemRegistry.Create("(O)388", 2)!);
+            chest.Items.Add(ItemRegistry.Create("(O)24", 6)!);
+            host.Execute($"action {chest.TileLocation.X} {chest.TileLocation.Y}");
+            try
+            {
+                host.Execute("press MouseLeft 1080 90");
+                Item parsnips = Assert.Single(chest.Items, item => item?.QualifiedItemId == "(O)24")!;
+                Assert.Equal(9, parsnips.Stack);
+                Assert.True(Carries(parsnips, "organic"));
             }
             finally
             {
