@@ -303,6 +303,29 @@ public class PatchTests
     }
 
     [Fact]
+    public void ShippedGoodsPastTheirShelfLifeSellForLess()
+    {
+        GameThread.Run(host =>
+        {
+            Drop("(O)24");
+            // Parsnips with a shelf life of one day, stocked today and shipped two days later.
+            Item stale = ItemRegistry.Create("(O)24", 5)!;
+            stale.modData["bratelio.COS.ShelfLifeDays"] = "1";
+            stale.modData["bratelio.COS.StockedDay"] = Game1.Date.TotalDays.ToString();
+            int fresh = 5 * ((StardewValley.Object)ItemRegistry.Create("(O)24")!).sellToStorePrice();
+            Game1.player.addItemToInventory(stale);
+            host.Execute("day");
+            host.Execute("day");
+            Hold(host, "(O)24");
+            host.Execute("warp Farm 71 15");
+            host.Execute("action 71 14");
+            int money = Game1.player.Money;
+            host.Execute("day");
+            Assert.InRange(Game1.player.Money - money, 1, fresh - 1);
+        });
+    }
+
+    [Fact]
     public void AVillagerShownTheOpeningPosterIsInvited()
     {
         GameThread.Run(host =>
