@@ -312,7 +312,8 @@ public sealed partial class StoreService
     }
 
     /// <summary>
-    /// The raw tags of a crop harvest: picked by hand, the weather, an outdoor farm. With
+    /// The raw tags of a crop harvest: picked by hand, the weather, an outdoor farm, grown without
+    /// fertilizer. With
     /// <paramref name="includeHarvestProgress"/> the harvest also counts towards the per-save
     /// harvest records (first melon, starfruit of the day, first flower of the season); a scope
     /// whose harvest is not accepted restores them.
@@ -323,6 +324,8 @@ public sealed partial class StoreService
         AddWeatherRawTags(rawTags);
         if (location is Farm && location.IsOutdoors)
             rawTags.Add("Source.OutdoorFarm");
+        if (string.IsNullOrEmpty(soil.fertilizer.Value))
+            rawTags.Add("no_fertilizer");
         if (!includeHarvestProgress || !Context.IsMainPlayer)
             return rawTags;
 
