@@ -48,10 +48,20 @@ public class StoreValueTagRuleTests
             ProgressionState progress = services.ProgressScopes.GetForBranch(shed);
             progress.UnlockedValueTagIds.Add("organic");
             progress.EnabledValueTagIds.Add("organic");
-            IReadOnlyDictionary<string, string> data = Store.GetItemValueTagData(parsnip);
-            Assert.True(Store.ApplyBaseValueTagPrice(35, tags, data, shed) > Store.ApplyBaseValueTagPrice(35, Array.Empty<string>(), data, shed));
+            try
+            {
+                IReadOnlyDictionary<string, string> data = Store.GetItemValueTagData(parsnip);
+                Assert.True(Store.ApplyBaseValueTagPrice(35, tags, data, shed) > Store.ApplyBaseValueTagPrice(35, Array.Empty<string>(), data, shed));
 
-            Assert.DoesNotContain("organic", Store.GetItemValueTagIds(Harvest(host, "(O)368")));
+                Assert.DoesNotContain("organic", Store.GetItemValueTagIds(Harvest(host, "(O)368")));
+            }
+            finally
+            {
+                // Later tests harvest plain crops.
+                progress.UnlockedValueTagIds.Remove("organic");
+                progress.EnabledValueTagIds.Remove("organic");
+                TestStore.License("store_opening", held: false);
+            }
         });
     }
 
