@@ -18,9 +18,6 @@ public class TakeoutHudTests
         {
             ServiceHub services = ServiceHub.Active!;
             TestStore.OpenStockedStore(host);
-            // Orders other tests left open would be shown first.
-            foreach (TakeoutOrderState left in services.Save.Current.TakeoutOrders.Where(o => o.Status is TakeoutOrderStatus.Active or TakeoutOrderStatus.Offered))
-                left.Status = TakeoutOrderStatus.Failed;
             // A villager offers an order, as the takeout service's offer roll makes one.
             NPC npc = Game1.getLocationFromName("Town")!.characters.First();
             object?[] args = { npc, false, null };

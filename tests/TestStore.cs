@@ -44,6 +44,10 @@ internal static class TestStore
     public static void OpenStockedStore(Host host)
     {
         ServiceHub services = ServiceHub.Active!;
+        // Customers and open takeout orders other tests left behind would hold the villagers.
+        host.Execute("cos_customer_reset");
+        foreach (TakeoutOrderState left in services.Save.Current.TakeoutOrders.Where(o => o.Status is TakeoutOrderStatus.Active or TakeoutOrderStatus.Offered))
+            left.Status = TakeoutOrderStatus.Failed;
         Place(host, "CashRegister");
         ShelfState shelf = Place(host, "WoodenShelf");
         services.Store.UnlockBusinessLicense("vegetable_sales");
