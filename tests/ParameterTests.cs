@@ -1,0 +1,136 @@
+using System.Reflection;
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using StardewValley;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>Parameters that callers name and the mended methods now honour, where the job rests on them (issue 13).</summary>
+public class ParameterTests
+{
+    private static object? Call(object target, string method, params object?[] args)
+        => target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, args);
+
+    /// <summary>
+    /// A customer warped to the next location, or whose route is repaired, walks to its shelf stand again
+    /// (preserveArrival: false); a plain path reset keeps the arrival, so it doesn't wait at the stand twice.
+    /// </summary>
+    [Fact]
+    public void ClearingAPathKeepsTheShelfArrivalUnlessTheRouteWarpsOrIsRepaired()
+    {
+        GameThread.Run(host =>
+        {
+            CustomerService customers = ServiceHub.Active!.Customers;
+            var state = new MirrorCustomerState { Id = "param-test-customer", Phase = MirrorCustomerPhase.WalkingToShelf };
+            void Arrive() => (state.HasArrivedAtShelfStand, state.ShelfArrivalTick) = (true, 120);
+            bool Kept() => state.HasArrivedAtShelfStand && state.ShelfArrivalTick == 120;
+
+            // ClearPath(state, preservePreparedPath, allowRepicking, keepFailureReason, clearFailureReason, preserveArrival)
+            Arrive();
+            Call(customers, "ClearPath", state, false, true, false, true, true);
+            Assert.True(Kept());
+            Call(customers, "ClearPath", state, false, true, false, true, false);
+            Assert.False(state.HasArrivedAtShelfStand);
+            Assert.Equal(-1, state.ShelfArrivalTick);
+
+            // ClearPathForPhase(state, phase, clearFailureState, clearString, resetProtectedMovement, preserveArrival)
+            Arrive();
+            Call(customers, "ClearPathForPhase", state, state.Phase, false, true, true, true);
+            Assert.True(Kept());
+            Call(customers, "ClearPathForPhase", state, state.Phase, false, true, true, false);
+            Assert.False(state.HasArrivedAtShelfStand);
+            Assert.Equal(-1, state.ShelfArrivalTick);
+        });
+    }
+
+    /// <summary>
+    /// A cashier moves only to another store that is open today (requireOpen: true), even when no store is open;
+    /// the default lists every planned store.
+    /// </summary>
+    [Fact]
+    public void ACashierIsOfferedOnlyOpenStoresWhenOpenIsRequired()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            TestStore.OpenStockedStore(host);
+            string shed = TestStore.Shed.NameOrUniqueName;
+            // GetEmployeeStoreCandidates(preferOpenStores, requireOpen, includeCurrentLocation)
+            List<string> Candidates(bool requireOpen) => (List<string>)Call(services.Employees, "GetEmployeeStoreCandidates", false, requireOpen, false)!;
+            // The shed is a planned branch of the player's as well as today's open store.
+            var branch = new StoreBranchState { OwnerPlayerId = Game1.player.UniqueMultiplayerID, LocationName = shed, BranchNumber = 99 };
+            services.Save.Current.StoreBranches.Add(branch);
+            try
+            {
+                Assert.Contains(shed, Candidates(requireOpen: true));
+                services.Store.ToggleOpenForCurrentLocation();
+                Assert.False(services.Store.IsStoreOpenInLocation(shed));
+
+                Assert.DoesNotContain(shed, Candidates(requireOpen: true));
+                Assert.Contains(shed, Candidates(requireOpen: false));
+            }
+            finally
+            {
+                services.Save.Current.StoreBranches.Remove(branch);
+                if (!services.Store.IsStoreOpenInLocation(shed))
+                    services.Store.ToggleOpenForCurrentLocation();
+            }
+        });
+    }
+
+    /// <summary>UiText.DrawBounded (internal to the mod) with its defaults but the given shadow and no overflow tooltip.</summary>
+    private static void DrawBounded(SpriteBatch batch, SpriteFont font, string text, Rectangle bounds, Color color, bool shadow)
+    {
+        MethodInfo draw = typeof(CommercializationOfStardewValley.ModEntry).Assembly.GetType("CommercializationOfStardewValley.UI.UiText")!.GetMethod("DrawBounded")!;
+        object?[] args = draw.GetParameters().Select(parameter => parameter.Name switch
+        {
+            "b" => batch,
+            "font" => font,
+            "text" => text,
+            "bounds" => bounds,
+            "color" => color,
+            "showOverflowTooltip" => false,
+            "shadow" => shadow,
+            _ => Type.Missing,
+        }).ToArray();
+        draw.Invoke(null, args);
+    }
+
+    /// <summary>The shop app's labels draw with a shadow (shadow: true): a dark copy under the text, which plain text lacks.</summary>
+    [Fact]
+    public void BoundedTextWithAShadowDrawsADarkCopyUnderIt()
+    {
+        GameThread.Run(host =>
+        {
+            GraphicsDevice device = Game1.graphics.GraphicsDevice;
+            RenderTargetBinding[] previous = device.GetRenderTargets();
+            using var target = new RenderTarget2D(device, 240, 48);
+            using var batch = new SpriteBatch(device);
+            // The stand-in's fonts draw blanks: this one draws every letter as a solid white cell.
+            using var white = new Texture2D(device, 8, 12);
+            white.SetData(Enumerable.Repeat(Color.White, 8 * 12).ToArray());
+            var letters = Enumerable.Range('A', 58).Select(c => (char)c).ToList();
+            var font = new SpriteFont(white, letters.Select(_ => new Rectangle(0, 0, 8, 12)).ToList(), letters.Select(_ => new Rectangle(0, 0, 8, 12)).ToList(),
+                letters, 14, 0f, letters.Select(_ => new Vector3(0, 8, 0)).ToList(), null);
+            int DarkPixels(bool shadow)
+            {
+                device.SetRenderTarget(target);
+                device.Clear(Color.White);
+                batch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp);
+                // White text on white: only a shadow can darken a pixel.
+                DrawBounded(batch, font, "Parsnips", new Rectangle(8, 4, 220, 40), Color.White, shadow);
+                batch.End();
+                device.SetRenderTargets(previous);
+                var pixels = new Color[target.Width * target.Height];
+                target.GetData(pixels);
+                return pixels.Count(pixel => pixel.R < 250);
+            }
+
+            Assert.Equal(0, DarkPixels(shadow: false));
+            Assert.True(DarkPixels(shadow: true) > 0);
+        });
+    }
+}
