@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Reflection;
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
@@ -47,6 +48,51 @@ public class ParameterTests
     }
 
     /// <summary>
+    /// A customer snapped back to its tile keeps its stored route (ClearPathForPhase clearString: false); one
+    /// re-registered keeps its target, so none is picked anew (ClearPath allowRepicking: false); one whose queue
+    /// tile moved keeps the recorded path reason (clearFailureReason: false). The defaults drop all three.
+    /// </summary>
+    [Fact]
+    public void APathResetKeepsTheRouteTargetOrReasonItsCallerKeeps()
+    {
+        GameThread.Run(host =>
+        {
+            CustomerService customers = ServiceHub.Active!.Customers;
+            var state = new MirrorCustomerState { Id = "param-test-customer", Phase = MirrorCustomerPhase.WalkingToShelf };
+            string key = state.Id + ":" + state.Phase;
+            IDictionary Field(string name) => (IDictionary)typeof(CustomerService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(customers)!;
+            IDictionary targets = Field("activePathTargets"), locations = Field("activePathLocations"), reasons = Field("activePathReasons");
+            try
+            {
+                void Route() => (state.PathPlanId, state.PathNodes, state.RouteIntent) = ("plan-1", new List<Point> { new(3, 4), new(3, 5) }, "shelf");
+                Route();
+                Call(customers, "ClearPathForPhase", state, state.Phase, false, false, true, true);
+                Assert.Equal(("plan-1", 2, "shelf"), (state.PathPlanId, state.PathNodes.Count, state.RouteIntent));
+                Call(customers, "ClearPathForPhase", state, state.Phase, false, true, true, true);
+                Assert.Equal(("", 0, ""), (state.PathPlanId, state.PathNodes.Count, state.RouteIntent));
+
+                void Record() => (targets[key], locations[key], reasons[key]) = (new Point(3, 5), "Town", "blocked");
+                Record();
+                Call(customers, "ClearPath", state, false, false, false, true, true);
+                Assert.True(targets.Contains(key) && locations.Contains(key));
+                Assert.False(reasons.Contains(key));
+                Record();
+                Call(customers, "ClearPath", state, false, true, false, false, true);
+                Assert.True(reasons.Contains(key));
+                Assert.False(targets.Contains(key) || locations.Contains(key));
+                Call(customers, "ClearPath", state, false, true, false, true, true);
+                Assert.False(reasons.Contains(key));
+            }
+            finally
+            {
+                targets.Remove(key);
+                locations.Remove(key);
+                reasons.Remove(key);
+            }
+        });
+    }
+
+    /// <summary>
     /// A cashier moves only to another store that is open today (requireOpen: true), even when no store is open;
     /// the default lists every planned store.
     /// </summary>
@@ -77,6 +123,70 @@ public class ParameterTests
                 services.Save.Current.StoreBranches.Remove(branch);
                 if (!services.Store.IsStoreOpenInLocation(shed))
                     services.Store.ToggleOpenForCurrentLocation();
+            }
+        });
+    }
+
+    /// <summary>
+    /// A restaurant queue whose layout changed tells the route reservations at once (notifyStructure: true), so
+    /// a reservation index built earlier in the same tick is rebuilt; a plain queue mark leaves it.
+    /// </summary>
+    [Fact]
+    public void AQueueLayoutChangeDropsTheRouteReservationsBuiltThisTick()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            FieldInfo indexTick = typeof(RuntimeNpcRouteService).GetField("reservationIndexTick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var dirty = (ISet<string>)typeof(CustomerService).GetField("dirtyRestaurantQueueLocations", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(services.Customers)!;
+            string location = "param-test-restaurant";
+            try
+            {
+                indexTick.SetValue(services.RuntimeRoutes, Game1.ticks);
+                Call(services.Customers, "MarkRestaurantQueueDirty", location, false, false);
+                Assert.Equal(Game1.ticks, indexTick.GetValue(services.RuntimeRoutes));
+                Call(services.Customers, "MarkRestaurantQueueDirty", location, false, true);
+                Assert.Equal(-1, indexTick.GetValue(services.RuntimeRoutes));
+                Assert.Contains(location, dirty);
+            }
+            finally
+            {
+                dirty.Remove(location);
+                indexTick.SetValue(services.RuntimeRoutes, -1);
+            }
+        });
+    }
+
+    /// <summary>
+    /// After a load the runtime staff are synced at once (EnsureRuntimeEmployees warp: true), even when the next
+    /// scheduled sync is still ahead; an ordinary sync waits for it.
+    /// </summary>
+    [Fact]
+    public void ResumingCommutesAfterALoadSyncsTheStaffWithoutWaiting()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            FieldInfo nextSync = typeof(EmployeeService).GetField("nextRuntimeEmployeeSyncTick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            object? before = nextSync.GetValue(services.Employees);
+            int time = Game1.timeOfDay;
+            // Commutes resume only before the shift ends.
+            host.Execute("time 900");
+            try
+            {
+                int later = services.WorldSimulationClock.Tick + 10_000;
+                nextSync.SetValue(services.Employees, later);
+                // EnsureRuntimeEmployees(force, warp)
+                Call(services.Employees, "EnsureRuntimeEmployees", false, false);
+                Assert.Equal(later, nextSync.GetValue(services.Employees));
+
+                services.Employees.ResumeDailyCommutesAfterLoad();
+                Assert.Equal(services.WorldSimulationClock.Tick + 30, nextSync.GetValue(services.Employees));
+            }
+            finally
+            {
+                nextSync.SetValue(services.Employees, before);
+                host.Execute($"time {time}");
             }
         });
     }
