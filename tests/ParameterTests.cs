@@ -191,27 +191,21 @@ public class ParameterTests
         });
     }
 
-    /// <summary>UiText.DrawBounded (internal to the mod) with its defaults but the given shadow and no overflow tooltip.</summary>
-    private static void DrawBounded(SpriteBatch batch, SpriteFont font, string text, Rectangle bounds, Color color, bool shadow)
+    /// <summary>UiText.DrawBounded (internal to the mod) with its defaults but the named arguments given, and no overflow tooltip.</summary>
+    private static void DrawBounded(SpriteBatch batch, SpriteFont font, Rectangle bounds, Color color, params (string Name, object Value)[] named)
     {
         MethodInfo draw = typeof(CommercializationOfStardewValley.ModEntry).Assembly.GetType("CommercializationOfStardewValley.UI.UiText")!.GetMethod("DrawBounded")!;
-        object?[] args = draw.GetParameters().Select(parameter => parameter.Name switch
-        {
-            "b" => batch,
-            "font" => font,
-            "text" => text,
-            "bounds" => bounds,
-            "color" => color,
-            "showOverflowTooltip" => false,
-            "shadow" => shadow,
-            _ => Type.Missing,
-        }).ToArray();
-        draw.Invoke(null, args);
+        var given = named.Append(("b", batch)).Append(("font", font)).Append(("text", "Parsnips")).Append(("bounds", bounds)).Append(("color", color))
+            .Append(("showOverflowTooltip", false)).ToDictionary(arg => arg.Name, arg => arg.Value);
+        draw.Invoke(null, draw.GetParameters().Select(parameter => given.GetValueOrDefault(parameter.Name!, Type.Missing)).ToArray());
     }
 
-    /// <summary>The shop app's labels draw with a shadow (shadow: true): a dark copy under the text, which plain text lacks.</summary>
+    /// <summary>
+    /// The shop app's labels draw with a shadow (shadow: true): a dark copy under the text, which plain text lacks.
+    /// The area editor's labels are drawn at its scale (baseScale) and centred (horizontalAlignment).
+    /// </summary>
     [Fact]
-    public void BoundedTextWithAShadowDrawsADarkCopyUnderIt()
+    public void BoundedTextDrawsTheShadowScaleAndAlignmentItsCallerNames()
     {
         GameThread.Run(host =>
         {
@@ -225,22 +219,31 @@ public class ParameterTests
             var letters = Enumerable.Range('A', 58).Select(c => (char)c).ToList();
             var font = new SpriteFont(white, letters.Select(_ => new Rectangle(0, 0, 8, 12)).ToList(), letters.Select(_ => new Rectangle(0, 0, 8, 12)).ToList(),
                 letters, 14, 0f, letters.Select(_ => new Vector3(0, 8, 0)).ToList(), null);
-            int DarkPixels(bool shadow)
+            var bounds = new Rectangle(8, 4, 220, 40);
+            // The columns the text darkens on white.
+            List<int> DarkColumns(Color color, params (string, object)[] named)
             {
                 device.SetRenderTarget(target);
                 device.Clear(Color.White);
                 batch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp);
-                // White text on white: only a shadow can darken a pixel.
-                DrawBounded(batch, font, "Parsnips", new Rectangle(8, 4, 220, 40), Color.White, shadow);
+                DrawBounded(batch, font, bounds, color, named);
                 batch.End();
                 device.SetRenderTargets(previous);
                 var pixels = new Color[target.Width * target.Height];
                 target.GetData(pixels);
-                return pixels.Count(pixel => pixel.R < 250);
+                return Enumerable.Range(0, target.Width).Where(x => Enumerable.Range(0, target.Height).Any(y => pixels[y * target.Width + x].R < 250)).ToList();
             }
 
-            Assert.Equal(0, DarkPixels(shadow: false));
-            Assert.True(DarkPixels(shadow: true) > 0);
+            // White text on white: only a shadow can darken a pixel.
+            Assert.Empty(DarkColumns(Color.White, ("shadow", false)));
+            Assert.NotEmpty(DarkColumns(Color.White, ("shadow", true)));
+
+            List<int> full = DarkColumns(Color.Black), small = DarkColumns(Color.Black, ("baseScale", (float?)0.5f));
+            Assert.Equal(bounds.X, full[0]);
+            Assert.InRange(small.Count, full.Count / 2 - 2, full.Count / 2 + 2);
+            Type alignment = typeof(CommercializationOfStardewValley.ModEntry).Assembly.GetType("CommercializationOfStardewValley.UI.UiTextAlignment")!;
+            List<int> centred = DarkColumns(Color.Black, ("horizontalAlignment", Enum.Parse(alignment, "Center")));
+            Assert.InRange(centred[0] - bounds.Left - (bounds.Right - 1 - centred[^1]), -1, 1);
         });
     }
 }
