@@ -5,8 +5,8 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// More of the mod's patches of the game: the category a poster's tooltip shows, and one item taken from a
-/// stack that holds batches with different value tags.
+/// More of the mod's patches of the game: the category a poster's tooltip shows, and one unit taken from a
+/// stack that holds batches with different value tags, by placing it and by attaching it to a rod.
 /// </summary>
 public class PatchTests2
 {
@@ -80,6 +80,54 @@ public class PatchTests2
             Assert.True(Carries(placed, "organic"));
             Assert.False(StoreService.IsStorageBag(placed));
             Game1.currentLocation.objects.Remove(tile);
+        }));
+    }
+
+    /// <summary>
+    /// A held stack right-clicked onto the rod in a chest menu (Tool.attach patch): the rod takes one unit, of the
+    /// front batch, and the rest of the stack stays in hand.
+    /// </summary>
+    [Fact]
+    public void ARodGivenAStackOfTaggedAndPlainParsnipsTakesOneOfTheFrontBatch()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            Drop("(O)24");
+            Drop("(T)FishingRod");
+            Item organic = ItemRegistry.Create("(O)24", 2)!;
+            ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
+            Game1.player.addItemToInventory(organic);
+            Game1.player.addItemToInventory(ItemRegistry.Create("(O)24", 3)!);
+            Item bag = Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24")!;
+            Game1.player.Items[Slot("(O)24")] = null!;
+            host.Execute("add (T)FishingRod");
+            var rod = (StardewValley.Tools.FishingRod)Game1.player.Items[Slot("(T)FishingRod")];
+
+            host.Execute("warp Farm 60 24");
+            host.Execute("add (BC)130");
+            host.Execute($"select {Slot("(BC)130")}");
+            var tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
+                .Select(t => new Microsoft.Xna.Framework.Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
+            host.Execute($"place {tile.X} {tile.Y}");
+            host.Execute($"action {tile.X} {tile.Y}");
+            try
+            {
+                var menu = Assert.IsType<StardewValley.Menus.ItemGrabMenu>(Game1.activeClickableMenu);
+                menu.heldItem = bag;
+                int slot = Slot("(T)FishingRod");
+                host.Execute($"press MouseRight {266 + 64 * (slot % 12)} {390 + 68 * (slot / 12)}");
+                StardewValley.Object attached = Assert.Single(rod.attachments, item => item is not null)!;
+                Assert.Equal(1, attached.Stack);
+                Assert.True(Carries(attached, "organic"));
+                Assert.False(StoreService.IsStorageBag(attached));
+                Assert.Same(bag, menu.heldItem);
+                Assert.Equal(4, bag.Stack);
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+                Game1.currentLocation.objects.Remove(tile);
+            }
         }));
     }
 }
