@@ -1,12 +1,16 @@
 using CommercializationOfStardewValley.Services;
+using Microsoft.Xna.Framework;
 using StardewValley;
+using StardewValley.Menus;
+using StardewValley.Objects;
+using StardewValley.Tools;
 using Xunit;
 
 namespace Tests;
 
 /// <summary>
 /// More of the mod's patches of the game: the category a poster's tooltip shows, and one unit taken from a
-/// stack that holds batches with different value tags, by placing it and by attaching it to a rod.
+/// stack that holds batches with different value tags (placed, attached to a rod), and such a stack put in a chest.
 /// </summary>
 public class PatchTests2
 {
@@ -27,6 +31,37 @@ public class PatchTests2
             for (int i = 0; i < before.Count; i++)
                 Game1.player.Items[i] = before[i];
         }
+    }
+
+    /// <summary>Places a chest on a free tile of the farm and opens it as the player does; returns it.</summary>
+    private static Chest OpenChest(Host host)
+    {
+        host.Execute("warp Farm 60 24");
+        host.Execute("add (BC)130");
+        host.Execute($"select {Slot("(BC)130")}");
+        Vector2 tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
+            .Select(t => new Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
+        host.Execute($"place {tile.X} {tile.Y}");
+        host.Execute($"action {tile.X} {tile.Y}");
+        return (Chest)Game1.currentLocation.objects[tile];
+    }
+
+    /// <summary>Closes the chest menu and takes the chest away.</summary>
+    private static void CloseChest(Chest chest)
+    {
+        Game1.activeClickableMenu = null;
+        Game1.currentLocation.objects.Remove(chest.TileLocation);
+    }
+
+    /// <summary>The player's stack of parsnips: two tagged organic, then three plain.</summary>
+    private static Item TaggedAndPlainParsnips()
+    {
+        Drop("(O)24");
+        Item organic = ItemRegistry.Create("(O)24", 2)!;
+        ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
+        Game1.player.addItemToInventory(organic);
+        Game1.player.addItemToInventory(ItemRegistry.Create("(O)24", 3)!);
+        return Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24")!;
     }
 
     private static void Drop(string itemId)
@@ -73,7 +108,7 @@ public class PatchTests2
             host.Execute("warp Farm 60 24");
             host.Execute($"select {Slot("(BC)15")}");
             var tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
-                .Select(t => new Microsoft.Xna.Framework.Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
+                .Select(t => new Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
             host.Execute($"place {tile.X} {tile.Y}");
             var placed = Game1.currentLocation.objects[tile];
             Assert.Equal(2, bag.Stack);
@@ -92,27 +127,15 @@ public class PatchTests2
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            Drop("(O)24");
-            Drop("(T)FishingRod");
-            Item organic = ItemRegistry.Create("(O)24", 2)!;
-            ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
-            Game1.player.addItemToInventory(organic);
-            Game1.player.addItemToInventory(ItemRegistry.Create("(O)24", 3)!);
-            Item bag = Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24")!;
+            Item bag = TaggedAndPlainParsnips();
             Game1.player.Items[Slot("(O)24")] = null!;
+            Drop("(T)FishingRod");
             host.Execute("add (T)FishingRod");
-            var rod = (StardewValley.Tools.FishingRod)Game1.player.Items[Slot("(T)FishingRod")];
-
-            host.Execute("warp Farm 60 24");
-            host.Execute("add (BC)130");
-            host.Execute($"select {Slot("(BC)130")}");
-            var tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
-                .Select(t => new Microsoft.Xna.Framework.Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
-            host.Execute($"place {tile.X} {tile.Y}");
-            host.Execute($"action {tile.X} {tile.Y}");
+            var rod = (FishingRod)Game1.player.Items[Slot("(T)FishingRod")];
+            Chest chest = OpenChest(host);
             try
             {
-                var menu = Assert.IsType<StardewValley.Menus.ItemGrabMenu>(Game1.activeClickableMenu);
+                var menu = Assert.IsType<ItemGrabMenu>(Game1.activeClickableMenu);
                 menu.heldItem = bag;
                 int slot = Slot("(T)FishingRod");
                 host.Execute($"press MouseRight {266 + 64 * (slot % 12)} {390 + 68 * (slot / 12)}");
@@ -125,8 +148,32 @@ public class PatchTests2
             }
             finally
             {
-                Game1.activeClickableMenu = null;
-                Game1.currentLocation.objects.Remove(tile);
+                CloseChest(chest);
+            }
+        }));
+    }
+
+    /// <summary>A tagged stack clicked into a chest that holds plain parsnips joins their stack, keeping its tags (Chest.addItem patch).</summary>
+    [Fact]
+    public void ParsnipsMovedIntoAChestJoinItsParsnipsKeepingTheirTags()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            TaggedAndPlainParsnips();
+            Chest chest = OpenChest(host);
+            try
+            {
+                chest.Items.Clear();
+                chest.Items.Add(ItemRegistry.Create("(O)24", 4)!);
+                int slot = Slot("(O)24");
+                host.Execute($"press MouseLeft {266 + 64 * (slot % 12)} {390 + 68 * (slot / 12)}");
+                Item parsnips = Assert.Single(chest.Items, item => item is not null)!;
+                Assert.Equal(9, parsnips.Stack);
+                Assert.True(Carries(parsnips, "organic"));
+            }
+            finally
+            {
+                CloseChest(chest);
             }
         }));
     }
