@@ -375,19 +375,6 @@ public sealed class TakeoutService
         return true;
     }
 
-    public bool TryDeclineOffer(string orderId)
-    {
-        TakeoutOrderState? order = GetOrders().FirstOrDefault(candidate =>
-            candidate.Id.Equals(orderId, StringComparison.OrdinalIgnoreCase) && candidate.Status == TakeoutOrderStatus.Offered);
-        if (order is null)
-        {
-            return false;
-        }
-
-        FailOrder(order, "declined");
-        return true;
-    }
-
     /// <summary>
     /// Marks where the order goes: above the requester when they stand in this location, or on the
     /// drop-off tile.
