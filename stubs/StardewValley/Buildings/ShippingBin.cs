@@ -10,13 +10,13 @@ public class ShippingBin : Building
     {
     }
 
-    /// <summary>An action on the bin with an object held ships the held stack.</summary>
+    /// <summary>An action on the bin with an object held ships the held stack, joining a stack shipped before it can join.</summary>
     public override bool doAction(Vector2 tileLocation, Farmer who)
     {
         if (who.ActiveObject is not { } held || who.currentLocation is not Farm farm)
             return false;
-        farm.getShippingBin(who).Add(held);
         who.ActiveItem = null;
+        Utility.addItemToThisInventoryList(held, farm.getShippingBin(who));
         Game1.playSound("Ship");
         return true;
     }
