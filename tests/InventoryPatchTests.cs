@@ -9,8 +9,8 @@ namespace Tests;
 
 /// <summary>
 /// The mod's patches of the game's inventory flows, for stacks that hold batches with different value tags
-/// (units used up from the front, a stack shipped or dropped onto another, a delivery package opened) and
-/// for the text of a received item.
+/// (units used up from the front, a stack shipped or put down onto another, a delivery package opened), an
+/// item whose one-day tag ran out coming into the backpack, and what the player is told of a received item.
 /// </summary>
 public class InventoryPatchTests
 {
@@ -44,6 +44,18 @@ public class InventoryPatchTests
         }
     }
 
+    /// <summary>The player, on the farm, is given the big craftable and places it on a free tile; returns the tile.</summary>
+    private static Vector2 PlaceOnFarm(Host host, string itemId)
+    {
+        host.Execute("warp Farm 60 24");
+        host.Execute($"add {itemId}");
+        host.Execute($"select {Slot(itemId)}");
+        Vector2 tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
+            .Select(t => new Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
+        host.Execute($"place {tile.X} {tile.Y}");
+        return tile;
+    }
+
     /// <summary>The player's stack of parsnips: two tagged organic in front, then three plain.</summary>
     private static Item TaggedAndPlainParsnips()
     {
@@ -66,12 +78,7 @@ public class InventoryPatchTests
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            host.Execute("warp Farm 60 24");
-            host.Execute("add (BC)15");
-            host.Execute($"select {Slot("(BC)15")}");
-            Vector2 tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
-                .Select(t => new Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
-            host.Execute($"place {tile.X} {tile.Y}");
+            Vector2 tile = PlaceOnFarm(host, "(BC)15");
             try
             {
                 Item bag = TaggedAndPlainParsnips();
@@ -159,12 +166,7 @@ public class InventoryPatchTests
         {
             Item bag = TaggedAndPlainParsnips();
             Game1.player.Items[Slot("(O)24")] = null!;
-            host.Execute("warp Farm 60 24");
-            host.Execute("add (BC)130");
-            host.Execute($"select {Slot("(BC)130")}");
-            Vector2 tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
-                .Select(t => new Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
-            host.Execute($"place {tile.X} {tile.Y}");
+            Vector2 tile = PlaceOnFarm(host, "(BC)130");
             var chest = (Chest)Game1.currentLocation.objects[tile];
             chest.Items.Add(ItemRegistry.Create("(O)24", 4)!);
             host.Execute($"action {tile.X} {tile.Y}");
@@ -178,6 +180,40 @@ public class InventoryPatchTests
                 Item parsnips = Assert.Single(chest.Items, item => item is not null)!;
                 Assert.Equal(9, parsnips.Stack);
                 Assert.True(Carries(parsnips, "organic"));
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+                Game1.currentLocation.objects.Remove(tile);
+            }
+        }));
+    }
+
+    /// <summary>
+    /// Parsnips made fresh and left in a chest overnight lose the one-day tag when they come into the backpack
+    /// (Farmer.addItemToInventory); the backpack is empty, so no stack they could join does it for them.
+    /// </summary>
+    [Fact]
+    public void FreshParsnipsTakenFromAChestTheNextDayArriveWithoutTheExpiredTag()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            Vector2 tile = PlaceOnFarm(host, "(BC)130");
+            var chest = (Chest)Game1.currentLocation.objects[tile];
+            Item fresh = ItemRegistry.Create("(O)24", 3)!;
+            ServiceHub.Active!.Store.ApplyProcessValueTagToItem(fresh, "freshly_made");
+            chest.Items.Add(fresh);
+            host.Execute("day");
+            for (int i = 0; i < Game1.player.Items.Count; i++)
+                Game1.player.Items[i] = null!;
+            host.Execute("warp Farm 60 24");
+            host.Execute($"action {tile.X} {tile.Y}");
+            try
+            {
+                host.Execute("press MouseLeft 266 86");
+                Item parsnips = Assert.Single(Game1.player.Items, item => item is not null)!;
+                Assert.Equal(3, parsnips.Stack);
+                Assert.False(Carries(parsnips, "freshly_made"));
             }
             finally
             {
