@@ -10,19 +10,6 @@ public class StoreShelvesRuleTests
 {
     private static StoreService Store => ServiceHub.Active!.Store;
 
-    /// <summary>Places a fixture of the mod on the first free tile of the farm house, as the player does.</summary>
-    private static void PlaceInFarmHouse(Host host, string bigCraftable)
-    {
-        host.Execute("warp FarmHouse 6 10");
-        host.Execute($"add (BC)bratelio.COS.{bigCraftable}");
-        host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == $"(BC)bratelio.COS.{bigCraftable}")}");
-        int count = Game1.currentLocation.objects.Count();
-        for (int y = 2; y < 9 && Game1.currentLocation.objects.Count() == count; y += 2)
-            for (int x = 1; x < 11 && Game1.currentLocation.objects.Count() == count; x += 3)
-                host.Execute($"place {x} {y}");
-        Assert.True(Game1.currentLocation.objects.Count() > count, $"{bigCraftable} not placed in the farm house");
-    }
-
     [Fact]
     public void AStoreOpensOnlyWithARegisterAndASaleShelfAndItsClosingSettlesTheDay()
     {
@@ -40,11 +27,11 @@ public class StoreShelvesRuleTests
             Assert.False(Store.IsStoreOpenInLocation("FarmHouse"));
 
             // A register without a sale shelf: still refused.
-            PlaceInFarmHouse(host, "CashRegister");
+            TestStore.PlaceInFarmHouse(host, "CashRegister");
             host.Execute("cos_toggle_store");
             Assert.False(Store.IsStoreOpenInLocation("FarmHouse"));
 
-            PlaceInFarmHouse(host, "WoodenShelf");
+            TestStore.PlaceInFarmHouse(host, "WoodenShelf");
             host.Execute("cos_toggle_store");
             Assert.True(Store.IsStoreOpenInLocation("FarmHouse"));
             Assert.True(services.Save.Current.IsStoreOpen);

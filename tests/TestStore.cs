@@ -29,6 +29,19 @@ internal static class TestStore
         throw new InvalidOperationException($"no free tile in the shed for {bigCraftable}");
     }
 
+    /// <summary>Places a fixture of the mod on the first free tile of the farm house, as the player does.</summary>
+    public static void PlaceInFarmHouse(Host host, string bigCraftable)
+    {
+        host.Execute("warp FarmHouse 6 10");
+        host.Execute($"add (BC)bratelio.COS.{bigCraftable}");
+        host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == $"(BC)bratelio.COS.{bigCraftable}")}");
+        int count = Game1.currentLocation.objects.Count();
+        for (int y = 2; y < 9 && Game1.currentLocation.objects.Count() == count; y += 2)
+            for (int x = 1; x < 11 && Game1.currentLocation.objects.Count() == count; x += 3)
+                host.Execute($"place {x} {y}");
+        Assert.True(Game1.currentLocation.objects.Count() > count, $"{bigCraftable} not placed in the farm house");
+    }
+
     /// <summary>Grants or takes away a business license of the player.</summary>
     public static void License(string licenseId, bool held)
     {
