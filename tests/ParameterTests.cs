@@ -191,6 +191,83 @@ public class ParameterTests
         });
     }
 
+    /// <summary>
+    /// An employee at work whom a role change moves to another open store (TrySetEmployeeRole rebalances with
+    /// warpExisting: false) walks there from where it stands: out of the farm house, over the farm, into the shed.
+    /// It is not put straight into the shed.
+    /// </summary>
+    [Fact]
+    public void AnEmployeeMovedToAnotherStoreWalksThereInsteadOfBeingWarped()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            var runtime = (IDictionary)typeof(EmployeeService).GetField("runtimeEmployees", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(services.Employees)!;
+            string? Where(EmployeeState employee) => (runtime[employee.Id] as NPC)?.currentLocation?.NameOrUniqueName;
+            List<EmployeeState> staff = services.ProgressScopes.GetForViewer().Employees;
+            GameLocation farmHouse = Game1.getLocationFromName("FarmHouse");
+            string shed = TestStore.Shed.NameOrUniqueName;
+            bool shedWasOpen = services.Store.IsStoreOpenInLocation(shed);
+            var placedBefore = new[] { farmHouse, TestStore.Shed }.ToDictionary(location => location, location => location.objects.Keys.ToList());
+            void Toggle(string location)
+            {
+                host.Execute($"warp {location} 6 10");
+                services.Store.ToggleOpenForCurrentLocation();
+            }
+            try
+            {
+                // Both stores are furnished; the farm house opens first and the shed is closed while the staff is hired.
+                TestStore.Place(host, "CashRegister");
+                TestStore.Place(host, "WoodenShelf");
+                TestStore.PlaceInFarmHouse(host, "CashRegister");
+                TestStore.PlaceInFarmHouse(host, "WoodenShelf");
+                Toggle("FarmHouse");
+                if (shedWasOpen)
+                    Toggle(shed);
+                host.Execute("time 900");
+                host.Execute("cos_staff_register Alex");
+                host.Execute("cos_staff_register Emily");
+                // Hired today, they start at once.
+                host.Execute("cos_staff_force_start all");
+                for (int i = 0; i < 150 && !staff.All(employee => Where(employee) == "FarmHouse"); i++)
+                    host.Execute("tick 60");
+                Assert.All(staff, employee => Assert.Equal("FarmHouse", Where(employee)));
+
+                // The shed opens too; Emily becomes the farm house's manager, so Alex is moved to the shed.
+                Toggle(shed);
+                host.Execute("cos_staff_role Emily manager");
+                EmployeeState alex = staff.Single(employee => employee.WorkLocationName == shed);
+
+                var seen = new List<string?> { Where(alex) };
+                for (int i = 0; i < 100 && seen[^1] != shed; i++)
+                {
+                    host.Execute("tick 20");
+                    if (Where(alex) != seen[^1])
+                        seen.Add(Where(alex));
+                }
+                Assert.Equal(new[] { "FarmHouse", "Farm", shed }, seen);
+            }
+            finally
+            {
+                foreach (EmployeeState employee in staff)
+                    employee.TerminationEffectiveDay = Game1.Date.TotalDays;
+                services.Employees.ApplyPendingTerminations();
+                if (services.Store.IsStoreOpenInLocation(shed) != shedWasOpen)
+                    Toggle(shed);
+                if (services.Store.IsStoreOpenInLocation("FarmHouse"))
+                    Toggle("FarmHouse");
+                foreach ((GameLocation location, List<Vector2> before) in placedBefore)
+                {
+                    foreach (Vector2 tile in location.objects.Keys.Except(before).ToList())
+                    {
+                        location.objects[tile].performRemoveAction();
+                        location.objects.Remove(tile);
+                    }
+                }
+            }
+        });
+    }
+
     /// <summary>UiText.DrawBounded (internal to the mod) with its defaults but the named arguments given, and no overflow tooltip.</summary>
     private static void DrawBounded(SpriteBatch batch, SpriteFont font, Rectangle bounds, Color color, params (string Name, object Value)[] named)
     {

@@ -15,10 +15,11 @@ using System.Linq;
 namespace CommercializationOfStardewValley.Services;
 public sealed partial class EmployeeService
 {
-    private bool RebalanceEmployeeWorkLocations(bool preferOpenStores = true, bool routeActiveEmployees = true, bool assignGaps = true, bool warpExisting = true)
+    private bool RebalanceEmployeeWorkLocations(bool preferOpenStores = true, bool routeActiveEmployees = false, bool assignGaps = true, bool warpExisting = true)
     {
-        // assignGaps: false leaves an employee whose store is still a candidate where it is; warpExisting: false leaves
-        // spawned employees where they stand (only the saved assignment changes).
+        // assignGaps: false leaves an employee whose store is still a candidate where it is; warpExisting: false routes
+        // spawned employees from where they stand, as routeActiveEmployees does (otherwise only the saved assignment
+        // changes, and the next runtime sync puts an employee at work straight into its new store).
         if (!Context.IsWorldReady)
         {
             return false;
@@ -79,7 +80,7 @@ public sealed partial class EmployeeService
                 continue;
             }
 
-            AssignEmployeeToStore(employee, selectedStore, routeActiveEmployee: routeActiveEmployees && warpExisting);
+            AssignEmployeeToStore(employee, selectedStore, routeActiveEmployee: routeActiveEmployees || !warpExisting);
             changed = true;
         }
 
