@@ -1,0 +1,170 @@
+using CommercializationOfStardewValley.Services;
+using Microsoft.Xna.Framework;
+using StardewValley;
+using StardewValley.Monsters;
+using StardewValley.Objects;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The mod's patches of tools, machines and crafting menus, each through the host's lines that reach it as the
+/// game would: the value a made item takes from its inputs (machine, forge, sewing machine), what a weapon knocks
+/// off a tile or out of a monster, and fairy dust on a cask.
+/// </summary>
+public class ToolPatchTests
+{
+    private static bool Carries(Item? item, string tag) => item is not null && item.modData.Values.Any(value => value.Contains(tag));
+
+    private static int Slot(string itemId) => Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId);
+
+    private static Item? Find(string itemId) => Game1.player.Items.FirstOrDefault(item => item?.QualifiedItemId == itemId);
+
+    private static void Drop(string itemId)
+    {
+        for (int i = 0; i < Game1.player.Items.Count; i++)
+        {
+            if (Game1.player.Items[i]?.QualifiedItemId == itemId)
+                Game1.player.Items[i] = null!;
+        }
+    }
+
+    /// <summary>Runs the body and gives the player back the inventory they had, so later tests find their free slots.</summary>
+    private static void KeepingInventory(Action body)
+    {
+        List<Item> before = Game1.player.Items.ToList();
+        try
+        {
+            body();
+        }
+        finally
+        {
+            for (int i = 0; i < before.Count; i++)
+                Game1.player.Items[i] = before[i];
+        }
+    }
+
+    /// <summary>The player is given the item tagged organic (worth 1.2 times its price), as the only stack of it.</summary>
+    private static void GiveOrganic(string itemId)
+    {
+        Drop(itemId);
+        Item organic = ItemRegistry.Create(itemId)!;
+        ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
+        Game1.player.addItemToInventory(organic);
+    }
+
+    /// <summary>Places a machine the player is given on the first free farm tile of those given, and returns it.</summary>
+    private static StardewValley.Object PlaceOnFarm(Host host, string itemId, params (int X, int Y)[] tiles)
+    {
+        host.Execute("warp Farm 66 24");
+        host.Execute($"add {itemId}");
+        host.Execute($"select {Slot(itemId)}");
+        var (x, y) = tiles.First(tile => !Game1.currentLocation.objects.ContainsKey(new(tile.X, tile.Y)));
+        host.Execute($"place {x} {y}");
+        return Game1.currentLocation.objects[new(x, y)];
+    }
+
+    /// <summary>Clicks the player's item in the forge or sewing machine menu, where slot i is at (266 + 64 (i % 12), 390 + 68 (i / 12)).</summary>
+    private static void ClickItem(Host host, string itemId)
+    {
+        int slot = Slot(itemId);
+        host.Execute($"press MouseLeft {266 + 64 * (slot % 12)} {390 + 68 * (slot / 12)}");
+    }
+
+    /// <summary>
+    /// An organic input's value passes to what is made of it: the preserves jar's output (machine output patch's
+    /// capture of the input), a weapon enchanted at the forge and an item sewn at the sewing machine (their
+    /// craft patches).
+    /// </summary>
+    [Fact]
+    public void WhatAMachineTheForgeOrTheSewingMachineMakesTakesTheValueOfItsInputs()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            var jar = PlaceOnFarm(host, "(BC)15", (66, 20), (68, 20), (70, 20));
+            GiveOrganic("(O)24");
+            host.Execute($"select {Slot("(O)24")}");
+            host.Execute($"action {jar.TileLocation.X} {jar.TileLocation.Y}");
+            Assert.True(Carries(jar.heldObject.Value, "inherited_multiplier=1.2"));
+            Game1.currentLocation.objects.Remove(jar.TileLocation);
+
+            foreach (var (machineId, leftId) in new[] { ("(BC)MiniForge", "(W)0"), ("(BC)247", "(O)388") })
+            {
+                var machine = PlaceOnFarm(host, machineId, (66, 20), (68, 20), (70, 20));
+                Drop(leftId);
+                host.Execute($"add {leftId}");
+                GiveOrganic("(O)74");
+                host.Execute($"action {machine.TileLocation.X} {machine.TileLocation.Y}");
+                try
+                {
+                    ClickItem(host, leftId);
+                    ClickItem(host, "(O)74");
+                    host.Execute("press MouseLeft 570 134");
+                    Assert.True(Carries(Find(leftId), "inherited_multiplier=1.2"), machineId);
+                }
+                finally
+                {
+                    Game1.activeClickableMenu = null;
+                    Game1.currentLocation.objects.Remove(machine.TileLocation);
+                }
+            }
+        }));
+    }
+
+    /// <summary>
+    /// A machine a weapon knocks off its farm tile is picked up tagged as a tool's work (the location's tool action
+    /// patch), and what a slime killed in the mines drops is tagged as a monster's drop (monster drop patch).
+    /// </summary>
+    [Fact]
+    public void WhatAWeaponKnocksOffATileOrOutOfAMonsterIsTaggedWithWhereItCameFrom()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            Drop("(W)0");
+            host.Execute("add (W)0");
+            // Two jars, so the one placed is a jar of its own, not the held stack.
+            host.Execute("add (BC)15");
+            var jar = PlaceOnFarm(host, "(BC)15", (66, 23), (67, 23), (65, 23));
+            Drop("(BC)15");
+            host.Execute($"select {Slot("(W)0")}");
+            host.Execute("tick 1");
+            host.Execute($"press MouseLeft {jar.TileLocation.X * 64 - Game1.viewport.X + 10} {jar.TileLocation.Y * 64 - Game1.viewport.Y + 10}");
+            host.Execute("tick 1");
+            Assert.True(Carries(Find("(BC)15"), "Method.ToolAction"));
+
+            Drop("(O)382");
+            GameLocation mine = Game1.getLocationFromName("UndergroundMine1");
+            var slime = new Monster { Name = "Green Slime", Health = 3 };
+            slime.Position = new Vector2(16, 20) * 64f;
+            slime.modData["drops"] = "(O)382";
+            mine.addCharacter(slime);
+            host.Execute("warp UndergroundMine1 16 19");
+            host.Execute("tick 1");
+            for (int i = 0; i < 3 && mine.characters.Contains(slime); i++)
+                host.Execute($"press MouseLeft {16 * 64 - Game1.viewport.X + 10} {20 * 64 - Game1.viewport.Y + 10}");
+            host.Execute("tick 1");
+            Assert.True(Carries(Find("(O)382"), "Source.MonsterDrop"));
+        }));
+    }
+
+    /// <summary>Fairy dust on a cask ageing wine finishes it, and the wine collected is tagged as finished by fairy dust (the cask's fairy dust patch).</summary>
+    [Fact]
+    public void WineACaskFinishesWithFairyDustIsTaggedWithIt()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            var cask = PlaceOnFarm(host, "(BC)163", (66, 20), (68, 20), (70, 20));
+            Assert.IsType<Cask>(cask);
+            Drop("(O)348");
+            host.Execute("add (O)348");
+            host.Execute($"select {Slot("(O)348")}");
+            host.Execute($"action {cask.TileLocation.X} {cask.TileLocation.Y}");
+            host.Execute("add (O)872");
+            host.Execute($"select {Slot("(O)872")}");
+            host.Execute($"action {cask.TileLocation.X} {cask.TileLocation.Y}");
+            host.Execute($"action {cask.TileLocation.X} {cask.TileLocation.Y}");
+            Game1.currentLocation.objects.Remove(cask.TileLocation);
+            Assert.True(Carries(Find("(O)348"), "Method.FairyDust"));
+        }));
+    }
+}
