@@ -10,7 +10,7 @@ namespace Tests;
 /// <summary>
 /// The mod's patches of tools, machines and crafting menus, each through the host's lines that reach it as the
 /// game would: the value a made item takes from its inputs (machine, forge, sewing machine), what a weapon knocks
-/// off a tile or out of a monster, and fairy dust on a cask.
+/// off a tile or out of a monster, the kitchen's spatula, and fairy dust on a cask.
 /// </summary>
 public class ToolPatchTests
 {
@@ -122,7 +122,7 @@ public class ToolPatchTests
         {
             Drop("(W)0");
             host.Execute("add (W)0");
-            // Two jars, so the one placed is a jar of its own, not the held stack.
+            // Two jars: the last jar held would be placed as the held item itself, which using it up leaves at a stack of 0.
             host.Execute("add (BC)15");
             var jar = PlaceOnFarm(host, "(BC)15", (66, 23), (67, 23), (65, 23));
             Drop("(BC)15");
@@ -133,7 +133,7 @@ public class ToolPatchTests
             Assert.True(Carries(Find("(BC)15"), "Method.ToolAction"));
 
             Drop("(O)382");
-            GameLocation mine = Game1.getLocationFromName("UndergroundMine1");
+            GameLocation mine = Game1.getLocationFromName("UndergroundMine1")!;
             var slime = new Monster { Name = "Green Slime", Health = 3 };
             slime.Position = new Vector2(16, 20) * 64f;
             slime.modData["drops"] = "(O)382";
@@ -144,6 +144,58 @@ public class ToolPatchTests
                 host.Execute($"press MouseLeft {16 * 64 - Game1.viewport.X + 10} {20 * 64 - Game1.viewport.Y + 10}");
             host.Execute("tick 1");
             Assert.True(Carries(Find("(O)382"), "Source.MonsterDrop"));
+        }));
+    }
+
+    /// <summary>
+    /// With the spatula in hand, a click on the gas stove takes the pot once its egg is fried: the pot with its dish
+    /// takes the spatula's slot (the kitchen tools' use patch; the game's own use of a tool would leave the pot on).
+    /// A dish cooked in the kitchen's menu just before does not make the stove's dish a menu craft (the crafting
+    /// click's patch ends with the click).
+    /// </summary>
+    [Fact]
+    public void TheSpatulaTakesAFinishedPotOffTheStoveWhoseDishIsNoMenuCraft()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            host.Execute("add (O)176");
+            host.Execute("warp FarmHouse 8 3");
+            host.Execute("action 8 2");
+            host.Execute("press MouseLeft 282 102");
+            Assert.True(Carries(Assert.IsType<StardewValley.Menus.CraftingPage>(Game1.activeClickableMenu).heldItem, "Method.Handcrafted"));
+            Game1.activeClickableMenu = null;
+
+            var stove = PlaceOnFarm(host, "(BC)bratelio.COS.GasStove", (66, 22), (67, 23), (65, 23));
+            try
+            {
+                foreach (string itemId in new[] { "(T)bratelio.COS.Pot", "(O)176" })
+                {
+                    host.Execute($"add {itemId}");
+                    host.Execute($"select {Slot(itemId)}");
+                    host.Execute($"action {stove.TileLocation.X} {stove.TileLocation.Y}");
+                }
+
+                host.Execute("add (T)bratelio.COS.Spatula");
+                int slot = Slot("(T)bratelio.COS.Spatula");
+                host.Execute($"select {slot}");
+                // The egg fries on the lit stove in some 12 seconds and burns some 5 seconds later; the player clicks every half second.
+                for (int i = 0; i < 40 && stove.lastInputItem.Value is not null; i++)
+                {
+                    host.Execute("tick 30");
+                    host.Execute($"press MouseLeft {stove.TileLocation.X * 64 - Game1.viewport.X + 10} {stove.TileLocation.Y * 64 - Game1.viewport.Y + 10}");
+                }
+
+                Assert.Null(stove.lastInputItem.Value);
+                Assert.Equal("(T)bratelio.COS.Pot", Game1.player.Items[slot]?.QualifiedItemId);
+                Assert.True(Slot("(T)bratelio.COS.Spatula") >= 0);
+                // The pot keeps its dish's own data with its cooking state.
+                Assert.Contains("(O)194", Game1.player.Items[slot].modData.Values.First(value => value.Contains("FinalOutput")));
+                Assert.False(Carries(Game1.player.Items[slot], "Method.Handcrafted"));
+            }
+            finally
+            {
+                Game1.currentLocation.objects.Remove(stove.TileLocation);
+            }
         }));
     }
 
