@@ -400,7 +400,7 @@ public static class StandInWorld
         int y = tileY * 64 + 32;
         if (!Utility.playerCanPlaceItemHere(location, held, x, y, player))
             return null;
-        Object placed = held.Stack > 1 ? (Object)held.getOne() : held;
+        Object placed = (Object)held.getOne();
         if (!placed.placementAction(location, x, y, player))
             return null;
         player.reduceActiveItemByOne();
