@@ -103,7 +103,8 @@ public class NPC : Character
     /// <summary>A villager of the town (not a monster or a plain extra).</summary>
     public virtual bool IsVillager => !this.IsMonster && !this.SimpleNonVillagerNPC;
 
-    public virtual bool CanSocialize => this.IsVillager && !this.IsInvisible;
+    /// <summary>Takes part in the town's social life (talk, gifts); a villager hidden for a while still does, so callers that need it seen check <see cref="IsInvisible"/> themselves.</summary>
+    public virtual bool CanSocialize => this.IsVillager;
 
     /// <summary>The portrait; loaded from "Portraits\NAME" on first use.</summary>
     public Texture2D? Portrait
