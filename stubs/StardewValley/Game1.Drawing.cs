@@ -50,6 +50,9 @@ public partial class Game1
         }
     }
 
+    /// <summary>The cursor over the world is the gift cursor: it is over a character that would take the held object.</summary>
+    public static bool giftCursor;
+
     public static bool globalFade;
     public static bool viewportFreeze;
     public static bool displayHUD = true;

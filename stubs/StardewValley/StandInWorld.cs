@@ -243,7 +243,7 @@ public static class StandInWorld
 
     /// <summary>
     /// One update tick (1/60 s): delayed actions, the open menu, characters walking, the player picking up
-    /// items next to them, HUD messages fading, and the clock (10 minutes every 7 seconds while
+    /// items next to them, the cursor over a character, HUD messages fading, and the clock (10 minutes every 7 seconds while
     /// time passes, up to 2:00). Returns true when the time of day changed.
     /// </summary>
     public static bool UpdateTick()
@@ -284,6 +284,13 @@ public static class StandInWorld
                     here.debris.Remove(debris);
             }
         }
+
+        // With no menu open, the cursor over a character shows the gift cursor when the character would take
+        // the held object (asked without giving it).
+        var cursorTile = new Rectangle((int)Game1.currentCursorTile.X * 64, (int)Game1.currentCursorTile.Y * 64, 64, 64);
+        Game1.giftCursor = Game1.activeClickableMenu is null
+            && Game1.player is { currentLocation: { } at, ActiveObject: not null } giver
+            && at.characters.ToList().Any(npc => !npc.IsInvisible && npc.GetBoundingBox().Intersects(cursorTile) && npc.tryToReceiveActiveObject(giver, probe: true));
 
         for (int i = Game1.hudMessages.Count - 1; i >= 0; i--)
         {
