@@ -62,7 +62,7 @@ public class Farmer : Character
         this.FarmerSprite = new FarmerSprite();
         this.FarmerSprite.SetOwner(this);
         this.Sprite = this.FarmerSprite;
-        this.FarmerRenderer = new FarmerRenderer("Characters\\Farmer");
+        this.FarmerRenderer = new FarmerRenderer("Characters\\Farmer\\farmer_base");
         this.speed = 5;
         this.MaxItems = 12;
     }
