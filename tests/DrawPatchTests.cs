@@ -175,7 +175,7 @@ public class DrawPatchTests
         {
             host.Execute("cos_customer_invite_all");
             GameLocation town = Game1.getLocationFromName("Town")!;
-            NPC npc = town.characters.First();
+            NPC npc = town.characters.First(villager => !villager.IsInvisible);
             host.Execute($"warp Town {npc.TilePoint.X + 2} {npc.TilePoint.Y}");
             host.Execute("cos_poster give grand-opening");
             int slot = Slot("(O)bratelio.COS.Poster.grand-opening");

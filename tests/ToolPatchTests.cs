@@ -122,8 +122,6 @@ public class ToolPatchTests
         {
             Drop("(W)0");
             host.Execute("add (W)0");
-            // Two jars: the last jar held would be placed as the held item itself, which using it up leaves at a stack of 0.
-            host.Execute("add (BC)15");
             var jar = PlaceOnFarm(host, "(BC)15", (66, 23), (67, 23), (65, 23));
             Drop("(BC)15");
             host.Execute($"select {Slot("(W)0")}");
