@@ -1,3 +1,4 @@
+using CommercializationOfStardewValley.Services;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StardewValley;
@@ -8,7 +9,8 @@ namespace Tests;
 /// <summary>
 /// The mod's patches of movement and placement, each through the flow that reaches it: the player walking
 /// (Character.MovePosition, isCollidingPosition), a fixture placed from the hand (playerCanPlaceItemHere,
-/// CanItemBePlacedHere), the placement outline drawn under the cursor.
+/// CanItemBePlacedHere), the placement outline drawn under the cursor, a customer's path over a warp
+/// (PathFindController.handleWarps).
 /// </summary>
 public class MovementPatchTests
 {
@@ -109,6 +111,47 @@ public class MovementPatchTests
             }
             finally
             {
+                for (int i = 0; i < inventory.Count; i++)
+                    Game1.player.Items[i] = inventory[i];
+            }
+        });
+    }
+
+    /// <summary>
+    /// Objects the player placed around the store's entrance leave customers one way in: down over the exit
+    /// tile and round. A customer walks over it to the shelf and takes an item; the mod alone warps its
+    /// customers, so the path's step onto the exit does not put them out of the store (handleWarps prefix).
+    /// </summary>
+    [Fact]
+    public void ACustomerWhoseWayInRunsOverTheExitTileReachesTheShelf()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            List<Item> inventory = Game1.player.Items.ToList();
+            var funnel = new[] { new Vector2(5, 10), new Vector2(7, 10), new Vector2(6, 9), new Vector2(5, 11), new Vector2(7, 11) };
+            try
+            {
+                TestStore.OpenStockedStore(host);
+                // Customers come in at (6, 10), one tile above the exit (6, 12).
+                host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 11 11");
+                host.Execute("add (O)390 5");
+                Hold(host, "(O)390");
+                foreach (Vector2 tile in funnel)
+                {
+                    host.Execute($"place {tile.X} {tile.Y}");
+                    Assert.True(TestStore.Shed.objects.ContainsKey(tile));
+                }
+
+                for (int i = 0; i < 20 && !services.Save.Current.MirrorCustomers.Any(customer => customer.Cart.Count > 0); i++)
+                    host.Execute("tick 300");
+                Assert.Contains(services.Save.Current.MirrorCustomers, customer => customer.Cart.Count > 0);
+            }
+            finally
+            {
+                foreach (Vector2 tile in funnel)
+                    TestStore.Shed.objects.Remove(tile);
+                host.Execute("cos_customer_reset");
                 for (int i = 0; i < inventory.Count; i++)
                     Game1.player.Items[i] = inventory[i];
             }
