@@ -130,6 +130,7 @@ public class MovementPatchTests
             ServiceHub services = ServiceHub.Active!;
             List<Item> inventory = Game1.player.Items.ToList();
             var funnel = new[] { new Vector2(5, 10), new Vector2(7, 10), new Vector2(6, 9), new Vector2(5, 11), new Vector2(7, 11) };
+            var placedBefore = TestStore.Shed.objects.Keys.ToHashSet();
             try
             {
                 TestStore.OpenStockedStore(host);
@@ -149,7 +150,8 @@ public class MovementPatchTests
             }
             finally
             {
-                foreach (Vector2 tile in funnel)
+                // The register, shelf and stones placed here are taken away, so later tests find free tiles in the shed.
+                foreach (Vector2 tile in TestStore.Shed.objects.Keys.Where(tile => !placedBefore.Contains(tile)).ToList())
                     TestStore.Shed.objects.Remove(tile);
                 host.Execute("cos_customer_reset");
                 for (int i = 0; i < inventory.Count; i++)
