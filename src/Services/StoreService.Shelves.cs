@@ -1555,6 +1555,11 @@ public sealed partial class StoreService
         if (slot.Quantity >= shelfDef.Capacity)
             return false;
 
+        // A mixed shelf drawn in layers takes a unit only where its layout still fits one (a chilled bucket
+        // or water barrel only while watered).
+        if (shelfDef.StockMode.Equals("MixedItem", StringComparison.OrdinalIgnoreCase) && shelfDef.LayeredRender is not null)
+            return services.ShelfStockRenderer.CanAddMixedItem(shelf, shelfDef, slot, item);
+
         return !shelfDef.StockMode.Equals("SingleItem", StringComparison.OrdinalIgnoreCase)
             || slot.Quantity <= 0
             || slot.Batches.All(batch => batch.ItemId.Equals(item.Id, StringComparison.OrdinalIgnoreCase));
