@@ -11,15 +11,15 @@ namespace Tests;
 /// <summary>
 /// The mod's patches of the game's draw methods, seen in the frame the host draws (its screenshot line), as the player
 /// sees them. The art here is blank, so each test paints the art it looks for; what shows in a place of the frame is
-/// then what was drawn there. (Object.drawPlacementBounds is patched only for registers, which no fixture data gives
-/// art, so no frame shows it; Game1.drawHUD is seen in TakeoutHudTests, whose receipt that patch draws.)
+/// then what was drawn there. (Object.drawPlacementBounds, patched only for registers, is seen in RegisterDrawTests;
+/// Game1.drawHUD in TakeoutHudTests, whose receipt that patch draws.)
 /// </summary>
 public class DrawPatchTests
 {
     private static readonly Color Cleared = Color.CornflowerBlue;
 
     /// <summary>The frame the host draws now.</summary>
-    private static Texture2D Frame(Host host)
+    internal static Texture2D Frame(Host host)
     {
         string file = Path.Combine(Directory.CreateTempSubdirectory("draw-frame-").FullName, "frame.png");
         // A tick first, so the camera is on the player as in any frame the game draws.
@@ -30,7 +30,7 @@ public class DrawPatchTests
     }
 
     /// <summary>The pixels of an area of the frame (the part of it on screen).</summary>
-    private static Color[] Pixels(Texture2D frame, Rectangle area)
+    internal static Color[] Pixels(Texture2D frame, Rectangle area)
     {
         area = Rectangle.Intersect(area, frame.Bounds);
         var pixels = new Color[area.Width * area.Height];
@@ -45,7 +45,7 @@ public class DrawPatchTests
     private static bool Shows(Texture2D frame, Rectangle area, Color colour) => Pixels(frame, area).Contains(colour);
 
     /// <summary>Where a world area (in pixels) is on screen.</summary>
-    private static Rectangle OnScreen(Rectangle world)
+    internal static Rectangle OnScreen(Rectangle world)
     {
         Vector2 local = Game1.GlobalToLocal(Game1.viewport, new Vector2(world.X, world.Y));
         return new Rectangle((int)local.X, (int)local.Y, world.Width, world.Height);
@@ -76,7 +76,7 @@ public class DrawPatchTests
     private static void Painted(Texture2D art, Action body) => Painted(art, (_, _) => Color.Magenta, body);
 
     /// <summary>As above, each pixel painted the colour for its place on the art.</summary>
-    private static void Painted(Texture2D art, Func<int, int, Color> colourAt, Action body)
+    internal static void Painted(Texture2D art, Func<int, int, Color> colourAt, Action body)
     {
         var before = new Color[art.Width * art.Height];
         art.GetData(before);
@@ -92,7 +92,7 @@ public class DrawPatchTests
     }
 
     /// <summary>The art at a path of the mod's folder, as the mod loads it.</summary>
-    private static Texture2D ModArt(string path) => ServiceHub.Active!.Helper.ModContent.Load<Texture2D>(path);
+    internal static Texture2D ModArt(string path) => ServiceHub.Active!.Helper.ModContent.Load<Texture2D>(path);
 
     /// <summary>A placed prep station is drawn from the mod's art on its tile (Object.draw patch); the game has no sprite for it.</summary>
     [Fact]
