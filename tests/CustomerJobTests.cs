@@ -42,7 +42,7 @@ public class CustomerJobTests
 
             Assert.Empty(customer.Cart);
             Assert.NotEqual(MirrorCustomerPhase.WaitingForCheckout, customer.Phase);
-            CheckoutSnapshotState receipt = services.ProgressScopes.GetForViewer().CheckoutSnapshots.Skip(checkouts).Single(snapshot => snapshot.Items.Count > 0);
+            CheckoutSnapshotState receipt = services.ProgressScopes.GetForViewer().CheckoutSnapshots.Skip(checkouts).Single();
             Assert.Contains(receipt.Items, item => item.ItemId == "parsnip");
             Assert.True(receipt.Total > 0);
         });

@@ -90,7 +90,7 @@ public sealed class CheckoutService
         var salesAmount = Math.Max(0, total - storeTip);
         var finalOwnerPlayerId = services.Economy.ResolveBranchOwnerPlayerId(customer.LocationName);
         var ownerGroups = customer.Cart
-            .GroupBy(item => item.OwnerPlayerId != 0 ? item.OwnerPlayerId : finalOwnerPlayerId)
+            .GroupBy(item => services.Economy.ResolveOwnerPlayerId(item.OwnerPlayerId != 0 ? item.OwnerPlayerId : finalOwnerPlayerId))
             .Select(group => (
                 ownerPlayerId: group.Key,
                 locationName: group.Select(item => item.SourceStoreLocationName).FirstOrDefault(location => !string.IsNullOrWhiteSpace(location)) ?? customer.LocationName,
