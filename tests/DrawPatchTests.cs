@@ -5,6 +5,7 @@ using StardewValley;
 using StardewValley.Menus;
 using StardewValley.Objects;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -50,8 +51,6 @@ public class DrawPatchTests
         Vector2 local = Game1.GlobalToLocal(Game1.viewport, new Vector2(world.X, world.Y));
         return new Rectangle((int)local.X, (int)local.Y, world.Width, world.Height);
     }
-
-    private static int Slot(string itemId) => Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId);
 
     /// <summary>Runs the body with no HUD messages on screen, and gives back those there were.</summary>
     private static void WithoutHudMessages(Action body)

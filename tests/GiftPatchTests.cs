@@ -3,6 +3,7 @@ using CommercializationOfStardewValley.Services;
 using StardewValley;
 using StardewValley.Menus;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -112,8 +113,6 @@ public class GiftPatchTests : IClassFixture<GiftPatchTests.CustomerAndEmployee>
         host.Execute("tick 1");
         return npc.TilePoint;
     }
-
-    private static void Hold(Host host, string? itemId) => host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId)}");
 
     /// <summary>The customer and the employee, found.</summary>
     private (NPC Customer, NPC Employee) Staffed()

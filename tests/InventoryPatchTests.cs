@@ -4,6 +4,7 @@ using StardewValley;
 using StardewValley.Menus;
 using StardewValley.Objects;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -14,60 +15,8 @@ namespace Tests;
 /// </summary>
 public class InventoryPatchTests
 {
-    private static bool Carries(Item? item, string tag) => item is not null && item.modData.Values.Any(value => value.Contains(tag));
-
-    private static int Slot(string itemId) => Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId);
-
-    /// <summary>Runs the body and gives the player back the inventory and held slot they had.</summary>
-    private static void KeepingInventory(Action body)
-    {
-        List<Item> before = Game1.player.Items.ToList();
-        int held = Game1.player.CurrentToolIndex;
-        try
-        {
-            body();
-        }
-        finally
-        {
-            for (int i = 0; i < before.Count; i++)
-                Game1.player.Items[i] = before[i];
-            Game1.player.CurrentToolIndex = held;
-        }
-    }
-
-    private static void Drop(string itemId)
-    {
-        for (int i = 0; i < Game1.player.Items.Count; i++)
-        {
-            if (Game1.player.Items[i]?.QualifiedItemId == itemId)
-                Game1.player.Items[i] = null!;
-        }
-    }
-
-    /// <summary>The player, on the farm, is given the big craftable and places it on a free tile; returns the tile.</summary>
-    private static Vector2 PlaceOnFarm(Host host, string itemId)
-    {
-        host.Execute("warp Farm 60 24");
-        host.Execute($"add {itemId}");
-        host.Execute($"select {Slot(itemId)}");
-        Vector2 tile = new[] { (58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18) }
-            .Select(t => new Vector2(t.Item1, t.Item2)).First(t => !Game1.currentLocation.objects.ContainsKey(t));
-        host.Execute($"place {tile.X} {tile.Y}");
-        return tile;
-    }
-
-    /// <summary>The player's stack of parsnips: two tagged organic in front, then three plain.</summary>
-    private static Item TaggedAndPlainParsnips()
-    {
-        Drop("(O)24");
-        Item organic = ItemRegistry.Create("(O)24", 2)!;
-        ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
-        Game1.player.addItemToInventory(organic);
-        Game1.player.addItemToInventory(ItemRegistry.Create("(O)24", 3)!);
-        Item bag = Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24")!;
-        Assert.True(StoreService.IsStorageBag(bag));
-        return bag;
-    }
+    /// <summary>Free farm tiles for what a test places.</summary>
+    private static readonly (int X, int Y)[] FarmTiles = [(58, 22), (60, 22), (62, 22), (58, 20), (58, 18), (56, 18)];
 
     /// <summary>
     /// A unit put into a machine (ConsumeStack) and one given to a villager (reduceActiveItemByOne) are taken
@@ -78,7 +27,7 @@ public class InventoryPatchTests
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            Vector2 tile = PlaceOnFarm(host, "(BC)15");
+            Vector2 tile = PlaceOnFarm(host, "(BC)15", FarmTiles).TileLocation;
             try
             {
                 Item bag = TaggedAndPlainParsnips();
@@ -166,7 +115,7 @@ public class InventoryPatchTests
         {
             Item bag = TaggedAndPlainParsnips();
             Game1.player.Items[Slot("(O)24")] = null!;
-            Vector2 tile = PlaceOnFarm(host, "(BC)130");
+            Vector2 tile = PlaceOnFarm(host, "(BC)130", FarmTiles).TileLocation;
             var chest = (Chest)Game1.currentLocation.objects[tile];
             chest.Items.Add(ItemRegistry.Create("(O)24", 4)!);
             host.Execute($"action {tile.X} {tile.Y}");
@@ -198,7 +147,7 @@ public class InventoryPatchTests
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            Vector2 tile = PlaceOnFarm(host, "(BC)130");
+            Vector2 tile = PlaceOnFarm(host, "(BC)130", FarmTiles).TileLocation;
             var chest = (Chest)Game1.currentLocation.objects[tile];
             Item fresh = ItemRegistry.Create("(O)24", 3)!;
             ServiceHub.Active!.Store.ApplyProcessValueTagToItem(fresh, "freshly_made");

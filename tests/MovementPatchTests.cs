@@ -3,6 +3,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StardewValley;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -16,8 +17,6 @@ public class MovementPatchTests
 {
     private const string MixedShelf = "(BC)bratelio.COS.MixedGeneralShelf";
     private const string WoodenShelf = "(BC)bratelio.COS.WoodenShelf";
-
-    private static void Hold(Host host, string itemId) => host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId)}");
 
     /// <summary>Runs the body with a mixed shelf (two tiles wide) placed by the player at tile (30, 10) of the farm, and takes away what it placed.</summary>
     private static void WithMixedShelfOnTheFarm(Host host, Action body)

@@ -5,6 +5,7 @@ using StardewValley;
 using StardewValley.Buildings;
 using StardewValley.Objects;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -14,39 +15,6 @@ namespace Tests;
 /// </summary>
 public class PatchTests
 {
-    /// <summary>An item carries a tag of the mod: in its own data, or in a batch of its stack.</summary>
-    private static bool Carries(Item? item, string tag) => item is not null && item.modData.Values.Any(value => value.Contains(tag));
-
-    private static Item? Find(string itemId) => Game1.player.Items.FirstOrDefault(item => item?.QualifiedItemId == itemId);
-
-    private static void Hold(Host host, string itemId) => host.Execute($"select {Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId)}");
-
-    /// <summary>Takes every stack of the item out of the player's inventory, so what the test gains is the only one.</summary>
-    private static void Drop(string itemId)
-    {
-        for (int i = 0; i < Game1.player.Items.Count; i++)
-        {
-            if (Game1.player.Items[i]?.QualifiedItemId == itemId)
-                Game1.player.Items[i] = null!;
-        }
-    }
-
-    /// <summary>Places an item the player is given on the farm, on the first free tile of those given, and returns it.</summary>
-    private static StardewValley.Object PlaceOnFarm(Host host, string itemId, params (int X, int Y)[] tiles)
-    {
-        host.Execute("warp Farm 60 24");
-        host.Execute($"add {itemId}");
-        Hold(host, itemId);
-        foreach (var (x, y) in tiles)
-        {
-            if (!Game1.currentLocation.objects.ContainsKey(new(x, y)))
-                host.Execute($"place {x} {y}");
-            if (Game1.currentLocation.objects.TryGetValue(new(x, y), out var placed) && placed.QualifiedItemId == itemId)
-                return placed;
-        }
-        throw new InvalidOperationException($"no free tile for {itemId}");
-    }
-
     [Fact]
     public void APlacedShelfIsRegisteredAndASecondActionOnItOpensItsStockingScreen()
     {

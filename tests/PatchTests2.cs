@@ -5,6 +5,7 @@ using StardewValley.Menus;
 using StardewValley.Objects;
 using StardewValley.Tools;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -14,25 +15,6 @@ namespace Tests;
 /// </summary>
 public class PatchTests2
 {
-    private static bool Carries(Item? item, string tag) => item is not null && item.modData.Values.Any(value => value.Contains(tag));
-
-    private static int Slot(string itemId) => Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId);
-
-    /// <summary>Runs the body and gives the player back the inventory they had, so later tests find their free slots.</summary>
-    private static void KeepingInventory(Action body)
-    {
-        List<Item> before = Game1.player.Items.ToList();
-        try
-        {
-            body();
-        }
-        finally
-        {
-            for (int i = 0; i < before.Count; i++)
-                Game1.player.Items[i] = before[i];
-        }
-    }
-
     /// <summary>Places a chest on a free tile of the farm and opens it as the player does; returns it.</summary>
     private static Chest OpenChest(Host host)
     {
@@ -51,26 +33,6 @@ public class PatchTests2
     {
         Game1.activeClickableMenu = null;
         Game1.currentLocation.objects.Remove(chest.TileLocation);
-    }
-
-    /// <summary>The player's stack of parsnips: two tagged organic, then three plain.</summary>
-    private static Item TaggedAndPlainParsnips()
-    {
-        Drop("(O)24");
-        Item organic = ItemRegistry.Create("(O)24", 2)!;
-        ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
-        Game1.player.addItemToInventory(organic);
-        Game1.player.addItemToInventory(ItemRegistry.Create("(O)24", 3)!);
-        return Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24")!;
-    }
-
-    private static void Drop(string itemId)
-    {
-        for (int i = 0; i < Game1.player.Items.Count; i++)
-        {
-            if (Game1.player.Items[i]?.QualifiedItemId == itemId)
-                Game1.player.Items[i] = null!;
-        }
     }
 
     /// <summary>The tooltip's category line and its colour are the poster's rarity (getCategoryName/Color patches).</summary>

@@ -4,6 +4,7 @@ using StardewValley;
 using StardewValley.Monsters;
 using StardewValley.Objects;
 using Xunit;
+using static Tests.TestInventory;
 
 namespace Tests;
 
@@ -14,34 +15,18 @@ namespace Tests;
 /// </summary>
 public class ToolPatchTests
 {
-    private static bool Carries(Item? item, string tag) => item is not null && item.modData.Values.Any(value => value.Contains(tag));
-
-    private static int Slot(string itemId) => Game1.player.Items.ToList().FindIndex(item => item?.QualifiedItemId == itemId);
-
-    private static Item? Find(string itemId) => Game1.player.Items.FirstOrDefault(item => item?.QualifiedItemId == itemId);
-
-    private static void Drop(string itemId)
+    /// <summary>
+    /// Places a machine the player is given on the first free farm tile of those given, the player standing at
+    /// (66, 24) beside those tiles, where the tests use the held tool on it; returns it.
+    /// </summary>
+    private static StardewValley.Object PlaceWithinReach(Host host, string itemId, params (int X, int Y)[] tiles)
     {
-        for (int i = 0; i < Game1.player.Items.Count; i++)
-        {
-            if (Game1.player.Items[i]?.QualifiedItemId == itemId)
-                Game1.player.Items[i] = null!;
-        }
-    }
-
-    /// <summary>Runs the body and gives the player back the inventory they had, so later tests find their free slots.</summary>
-    private static void KeepingInventory(Action body)
-    {
-        List<Item> before = Game1.player.Items.ToList();
-        try
-        {
-            body();
-        }
-        finally
-        {
-            for (int i = 0; i < before.Count; i++)
-                Game1.player.Items[i] = before[i];
-        }
+        host.Execute("warp Farm 66 24");
+        host.Execute($"add {itemId}");
+        host.Execute($"select {Slot(itemId)}");
+        var (x, y) = tiles.First(tile => !Game1.currentLocation.objects.ContainsKey(new(tile.X, tile.Y)));
+        host.Execute($"place {x} {y}");
+        return Game1.currentLocation.objects[new(x, y)];
     }
 
     /// <summary>The player is given the item tagged organic (worth 1.2 times its price), as the only stack of it.</summary>
@@ -51,17 +36,6 @@ public class ToolPatchTests
         Item organic = ItemRegistry.Create(itemId)!;
         ServiceHub.Active!.Store.ApplyProcessValueTagToItem(organic, "organic");
         Game1.player.addItemToInventory(organic);
-    }
-
-    /// <summary>Places a machine the player is given on the first free farm tile of those given, and returns it.</summary>
-    private static StardewValley.Object PlaceOnFarm(Host host, string itemId, params (int X, int Y)[] tiles)
-    {
-        host.Execute("warp Farm 66 24");
-        host.Execute($"add {itemId}");
-        host.Execute($"select {Slot(itemId)}");
-        var (x, y) = tiles.First(tile => !Game1.currentLocation.objects.ContainsKey(new(tile.X, tile.Y)));
-        host.Execute($"place {x} {y}");
-        return Game1.currentLocation.objects[new(x, y)];
     }
 
     /// <summary>Clicks the player's item in the forge or sewing machine menu, where slot i is at (266 + 64 (i % 12), 390 + 68 (i / 12)).</summary>
@@ -81,7 +55,7 @@ public class ToolPatchTests
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            var jar = PlaceOnFarm(host, "(BC)15", (66, 20), (68, 20), (70, 20));
+            var jar = PlaceWithinReach(host, "(BC)15", (66, 20), (68, 20), (70, 20));
             GiveOrganic("(O)24");
             host.Execute($"select {Slot("(O)24")}");
             host.Execute($"action {jar.TileLocation.X} {jar.TileLocation.Y}");
@@ -90,7 +64,7 @@ public class ToolPatchTests
 
             foreach (var (machineId, leftId) in new[] { ("(BC)MiniForge", "(W)0"), ("(BC)247", "(O)388") })
             {
-                var machine = PlaceOnFarm(host, machineId, (66, 20), (68, 20), (70, 20));
+                var machine = PlaceWithinReach(host, machineId, (66, 20), (68, 20), (70, 20));
                 Drop(leftId);
                 host.Execute($"add {leftId}");
                 GiveOrganic("(O)74");
@@ -122,7 +96,7 @@ public class ToolPatchTests
         {
             Drop("(W)0");
             host.Execute("add (W)0");
-            var jar = PlaceOnFarm(host, "(BC)15", (66, 23), (67, 23), (65, 23));
+            var jar = PlaceWithinReach(host, "(BC)15", (66, 23), (67, 23), (65, 23));
             Drop("(BC)15");
             host.Execute($"select {Slot("(W)0")}");
             host.Execute("tick 1");
@@ -163,7 +137,7 @@ public class ToolPatchTests
             Assert.True(Carries(Assert.IsType<StardewValley.Menus.CraftingPage>(Game1.activeClickableMenu).heldItem, "Method.Handcrafted"));
             Game1.activeClickableMenu = null;
 
-            var stove = PlaceOnFarm(host, "(BC)bratelio.COS.GasStove", (66, 22), (67, 23), (65, 23));
+            var stove = PlaceWithinReach(host, "(BC)bratelio.COS.GasStove", (66, 22), (67, 23), (65, 23));
             try
             {
                 foreach (string itemId in new[] { "(T)bratelio.COS.Pot", "(O)176" })
@@ -203,7 +177,7 @@ public class ToolPatchTests
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            var cask = PlaceOnFarm(host, "(BC)163", (66, 20), (68, 20), (70, 20));
+            var cask = PlaceWithinReach(host, "(BC)163", (66, 20), (68, 20), (70, 20));
             Assert.IsType<Cask>(cask);
             Drop("(O)348");
             host.Execute("add (O)348");
