@@ -10,7 +10,7 @@ namespace Tests;
 
 public class TerminalDesktopTests
 {
-    private static List<(string Id, Rectangle Bounds)> Tiles(ManagementTerminalDesktopMenu desktop)
+    internal static List<(string Id, Rectangle Bounds)> Tiles(ManagementTerminalDesktopMenu desktop)
     {
         var tiles = (IEnumerable)typeof(ManagementTerminalDesktopMenu).GetField("tiles", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(desktop)!;
         return tiles.Cast<object>().Select(tile =>

@@ -27,11 +27,11 @@ public sealed class ReviewService
     private const int FullBodyExtraFacts = 2;
     private const int TicksPerSecond = 60;
 
-    /// <summary>Staff roles in the order the rating tiers unlock them: tier 1 the first, tier 5 the last.</summary>
+    /// <summary>Staff roles in the order the rating tiers unlock them: tier 0 the first (restocker, the role the staff menu falls back to), tier 4 the last.</summary>
     private static readonly string[] RolesByTier =
     [
-        EmployeeRoles.Cashier,
         EmployeeRoles.Restocker,
+        EmployeeRoles.Cashier,
         EmployeeRoles.Guide,
         EmployeeRoles.Manager,
         EmployeeRoles.Delivery,
@@ -302,7 +302,7 @@ public sealed class ReviewService
         ProgressionState progression = services.ProgressScopes.GetForViewer();
         int unlockedCount = progression.AllEmployeeRolesPermanentlyUnlocked
             ? RolesByTier.Length
-            : Math.Clamp(progression.HighestStoreRatingTier, 0, RolesByTier.Length);
+            : Math.Clamp(progression.HighestStoreRatingTier + 1, 1, RolesByTier.Length);
         return RolesByTier
             .Take(unlockedCount)
             .Where(role => includeDelivery || !role.Equals(EmployeeRoles.Delivery, StringComparison.OrdinalIgnoreCase))
