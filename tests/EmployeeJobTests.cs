@@ -58,4 +58,55 @@ public class EmployeeJobTests
             }
         }));
     }
+
+    /// <summary>
+    /// A cashier and a restocker at work in the store walk home after the 22:00 shift end: by 26:00 each
+    /// is off duty, their stand-in walkers are gone and the villagers they are stand in town again.
+    /// </summary>
+    [Fact]
+    public void AfterTheShiftEndEachEmployeeReachesHomeAndTheVillagerIsBack()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ProgressionState progression = services.ProgressScopes.GetForViewer();
+            var saved = (progression.Employees, progression.EmployeeCandidates, Game1.player.Money, Game1.player.Items.ToList());
+            var placedBefore = TestStore.Shed.objects.Keys.ToHashSet();
+            string[] names = ["Haley", "Pierre"];
+            try
+            {
+                (progression.Employees, progression.EmployeeCandidates) = ([], []);
+                host.Execute("cos_customer_reset");
+                foreach (string name in names)
+                    host.Execute($"cos_staff_register {name}");
+                host.Execute("cos_staff_role Haley cashier");
+                TestStore.OpenStockedStore(host);
+                host.Execute("cos_staff_force_start all");
+                for (int i = 0; i < 40 && !progression.Employees.All(e => e.Phase is "cashiering" or "wandering" or "restocking"); i++)
+                    host.Execute("tick 300");
+
+                host.Execute("time 2200");
+                for (int i = 0; i < 40 && progression.Employees.Any(e => e.Phase != "idle"); i++)
+                    host.Execute("tick 300");
+
+                Assert.All(progression.Employees, e => Assert.Equal("idle", e.Phase));
+                Assert.DoesNotContain(StandInWorld.AllLocations().SelectMany(location => location.characters), npc => npc.Name.StartsWith("COS_EMP_"));
+                Assert.All(names, name => Assert.False(Game1.getCharacterFromName(name).IsInvisible));
+            }
+            finally
+            {
+                host.Execute("cos_customer_reset");
+                (progression.Employees, progression.EmployeeCandidates) = (saved.Item1, saved.Item2);
+                services.Employees.CleanupRuntimeEmployees();
+                foreach (string name in names)
+                    Game1.getCharacterFromName(name).IsInvisible = false;
+                // The register and shelf placed here are taken away, so later tests find free tiles in the shed.
+                foreach (Vector2 tile in TestStore.Shed.objects.Keys.Where(tile => !placedBefore.Contains(tile)).ToList())
+                    TestStore.Shed.objects.Remove(tile);
+                Game1.player.Money = saved.Item3;
+                for (int i = 0; i < saved.Item4.Count; i++)
+                    Game1.player.Items[i] = saved.Item4[i];
+            }
+        });
+    }
 }

@@ -276,8 +276,8 @@ namespace CommercializationOfStardewValley.Services
             // current tile is used as the centre instead.
             Point preferredTile = employee.CommuteSourceTile == Point.Zero ? npc.TilePoint : employee.CommuteSourceTile;
             Point sourceTile = employee.CommuteSourceTile == Point.Zero
-                ? FindNearbyWalkable(sourceLocation, npc.TilePoint, npc)
-                : FindNearbyWalkable(sourceLocation, employee.CommuteSourceTile, npc);
+                ? FindNearbyWalkable(sourceLocation, npc.TilePoint, npc, employee.Id)
+                : FindNearbyWalkable(sourceLocation, employee.CommuteSourceTile, npc, employee.Id);
             LogEmployeeReturnHomeDiagnostic(employee, npc, sourceLocation, sourceTile, "same-map-home requested=" + preferredTile + ", resolved=" + sourceTile);
             // Facing 2 is passed for the final standing direction at home.
             if (MoveEmployeeTo(employee, npc, sourceLocation, sourceTile, 2, "returning_home"))

@@ -454,9 +454,9 @@ public sealed partial class EmployeeService
         return Point.Zero;
     }
 
-    private Point FindNearbyWalkable(GameLocation location, Point target, Character character)
+    private Point FindNearbyWalkable(GameLocation location, Point target, Character character, string? exceptEmployeeId = null)
     {
-        Point walkable = this.services.RuntimeRoutes.FindNearbyWalkable(location, target, character, 6);
+        Point walkable = this.services.RuntimeRoutes.FindNearbyWalkable(location, target, character, 6, exceptEmployeeId);
         // An indoor result from the shared route helper is rejected unless it lies on a floor
         // tile.
         if (walkable != Point.Zero && !location.IsOutdoors && !this.HasIndoorFloorTile(location, walkable))

@@ -636,13 +636,14 @@ public sealed class RuntimeNpcRouteService
 
     /// <summary>
     /// Searches rings of increasing Manhattan distance around the target, checking x first and then
-    /// y within each ring. The target must be walkable and not reserved. It returns Point.Zero when
+    /// y within each ring. The target must be walkable and not reserved (the character's own and the
+    /// given employee's reservations aside). It returns Point.Zero when
     /// nothing within maxRadius qualifies. For example, radius 6 checks up to 84 ring tiles plus
     /// the centre.
     /// </summary>
-    public Point FindNearbyWalkable(GameLocation location, Point target, Character character, int maxRadius = 6)
+    public Point FindNearbyWalkable(GameLocation location, Point target, Character character, int maxRadius = 6, string? exceptEmployeeId = null)
     {
-        if (IsRuntimeNpcTileAvailable(location, target, character))
+        if (IsRuntimeNpcTileAvailable(location, target, character, exceptEmployeeId: exceptEmployeeId))
             return target;
 
         for (int radius = 1; radius <= maxRadius; radius++)
@@ -654,7 +655,7 @@ public sealed class RuntimeNpcRouteService
                     Point tile = new(x, y);
                     if (Math.Abs(tile.X - target.X) + Math.Abs(tile.Y - target.Y) > radius)
                         continue;
-                    if (IsRuntimeNpcTileAvailable(location, tile, character))
+                    if (IsRuntimeNpcTileAvailable(location, tile, character, exceptEmployeeId: exceptEmployeeId))
                         return tile;
                 }
             }
