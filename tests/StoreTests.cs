@@ -45,6 +45,26 @@ public class StoreTests
     }
 
     [Fact]
+    public void StockedUnitsJoinOnlyABatchOfTheSamePrice()
+    {
+        GameThread.Run(host =>
+        {
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            CosItemDef parsnip = ServiceHub.Active!.Data.Items["parsnip"];
+            TestStore.License("vegetable_sales", held: true);
+            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 2)!));
+            Assert.True(Store.TrySetShelfPrice(shelf, "", 99));
+
+            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 3)!));
+            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 1)!));
+
+            int market = Store.GetCurrentShelfMarketPrice(Store.GetShelfSlot(shelf));
+            Assert.NotEqual(99, market);
+            Assert.Equal(new[] { (2, 99), (4, market) }, Store.GetShelfSlot(shelf).Batches.Select(batch => (batch.Quantity, batch.Price.CustomPrice)));
+        });
+    }
+
+    [Fact]
     public void StoreIndexMovesItsStructureVersionOnlyWhenShelvesChange()
     {
         GameThread.Run(host =>

@@ -1605,8 +1605,9 @@ public sealed partial class StoreService
 
     /// <summary>
     /// Adds up to <paramref name="quantity"/> units of the item to the shelf, as far as the shelf
-    /// accepts them; the source item itself is not changed. Returns the units added. A unit joins
-    /// a batch of the same item, quality, value tags and stocking day, else starts a new batch.
+    /// accepts them; the source item itself is not changed. Returns the units added. The units
+    /// join a batch they are merge-compatible with (ShelfStockAlgorithms.AreMergeCompatible: same
+    /// item, day, quality, price, temperature, source, tags and snapshot), else stay a new batch.
     /// </summary>
     private int StockShelfUnitsFromItem(ShelfState shelf, CosItemDef item, Item source, int quantity)
     {
@@ -1628,44 +1629,30 @@ public sealed partial class StoreService
         // snapshot so the customer gets the very same item.
         var snapshot = CaptureExactItemSnapshot(source);
         var needsSnapshot = source is not SObject || source.modData.Count > 0;
-        var existing = slot.Batches.FirstOrDefault(batch =>
-            batch.ItemId.Equals(item.Id, StringComparison.OrdinalIgnoreCase)
-            && batch.Quality == source.Quality
-            && batch.StockedDay == stockedDay
-            && HaveSameValueTags(batch.ValueTagIds, valueTagIds)
-            && HaveSameValueTagData(batch.ValueTagData, valueTagData)
-            && (needsSnapshot
-                ? batch.ItemSnapshot is not null && StorageBagAlgorithms.ExactEquals(batch.ItemSnapshot, snapshot)
-                : batch.ItemSnapshot is null));
-        if (existing is not null)
+        slot.Batches.Add(new ShelfStockBatchState
         {
-            existing.Quantity += units;
-        }
-        else
-        {
-            slot.Batches.Add(new ShelfStockBatchState
-            {
-                ItemId = item.Id,
-                Quantity = units,
-                Price = CreateDefaultPriceState(item, source),
-                ReceivedDay = today,
-                StockedDay = stockedDay,
-                ShelfLifeDays = shelfLifeDays,
-                RecommendedTemperature = item.RecommendedTemperature,
-                StoredTemperature = shelfDef.StorageTemperature,
-                Quality = source.Quality,
-                SourceTag = ReadModDataString(source, SourceTagModDataKey, ""),
-                PreserveType = source is SObject { preserve.Value: { } preserve } ? preserve.ToString() : "",
-                PreservedItemId = source is SObject preserved ? preserved.preservedParentSheetIndex.Value ?? "" : "",
-                ValueTagIds = valueTagIds.ToList(),
-                ValueTagData = new Dictionary<string, string>(valueTagData, StringComparer.OrdinalIgnoreCase),
-                ItemSnapshot = needsSnapshot ? StorageBagAlgorithms.Clone(snapshot) : null
-            });
-        }
+            ItemId = item.Id,
+            Quantity = units,
+            Price = CreateDefaultPriceState(item, source),
+            ReceivedDay = today,
+            StockedDay = stockedDay,
+            ShelfLifeDays = shelfLifeDays,
+            RecommendedTemperature = item.RecommendedTemperature,
+            StoredTemperature = shelfDef.StorageTemperature,
+            Quality = source.Quality,
+            SourceTag = ReadModDataString(source, SourceTagModDataKey, ""),
+            PreserveType = source is SObject { preserve.Value: { } preserve } ? preserve.ToString() : "",
+            PreservedItemId = source is SObject preserved ? preserved.preservedParentSheetIndex.Value ?? "" : "",
+            ValueTagIds = valueTagIds.ToList(),
+            ValueTagData = new Dictionary<string, string>(valueTagData, StringComparer.OrdinalIgnoreCase),
+            ItemSnapshot = needsSnapshot ? StorageBagAlgorithms.Clone(snapshot) : null
+        });
 
         // Each stocked batch is a shelf-placed object: the shop types accepting its category claim
         // 1 XP for it once (the smallest grant, which lifts a licensed card to level one).
-        var stockedBatchId = (existing ?? slot.Batches[^1]).BatchId;
+        var added = slot.Batches[^1];
+        ShelfStockAlgorithms.CoalesceMergeCompatibleBatches(slot.Batches);
+        var stockedBatchId = (slot.Batches.Contains(added) ? added : slot.Batches.First(batch => ShelfStockAlgorithms.AreMergeCompatible(batch, added))).BatchId;
         services.ShopProfiles.ClaimShelfExperience(shelf.LocationName, services.Data.ShopTypes.Values
             .Where(shopType => shopType.AcceptedCategories.Contains(item.Category))
             .Select(shopType => (shopType.Id, stockedBatchId, 1)));
