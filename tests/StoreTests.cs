@@ -50,17 +50,26 @@ public class StoreTests
         GameThread.Run(host =>
         {
             ShelfState shelf = TestStore.Place(host, "WoodenShelf");
-            CosItemDef parsnip = ServiceHub.Active!.Data.Items["parsnip"];
-            TestStore.License("vegetable_sales", held: true);
-            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 2)!));
-            Assert.True(Store.TrySetShelfPrice(shelf, "", 99));
+            try
+            {
+                CosItemDef parsnip = ServiceHub.Active!.Data.Items["parsnip"];
+                TestStore.License("vegetable_sales", held: true);
+                Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 2)!));
+                Assert.True(Store.TrySetShelfPrice(shelf, "", 99));
 
-            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 3)!));
-            Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 1)!));
+                Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 3)!));
+                Assert.True(Store.TryStockShelfFromHeldItem(shelf, parsnip, ItemRegistry.Create("(O)24", 1)!));
 
-            int market = Store.GetCurrentShelfMarketPrice(Store.GetShelfSlot(shelf));
-            Assert.NotEqual(99, market);
-            Assert.Equal(new[] { (2, 99), (4, market) }, Store.GetShelfSlot(shelf).Batches.Select(batch => (batch.Quantity, batch.Price.CustomPrice)));
+                int market = Store.GetCurrentShelfMarketPrice(Store.GetShelfSlot(shelf));
+                Assert.NotEqual(99, market);
+                Assert.Equal(new[] { (2, 99), (4, market) }, Store.GetShelfSlot(shelf).Batches.Select(batch => (batch.Quantity, batch.Price.CustomPrice)));
+            }
+            finally
+            {
+                // The shed has room for only so many fixtures; later tests place their own there.
+                TestStore.Shed.objects.Remove(new Microsoft.Xna.Framework.Vector2(shelf.TileX, shelf.TileY));
+                ServiceHub.Active!.Save.Current.Shelves.Remove(shelf);
+            }
         });
     }
 
