@@ -37,6 +37,8 @@ public static class ModLoader
         mod.Monitor = monitor;
         mod.ModManifest = manifest;
         modRegistry.Register(manifest.UniqueID);
+        // Each asset the game loads is offered to the mod (AssetRequested), and the edits it asks for are applied in priority order.
+        StardewValley.LocalizedContentManager.AssetLoading += (name, data) => helper.Events.Content.RaiseAssetRequested(name).ApplyEdits(data);
         mod.Entry(helper);
         return new LoadedMod(mod, helper, monitor, manifest);
     }

@@ -193,16 +193,13 @@ public static class StandInWorld
         ItemContextTagManager.AddBaseTag("(O)388", "not_giftable");
         ItemContextTagManager.AddBaseTag("(O)390", "not_giftable");
 
-        var characters = new Dictionary<string, CharacterData>(StringComparer.Ordinal);
-        foreach (string name in VillagerNames)
-            characters[name] = new CharacterData();
-        Game1.content.Add("Data\\Characters", characters);
-        Game1.content.Add("Data\\CookingRecipes", new Dictionary<string, string> { ["Fried Egg"] = "(O)176 1/(O)194/Fried Egg" });
-        Game1.content.Add("Data\\animationDescriptions", new Dictionary<string, string>());
-        Game1.content.Add("Data\\AquariumFish", new Dictionary<string, string>());
-        Game1.content.Add("Data\\Fish", new Dictionary<string, string>());
+        Game1.content.Add("Data\\Characters", () => VillagerNames.ToDictionary(name => name, _ => new CharacterData(), StringComparer.Ordinal));
+        Game1.content.Add("Data\\CookingRecipes", () => new Dictionary<string, string> { ["Fried Egg"] = "(O)176 1/(O)194/Fried Egg" });
+        Game1.content.Add("Data\\animationDescriptions", () => new Dictionary<string, string>());
+        Game1.content.Add("Data\\AquariumFish", () => new Dictionary<string, string>());
+        Game1.content.Add("Data\\Fish", () => new Dictionary<string, string>());
         // The preserves jar pickles a vegetable in 4000 minutes (ready the next morning); the cask ages wine in 14000.
-        Game1.content.Add("Data\\Machines", new Dictionary<string, StardewValley.GameData.Machines.MachineData>
+        Game1.content.Add("Data\\Machines", () => new Dictionary<string, StardewValley.GameData.Machines.MachineData>
         {
             ["(BC)163"] = new()
             {
@@ -237,7 +234,7 @@ public static class StandInWorld
                 },
             },
         });
-        Game1.content.Add("Data\\Crops", new Dictionary<string, StardewValley.GameData.Crops.CropData>());
+        Game1.content.Add("Data\\Crops", () => new Dictionary<string, StardewValley.GameData.Crops.CropData>());
         CraftingRecipe.cookingRecipes = null;
     }
 
