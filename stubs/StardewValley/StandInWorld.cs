@@ -189,7 +189,11 @@ public static class StandInWorld
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)15", InternalName = "Preserves Jar", DisplayName = "Preserves Jar", Description = "Turns vegetables into pickles.", Category = Object.BigCraftableCategory }, price: 50);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)342", InternalName = "Pickles", DisplayName = "Pickles", Description = "A jar of pickled vegetables.", Category = -26 }, price: 100, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)872", InternalName = "Fairy Dust", DisplayName = "Fairy Dust", Description = "Finishes a machine's work at once.", Category = 0 }, price: 500);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)195", InternalName = "Omelet", DisplayName = "Omelet", Description = "A folded egg dish.", Category = Object.CookingCategory }, price: 125, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)216", InternalName = "Bread", DisplayName = "Bread", Description = "A loaf of bread.", Category = Object.CookingCategory }, price: 60, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)634", InternalName = "Apricot", DisplayName = "Apricot", Description = "A sweet fruit.", Category = Object.FruitsCategory }, price: 50, edibility: 10);
         ItemContextTagManager.AddBaseTag("(O)24", "category_vegetable");
+        ItemContextTagManager.AddBaseTag("(O)634", "category_fruits");
         ItemContextTagManager.AddBaseTag("(O)388", "not_giftable");
         ItemContextTagManager.AddBaseTag("(O)390", "not_giftable");
 
