@@ -61,11 +61,7 @@ public sealed class Host
         {
             case "tick":
                 for (int i = Arg(1, 1); i > 0; i--)
-                {
-                    if (StandInWorld.UpdateTick())
-                        this.Events.GameLoop.RaiseTimeChanged(Game1.timeOfDay);
-                    this.Events.GameLoop.RaiseUpdateTicked();
-                }
+                    this.Tick();
                 break;
             case "time":
                 Game1.timeOfDay = Arg(1, Game1.timeOfDay);
@@ -80,6 +76,41 @@ public sealed class Host
                 break;
             case "press":
                 Press(ParseButton(words[1]), Arg(2, Game1.getMouseX()), Arg(3, Game1.getMouseY()));
+                break;
+            case "drag":
+                this.Drag(Arg(1, 0), Arg(2, 0), Arg(3, 0), Arg(4, 0), Arg(5, 30));
+                break;
+            case "type":
+                // Typed text goes where the game's keyboard dispatcher sends it: to the selected text box.
+                if (Game1.keyboardDispatcher.Subscriber is { } textBox)
+                    textBox.ReceiveTextInput(line.TrimStart()[4..].TrimStart());
+                else
+                    Console.WriteLine("no text box is selected");
+                break;
+            case "title":
+                Game1.exitActiveMenu();
+                Context.LoadStage = LoadStage.None;
+                this.Events.GameLoop.RaiseReturnedToTitle();
+                break;
+            case "load":
+                if (Context.IsWorldReady)
+                    throw new InvalidOperationException("a save is loaded; type title first");
+                Context.LoadStage = LoadStage.Ready;
+                this.Events.GameLoop.RaiseSaveLoaded();
+                this.Events.GameLoop.RaiseDayStarted();
+                break;
+            case "locale":
+                Locale(words[1]);
+                break;
+            case "peer":
+                Peer(words[1], long.Parse(words[2]));
+                break;
+            case "message":
+                long from = long.Parse(words[1]);
+                if (!this.Mod.Helper.Multiplayer.Peers.Any(peer => peer.PlayerID == from))
+                    throw new ArgumentException($"no peer {from} is connected");
+                string json = string.Join(' ', words.Skip(3));
+                this.Events.Multiplayer.RaiseModMessageReceived(new StardewModdingAPI.Events.ModMessageReceivedEventArgs(from, this.Mod.Manifest.UniqueID, words[2], json));
                 break;
             case "scroll":
                 this.Events.Input.RaiseMouseWheelScrolled(Arg(1, 0));
@@ -139,20 +170,60 @@ public sealed class Host
         throw new ArgumentException($"no button '{name}'");
     }
 
+    /// <summary>One update tick of the game: the world advances, then time changed (when the clock moved) and update ticked are raised.</summary>
+    private void Tick()
+    {
+        if (StandInWorld.UpdateTick())
+            this.Events.GameLoop.RaiseTimeChanged(Game1.timeOfDay);
+        this.Events.GameLoop.RaiseUpdateTicked();
+    }
+
+    /// <summary>A press: the button goes down, then comes up at the same point.</summary>
     private void Press(SButton button, int x, int y)
     {
+        ButtonUp(button, x, y, this.ButtonDown(button, x, y));
+    }
+
+    /// <summary>
+    /// The left button goes down at the first point, stays held over <paramref name="ticks"/> update ticks while the
+    /// cursor moves evenly to the second point (the open menu gets leftClickHeld each tick), and comes up there.
+    /// </summary>
+    private void Drag(int x1, int y1, int x2, int y2, int ticks)
+    {
+        bool reachedGame = this.ButtonDown(SButton.MouseLeft, x1, y1);
+        for (int i = 1; i <= ticks; i++)
+        {
+            Game1.setMousePositionRaw(x1 + (x2 - x1) * i / ticks, y1 + (y2 - y1) * i / ticks);
+            this.Tick();
+        }
+        ButtonUp(SButton.MouseLeft, x2, y2, reachedGame);
+    }
+
+    /// <summary>The button goes down: the mod's button pressed, then the game's handling unless the mod suppressed it (false then).</summary>
+    private bool ButtonDown(SButton button, int x, int y)
+    {
+        // A suppressed button stays suppressed until it comes up, as the mod loader keeps it; a new press starts unsuppressed.
+        this.Mod.Helper.Input.Suppressed.Remove(button);
         Game1.setMousePositionRaw(x, y);
+        if (button == SButton.MouseLeft)
+            Game1.input.SetLeftButton(true);
         var tile = new Vector2((x + Game1.viewport.X) / Game1.tileSize, (y + Game1.viewport.Y) / Game1.tileSize);
         this.Events.Input.RaiseButtonPressed(button, new CursorPosition(new Vector2(x, y), tile));
-        // A suppressed button never reaches the game; otherwise the open menu gets it as the game gives it,
-        // and with no menu open a left click uses the held tool on the tile under the cursor.
+        // A suppressed button never reaches the game (a left button is not held for it); otherwise the open menu gets it as the game gives it.
+        // With no menu open, a left click uses the held tool on the tile under the cursor and the menu key opens
+        // the game menu on its inventory page.
         if (this.Mod.Helper.Input.IsSuppressed(button))
-            return;
+        {
+            Game1.input.SetLeftButton(false);
+            return false;
+        }
         if (Game1.activeClickableMenu is not { } menu)
         {
             if (button == SButton.MouseLeft)
                 StandInWorld.UseToolOnTile((int)tile.X, (int)tile.Y);
-            return;
+            else if (Context.IsWorldReady && Game1.options.doesInputListContain(Game1.options.menuButton, (Keys)button))
+                Game1.activeClickableMenu = new StardewValley.Menus.GameMenu(StardewValley.Menus.GameMenu.inventoryTab);
+            return true;
         }
         if (button == SButton.MouseLeft)
             menu.receiveLeftClick(x, y);
@@ -161,6 +232,54 @@ public sealed class Host
         else
             menu.receiveKeyPress((Keys)button);
         this.Mod.Helper.Input.Suppressed.Clear();
+        return true;
+    }
+
+    /// <summary>The button comes up: a left button whose press reached the game gives the menu open then the release at that point.</summary>
+    private static void ButtonUp(SButton button, int x, int y, bool reachedGame)
+    {
+        Game1.setMousePositionRaw(x, y);
+        if (button != SButton.MouseLeft)
+            return;
+        Game1.input.SetLeftButton(false);
+        if (reachedGame)
+            Game1.activeClickableMenu?.releaseLeftClick(x, y);
+    }
+
+    /// <summary>Switches the game's language (a code such as "zh" or "zh-CN"; "en" is the default) and raises locale changed.</summary>
+    private void Locale(string code)
+    {
+        if (!Enum.TryParse(code.Split('-')[0], true, out LocalizedContentManager.LanguageCode language))
+            throw new ArgumentException($"no language '{code}'");
+        LocalizedContentManager.CurrentLanguageCode = language;
+        this.Mod.Helper.Translation.SetLocale(language == LocalizedContentManager.LanguageCode.en ? "" : code);
+        this.Events.Content.RaiseLocaleChanged();
+    }
+
+    /// <summary>Another player's connection: "join" brings their farmhand and the peer in (with this mod installed), "leave" takes them out.</summary>
+    private void Peer(string change, long playerId)
+    {
+        List<IMultiplayerPeer> peers = this.Mod.Helper.Multiplayer.Peers;
+        IMultiplayerPeer? known = peers.FirstOrDefault(peer => peer.PlayerID == playerId);
+        if (change == "join" && known is null)
+        {
+            StandInWorld.AddFarmhand(playerId);
+            var peer = new MultiplayerPeer(playerId, true, new[] { this.Mod.Manifest.UniqueID });
+            peers.Add(peer);
+            Context.IsMultiplayer = true;
+            this.Events.Multiplayer.RaisePeerConnected(peer);
+        }
+        else if (change == "leave" && known is not null)
+        {
+            peers.Remove(known);
+            StandInWorld.RemoveFarmhand(playerId);
+            Context.IsMultiplayer = peers.Count > 0;
+            this.Events.Multiplayer.RaisePeerDisconnected(known);
+        }
+        else
+        {
+            throw new ArgumentException(change is "join" or "leave" ? $"peer {playerId} is {(known is null ? "not" : "already")} connected" : $"no peer change '{change}'");
+        }
     }
 
     private void Screenshot(string file)

@@ -1,4 +1,4 @@
-// Stand-in for the game's mod loader (SMAPI): multiplayer peers and mod messages; a message goes only to connected peers, so with none it goes nowhere.
+// Stand-in for the game's mod loader (SMAPI): multiplayer peers and mod messages; a message goes only to connected peers, so with none it goes nowhere, and each one sent is printed (type, to whom, size in bytes).
 using System.Text.Json;
 
 namespace StardewModdingAPI;
@@ -70,6 +70,7 @@ public sealed class MultiplayerHelper
         if (string.IsNullOrWhiteSpace(messageType))
             throw new ArgumentException("A message needs a type.", nameof(messageType));
         string? json = null;
+        var to = new List<long>();
         foreach (IMultiplayerPeer peer in this.Peers)
         {
             if (playerIDs is not null && !playerIDs.Contains(peer.PlayerID))
@@ -78,6 +79,9 @@ public sealed class MultiplayerHelper
                 continue;
             json ??= JsonSerializer.Serialize(message, JsonFiles.Options);
             this.Sent.Add(new SentModMessage(peer.PlayerID, this.modId, messageType, json));
+            to.Add(peer.PlayerID);
         }
+        if (json is not null)
+            Console.WriteLine($"[multiplayer] {this.modId} sent {messageType} to {string.Join(",", to)} ({System.Text.Encoding.UTF8.GetByteCount(json)} bytes)");
     }
 }

@@ -113,10 +113,15 @@ public partial class Game1
         return !paused && !isTimePaused && !eventUp && !freezeControls && activeClickableMenu is null;
     }
 
+    /// <summary>The farmhands of the other players who are connected, by player id.</summary>
+    public static readonly Dictionary<long, Farmer> otherFarmers = new();
+
     public static IEnumerable<Farmer> getAllFarmers()
     {
         if (player is not null)
             yield return player;
+        foreach (Farmer farmhand in otherFarmers.Values)
+            yield return farmhand;
     }
 
     public static Farmer? GetPlayer(long id, bool onlyOnline = false)

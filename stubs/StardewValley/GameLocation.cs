@@ -407,7 +407,7 @@ public class GameLocation
     {
         this.afterQuestion = afterDialogueBehavior;
         this.lastQuestionResponses = answerChoices;
-        Game1.activeClickableMenu = new DialogueBox(question);
+        Game1.activeClickableMenu = new DialogueBox(question, answerChoices);
         Game1.dialogueUp = true;
     }
 

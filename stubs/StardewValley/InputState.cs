@@ -21,4 +21,11 @@ public class InputState
         MouseState m = this.mouseState;
         this.mouseState = new MouseState(x, y, m.ScrollWheelValue, m.LeftButton, m.MiddleButton, m.RightButton, m.XButton1, m.XButton2, m.HorizontalScrollWheelValue);
     }
+
+    /// <summary>Holds the left mouse button down or lets it up, the cursor staying where it is.</summary>
+    public void SetLeftButton(bool pressed)
+    {
+        MouseState m = this.mouseState;
+        this.mouseState = new MouseState(m.X, m.Y, m.ScrollWheelValue, pressed ? ButtonState.Pressed : ButtonState.Released, m.MiddleButton, m.RightButton, m.XButton1, m.XButton2, m.HorizontalScrollWheelValue);
+    }
 }

@@ -243,7 +243,7 @@ public static class StandInWorld
     }
 
     /// <summary>
-    /// One update tick (1/60 s): delayed actions, the open menu, characters walking, the player picking up
+    /// One update tick (1/60 s): delayed actions, the open menu (hover, held button, update), characters walking, the player picking up
     /// items next to them, the cursor over a character, HUD messages fading, and the clock (10 minutes every 7 seconds while
     /// time passes, up to 2:00). Returns true when the time of day changed.
     /// </summary>
@@ -260,10 +260,12 @@ public static class StandInWorld
                 Game1.delayedActions.Remove(action);
         }
 
-        // The open menu gets the cursor's hover and its update each tick, as the game gives them.
+        // The open menu gets the cursor's hover, the held left button and its update each tick, as the game gives them.
         if (Game1.activeClickableMenu is { } menu)
         {
             menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
+            if (Game1.input.GetMouseState().LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed)
+                menu.leftClickHeld(Game1.getMouseX(), Game1.getMouseY());
             menu.update(time);
         }
 
@@ -431,6 +433,24 @@ public static class StandInWorld
             return false;
         player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
         return tool.beginUsing(player.currentLocation!, tileX * 64 + 32, tileY * 64 + 32, player);
+    }
+
+    /// <summary>Another player connects: their farmhand comes into the world, on the farm in front of the house.</summary>
+    public static Farmer AddFarmhand(long playerId)
+    {
+        var farmhand = new Farmer { Name = "Farmhand " + playerId, displayName = "Farmhand " + playerId, UniqueMultiplayerID = playerId, MaxItems = 36 };
+        farmhand.currentLocation = Game1.getFarm();
+        farmhand.setTileLocation(new Vector2(64, 16));
+        Game1.otherFarmers[playerId] = farmhand;
+        Game1.IsMultiplayer = true;
+        return farmhand;
+    }
+
+    /// <summary>Another player disconnects: their farmhand leaves the world.</summary>
+    public static void RemoveFarmhand(long playerId)
+    {
+        Game1.otherFarmers.Remove(playerId);
+        Game1.IsMultiplayer = Game1.otherFarmers.Count > 0;
     }
 
     /// <summary>Every location, building interiors included.</summary>
