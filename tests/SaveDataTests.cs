@@ -100,4 +100,37 @@ public class SaveDataTests
             Save.Save(userInitiated: false);
         });
     }
+
+    /// <summary>A store saved at the day's end comes back when the player goes to the title and loads the save: its shelves, their stock and the ledger.</summary>
+    [Fact]
+    public void AStoreSavedByTheDayComesBackAfterTitleAndLoad()
+    {
+        GameThread.Run(host =>
+        {
+            ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+            try
+            {
+                TestStore.License("vegetable_sales", held: true);
+                Assert.True(ServiceHub.Active!.Store.TryStockShelfFromHeldItem(shelf, ServiceHub.Active.Data.Items["parsnip"], StardewValley.ItemRegistry.Create("(O)24", 4)!));
+                ServiceHub.Active.Economy.AddLedger("ledger.type.sale", 42, "ledger.detail.checkout", "title-and-load");
+                host.Execute("day");
+                int stock = Save.Current.Shelves.Single(s => s.InstanceId == shelf.InstanceId).Slots.Sum(slot => slot.Quantity);
+
+                host.Execute("title");
+                Assert.DoesNotContain(Save.Current.Shelves, s => s.InstanceId == shelf.InstanceId);
+                host.Execute("load");
+                Assert.True(Context.IsWorldReady);
+                Assert.Equal(stock, Save.Current.Shelves.Single(s => s.InstanceId == shelf.InstanceId).Slots.Sum(slot => slot.Quantity));
+                Assert.True(stock > 0);
+                Assert.Contains(ServiceHub.Active.ProgressScopes.GetForViewer().Ledger, entry => entry.DetailValue == "title-and-load");
+            }
+            finally
+            {
+                if (!Context.IsWorldReady)
+                    host.Execute("load");
+                TestStore.Shed.objects.Remove(new Microsoft.Xna.Framework.Vector2(shelf.TileX, shelf.TileY));
+                Save.Current.Shelves.RemoveAll(s => s.InstanceId == shelf.InstanceId);
+            }
+        });
+    }
 }

@@ -102,4 +102,27 @@ public class StoreTests
             Assert.True(clock.IsAdvancing);
         });
     }
+
+    /// <summary>An area drawn with the mouse on the shed's map in the store area editor (F2) is kept with the store.</summary>
+    [Fact]
+    public void AnAreaDrawnInTheAreaEditorIsSaved()
+    {
+        GameThread.Run(host =>
+        {
+            string shed = TestStore.Shed.NameOrUniqueName;
+            int areas = Store.GetStoreAreasForLocation(shed).Count;
+            host.Execute($"warp {shed} 6 11");
+            host.Execute("press F2");
+            Assert.IsType<CommercializationOfStardewValley.UI.StoreAreaEditorMenu>(Game1.activeClickableMenu);
+            // The editor shows the shed's map with tile (x, y) at screen pixel (224 + 64x, 64y - 112).
+            host.Execute("drag 450 200 800 500");
+            host.Execute("press Escape");
+            Assert.Null(Game1.activeClickableMenu);
+
+            StoreAreaState area = Store.GetStoreAreasForLocation(shed).Last();
+            Assert.Equal(areas + 1, Store.GetStoreAreasForLocation(shed).Count);
+            Assert.Equal((3, 4, 7, 6), (area.X, area.Y, area.Width, area.Height));
+            ServiceHub.Active!.Save.Current.StoreAreas.Remove(area);
+        });
+    }
 }
