@@ -189,20 +189,21 @@ public static class StandInWorld
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(BC)15", InternalName = "Preserves Jar", DisplayName = "Preserves Jar", Description = "Turns vegetables into pickles.", Category = Object.BigCraftableCategory }, price: 50);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)342", InternalName = "Pickles", DisplayName = "Pickles", Description = "A jar of pickled vegetables.", Category = -26 }, price: 100, edibility: 20);
         ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)872", InternalName = "Fairy Dust", DisplayName = "Fairy Dust", Description = "Finishes a machine's work at once.", Category = 0 }, price: 500);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)195", InternalName = "Omelet", DisplayName = "Omelet", Description = "A folded egg dish.", Category = Object.CookingCategory }, price: 125, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)216", InternalName = "Bread", DisplayName = "Bread", Description = "A loaf of bread.", Category = Object.CookingCategory }, price: 60, edibility: 20);
+        ItemRegistry.Register(new ParsedItemData { QualifiedItemId = "(O)634", InternalName = "Apricot", DisplayName = "Apricot", Description = "A sweet fruit.", Category = Object.FruitsCategory }, price: 50, edibility: 10);
         ItemContextTagManager.AddBaseTag("(O)24", "category_vegetable");
+        ItemContextTagManager.AddBaseTag("(O)634", "category_fruits");
         ItemContextTagManager.AddBaseTag("(O)388", "not_giftable");
         ItemContextTagManager.AddBaseTag("(O)390", "not_giftable");
 
-        var characters = new Dictionary<string, CharacterData>(StringComparer.Ordinal);
-        foreach (string name in VillagerNames)
-            characters[name] = new CharacterData();
-        Game1.content.Add("Data\\Characters", characters);
-        Game1.content.Add("Data\\CookingRecipes", new Dictionary<string, string> { ["Fried Egg"] = "(O)176 1/(O)194/Fried Egg" });
-        Game1.content.Add("Data\\animationDescriptions", new Dictionary<string, string>());
-        Game1.content.Add("Data\\AquariumFish", new Dictionary<string, string>());
-        Game1.content.Add("Data\\Fish", new Dictionary<string, string>());
+        Game1.content.Add("Data\\Characters", () => VillagerNames.ToDictionary(name => name, _ => new CharacterData(), StringComparer.Ordinal));
+        Game1.content.Add("Data\\CookingRecipes", () => new Dictionary<string, string> { ["Fried Egg"] = "(O)176 1/(O)194/Fried Egg" });
+        Game1.content.Add("Data\\animationDescriptions", () => new Dictionary<string, string>());
+        Game1.content.Add("Data\\AquariumFish", () => new Dictionary<string, string>());
+        Game1.content.Add("Data\\Fish", () => new Dictionary<string, string>());
         // The preserves jar pickles a vegetable in 4000 minutes (ready the next morning); the cask ages wine in 14000.
-        Game1.content.Add("Data\\Machines", new Dictionary<string, StardewValley.GameData.Machines.MachineData>
+        Game1.content.Add("Data\\Machines", () => new Dictionary<string, StardewValley.GameData.Machines.MachineData>
         {
             ["(BC)163"] = new()
             {
@@ -237,12 +238,12 @@ public static class StandInWorld
                 },
             },
         });
-        Game1.content.Add("Data\\Crops", new Dictionary<string, StardewValley.GameData.Crops.CropData>());
+        Game1.content.Add("Data\\Crops", () => new Dictionary<string, StardewValley.GameData.Crops.CropData>());
         CraftingRecipe.cookingRecipes = null;
     }
 
     /// <summary>
-    /// One update tick (1/60 s): delayed actions, the open menu, characters walking, the player picking up
+    /// One update tick (1/60 s): delayed actions, the open menu (hover, held button, update), characters walking, the player picking up
     /// items next to them, the cursor over a character, HUD messages fading, and the clock (10 minutes every 7 seconds while
     /// time passes, up to 2:00). Returns true when the time of day changed.
     /// </summary>
@@ -259,10 +260,12 @@ public static class StandInWorld
                 Game1.delayedActions.Remove(action);
         }
 
-        // The open menu gets the cursor's hover and its update each tick, as the game gives them.
+        // The open menu gets the cursor's hover, the held left button and its update each tick, as the game gives them.
         if (Game1.activeClickableMenu is { } menu)
         {
             menu.performHoverAction(Game1.getMouseX(), Game1.getMouseY());
+            if (Game1.input.GetMouseState().LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed)
+                menu.leftClickHeld(Game1.getMouseX(), Game1.getMouseY());
             menu.update(time);
         }
 
@@ -430,6 +433,24 @@ public static class StandInWorld
             return false;
         player.faceGeneralDirection(new Vector2(tileX * 64 + 32, tileY * 64 + 32));
         return tool.beginUsing(player.currentLocation!, tileX * 64 + 32, tileY * 64 + 32, player);
+    }
+
+    /// <summary>Another player connects: their farmhand comes into the world, on the farm in front of the house.</summary>
+    public static Farmer AddFarmhand(long playerId)
+    {
+        var farmhand = new Farmer { Name = "Farmhand " + playerId, displayName = "Farmhand " + playerId, UniqueMultiplayerID = playerId, MaxItems = 36 };
+        farmhand.currentLocation = Game1.getFarm();
+        farmhand.setTileLocation(new Vector2(64, 16));
+        Game1.otherFarmers[playerId] = farmhand;
+        Game1.IsMultiplayer = true;
+        return farmhand;
+    }
+
+    /// <summary>Another player disconnects: their farmhand leaves the world.</summary>
+    public static void RemoveFarmhand(long playerId)
+    {
+        Game1.otherFarmers.Remove(playerId);
+        Game1.IsMultiplayer = Game1.otherFarmers.Count > 0;
     }
 
     /// <summary>Every location, building interiors included.</summary>
