@@ -43,6 +43,30 @@ public class PatchTests
     }
 
     [Fact]
+    public void AShelfIsNotPlacedWhereTheGameLetsNothingBePlaced()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            host.Execute("warp Farm 64 16");
+            host.Execute("add (BC)bratelio.COS.WoodenShelf");
+            Hold(host, "(BC)bratelio.COS.WoodenShelf");
+            // The player's own tile, the shed, the junimo hut, the shipping bin.
+            foreach (var (x, y) in new[] { (64, 16), (50, 20), (20, 40), (71, 14) })
+            {
+                host.Execute($"place {x} {y}");
+                Assert.False(Game1.currentLocation.objects.ContainsKey(new(x, y)));
+            }
+
+            // A villager.
+            NPC villager = Game1.getLocationFromName("Town")!.characters.First();
+            var tile = villager.TilePoint;
+            host.Execute($"warp Town {tile.X} {tile.Y + 2}");
+            host.Execute($"place {tile.X} {tile.Y}");
+            Assert.False(Game1.currentLocation.objects.ContainsKey(new(tile.X, tile.Y)));
+        }));
+    }
+
+    [Fact]
     public void ARegisterTurnedInHandIsPlacedFacingThatWay()
     {
         GameThread.Run(host =>
@@ -86,6 +110,8 @@ public class PatchTests
             host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {x} {y}");
             host.Execute("tick 2");
 
+            // Picked up, it is placed from beside the tile: nothing is placed on the player's own tile.
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {x} {y + 2}");
             Hold(host, "(BC)bratelio.COS.WoodenShelf");
             host.Execute($"place {x} {y}");
             ShelfState placed = services.Save.Current.Shelves.Last(state => state.LocationName == TestStore.Shed.NameOrUniqueName && state.TileX == x && state.TileY == y);

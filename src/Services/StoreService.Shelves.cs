@@ -1960,7 +1960,7 @@ public sealed partial class StoreService
 
     /// <summary>
     /// A shelf the game refused only because the tile is out of the player's reach can still be
-    /// placed on any free tile of the current location.
+    /// placed on any tile of the current location the game's placement check allows apart from reach.
     /// </summary>
     public bool CanPlaceShelfHereIgnoringDistance(GameLocation location, Item item, int x, int y, Farmer who, bool showError)
     {
@@ -1968,9 +1968,7 @@ public sealed partial class StoreService
             return false;
 
         var tile = new Vector2(x / Game1.tileSize, y / Game1.tileSize);
-        return location.isTileOnMap(tile)
-            && !location.objects.ContainsKey(tile)
-            && location.GetFurnitureAt(tile) is null
+        return location.CanItemBePlacedHere(tile)
             && !WouldShelfPlacementCollide(location, tile, shelfDef);
     }
 
