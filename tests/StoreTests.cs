@@ -45,6 +45,35 @@ public class StoreTests
     }
 
     [Fact]
+    public void TheStockingScreensRemoveButtonTakesOneBackThoughASlotOfAnUnshownRowLiesUnderIt()
+    {
+        GameThread.Run(host => TestInventory.KeepingInventory(() =>
+        {
+            // On the farm: the tests' fixtures fill the shed.
+            var tile = TestInventory.PlaceOnFarm(host, "(BC)bratelio.COS.WoodenShelf", (56, 26), (58, 26), (56, 28)).TileLocation;
+            ShelfState shelf = ServiceHub.Active!.Save.Current.Shelves.Last(state => state.LocationName == "Farm" && state.TileX == (int)tile.X && state.TileY == (int)tile.Y);
+            TestStore.License("vegetable_sales", held: true);
+            Assert.True(Store.TryStockShelfFromHeldItem(shelf, ServiceHub.Active.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 2)!));
+            // With nothing the shelf takes in hand, a second action opens its stocking screen.
+            host.Execute("add (O)388");
+            TestInventory.Hold(host, "(O)388");
+            host.Execute($"action {shelf.TileX} {shelf.TileY}");
+            host.Execute($"action {shelf.TileX} {shelf.TileY}");
+            try
+            {
+                // On the 1280x720 screen: the stocked first slot, then the middle of the Remove button.
+                host.Execute("press MouseLeft 855 324");
+                host.Execute("press MouseLeft 1165 629");
+                Assert.Equal(1, shelf.Quantity);
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+            }
+        }));
+    }
+
+    [Fact]
     public void StoreIndexMovesItsStructureVersionOnlyWhenShelvesChange()
     {
         GameThread.Run(host =>

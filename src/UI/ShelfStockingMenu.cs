@@ -55,10 +55,11 @@ public class ShelfStockingMenu : IClickableMenu
     public override void receiveLeftClick(int x, int y, bool playSound = true)
     {
         // Hit-testing uses the rectangles from the last RebuildSlots. Because draw rebuilds them
-        // each frame, they match what is on screen.
+        // each frame, they match what is on screen. The buttons are drawn over the slots of rows
+        // below the panel, so a click on a button is not a click on a slot.
         foreach (SlotClickTarget target in slotTargets)
         {
-            if (target.Bounds.Contains(x, y))
+            if (target.Bounds.Contains(x, y) && !priceButton.bounds.Contains(x, y) && !removeButton.bounds.Contains(x, y))
             {
                 selectedSlotIndex = target.Index;
                 // Moving the camera to the clicked slot recentres the grid on it. From the next
