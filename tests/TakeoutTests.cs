@@ -43,4 +43,31 @@ public class TakeoutTests
             Assert.True(order.FinalTotal >= order.RequestedTotal);
         });
     }
+
+    [Fact]
+    public void APackedBagSetDownAndPickedUpAgainIsOneBagWithItsContents()
+    {
+        GameThread.Run(host => TestInventory.KeepingInventory(() =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            host.Execute("warp Farm 64 16");
+            TestInventory.Drop("(O)bratelio.COS.TakeoutBag");
+            host.Execute("add (O)bratelio.COS.TakeoutBag");
+            Item bag = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
+            TestInventory.Drop("(O)24");
+            host.Execute("add (O)24");
+            Assert.True(services.Takeout.TryAddItemToBag(Game1.player, bag, TestInventory.Find("(O)24")!));
+
+            // A right click on the free tile beside the player sets it down, an action there picks it up.
+            TestInventory.Hold(host, "(O)bratelio.COS.TakeoutBag");
+            host.Execute("tick 1");
+            host.Execute($"press MouseRight {65 * 64 + 32 - Game1.viewport.X} {16 * 64 + 32 - Game1.viewport.Y}");
+            Assert.Null(TestInventory.Find("(O)bratelio.COS.TakeoutBag"));
+            host.Execute("action 65 16");
+
+            Item back = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
+            Assert.Equal(1, back.Stack);
+            Assert.Equal(1, services.Takeout.ReadBag(back).Slots.Single().Count);
+        }));
+    }
 }

@@ -246,7 +246,7 @@ public sealed class TakeoutService
             return false;
         }
 
-        Object placed = bag.Stack > 1 ? (Object)bag.getOne() : bag;
+        Object placed = (Object)bag.getOne();
         if (!PlacePackage(placed, location, target, who))
         {
             return false;
