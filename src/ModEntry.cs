@@ -64,6 +64,7 @@ public sealed class ModEntry : Mod
         }
         config.FontSizePercent = UiText.NormalizeFontSizePercent(config.FontSizePercent);
         UiText.SetFontScale(config.FontSizePercent);
+        StorageBagStorageStrength.SetEffective(config.StorageAutoSortStrength);
         modAssetsPrefix = helper.ModContent.GetInternalAssetName("assets").BaseName;
         services = new ServiceHub(ModManifest, helper, Monitor, config);
         services.Bootstrap();

@@ -68,8 +68,9 @@ public static class GameThread
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, relative))!);
             File.Copy(file, Path.Combine(folder, relative));
         }
-        // The user's config: debug mode lets the mod's info lines through its log filter.
-        File.WriteAllText(Path.Combine(folder, "config.json"), "{ \"ConfigVersion\": 2, \"DebugMode\": true }");
+        // The user's config: debug mode lets the mod's info lines through its log filter; storage sorting Strong
+        // differs from the default Medium only in letting items of other qualities share a slot.
+        File.WriteAllText(Path.Combine(folder, "config.json"), "{ \"ConfigVersion\": 2, \"DebugMode\": true, \"StorageAutoSortStrength\": \"Strong\" }");
         Console.SetOut(Log);
         var booted = new Host(folder);
         BootLog = Log.ToString();

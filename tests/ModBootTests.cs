@@ -35,4 +35,19 @@ public class ModBootTests
             Assert.DoesNotContain("[ERROR", GameThread.Log.ToString()[logStart..]);
         });
     }
+
+    [Fact]
+    public void StorageSortingFromConfigIsAppliedAtStart()
+    {
+        // The boot's config.json sets sorting to Strong, where a parsnip of another quality joins the stack.
+        GameThread.Run(host => TestInventory.KeepingInventory(() =>
+        {
+            TestInventory.Drop("(O)24");
+            Item gold = ItemRegistry.Create("(O)24")!;
+            gold.Quality = 2;
+            Game1.player.addItemToInventory(ItemRegistry.Create("(O)24")!);
+            Game1.player.addItemToInventory(gold);
+            Assert.Equal(2, Assert.Single(Game1.player.Items, item => item?.QualifiedItemId == "(O)24").Stack);
+        }));
+    }
 }
