@@ -76,6 +76,58 @@ public class StoreMarketRuleTests
         });
     }
 
+    /// <summary>
+    /// While a shop pet at welfare level 2 (a staff rest area) works, purchased stock is put into the warehouse chest
+    /// of the store it is delivered to; without it, the stock arrives as a package.
+    /// </summary>
+    [Fact]
+    public void PurchasedStockGoesIntoTheWarehouseWhileALevelTwoShopPetWorks()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            SaveData save = services.Save.Current;
+            TestStore.OpenStockedStore(host);
+            services.Store.SetSupplierPerk("farm_supplier", "bogo", 0);
+            Assert.Equal(1, Store.PurchaseStockPackage(services.Data.Items["parsnip"], 5, 20, 35, "farm_supplier", Array.Empty<string>()));
+            PendingDeliveryPackageState pending = save.PendingDeliveryPackages.Last();
+            pending.DueDay = Game1.Date.TotalDays;
+            GameLocation store = Game1.getLocationFromName(pending.LocationName)!;
+            var tile = Enumerable.Range(1, 8).SelectMany(y => Enumerable.Range(1, 8).Select(x => new Microsoft.Xna.Framework.Vector2(x, y)))
+                .First(candidate => !store.objects.ContainsKey(candidate));
+            var warehouse = new Chest(true, tile);
+            store.objects[tile] = warehouse;
+            Assert.Equal(TestStore.Shed, store);
+            var areas = new[] { EmployeeService.StaffRestAreaGroupId, EmployeeService.WarehouseAreaGroupId }
+                .Select(group => Store.AddStoreArea(store.NameOrUniqueName, new((int)tile.X, (int)tile.Y, 1, 1), group)).ToList();
+            var pet = new EmployeeState { Id = "warehouse-test-pet", Kind = "Pet", Role = "pet_manager", HiredDay = Game1.Date.TotalDays - 1, ContractDays = 5 };
+            var staff = services.ProgressScopes.GetForViewer().Employees;
+            try
+            {
+                staff.Add(pet);
+                Store.DeliverPendingDeliveryPackages();
+                Assert.Equal(5, warehouse.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item.Stack));
+                Assert.DoesNotContain(save.DeliveryPackages, package => package.Id == pending.Id);
+
+                staff.Remove(pet);
+                Assert.Equal(1, Store.PurchaseStockPackage(services.Data.Items["parsnip"], 2, 20, 35, "farm_supplier", Array.Empty<string>()));
+                PendingDeliveryPackageState second = save.PendingDeliveryPackages.Last();
+                second.DueDay = Game1.Date.TotalDays;
+                Store.DeliverPendingDeliveryPackages();
+                Assert.Equal(5, warehouse.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item.Stack));
+                DeliveryPackageState package = Assert.Single(save.DeliveryPackages, candidate => candidate.Id == second.Id);
+                Assert.Equal(2, package.Quantity);
+                Assert.True(Store.TryOpenCosDeliveryPackage((Chest)Game1.getLocationFromName(package.LocationName)!.objects[new(package.TileX, package.TileY)], Game1.player));
+            }
+            finally
+            {
+                staff.Remove(pet);
+                save.StoreAreas.RemoveAll(areas.Contains);
+                store.objects.Remove(tile);
+            }
+        });
+    }
+
     [Fact]
     public void ASoldCartCountsItsGoodsUsesUpDemandAndCountsTheRestAsOverDemand()
     {

@@ -1613,6 +1613,13 @@ public sealed partial class StoreService
             TileY = (int)tile.Y,
             LocationName = location.NameOrUniqueName
         };
+        this.RouteDeliveryToWarehouse(state);
+        if (state.Quantity <= 0)
+        {
+            pending.WorldPackageCreated = true;
+            return true;
+        }
+
         var chest = new Chest(playerChest: false, tile);
         chest.modData[DeliveryPackageModDataKey] = "true";
         chest.modData[DeliveryPackageIdModDataKey] = state.Id;
@@ -1692,17 +1699,7 @@ public sealed partial class StoreService
             return true;
         }
 
-        if (!package.BogoResolved)
-        {
-            package.BogoResolved = true;
-            var roll = new Random(StableHash($"{Game1.uniqueIDForThisGame}|{package.Id}|bogo")).Next(100);
-            package.BogoAwarded = package.PackageType.Equals("stock", StringComparison.OrdinalIgnoreCase) && roll < package.BogoChancePercent;
-            if (package.BogoAwarded)
-            {
-                package.Quantity += 1;
-            }
-        }
-
+        this.ResolveDeliveryBogo(package);
         while (package.Quantity > 0)
         {
             var item = this.CreateDeliveryPackageItem(package, package.Quantity);
@@ -1729,6 +1726,50 @@ public sealed partial class StoreService
         this.RemoveDeliveryPackageObject(chest);
         Game1.playSound("openBox");
         return true;
+    }
+
+    private void ResolveDeliveryBogo(DeliveryPackageState package)
+    {
+        if (!package.BogoResolved)
+        {
+            package.BogoResolved = true;
+            var roll = new Random(StableHash($"{Game1.uniqueIDForThisGame}|{package.Id}|bogo")).Next(100);
+            package.BogoAwarded = package.PackageType.Equals("stock", StringComparison.OrdinalIgnoreCase) && roll < package.BogoChancePercent;
+            if (package.BogoAwarded)
+            {
+                package.Quantity += 1;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Purchased stock goes into the warehouse chests of the store it is delivered to while a level-2
+    /// restocker or shop pet works (EmployeeService.ShouldRoutePurchasedStockToWarehouse) and the owner
+    /// may use that branch's warehouse; what the chests cannot hold still arrives as a package.
+    /// </summary>
+    private void RouteDeliveryToWarehouse(DeliveryPackageState package)
+    {
+        if (!package.PackageType.Equals("stock", StringComparison.OrdinalIgnoreCase)
+            || !this.services.Employees.ShouldRoutePurchasedStockToWarehouse()
+            || !DeliveryPackageOwnershipAlgorithms.CanUseBranchWarehouse(this.services.ProgressScopes.UsesSeparateWallets, package.OwnerPlayerId, this.services.ProgressScopes.GetBranchOwnerPlayerId(package.LocationName)))
+        {
+            return;
+        }
+
+        this.ResolveDeliveryBogo(package);
+        foreach (var chest in this.GetAreasByGroup(package.LocationName, EmployeeService.WarehouseAreaGroupId).SelectMany(this.GetChestsInArea).Distinct().Where(chest => !chest.GetMutex().IsLocked()))
+        {
+            while (package.Quantity > 0 && this.CreateDeliveryPackageItem(package, package.Quantity) is { } item)
+            {
+                var accepted = item.Stack - (chest.addItem(item)?.Stack ?? 0);
+                if (accepted <= 0)
+                {
+                    break;
+                }
+
+                package.Quantity -= accepted;
+            }
+        }
     }
 
     private Item? CreateDeliveryPackageItem(DeliveryPackageState package, int quantity)
