@@ -1354,7 +1354,7 @@ public sealed partial class StoreService
 
     private void ToggleOpenForLocation(string locationName)
     {
-        var timer = System.Diagnostics.Stopwatch.StartNew();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         if (IsStoreOpenInLocation(locationName))
         {
             CloseStoreInLocation(locationName);
@@ -1373,9 +1373,7 @@ public sealed partial class StoreService
             Game1.addHUDMessage(new HUDMessage(I18n.Get("store.open.opened", new { name = GetBranchDisplayName(locationName) }), HUDMessage.newQuest_type));
         }
 
-        timer.Stop();
-        if (timer.ElapsedMilliseconds > StoreToggleSlowWarningMs)
-            services.Monitor.Log($"COS store toggle was slow: location={locationName}, elapsedMs={timer.ElapsedMilliseconds}", LogLevel.Debug);
+        services.Performance.LogStandaloneIfSlow("store-toggle", started, StoreToggleSlowWarningMs, $"location={locationName}");
     }
 
     private void CloseStoreInLocation(string locationName)
