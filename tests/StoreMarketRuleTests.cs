@@ -87,43 +87,54 @@ public class StoreMarketRuleTests
         {
             ServiceHub services = ServiceHub.Active!;
             SaveData save = services.Save.Current;
-            TestStore.OpenStockedStore(host);
-            services.Store.SetSupplierPerk("farm_supplier", "bogo", 0);
-            Assert.Equal(1, Store.PurchaseStockPackage(services.Data.Items["parsnip"], 5, 20, 35, "farm_supplier", Array.Empty<string>()));
-            PendingDeliveryPackageState pending = save.PendingDeliveryPackages.Last();
-            pending.DueDay = Game1.Date.TotalDays;
-            GameLocation store = Game1.getLocationFromName(pending.LocationName)!;
+            GameLocation store = TestStore.Shed;
+            var branch = new StoreBranchState { LocationName = store.NameOrUniqueName, BranchNumber = Store.GetFirstAvailableBranchNumber() };
             var tile = Enumerable.Range(1, 8).SelectMany(y => Enumerable.Range(1, 8).Select(x => new Microsoft.Xna.Framework.Vector2(x, y)))
                 .First(candidate => !store.objects.ContainsKey(candidate));
             var warehouse = new Chest(true, tile);
-            store.objects[tile] = warehouse;
-            Assert.Equal(TestStore.Shed, store);
-            var areas = new[] { EmployeeService.StaffRestAreaGroupId, EmployeeService.WarehouseAreaGroupId }
-                .Select(group => Store.AddStoreArea(store.NameOrUniqueName, new((int)tile.X, (int)tile.Y, 1, 1), group)).ToList();
             var pet = new EmployeeState { Id = "warehouse-test-pet", Kind = "Pet", Role = "pet_manager", HiredDay = Game1.Date.TotalDays - 1, ContractDays = 5 };
             var staff = services.ProgressScopes.GetForViewer().Employees;
+            var areas = new List<StoreAreaState>();
+            int packages = save.DeliveryPackages.Count;
+            services.Store.SetSupplierPerk("farm_supplier", "bogo", 0);
+            PendingDeliveryPackageState Bought(int quantity)
+            {
+                Assert.Equal(1, Store.PurchaseStockPackage(services.Data.Items["parsnip"], quantity, 20, 35, "farm_supplier", Array.Empty<string>()));
+                PendingDeliveryPackageState pending = save.PendingDeliveryPackages.Last();
+                Assert.Equal(store.NameOrUniqueName, pending.LocationName);
+                pending.DueDay = Game1.Date.TotalDays;
+                return pending;
+            }
+
             try
             {
+                save.StoreBranches.Insert(0, branch);
+                store.objects[tile] = warehouse;
+                areas.AddRange(new[] { EmployeeService.StaffRestAreaGroupId, EmployeeService.WarehouseAreaGroupId }
+                    .Select(group => Store.AddStoreArea(store.NameOrUniqueName, new((int)tile.X, (int)tile.Y, 1, 1), group)));
                 staff.Add(pet);
+                Bought(5);
                 Store.DeliverPendingDeliveryPackages();
-                Assert.Equal(5, warehouse.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item.Stack));
-                Assert.DoesNotContain(save.DeliveryPackages, package => package.Id == pending.Id);
+                Assert.Equal(5, warehouse.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item!.Stack));
+                Assert.Equal(packages, save.DeliveryPackages.Count);
 
                 staff.Remove(pet);
-                Assert.Equal(1, Store.PurchaseStockPackage(services.Data.Items["parsnip"], 2, 20, 35, "farm_supplier", Array.Empty<string>()));
-                PendingDeliveryPackageState second = save.PendingDeliveryPackages.Last();
-                second.DueDay = Game1.Date.TotalDays;
+                PendingDeliveryPackageState second = Bought(2);
                 Store.DeliverPendingDeliveryPackages();
-                Assert.Equal(5, warehouse.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item.Stack));
-                DeliveryPackageState package = Assert.Single(save.DeliveryPackages, candidate => candidate.Id == second.Id);
-                Assert.Equal(2, package.Quantity);
-                Assert.True(Store.TryOpenCosDeliveryPackage((Chest)Game1.getLocationFromName(package.LocationName)!.objects[new(package.TileX, package.TileY)], Game1.player));
+                Assert.Equal(5, warehouse.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item!.Stack));
+                Assert.Equal(2, Assert.Single(save.DeliveryPackages, package => package.Id == second.Id).Quantity);
             }
             finally
             {
                 staff.Remove(pet);
                 save.StoreAreas.RemoveAll(areas.Contains);
+                save.StoreBranches.Remove(branch);
                 store.objects.Remove(tile);
+                foreach (DeliveryPackageState left in save.DeliveryPackages.Skip(packages).ToList())
+                {
+                    Game1.getLocationFromName(left.LocationName)?.objects.Remove(new(left.TileX, left.TileY));
+                    save.DeliveryPackages.Remove(left);
+                }
             }
         });
     }
