@@ -102,6 +102,22 @@ public class StoreMarketRuleTests
     }
 
     [Fact]
+    public void AVegetableHasItsOwnShareOfTheFamilysDemandWeightedByItsRank()
+    {
+        GameThread.Run(host =>
+        {
+            var items = ServiceHub.Active!.Data.Items;
+            DailyMarketFamilyState family = Store.GetOrCreateDailyMarketFamilyState(items["parsnip"]);
+            DailyMarketItemDemandState? parsnip = Store.GetOrCreateDailyMarketItemDemandState(items["parsnip"]);
+            DailyMarketItemDemandState? dandelion = Store.GetOrCreateDailyMarketItemDemandState(items["dandelion"]);
+
+            Assert.Equal(("vegetable", "vegetable", "vegetable"), (family.FamilyId, parsnip?.FamilyId, dandelion?.FamilyId));
+            // Same price weight; the dandelion ranks first by id, the parsnip second: 1 / 2^concentration.
+            Assert.Equal(MathF.Pow(2, -Store.GetMarketConfig().Distribution.DetailDemandConcentration), parsnip!.DemandWeight / dandelion!.DemandWeight, 3);
+        });
+    }
+
+    [Fact]
     public void TheStarterKitGivesOneRegisterAndOneShelfHoweverOftenItIsAskedFor()
     {
         GameThread.Run(host =>

@@ -374,7 +374,8 @@ public sealed partial class StoreService
 
     /// <summary>
     /// Item states of one family for today. Missing members get a share of the family's demand and
-    /// outside stock: cheaper goods (higher demand weight) get more of both.
+    /// outside stock by rank-concentrated weights of their demand and stock price weights (cheaper
+    /// goods rank first), so the top good gets the most without taking most of the family's demand.
     /// </summary>
     private IReadOnlyList<DailyMarketItemDemandState> EnsureDailyMarketItemDemandStates(
         MarketDemandFamilyDef family,
@@ -391,11 +392,14 @@ public sealed partial class StoreService
         if (missing.Count > 0)
         {
             var distribution = this.EnsureMarketDistributionState();
-            var weights = members.Select(member => distribution.Items
-                    .FirstOrDefault(entry => entry.ItemId.Equals(member.Id, StringComparison.OrdinalIgnoreCase))?.DemandPriceWeight ?? 1f)
+            var rules = this.GetMarketConfig().Distribution;
+            var entries = members.Select(member => distribution.Items
+                    .FirstOrDefault(entry => entry.ItemId.Equals(member.Id, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
+            var weights = ShopSimulationAlgorithms.BuildRankConcentratedWeights(entries.Select(entry => entry?.DemandPriceWeight ?? 1f).ToList(), rules.DetailDemandConcentration);
+            var stockWeights = ShopSimulationAlgorithms.BuildRankConcentratedWeights(entries.Select(entry => entry?.StockPriceWeight ?? 1f).ToList(), rules.DetailStockConcentration);
             var demand = ShopSimulationAlgorithms.AllocateLargestRemainder(weights, familyState.MarketDemand);
-            var stock = ShopSimulationAlgorithms.AllocateLargestRemainder(weights, familyState.ExternalStock);
+            var stock = ShopSimulationAlgorithms.AllocateLargestRemainder(stockWeights, familyState.ExternalStock);
             for (var index = 0; index < members.Count; index++)
             {
                 if (!missing.Contains(members[index]))
@@ -412,6 +416,7 @@ public sealed partial class StoreService
                     InitialDemand = demand[index],
                     ExternalStock = stock[index],
                     DemandWeight = weights[index],
+                    StockWeight = stockWeights[index],
                     OwnedCountAtAllocation = this.CountOwnedMarketItem(members[index]),
                     GenerationSource = "family-allocation"
                 };
