@@ -4,12 +4,13 @@ using CommercializationOfStardewValley.Services;
 using CommercializationOfStardewValley.UI;
 using Microsoft.Xna.Framework;
 using StardewValley;
+using StardewValley.Objects;
 using Xunit;
 using static Tests.TestInventory;
 
 namespace Tests;
 
-/// <summary>The staff jobs from the start: a hire signed in the staff app, employees going home at night.</summary>
+/// <summary>The staff jobs from the start: a hire signed in the staff app, employees going home at night, restocking from the warehouse.</summary>
 public class EmployeeJobTests
 {
     /// <summary>
@@ -108,5 +109,71 @@ public class EmployeeJobTests
                     Game1.player.Items[i] = saved.Item4[i];
             }
         });
+    }
+
+    /// <summary>
+    /// A restocker at work fills the shelf customers sold empty from a chest of parsnips in the warehouse area
+    /// drawn around it in the store area editor (F2).
+    /// </summary>
+    [Fact]
+    public void ARestockerFillsAShelfSoldEmptyFromTheWarehouseChest()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ProgressionState progression = services.ProgressScopes.GetForViewer();
+            var saved = (progression.Employees, progression.EmployeeCandidates, Game1.player.Money, services.Save.Current.CustomerAutoSpawnPaused);
+            var placedBefore = TestStore.Shed.objects.Keys.ToHashSet();
+            int areasBefore = services.Save.Current.StoreAreas.Count;
+            List<ShelfState> setAside = [];
+            try
+            {
+                (progression.Employees, progression.EmployeeCandidates) = ([], []);
+                TestStore.OpenStockedStore(host);
+                services.Save.Current.CustomerAutoSpawnPaused = true;
+                ShelfState shelf = services.Save.Current.Shelves.Last(s => s.ShelfDefId == "wooden-shelf" && s.LocationName == TestStore.Shed.NameOrUniqueName);
+                // Shelves earlier tests left in the shed are set aside, so the restocker's only shelf with room is this one.
+                setAside = services.Store.GetPlacedShelves(TestStore.Shed.NameOrUniqueName).Where(other => other != shelf).ToList();
+                services.Save.Current.Shelves.RemoveAll(setAside.Contains);
+                // Sold empty, as each sale takes one from its batch.
+                services.Store.GetShelfSlot(shelf).Batches.ForEach(batch => batch.Quantity = 0);
+                services.Store.PersistShelfState(shelf);
+
+                host.Execute("add (BC)130");
+                Hold(host, "(BC)130");
+                host.Execute("place 11 4");
+                var chest = Assert.IsType<Chest>(TestStore.Shed.objects[new Vector2(11, 4)]);
+                chest.addItem(ItemRegistry.Create("(O)24", 6)!);
+                host.Execute("press F2");
+                // The warehouse group's button in the editor's panel, then tiles (11, 3) to (12, 5) around the chest.
+                host.Execute("press MouseLeft 160 496");
+                host.Execute("drag 960 112 1024 240");
+                host.Execute("press Escape");
+
+                host.Execute("cos_staff_register Pierre");
+                host.Execute("cos_staff_force_start all");
+                for (int i = 0; i < 60 && services.Store.GetShelfSlot(shelf).Quantity == 0; i++)
+                    host.Execute("tick 300");
+
+                int stocked = services.Store.GetShelfSlot(shelf).Quantity;
+                Assert.True(stocked > 0);
+                Assert.Equal(6 - stocked, chest.Items.Where(item => item?.QualifiedItemId == "(O)24").Sum(item => item.Stack));
+            }
+            finally
+            {
+                host.Execute("cos_customer_reset");
+                (progression.Employees, progression.EmployeeCandidates, Game1.player.Money, services.Save.Current.CustomerAutoSpawnPaused) = saved;
+                services.Employees.CleanupRuntimeEmployees();
+                Game1.getCharacterFromName("Pierre").IsInvisible = false;
+                services.Save.Current.StoreAreas.RemoveRange(areasBefore, services.Save.Current.StoreAreas.Count - areasBefore);
+                services.Save.Current.Shelves.AddRange(setAside);
+                // The register, shelf and chest placed here are taken away, object and saved state.
+                foreach (Vector2 tile in TestStore.Shed.objects.Keys.Where(tile => !placedBefore.Contains(tile)).ToList())
+                {
+                    TestStore.Shed.objects.Remove(tile);
+                    services.Save.Current.Shelves.RemoveAll(s => s.LocationName == TestStore.Shed.NameOrUniqueName && new Vector2(s.TileX, s.TileY) == tile);
+                }
+            }
+        }));
     }
 }
