@@ -29,6 +29,25 @@ internal static class TestStore
         throw new InvalidOperationException($"no free tile in the shed for {bigCraftable}");
     }
 
+    /// <summary>Runs the body, then takes away what it placed in the shed (with its shelves' stock) and the customers it brought, so later tests find free tiles.</summary>
+    public static void KeepingShed(Host host, Action body)
+    {
+        var placedBefore = Shed.objects.Keys.ToHashSet();
+        try
+        {
+            body();
+        }
+        finally
+        {
+            foreach (var tile in Shed.objects.Keys.Where(tile => !placedBefore.Contains(tile)).ToList())
+            {
+                Shed.objects.Remove(tile);
+                ServiceHub.Active!.Save.Current.Shelves.RemoveAll(shelf => shelf.LocationName == Shed.NameOrUniqueName && shelf.TileX == (int)tile.X && shelf.TileY == (int)tile.Y);
+            }
+            host.Execute("cos_customer_reset");
+        }
+    }
+
     /// <summary>Places a fixture of the mod on the first free tile of the farm house, as the player does.</summary>
     public static void PlaceInFarmHouse(Host host, string bigCraftable)
     {

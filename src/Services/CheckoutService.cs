@@ -55,6 +55,8 @@ public sealed class CheckoutService
             return 0;
         }
 
+        // A gift slot of the promotion window puts its item in the cart free of charge.
+        services.Promotions.TryAddGift(customer);
         services.ShopSimulation.Publish(ShopEventType.BeforeCheckout, customer);
         services.Effects.ApplyBeforeCustomerCheckout(customer);
         services.Reviews.CapturePurchaseSnapshot(customer);

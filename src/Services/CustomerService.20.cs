@@ -274,6 +274,9 @@ public sealed partial class CustomerService
             {
                 returned += Math.Max(1, cartItem.Quantity);
                 state.Cart.Remove(cartItem);
+                // The sale is undone, so the promotional demand it used up is given back.
+                if (cartItem.SourceBatchSnapshot is not null && services.Store.TryResolveStockItemDef(cartItem.ItemId, out var def) && def is not null)
+                    services.Promotions.RestorePromotionalDemand(def, cartItem.SourceBatchSnapshot, Math.Max(1, cartItem.Quantity));
             }
         }
         services.Reviews.QueueInStoreReviewPreview(state);

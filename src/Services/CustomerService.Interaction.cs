@@ -715,6 +715,8 @@ public sealed partial class CustomerService
         state.IndoorNeedShown = false;
         string activeProductForm = services.ShopProfiles.GetActiveLine(order)?.ProductForm ?? "";
         services.ShopSimulation.InitializeCustomer(state, services.ShopSimulation.CreateIntent(need, "shop-order", activeProductForm));
+        // A limited, preorder or hot-sale item in the promotion window steers the new customer to it.
+        services.Promotions.ApplyCustomerPriority(state);
         return true;
     }
 }

@@ -334,7 +334,7 @@ namespace CommercializationOfStardewValley.Services
             List<ShelfTrafficBreakdownState> shelfTrafficBreakdown = BuildShelfTrafficBreakdown(ownerPlayerId);
             int shelfBonus = CalculateShelfTrafficBonus(shelfTrafficBreakdown);
             int finalScore = Math.Clamp(
-                outdoorScore + shelfBonus + posterBonus + effectBonus + state.FutureTrafficBonus + state.CompletedOrderTrafficBonus,
+                outdoorScore + shelfBonus + posterBonus + effectBonus + state.FutureTrafficBonus + state.CompletedOrderTrafficBonus + services.Promotions.GetTrafficBonus(),
                 rules.FinalScoreMin,
                 rules.FinalScoreMax);
 

@@ -128,6 +128,10 @@ public sealed class PurchaseTransactionService
             cartItem.AppliedEffectIds.Add(request.AppliedEffectId);
         }
 
+        // A discount slot of the promotion window prices the line, and the sale uses up the
+        // item's promotional demand (a line returned to the shelf gives it back).
+        this.services.Promotions.ApplyCartPrice(cartItem, itemDef, batch);
+        this.services.Promotions.ConsumePromotionalDemand(itemDef, batch, cartItem.Quantity);
         // The cart item is prepared before stock is decremented but committed only after.
         // Preparing it does not yet add it to the customer.
         this.services.Customers.PrepareCustomerCartItem(

@@ -1610,7 +1610,7 @@ public sealed partial class StoreService
     /// </summary>
     private int StockShelfUnitsFromItem(ShelfState shelf, CosItemDef item, Item source, int quantity)
     {
-        if (quantity <= 0 || !TryCanShelfAcceptItem(shelf, item) || !services.Data.Shelves.TryGetValue(shelf.ShelfDefId, out var shelfDef))
+        if (quantity <= 0 || !TryCanShelfAcceptItem(shelf, item) || !services.Promotions.CanStockItem(item, source) || !services.Data.Shelves.TryGetValue(shelf.ShelfDefId, out var shelfDef))
             return 0;
 
         var slot = GetShelfSlot(shelf);
@@ -1669,6 +1669,7 @@ public sealed partial class StoreService
         services.ShopProfiles.ClaimShelfExperience(shelf.LocationName, services.Data.ShopTypes.Values
             .Where(shopType => shopType.AcceptedCategories.Contains(item.Category))
             .Select(shopType => (shopType.Id, stockedBatchId, 1)));
+        services.Promotions.RecordStockedItem(item, source, units);
         GetShelfSlot(shelf);
         shelfHudEntryCache.Remove(shelf.InstanceId);
         return units;
@@ -2444,8 +2445,9 @@ public sealed partial class StoreService
     /// <summary>
     /// Whether a customer of a shop order buys the batch at its shelf price. The customer accepts
     /// up to the market price (with the batch's value tags) times a ratio that grows with quality,
-    /// active value tags and market pressure, plus the acceptance bonus in percent. Dearer than
-    /// that, the customer looks elsewhere. The order's quantity only shows in the demand figures.
+    /// active value tags and market pressure, plus the acceptance bonus in percent and the
+    /// promotion window's premium. Dearer than that, the customer looks elsewhere. The order's
+    /// quantity only shows in the demand figures, with the promotion window's demand.
     /// </summary>
     public MarketPurchaseDecision EvaluateShopOrderPurchase(
         ShelfStockBatchState batch,
@@ -2459,8 +2461,15 @@ public sealed partial class StoreService
         var familyState = GetOrCreateDailyMarketFamilyState(item, batch);
         var itemDemand = GetOrCreateDailyMarketItemDemandState(item, batch);
         var config = GetMarketConfig();
+        // A promoted item's added demand presses on the outside stock, which its slot may replace
+        // (an ace slot empties it).
+        var promotedDemand = services.Promotions.GetPromotionalAddedDemand(item, batch);
+        var promotedStock = services.Promotions.GetExternalStockOverride(item, batch);
+        var pressure = promotedDemand > 0 || promotedStock.HasValue
+            ? (familyState.MarketDemand + promotedDemand) / (float)Math.Max(1, promotedStock ?? familyState.ExternalStock)
+            : familyState.MarketPressure;
         var pressureTier = config.PressureTiers.FirstOrDefault(tier =>
-            familyState.MarketPressure >= tier.MinPressure && familyState.MarketPressure < tier.MaxPressure);
+            pressure >= tier.MinPressure && pressure < tier.MaxPressure);
 
         var productScore = Math.Max(0, batch.Quality)
             + GetActiveValueTagIdsForBatch(batch, location).Count
@@ -2468,7 +2477,7 @@ public sealed partial class StoreService
         var premiumTier = config.ProductPremiumTiers.FirstOrDefault(tier => productScore >= tier.MinScore && productScore <= tier.MaxScore);
         var premium = premiumTier?.Value ?? productScore * 0.05f;
         var ratio = (1f + Math.Max(0f, premium) + Math.Max(0f, pressureTier?.ScarcityBonus ?? 0f))
-            * (1f + Math.Max(0, acceptanceBonusPercent) / 100f);
+            * (1f + Math.Max(0, acceptanceBonusPercent) / 100f + services.Promotions.GetPremiumAcceptanceBonus(batch, item));
         var taggedMarketPrice = Math.Max(marketPrice, ApplyBaseValueTagPrice(marketPrice, batch.ValueTagIds, batch.ValueTagData, location));
         var maxAcceptablePrice = Math.Max(1, (int)MathF.Ceiling(taggedMarketPrice * ratio));
         var shelfPrice = batch.Price.CustomPrice > 0
@@ -2482,7 +2491,7 @@ public sealed partial class StoreService
             MarketPrice = marketPrice,
             MaxAcceptablePrice = maxAcceptablePrice,
             MaxAcceptableRatio = ratio,
-            ItemDemand = Math.Max(0, (itemDemand?.MarketDemand ?? 0) - Math.Max(0, orderQuantity)),
+            ItemDemand = Math.Max(0, (itemDemand?.MarketDemand ?? 0) + services.Promotions.GetPromotionalDemand(item, batch) - Math.Max(0, orderQuantity)),
             FamilyDemand = Math.Max(0, familyState.MarketDemand - Math.Max(0, orderQuantity))
         };
 

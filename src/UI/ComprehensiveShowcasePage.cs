@@ -127,7 +127,10 @@ internal sealed partial class ComprehensiveShowcasePage
             // only when the action succeeded.
             if (pickedItem is not null)
             {
-                success = services.Promotions.TryPlacePickedItem(card.SlotId, pickedItem);
+                // A farmhand's picked item is only a preview: the unit is taken from its backpack slot.
+                success = pickedItemIsRemotePreview
+                    ? services.Promotions.TryPlaceItemFromPlayerSlot(card.SlotId, Game1.player, pickedInventoryIndex, out _)
+                    : services.Promotions.TryPlacePickedItem(card.SlotId, pickedItem);
                 if (success)
                     ClearPickedItem();
             }

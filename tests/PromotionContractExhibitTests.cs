@@ -1,0 +1,52 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>The promotion window, contract objectives and exhibit fees, as the running mod joins them.</summary>
+public class PromotionContractExhibitTests
+{
+    [Fact]
+    public void ADiscountedItemInThePromotionWindowRaisesTrafficAndSellsAtTheSlotsPrice()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            Assert.True(services.Promotions.TryPlacePickedItem("slot_discount", ItemRegistry.Create("(O)24")));
+            PromotionWindowSlotState slot = services.Promotions.GetSlots().Single(candidate => candidate.SlotId == "slot_discount");
+            TestInventory.KeepingInventory(() => TestStore.KeepingShed(host, () =>
+            {
+                try
+                {
+                    // The placed parsnip takes effect the next day, while parsnips are on a shelf.
+                    host.Execute("day");
+                    TestStore.OpenStockedStore(host);
+                    int promoted = services.Customers.GetCustomerTrafficUiSnapshot().Traffic.FinalScore;
+                    PromotionalItemSnapshot active = slot.ActiveItem!;
+                    slot.ActiveItem = null;
+                    int plain = services.Customers.GetCustomerTrafficUiSnapshot().Traffic.FinalScore;
+                    slot.ActiveItem = active;
+                    Assert.True(promoted > plain, $"traffic {promoted} with the discount, {plain} without");
+
+                    CustomerCartItem? line = null;
+                    for (int i = 0; i < 40 && line is null; i++)
+                    {
+                        host.Execute("tick 300");
+                        line = services.Save.Current.MirrorCustomers.SelectMany(customer => customer.Cart).FirstOrDefault(item => item.ItemId == "parsnip");
+                    }
+
+                    Assert.NotNull(line);
+                    // "Sold at 80%" of the shelf's price.
+                    Assert.Equal((int)MathF.Round(line!.BaseUnitPrice * 0.8f), line.UnitPrice);
+                }
+                finally
+                {
+                    services.Promotions.TryTakeItem("slot_discount");
+                    slot.ActiveItem = null;
+                }
+            }));
+        });
+    }
+}
