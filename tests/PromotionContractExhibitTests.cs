@@ -49,4 +49,36 @@ public class PromotionContractExhibitTests
             }));
         });
     }
+
+    [Fact]
+    public void StockingAShelfMovesAnAcceptedStockingObjectiveByTheUnitsStocked()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ProgressionState progress = services.ProgressScopes.GetForViewer();
+            List<ContractState> contracts = progress.ContractStates.ToList();
+            List<string> suppliers = progress.UnlockedSupplierShopIds.ToList();
+            TestStore.KeepingShed(host, () =>
+            {
+                try
+                {
+                    progress.UnlockedSupplierShopIds.Add("farm_supplier");
+                    ContractState contract = services.Contracts.GetContracts().First(candidate => candidate.Objectives.Any(objective => objective.Type == "product_stock"));
+                    Assert.True(services.Contracts.SelectContract(contract.ContractId));
+                    ContractObjectiveState stocking = contract.Objectives.Single(objective => objective.Type == "product_stock");
+
+                    ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+                    Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 5)!));
+
+                    Assert.Equal(5, stocking.Progress);
+                }
+                finally
+                {
+                    progress.ContractStates = contracts;
+                    progress.UnlockedSupplierShopIds = suppliers;
+                }
+            });
+        });
+    }
 }

@@ -246,7 +246,8 @@ public sealed class ContractService
         CosItemDef item,
         ShelfState shelf,
         ShelfDef shelfDef,
-        ShelfStockBatchState batch)
+        ShelfStockBatchState batch,
+        int stockedUnits)
     {
         string locationName = shelf.LocationName?.Trim() ?? "";
         long ownerPlayerId = services.ProgressScopes.GetBranchOwnerPlayerId(locationName);
@@ -267,7 +268,7 @@ public sealed class ContractService
             {
                 CreateProgressItemLine(
                     item,
-                    quantity: 1,
+                    quantity: stockedUnits,
                     preserveType: batch.PreserveType,
                     isFresh: false,
                     isChilled: shelfDef.StorageTemperature.Equals(

@@ -717,6 +717,7 @@ public sealed partial class CustomerService
         services.ShopSimulation.InitializeCustomer(state, services.ShopSimulation.CreateIntent(need, "shop-order", activeProductForm));
         // A limited, preorder or hot-sale item in the promotion window steers the new customer to it.
         services.Promotions.ApplyCustomerPriority(state);
+        services.Contracts.RecordCustomerAccepted();
         return true;
     }
 }

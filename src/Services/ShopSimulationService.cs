@@ -622,6 +622,8 @@ public sealed class ShopSimulationService
                     // that evaluates but adds nothing uses none of its trigger budget.
                     if (commands.Commands.Count <= before) continue;
                     RecordTrigger(registered.Rule.RuleId, customer.Id, context.Day);
+                    // Every rule is a poster's effect, so its trigger counts towards a poster_trigger objective.
+                    services.Contracts.RecordPosterEffectTriggered(registered.Rule.RuleId, context.StoreId, services.ProgressScopes.GetBranchOwnerPlayerId(context.StoreId), $"poster:{context.Day}:{registered.Rule.RuleId}:{customer.Id}:{Guid.NewGuid():N}");
                     customer.DecisionTrace ??= new DecisionTrace { CustomerId = customer.Id };
                     customer.DecisionTrace.TriggeredRuleIds.Add(registered.Rule.RuleId);
                     Increment(GetFeedback(context.Day).RuleTriggers, registered.Rule.RuleId);

@@ -1670,6 +1670,7 @@ public sealed partial class StoreService
             .Where(shopType => shopType.AcceptedCategories.Contains(item.Category))
             .Select(shopType => (shopType.Id, stockedBatchId, 1)));
         services.Promotions.RecordStockedItem(item, source, units);
+        services.Contracts.RecordStockedItem(item, shelf, shelfDef, existing ?? slot.Batches[^1], units);
         GetShelfSlot(shelf);
         shelfHudEntryCache.Remove(shelf.InstanceId);
         return units;

@@ -159,7 +159,7 @@ internal sealed class ComprehensiveContractsPage
         // This must stay in step with the status checks in ReceiveLeftClick, so the accept button
         // only highlights when a click there could do something.
         var canAccept = selectedContract is not null &&
-            (selectedContract.Status.Equals("Offered", StringComparison.OrdinalIgnoreCase) ||
+            (selectedContract.Status.Equals("Offered", StringComparison.OrdinalIgnoreCase) && !services.Contracts.HasActiveBlockingContract() ||
                 selectedContract.Status.Equals("Completed", StringComparison.OrdinalIgnoreCase));
         DrawTwoStateTexture(b, refreshButtonTexture, refreshButtonBounds, canRefresh && refreshButtonBounds.Contains(mouse));
         DrawTwoStateTexture(b, acceptButtonTexture, acceptButtonBounds, canAccept && acceptButtonBounds.Contains(mouse));
@@ -172,6 +172,7 @@ internal sealed class ComprehensiveContractsPage
         DrawFittedCenteredText(b, I18n.Get(GetStatusKey(contract.Status)), ScaleLocal(cardBounds, CardStatusArea), GetStatusColor(contract.Status), 0.62f, 0.36f);
         DrawFittedCenteredText(b, services.Contracts.GetSupplierDisplayName(contract.SupplierShopId), ScaleLocal(cardBounds, CardShopArea), CardTextColor, 0.62f, 0.34f);
         DrawWrappedFittedText(b, GetCompactRewardText(contract), ScaleLocal(cardBounds, CardRewardArea), CardTextColor, 0.58f, 0.34f);
+        TerminalTooltip.QueueText(services, ScaleLocal(cardBounds, CardRewardArea), GetCompactRewardText(contract), services.Contracts.GetRewardText(contract));
 
         var remainingDays = GetRemainingDays(contract);
         // The digit strip holds only 0 to 9, each 5 pixels wide, so days are clamped to a single
