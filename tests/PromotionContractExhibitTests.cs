@@ -81,4 +81,25 @@ public class PromotionContractExhibitTests
             });
         });
     }
+
+    [Fact]
+    public void AnExhibitVisitPaysAQuarterOfThePriceAndAnOldArtifactATipForEachDecadeOfItsAge()
+    {
+        GameThread.Run(_ =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            CosItemDef doll = services.Data.Items["ancient_doll"];
+            ShelfStockBatchState Exhibit(int ageYears) => new()
+            {
+                ItemId = doll.Id,
+                Quantity = 1,
+                Price = new PriceState { CustomPrice = 100 },
+                ValueTagData = new Dictionary<string, string> { ["item_age_years"] = ageYears.ToString() }
+            };
+
+            string shed = TestStore.Shed.NameOrUniqueName;
+            Assert.Equal((25, 0), services.Store.GetExhibitionVisitFeeBreakdown(Exhibit(9), doll, shed));
+            Assert.Equal((25, 500), services.Store.GetExhibitionVisitFeeBreakdown(Exhibit(59), doll, shed));
+        });
+    }
 }

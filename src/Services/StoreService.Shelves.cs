@@ -2411,8 +2411,9 @@ public sealed partial class StoreService
     }
 
     /// <summary>
-    /// The entry fee of one visit to an exhibit: a tenth of its price, rounded up and at least 1,
-    /// split into the part from its base price and the part its value tags add on top.
+    /// The fees of one visit to an exhibit: the entry fee from its price with its value tags
+    /// (produce: the price plus 20 a day it has been expired; other exhibits: a quarter of it),
+    /// and what its age adds on top (the antique shop's bonus and the visit tip per decade).
     /// </summary>
     public (int EntryFee, int WholeEntryFee) GetExhibitionVisitFeeBreakdown(ShelfStockBatchState batch, CosItemDef item, string? locationName)
     {
@@ -2420,9 +2421,12 @@ public sealed partial class StoreService
             ? batch.Price.CustomPrice
             : Math.Max(1, GetCurrentShelfMarketPrice(batch));
         var taggedPrice = Math.Max(basePrice, ApplyBaseValueTagPrice(basePrice, batch.ValueTagIds, batch.ValueTagData, locationName ?? ""));
-        var entryFee = Math.Max(1, (int)MathF.Ceiling(basePrice / 10f));
-        var wholeFee = Math.Max(entryFee, (int)MathF.Ceiling(taggedPrice / 10f));
-        return (entryFee, wholeFee - entryFee);
+        var entryFee = IsProduceCategory(item.Category)
+            ? AntiqueAgeAlgorithms.CalculateProduceExhibitionFee(taggedPrice, GetBatchExpiredShelfLifeDays(batch, item))
+            : AntiqueAgeAlgorithms.CalculateMineralExhibitionFee(taggedPrice);
+        var age = GetAgeYears(batch, item);
+        var multiplierPerDecade = services.ShopProfiles.GetAntiqueVisitFeeMultiplierPerDecade(locationName ?? "");
+        return (entryFee, AntiqueAgeAlgorithms.CalculateVisitAgeBonus(entryFee, age, 1, multiplierPerDecade) + AntiqueAgeAlgorithms.CalculateVisitAgeTip(age, 1));
     }
 
     /// <summary>
