@@ -1609,7 +1609,7 @@ public sealed partial class StoreService
     /// </summary>
     private int StockShelfUnitsFromItem(ShelfState shelf, CosItemDef item, Item source, int quantity)
     {
-        if (quantity <= 0 || !TryCanShelfAcceptItem(shelf, item) || !services.Data.Shelves.TryGetValue(shelf.ShelfDefId, out var shelfDef))
+        if (quantity <= 0 || !TryCanShelfAcceptItem(shelf, item) || !services.Promotions.CanStockItem(item, source) || !services.Data.Shelves.TryGetValue(shelf.ShelfDefId, out var shelfDef))
             return 0;
 
         var slot = GetShelfSlot(shelf);
@@ -1650,10 +1650,12 @@ public sealed partial class StoreService
         // 1 XP for it once (the smallest grant, which lifts a licensed card to level one).
         var added = slot.Batches[^1];
         ShelfStockAlgorithms.CoalesceMergeCompatibleBatches(slot.Batches);
-        var stockedBatchId = (slot.Batches.Contains(added) ? added : slot.Batches.First(batch => ShelfStockAlgorithms.AreMergeCompatible(batch, added))).BatchId;
+        var stockedBatch = slot.Batches.Contains(added) ? added : slot.Batches.First(batch => ShelfStockAlgorithms.AreMergeCompatible(batch, added));
         services.ShopProfiles.ClaimShelfExperience(shelf.LocationName, services.Data.ShopTypes.Values
             .Where(shopType => shopType.AcceptedCategories.Contains(item.Category))
-            .Select(shopType => (shopType.Id, stockedBatchId, 1)));
+            .Select(shopType => (shopType.Id, stockedBatch.BatchId, 1)));
+        services.Promotions.RecordStockedItem(item, source, units);
+        services.Contracts.RecordStockedItem(item, shelf, shelfDef, stockedBatch, units);
         GetShelfSlot(shelf);
         shelfHudEntryCache.Remove(shelf.InstanceId);
         return units;
@@ -2392,8 +2394,9 @@ public sealed partial class StoreService
     }
 
     /// <summary>
-    /// The entry fee of one visit to an exhibit: a tenth of its price, rounded up and at least 1,
-    /// split into the part from its base price and the part its value tags add on top.
+    /// The fees of one visit to an exhibit: the entry fee from its price with its value tags
+    /// (produce: the price plus 20 a day it has been expired; other exhibits: a quarter of it),
+    /// and what its age adds on top (the antique shop's bonus and the visit tip per decade).
     /// </summary>
     public (int EntryFee, int WholeEntryFee) GetExhibitionVisitFeeBreakdown(ShelfStockBatchState batch, CosItemDef item, string? locationName)
     {
@@ -2401,9 +2404,12 @@ public sealed partial class StoreService
             ? batch.Price.CustomPrice
             : Math.Max(1, GetCurrentShelfMarketPrice(batch));
         var taggedPrice = Math.Max(basePrice, ApplyBaseValueTagPrice(basePrice, batch.ValueTagIds, batch.ValueTagData, locationName ?? ""));
-        var entryFee = Math.Max(1, (int)MathF.Ceiling(basePrice / 10f));
-        var wholeFee = Math.Max(entryFee, (int)MathF.Ceiling(taggedPrice / 10f));
-        return (entryFee, wholeFee - entryFee);
+        var entryFee = IsProduceCategory(item.Category)
+            ? AntiqueAgeAlgorithms.CalculateProduceExhibitionFee(taggedPrice, GetBatchExpiredShelfLifeDays(batch, item))
+            : AntiqueAgeAlgorithms.CalculateMineralExhibitionFee(taggedPrice);
+        var age = GetAgeYears(batch, item);
+        var multiplierPerDecade = services.ShopProfiles.GetAntiqueVisitFeeMultiplierPerDecade(locationName ?? "");
+        return (entryFee, AntiqueAgeAlgorithms.CalculateVisitAgeBonus(entryFee, age, 1, multiplierPerDecade) + AntiqueAgeAlgorithms.CalculateVisitAgeTip(age, 1));
     }
 
     /// <summary>
@@ -2427,8 +2433,9 @@ public sealed partial class StoreService
     /// <summary>
     /// Whether a customer of a shop order buys the batch at its shelf price. The customer accepts
     /// up to the market price (with the batch's value tags) times a ratio that grows with quality,
-    /// active value tags and market pressure, plus the acceptance bonus in percent. Dearer than
-    /// that, the customer looks elsewhere. The order's quantity only shows in the demand figures.
+    /// active value tags and market pressure, plus the acceptance bonus in percent and the
+    /// promotion window's premium. Dearer than that, the customer looks elsewhere. The order's
+    /// quantity only shows in the demand figures, with the promotion window's demand.
     /// </summary>
     public MarketPurchaseDecision EvaluateShopOrderPurchase(
         ShelfStockBatchState batch,
@@ -2442,8 +2449,15 @@ public sealed partial class StoreService
         var familyState = GetOrCreateDailyMarketFamilyState(item, batch);
         var itemDemand = GetOrCreateDailyMarketItemDemandState(item, batch);
         var config = GetMarketConfig();
+        // A promoted item's added demand presses on the outside stock, which its slot may replace
+        // (an ace slot empties it).
+        var promotedDemand = services.Promotions.GetPromotionalAddedDemand(item, batch);
+        var promotedStock = services.Promotions.GetExternalStockOverride(item, batch);
+        var pressure = promotedDemand > 0 || promotedStock.HasValue
+            ? (familyState.MarketDemand + promotedDemand) / (float)Math.Max(1, promotedStock ?? familyState.ExternalStock)
+            : familyState.MarketPressure;
         var pressureTier = config.PressureTiers.FirstOrDefault(tier =>
-            familyState.MarketPressure >= tier.MinPressure && familyState.MarketPressure < tier.MaxPressure);
+            pressure >= tier.MinPressure && pressure < tier.MaxPressure);
 
         var productScore = Math.Max(0, batch.Quality)
             + GetActiveValueTagIdsForBatch(batch, location).Count
@@ -2451,7 +2465,7 @@ public sealed partial class StoreService
         var premiumTier = config.ProductPremiumTiers.FirstOrDefault(tier => productScore >= tier.MinScore && productScore <= tier.MaxScore);
         var premium = premiumTier?.Value ?? productScore * 0.05f;
         var ratio = (1f + Math.Max(0f, premium) + Math.Max(0f, pressureTier?.ScarcityBonus ?? 0f))
-            * (1f + Math.Max(0, acceptanceBonusPercent) / 100f);
+            * (1f + Math.Max(0, acceptanceBonusPercent) / 100f + services.Promotions.GetPremiumAcceptanceBonus(batch, item));
         var taggedMarketPrice = Math.Max(marketPrice, ApplyBaseValueTagPrice(marketPrice, batch.ValueTagIds, batch.ValueTagData, location));
         var maxAcceptablePrice = Math.Max(1, (int)MathF.Ceiling(taggedMarketPrice * ratio));
         var shelfPrice = batch.Price.CustomPrice > 0
@@ -2465,7 +2479,7 @@ public sealed partial class StoreService
             MarketPrice = marketPrice,
             MaxAcceptablePrice = maxAcceptablePrice,
             MaxAcceptableRatio = ratio,
-            ItemDemand = Math.Max(0, (itemDemand?.MarketDemand ?? 0) - Math.Max(0, orderQuantity)),
+            ItemDemand = Math.Max(0, (itemDemand?.MarketDemand ?? 0) + services.Promotions.GetPromotionalDemand(item, batch) - Math.Max(0, orderQuantity)),
             FamilyDemand = Math.Max(0, familyState.MarketDemand - Math.Max(0, orderQuantity))
         };
 

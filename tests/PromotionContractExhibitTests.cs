@@ -1,0 +1,105 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>The promotion window, contract objectives and exhibit fees, as the running mod joins them.</summary>
+public class PromotionContractExhibitTests
+{
+    [Fact]
+    public void ADiscountedItemInThePromotionWindowRaisesTrafficAndSellsAtTheSlotsPrice()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            Assert.True(services.Promotions.TryPlacePickedItem("slot_discount", ItemRegistry.Create("(O)24")));
+            PromotionWindowSlotState slot = services.Promotions.GetSlots().Single(candidate => candidate.SlotId == "slot_discount");
+            TestInventory.KeepingInventory(() => TestStore.KeepingShed(host, () =>
+            {
+                try
+                {
+                    // The placed parsnip takes effect the next day, while parsnips are on a shelf.
+                    host.Execute("day");
+                    TestStore.OpenStockedStore(host);
+                    int promoted = services.Customers.GetCustomerTrafficUiSnapshot().Traffic.FinalScore;
+                    PromotionalItemSnapshot active = slot.ActiveItem!;
+                    slot.ActiveItem = null;
+                    int plain = services.Customers.GetCustomerTrafficUiSnapshot().Traffic.FinalScore;
+                    slot.ActiveItem = active;
+                    Assert.True(promoted > plain, $"traffic {promoted} with the discount, {plain} without");
+
+                    CustomerCartItem? line = null;
+                    for (int i = 0; i < 40 && line is null; i++)
+                    {
+                        host.Execute("tick 300");
+                        line = services.Save.Current.MirrorCustomers.SelectMany(customer => customer.Cart).FirstOrDefault(item => item.ItemId == "parsnip");
+                    }
+
+                    Assert.NotNull(line);
+                    // "Sold at 80%" of the shelf's price.
+                    Assert.Equal((int)MathF.Round(line!.BaseUnitPrice * 0.8f), line.UnitPrice);
+                }
+                finally
+                {
+                    services.Promotions.TryTakeItem("slot_discount");
+                    slot.ActiveItem = null;
+                }
+            }));
+        });
+    }
+
+    [Fact]
+    public void StockingAShelfMovesAnAcceptedStockingObjectiveByTheUnitsStocked()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ProgressionState progress = services.ProgressScopes.GetForViewer();
+            List<ContractState> contracts = progress.ContractStates.ToList();
+            List<string> suppliers = progress.UnlockedSupplierShopIds.ToList();
+            TestStore.KeepingShed(host, () =>
+            {
+                try
+                {
+                    progress.UnlockedSupplierShopIds.Add("farm_supplier");
+                    ContractState contract = services.Contracts.GetContracts().First(candidate => candidate.Objectives.Any(objective => objective.Type == "product_stock"));
+                    Assert.True(services.Contracts.SelectContract(contract.ContractId));
+                    ContractObjectiveState stocking = contract.Objectives.Single(objective => objective.Type == "product_stock");
+
+                    ShelfState shelf = TestStore.Place(host, "WoodenShelf");
+                    Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 5)!));
+
+                    Assert.Equal(5, stocking.Progress);
+                }
+                finally
+                {
+                    progress.ContractStates = contracts;
+                    progress.UnlockedSupplierShopIds = suppliers;
+                }
+            });
+        });
+    }
+
+    [Fact]
+    public void AnExhibitVisitPaysAQuarterOfThePriceAndAnOldArtifactATipForEachDecadeOfItsAge()
+    {
+        GameThread.Run(_ =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            CosItemDef doll = services.Data.Items["ancient_doll"];
+            ShelfStockBatchState Exhibit(int ageYears) => new()
+            {
+                ItemId = doll.Id,
+                Quantity = 1,
+                Price = new PriceState { CustomPrice = 100 },
+                ValueTagData = new Dictionary<string, string> { ["item_age_years"] = ageYears.ToString() }
+            };
+
+            string shed = TestStore.Shed.NameOrUniqueName;
+            Assert.Equal((25, 0), services.Store.GetExhibitionVisitFeeBreakdown(Exhibit(9), doll, shed));
+            Assert.Equal((25, 500), services.Store.GetExhibitionVisitFeeBreakdown(Exhibit(59), doll, shed));
+        });
+    }
+}
