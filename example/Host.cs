@@ -141,6 +141,8 @@ public sealed class Host
 
     private void Press(SButton button, int x, int y)
     {
+        // What the mod suppressed on an earlier press does not hold this one back.
+        this.Mod.Helper.Input.Suppressed.Clear();
         Game1.setMousePositionRaw(x, y);
         var tile = new Vector2((x + Game1.viewport.X) / Game1.tileSize, (y + Game1.viewport.Y) / Game1.tileSize);
         this.Events.Input.RaiseButtonPressed(button, new CursorPosition(new Vector2(x, y), tile));
