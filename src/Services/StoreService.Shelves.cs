@@ -1804,14 +1804,21 @@ public sealed partial class StoreService
     /// <summary>
     /// An action on a placed shelf object: the held item is stocked when the shelf takes it; else
     /// the first action shows the shelf's HUD and a second one opens the stocking menu.
-    /// Registers and other fixtures without capacity take no action here.
+    /// Registers and other fixtures without capacity take no action here; poster racks and the gift
+    /// box counter go to their own handlers.
     /// </summary>
     public bool TryHandleObjectAction(GameLocation location, Vector2 tile, SObject obj, Farmer who)
     {
+        if (services.Posters.TryHandleRackObjectAction(location, tile, obj, who))
+            return true;
+
         if (!TryGetShelfDef(obj, out var shelfDef) || shelfDef is null)
             return false;
 
         var shelf = GetOrCreateShelfState(location, tile, obj, shelfDef);
+        if (shelf is not null && services.GiftBoxes.TryHandleCounterAction(shelf, who))
+            return true;
+
         if (shelf is null || shelfDef.Capacity <= 0 || IsRegister(shelfDef.Id))
             return false;
 
@@ -1931,6 +1938,7 @@ public sealed partial class StoreService
         if (shelf is null)
             return;
 
+        services.GiftBoxes.HandlePackagingStationRemoved(shelf, obj, obj.TileLocation, obj.Location, actor ?? Game1.player);
         WriteShelfSnapshot(obj, shelf);
         shelves.Remove(shelf);
         services.Monitor.Log(
