@@ -83,4 +83,99 @@ public class FixtureJobTests
             }
         }));
     }
+    /// <summary>Cooks an egg in the pot on the farm house's gas stove and takes the pot, with the fried egg, in hand.</summary>
+    private static void CookAnEgg(Host host)
+    {
+        TestStore.PlaceInFarmHouse(host, "GasStove");
+        var stove = Game1.currentLocation.objects.Pairs.First(pair => pair.Value.QualifiedItemId == "(BC)bratelio.COS.GasStove").Key;
+        host.Execute($"warp FarmHouse {stove.X} {stove.Y + 1}");
+        Hold(host, "(T)bratelio.COS.Pot");
+        host.Execute($"action {stove.X} {stove.Y}");
+        host.Execute("add (O)176");
+        Hold(host, "(O)176");
+        host.Execute($"action {stove.X} {stove.Y}");
+        // Ignition takes a second, then the egg is done between 66 and 74 fifths of a second whatever the stove rolled.
+        host.Execute("tick 900");
+        Hold(host, "(T)bratelio.COS.Spatula");
+        host.Execute($"action {stove.X} {stove.Y}");
+        Game1.currentLocation.objects.Remove(stove);
+        Assert.Equal("food", Find("(T)bratelio.COS.Pot")?.modData[KitchenFurnitureService.PotStateModDataKey]);
+    }
+
+    [Fact]
+    public void ARestaurantCustomerOrdersAtTheCounterIsServedTheCookedDishAndPays()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            string shed = TestStore.Shed.NameOrUniqueName;
+            CustomerArchetypeDef diner = services.Data.CustomerArchetypes["restaurant_customer"];
+            float weight = diner.Weight;
+            int shedObjects = TestStore.Shed.objects.Count();
+            var placed = new List<ShelfState>();
+            try
+            {
+                for (int i = 0; i < Game1.player.Items.Count; i++)
+                    Game1.player.Items[i] = null!;
+                host.Execute("cos_customer_reset");
+                host.Execute("cos_restaurant_set");
+                placed.Add(TestStore.Place(host, "CashRegister"));
+                ShelfState menu = TestStore.Place(host, "FoodShelf");
+                placed.Add(menu);
+                placed.Add(TestStore.Place(host, "QueueCounter2"));
+                ShelfState pickup = TestStore.Place(host, "FoodShelfVariant1");
+                placed.Add(pickup);
+                Assert.True(services.Store.TryStockShelfFromHeldItem(menu, services.Data.Items["fried_egg"], ItemRegistry.Create("(O)194", 3)!));
+                // Diners come before every other customer.
+                diner.Weight = 1000;
+                host.Execute("cos_customer_invite_all");
+                services.Save.Current.CustomerAutoSpawnPaused = false;
+                host.Execute("time 900");
+                if (!services.Store.IsStoreOpenInLocation(shed))
+                    services.Store.ToggleOpenForCurrentLocation();
+
+                MirrorCustomerState? customer = null;
+                for (int i = 0; i < 40 && customer is null; i++)
+                {
+                    host.Execute("tick 300");
+                    customer = services.Save.Current.MirrorCustomers.FirstOrDefault(c => c.Phase == MirrorCustomerPhase.WaitingToOrder && c.RestaurantOrder.OrderQueueIndex == 0);
+                }
+                Assert.True(customer is not null, string.Join(", ", services.Save.Current.MirrorCustomers.Select(c => $"{c.RealNpcName} {c.Order.TemplateId} {c.Phase} {c.LastDecisionReason} {c.RestaurantOrder.FailureReason}")));
+                host.Execute($"warp {shed} {customer!.RestaurantOrder.OrderQueueTile.X} {customer.RestaurantOrder.OrderQueueTile.Y + 1}");
+                host.Execute($"select {Slot(null)}");
+                // The order's panel is at the bottom right, after the other customers' panels: a click takes the order.
+                for (int x = 1100; x > 0 && !customer.RestaurantOrder.MenuRevealed; x -= 228)
+                {
+                    host.Execute("screenshot " + Path.Combine(Path.GetTempPath(), "restaurant.png"));
+                    host.Execute($"press MouseLeft {x} 660");
+                }
+                Assert.Equal("(O)194", Assert.Single(customer.RestaurantOrder.Dishes).QualifiedItemId);
+                for (int i = 0; i < 20 && customer.Phase != MirrorCustomerPhase.WaitingForMeal; i++)
+                    host.Execute("tick 60");
+                Assert.Equal(MirrorCustomerPhase.WaitingForMeal, customer.Phase);
+
+                CookAnEgg(host);
+                int slotX = pickup.TileX - 2 + customer.RestaurantOrder.PickupSlotIndex switch { 0 => 0, 1 => 2, _ => 3 };
+                host.Execute($"warp {shed} {slotX} {pickup.TileY + 1}");
+                Hold(host, "(O)bratelio.COS.Plate");
+                host.Execute($"action {slotX} {pickup.TileY}");
+                Hold(host, "(T)bratelio.COS.Pot");
+                host.Execute($"action {slotX} {pickup.TileY}");
+                int checkouts = services.ProgressScopes.GetForViewer().CheckoutSnapshots.Count;
+                for (int i = 0; i < 20 && !customer.RestaurantOrder.SettlementCommitted; i++)
+                    host.Execute("tick 60");
+                Assert.True(customer.RestaurantOrder.SettlementCommitted, $"{customer.Phase} {customer.LastDecisionReason}");
+                CheckoutSnapshotState receipt = services.ProgressScopes.GetForViewer().CheckoutSnapshots.Skip(checkouts).Single();
+                Assert.Contains(receipt.Items, item => item.ItemId == "fried_egg");
+                Assert.True(receipt.Total > 0);
+            }
+            finally
+            {
+                diner.Weight = weight;
+                host.Execute("cos_customer_reset");
+                foreach (ShelfState shelf in placed)
+                    TestStore.Shed.objects.Remove(new(shelf.TileX, shelf.TileY));
+            }
+        }));
+    }
 }
