@@ -178,4 +178,26 @@ public class FixtureJobTests
             }
         }));
     }
+    [Fact]
+    public void AFinishedPotServedWhereNoPlateIsKeepsItsDish()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            host.Execute("add (T)bratelio.COS.Pot");
+            host.Execute("add (T)bratelio.COS.Spatula");
+            CookAnEgg(host);
+            TestStore.PlaceInFarmHouse(host, "FoodShelfVariant1");
+            var counter = Game1.currentLocation.objects.Pairs.First(pair => pair.Value.QualifiedItemId == "(BC)bratelio.COS.FoodShelfVariant1").Key;
+            try
+            {
+                Hold(host, "(T)bratelio.COS.Pot");
+                host.Execute($"action {counter.X} {counter.Y}");
+                Assert.Equal("food", Find("(T)bratelio.COS.Pot")?.modData[KitchenFurnitureService.PotStateModDataKey]);
+            }
+            finally
+            {
+                Game1.getLocationFromName("FarmHouse").objects.Remove(counter);
+            }
+        }));
+    }
 }

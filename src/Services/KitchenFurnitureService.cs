@@ -2000,7 +2000,9 @@ public sealed class KitchenFurnitureService
                || messageKey.Equals("kitchen.gas_stove.not_ready", StringComparison.OrdinalIgnoreCase)
                || messageKey.Equals("kitchen.serve.shelf_rejected", StringComparison.OrdinalIgnoreCase)
                || messageKey.Equals("kitchen.gas_stove.invalid_pot", StringComparison.OrdinalIgnoreCase)
-               || messageKey.Equals("restaurant.pickup.invalid_item", StringComparison.OrdinalIgnoreCase);
+               || messageKey.Equals("restaurant.pickup.invalid_item", StringComparison.OrdinalIgnoreCase)
+               || messageKey.Equals("restaurant.pickup.need_plate", StringComparison.OrdinalIgnoreCase)
+               || messageKey.Equals("restaurant.pickup.dish_occupied", StringComparison.OrdinalIgnoreCase);
     }
 
     public static void ShowFeedback(string messageKey)
