@@ -2356,35 +2356,17 @@ public sealed partial class StoreService
     // Gift boxes, tags, likes and exhibitions
     // ---------------------------------------------------------------------------------------
 
-    private const string GiftBoxStackStateModDataKey = "bratelio.COS.GiftBoxStateV1";
-
     /// <summary>
     /// Two gift boxes bundle into one stack only when their contents (name, box type, value tags
     /// and data) are the same.
     /// </summary>
     public static bool CanBundle(Item first, Item second)
     {
-        var firstState = ReadGiftBoxStackState(first);
-        var secondState = ReadGiftBoxStackState(second);
-        if (firstState is null || secondState is null)
-            return firstState is null && secondState is null;
-
-        return GiftBoxStackIdentityAlgorithms.Build(firstState) == GiftBoxStackIdentityAlgorithms.Build(secondState);
-    }
-
-    private static GiftBoxStateV2? ReadGiftBoxStackState(Item item)
-    {
-        if (!item.modData.TryGetValue(GiftBoxStackStateModDataKey, out var json) || string.IsNullOrWhiteSpace(json))
-            return null;
-
-        try
-        {
-            return JsonSerializer.Deserialize<GiftBoxStateV2>(json);
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
+        var giftBoxes = ServiceHub.Active?.GiftBoxes;
+        string firstIdentity = "", secondIdentity = "";
+        bool firstIsBox = giftBoxes?.TryGetStackIdentity(first, out firstIdentity) == true;
+        bool secondIsBox = giftBoxes?.TryGetStackIdentity(second, out secondIdentity) == true;
+        return firstIsBox == secondIsBox && firstIdentity == secondIdentity;
     }
 
     /// <summary>
