@@ -83,6 +83,7 @@ public class FixtureJobTests
             }
         }));
     }
+
     /// <summary>Cooks an egg in the pot on the farm house's gas stove and takes the pot, with the fried egg, in hand.</summary>
     private static void CookAnEgg(Host host)
     {
@@ -111,7 +112,6 @@ public class FixtureJobTests
             string shed = TestStore.Shed.NameOrUniqueName;
             CustomerArchetypeDef diner = services.Data.CustomerArchetypes["restaurant_customer"];
             float weight = diner.Weight;
-            int shedObjects = TestStore.Shed.objects.Count();
             var placed = new List<ShelfState>();
             try
             {
@@ -178,13 +178,17 @@ public class FixtureJobTests
             }
         }));
     }
+
     [Fact]
     public void AFinishedPotServedWhereNoPlateIsKeepsItsDish()
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
-            host.Execute("add (T)bratelio.COS.Pot");
-            host.Execute("add (T)bratelio.COS.Spatula");
+            foreach (string tool in new[] { "(T)bratelio.COS.Pot", "(T)bratelio.COS.Spatula" })
+            {
+                Drop(tool);
+                host.Execute($"add {tool}");
+            }
             CookAnEgg(host);
             TestStore.PlaceInFarmHouse(host, "FoodShelfVariant1");
             var counter = Game1.currentLocation.objects.Pairs.First(pair => pair.Value.QualifiedItemId == "(BC)bratelio.COS.FoodShelfVariant1").Key;
