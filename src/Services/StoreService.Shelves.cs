@@ -1791,14 +1791,21 @@ public sealed partial class StoreService
     /// <summary>
     /// An action on a placed shelf object: the held item is stocked when the shelf takes it; else
     /// the first action shows the shelf's HUD and a second one opens the stocking menu.
-    /// Registers and other fixtures without capacity take no action here.
+    /// Registers and other fixtures without capacity take no action here; poster racks and the gift
+    /// box counter go to their own handlers.
     /// </summary>
     public bool TryHandleObjectAction(GameLocation location, Vector2 tile, SObject obj, Farmer who)
     {
+        if (services.Posters.TryHandleRackObjectAction(location, tile, obj, who))
+            return true;
+
         if (!TryGetShelfDef(obj, out var shelfDef) || shelfDef is null)
             return false;
 
         var shelf = GetOrCreateShelfState(location, tile, obj, shelfDef);
+        if (shelf is not null && services.GiftBoxes.TryHandleCounterAction(shelf, who))
+            return true;
+
         if (shelf is null || shelfDef.Capacity <= 0 || IsRegister(shelfDef.Id))
             return false;
 
@@ -1918,6 +1925,7 @@ public sealed partial class StoreService
         if (shelf is null)
             return;
 
+        services.GiftBoxes.HandlePackagingStationRemoved(shelf, obj, obj.TileLocation, obj.Location, actor ?? Game1.player);
         WriteShelfSnapshot(obj, shelf);
         shelves.Remove(shelf);
         services.Monitor.Log(
@@ -2333,35 +2341,17 @@ public sealed partial class StoreService
     // Gift boxes, tags, likes and exhibitions
     // ---------------------------------------------------------------------------------------
 
-    private const string GiftBoxStackStateModDataKey = "bratelio.COS.GiftBoxStateV1";
-
     /// <summary>
     /// Two gift boxes bundle into one stack only when their contents (name, box type, value tags
     /// and data) are the same.
     /// </summary>
     public static bool CanBundle(Item first, Item second)
     {
-        var firstState = ReadGiftBoxStackState(first);
-        var secondState = ReadGiftBoxStackState(second);
-        if (firstState is null || secondState is null)
-            return firstState is null && secondState is null;
-
-        return GiftBoxStackIdentityAlgorithms.Build(firstState) == GiftBoxStackIdentityAlgorithms.Build(secondState);
-    }
-
-    private static GiftBoxStateV2? ReadGiftBoxStackState(Item item)
-    {
-        if (!item.modData.TryGetValue(GiftBoxStackStateModDataKey, out var json) || string.IsNullOrWhiteSpace(json))
-            return null;
-
-        try
-        {
-            return JsonSerializer.Deserialize<GiftBoxStateV2>(json);
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
+        var giftBoxes = ServiceHub.Active?.GiftBoxes;
+        string firstIdentity = "", secondIdentity = "";
+        bool firstIsBox = giftBoxes?.TryGetStackIdentity(first, out firstIdentity) == true;
+        bool secondIsBox = giftBoxes?.TryGetStackIdentity(second, out secondIdentity) == true;
+        return firstIsBox == secondIsBox && firstIdentity == secondIdentity;
     }
 
     /// <summary>
