@@ -60,7 +60,7 @@ public class FixtureJobTests
     }
 
     [Fact]
-    public void APosterRackActedOnWithAnEmptyHandShowsItsPoster()
+    public void APosterRackActedOnWithAnEmptyHandShowsItsPosterAndKnockedOffGivesItBack()
     {
         GameThread.Run(host => KeepingInventory(() =>
         {
@@ -74,6 +74,15 @@ public class FixtureJobTests
                 host.Execute($"select {Slot(null)}");
                 host.Execute($"action {rack.Key.X} {rack.Key.Y}");
                 Assert.IsType<PosterDetailMenu>(Game1.activeClickableMenu);
+
+                // Knocked off its tile, the rack gives its poster back.
+                Game1.activeClickableMenu = null;
+                host.Execute("add (W)0");
+                Hold(host, "(W)0");
+                host.Execute($"warp FarmHouse {rack.Key.X} {rack.Key.Y + 2}");
+                host.Execute("tick 1");
+                host.Execute($"press MouseLeft {rack.Key.X * 64 - Game1.viewport.X + 32} {rack.Key.Y * 64 - Game1.viewport.Y + 32}");
+                Assert.NotNull(Find("(O)bratelio.COS.Poster.grand-opening"));
             }
             finally
             {

@@ -2907,6 +2907,7 @@ internal static class CosHarmonyPatches
         try
         {
             ServiceHub.Active?.Restaurant.HandleObjectRemoved(__instance);
+            ServiceHub.Active?.Posters.HandleObjectRemoved(__instance);
             ServiceHub.Active?.Store.HandleObjectRemoved(__instance);
             return true;
         }
