@@ -102,4 +102,62 @@ public class PromotionContractExhibitTests
             Assert.Equal((25, 500), services.Store.GetExhibitionVisitFeeBreakdown(Exhibit(59), doll, shed));
         });
     }
+
+    [Fact]
+    public void AVisitorOfTheAntiqueShopsExhibitionPaysTheExhibitsFee()
+    {
+        (ShelfStockBatchState doll, int fee) = Visit("antique_exhibit_customer", "antique_sales", "ancient_doll", doll => doll.ValueTagData["item_age_years"] = "59");
+        // A quarter of the shelf's price rounded up, and 100 for each of the doll's five whole decades.
+        Assert.Equal((doll.Price.CustomPrice + 3) / 4 + 500, fee);
+    }
+
+    /// <summary>
+    /// The shed's store open with a register and an exhibition shelf showing one of the item, under the license; the
+    /// archetype's visitors come first. Returns the exhibit and what the first visitor who saw it paid.
+    /// </summary>
+    private static (ShelfStockBatchState Exhibit, int Fee) Visit(string archetypeId, string licenseId, string itemId, Action<ShelfStockBatchState> prepare)
+    {
+        (ShelfStockBatchState, int) result = default;
+        GameThread.Run(host => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            CustomerArchetypeDef visitor = services.Data.CustomerArchetypes[archetypeId];
+            ProgressionState progress = services.ProgressScopes.GetForViewer();
+            List<string> licenses = progress.UnlockedBusinessLicenseIds.ToList();
+            float weight = visitor.Weight;
+            try
+            {
+                host.Execute("cos_customer_reset");
+                TestStore.License(licenseId, held: true);
+                TestStore.Place(host, "CashRegister");
+                ShelfState shelf = TestStore.Place(host, "ExhibitionShelf");
+                CosItemDef item = services.Data.Items[itemId];
+                Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, item, ItemRegistry.Create(item.QualifiedItemId)!));
+                ShelfStockBatchState exhibit = services.Store.GetShelfSlot(shelf).Batches.Single();
+                prepare(exhibit);
+                visitor.Weight = 1000;
+                host.Execute("cos_customer_invite_all");
+                services.Save.Current.CustomerAutoSpawnPaused = false;
+                host.Execute("time 900");
+                if (!services.Store.IsStoreOpenInLocation(shelf.LocationName))
+                    services.Store.ToggleOpenForCurrentLocation();
+
+                int entries = progress.Ledger.Count;
+                MirrorCustomerState? paid = null;
+                for (int i = 0; i < 40 && paid is null; i++)
+                {
+                    host.Execute("tick 300");
+                    paid = services.Save.Current.MirrorCustomers.FirstOrDefault(c => c.Memory?.Flags.Contains("antique-visit-completed") == true);
+                }
+                Assert.True(paid is not null, string.Join(", ", services.Save.Current.MirrorCustomers.Select(c => $"{c.RealNpcName} {c.Order?.TemplateId} {c.Phase} {c.LastDecisionReason}")));
+                result = (exhibit, progress.Ledger.Skip(entries).Single(entry => entry.DetailValue == paid!.DisplayName).Amount);
+            }
+            finally
+            {
+                visitor.Weight = weight;
+                progress.UnlockedBusinessLicenseIds = licenses;
+            }
+        }));
+        return result;
+    }
 }

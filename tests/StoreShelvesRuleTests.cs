@@ -1,5 +1,7 @@
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
+using CommercializationOfStardewValley.UI;
+using Microsoft.Xna.Framework;
 using StardewValley;
 using Xunit;
 
@@ -75,22 +77,56 @@ public class StoreShelvesRuleTests
                 Assert.False(Store.TryPurchaseBusinessLicense("fruit_sales", out message));
                 Assert.Equal(("license.purchase.already", 500), (message, Game1.player.Money));
 
-                // Antique sales are not for sale, yet a free choice takes them, and is used up.
-                TestStore.License("antique_sales", held: false);
+                // Weapon sales are not for sale, yet a free choice takes them, and is used up.
                 TestStore.License("weapon_sales", held: false);
-                Assert.False(Store.TryPurchaseBusinessLicense("antique_sales", out message));
+                TestStore.License("antique_sales", held: false);
+                Assert.False(Store.TryPurchaseBusinessLicense("weapon_sales", out message));
                 progress.FreeBusinessLicenseChoicePending = true;
                 Game1.player.Money = 0;
-                Assert.True(Store.TryPurchaseBusinessLicense("antique_sales", out _));
+                Assert.True(Store.TryPurchaseBusinessLicense("weapon_sales", out _));
                 Assert.Equal(0, Game1.player.Money);
-                Assert.True(Store.IsBusinessLicenseUnlocked("antique_sales"));
+                Assert.True(Store.IsBusinessLicenseUnlocked("weapon_sales"));
                 Assert.False(Store.HasPendingFreeBusinessLicenseChoice());
-                Assert.False(Store.TryPurchaseBusinessLicense("weapon_sales", out _));
+                Assert.False(Store.TryPurchaseBusinessLicense("antique_sales", out _));
             }
             finally
             {
                 Game1.player.Money = money;
                 progress.FreeBusinessLicenseChoicePending = false;
+            }
+        });
+    }
+
+    [Fact]
+    public void TheAntiqueLicenseIsBoughtInTheTerminalForItsPrice()
+    {
+        GameThread.Run(host =>
+        {
+            ProgressionState progress = ServiceHub.Active!.ProgressScopes.GetForViewer();
+            List<string> licenses = progress.UnlockedBusinessLicenseIds.ToList();
+            List<string> apps = progress.UnlockedAppIds.ToList();
+            int money = Game1.player.Money;
+            try
+            {
+                progress.FreeBusinessLicenseChoicePending = false;
+                TestStore.License("antique_sales", held: false);
+                Game1.player.Money = 5000;
+                host.Execute("cos_unlock_app contracts");
+                host.Execute("cos_terminal");
+                Rectangle app = TerminalDesktopTests.Tiles(Assert.IsType<ManagementTerminalDesktopMenu>(Game1.activeClickableMenu)).Single(tile => tile.Id == "contracts").Bounds;
+                host.Execute($"press MouseLeft {app.Center.X} {app.Center.Y}");
+                // The antique license is the fifth card, the first of the third row; then its purchase button.
+                host.Execute("press MouseLeft 240 650");
+                host.Execute("press MouseLeft 1022 620");
+                Assert.True(Store.IsBusinessLicenseUnlocked("antique_sales"));
+                Assert.Equal(1000, Game1.player.Money);
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+                Game1.player.Money = money;
+                progress.UnlockedBusinessLicenseIds = licenses;
+                progress.UnlockedAppIds = apps;
             }
         });
     }
