@@ -111,6 +111,13 @@ public class PromotionContractExhibitTests
         Assert.Equal((doll.Price.CustomPrice + 3) / 4 + 500, fee);
     }
 
+    [Fact]
+    public void AMineralShopsVisitorComesToSeeAMineralAloneAndPaysAQuarterOfItsPrice()
+    {
+        (ShelfStockBatchState amethyst, int fee) = Visit("mineral_exhibit_customer", "mineral_sales", "amethyst", _ => { });
+        Assert.Equal((amethyst.Price.CustomPrice + 3) / 4, fee);
+    }
+
     /// <summary>
     /// The shed's store open with a register and an exhibition shelf showing one of the item, under the license; the
     /// archetype's visitors come first. Returns the exhibit and what the first visitor who saw it paid.

@@ -445,8 +445,9 @@ public sealed partial class CustomerService
         if(services.Promotions.IsGiftBatch(batch,item))return false;
         var profile=services.ShopProfiles.GetActiveLine(state.Order);
         if(profile?.ProductForm.Equals("ExhibitVisit",StringComparison.OrdinalIgnoreCase)==true)
-            // Exhibit visits count only artifact batches that are still in stock.
-            return item.Category==CosItemCategory.Artifact&&batch.Quantity>0;
+            // Exhibit visits count the exhibits ResolveAntiqueVisit charges for (artifacts, minerals
+            // and board game items) that are still in stock.
+            return item.Category is CosItemCategory.Artifact or CosItemCategory.Entertainment or CosItemCategory.Mineral && batch.Quantity>0;
         // A non-"Loose" line needs the batch's product_form tag to equal the line's form.
         if(profile!=null&&!profile.ProductForm.Equals("Loose",StringComparison.OrdinalIgnoreCase)&&!(batch.ValueTagData.TryGetValue("product_form",out var body)&&body.Equals(profile.ProductForm,StringComparison.OrdinalIgnoreCase)))
             return false;
