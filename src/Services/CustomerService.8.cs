@@ -203,6 +203,11 @@ public sealed partial class CustomerService
             state.DemandSpeechShown = true;
         }
 
+        // Once a visit, after the demand is out, a placed stocked claw machine is tried first.
+        if (!state.TriedClawMachineAfterDemand && ((Character)npc).currentLocation != null
+            && services.Store.GetPlacedClawMachines(((Character)npc).currentLocation.NameOrUniqueName).Count > 0)
+            state.ClawMachineVisitPending = true;
+
         if (state.ClawMachineVisitPending)
         {
             if (TryRouteToClawMachineAfterDemand(state, npc))
