@@ -51,6 +51,10 @@ public sealed class Host
         if (words[0] == "quit")
             return false;
         this.Run(words, line);
+        // The game draws a frame between lines: screens laid out (click areas) or updated (contract offers) as
+        // they are drawn are ready for the next line. A screenshot line drew its frame already.
+        if (words[0] != "screenshot")
+            this.DrawFrame(null);
         return true;
     }
 
@@ -284,8 +288,17 @@ public sealed class Host
 
     private void Screenshot(string file)
     {
+        using var target = new RenderTarget2D(Game1.graphics.GraphicsDevice, Game1.viewport.Width, Game1.viewport.Height);
+        this.DrawFrame(target);
+        using FileStream stream = File.Create(file);
+        target.SaveAsPng(stream, target.Width, target.Height);
+        Console.WriteLine($"saved {file}");
+    }
+
+    /// <summary>Draws one frame as the game does (the world, the HUD and the open menu), to the target or to the screen when it is null.</summary>
+    private void DrawFrame(RenderTarget2D? target)
+    {
         GraphicsDevice device = Game1.graphics.GraphicsDevice;
-        using var target = new RenderTarget2D(device, Game1.viewport.Width, Game1.viewport.Height);
         device.SetRenderTarget(target);
         device.Clear(Color.CornflowerBlue);
         SpriteBatch b = Game1.spriteBatch;
@@ -302,9 +315,6 @@ public sealed class Host
         this.Events.Display.RaiseRendered(b);
         b.End();
         device.SetRenderTarget(null);
-        using FileStream stream = File.Create(file);
-        target.SaveAsPng(stream, target.Width, target.Height);
-        Console.WriteLine($"saved {file}");
     }
 
     private void Config(string[] words)

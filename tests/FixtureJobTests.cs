@@ -22,6 +22,8 @@ public class FixtureJobTests
         GameThread.Run(host => KeepingInventory(() =>
         {
             ShelfState counter = TestStore.Place(host, "QueueCounter1");
+            // The player packs standing by the counter: its packing screen closes when drawn with the player out of reach.
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {counter.TileX} {counter.TileY + 2}");
             string action = $"action {counter.TileX} {counter.TileY}";
             foreach (string itemId in new[] { "(O)613", "(O)388", Bag, GiftBox })
                 Drop(itemId);

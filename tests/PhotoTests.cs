@@ -25,10 +25,8 @@ public class PhotoTests
             int photos = services.Save.Current.Photos.Count;
             try
             {
+                // The click asks for the photo; the frame the host draws after the line takes it.
                 host.Execute($"press MouseLeft {ok.Center.X} {ok.Center.Y}");
-                Assert.True(services.Photos.IsCapturePending);
-
-                host.Execute($"screenshot {Path.Combine(Directory.CreateTempSubdirectory("photo-frame-").FullName, "frame.png")}");
 
                 Assert.False(services.Photos.IsCapturePending);
                 PhotoState photo = services.Save.Current.Photos.Last();

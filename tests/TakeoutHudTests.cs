@@ -28,8 +28,8 @@ public class TakeoutHudTests
                 Assert.Same(order, services.Takeout.GetVisibleOrder());
                 Assert.Equal(TakeoutOrderStatus.Offered, order.Status);
                 Game1.activeClickableMenu = null;
-                host.Execute($"screenshot {Path.Combine(Directory.CreateTempSubdirectory("takeout-hud-").FullName, "hud.png")}");
-                // The receipt drawn in that frame, where the HUD takes clicks.
+                host.Execute("tick");
+                // The receipt drawn in the frame after that line (no screenshot taken), where the HUD takes clicks.
                 object target = ((IEnumerable)typeof(TakeoutOrderHud).GetField("ClickTargets", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Cast<object>().Single();
                 Rectangle receipt = (Rectangle)target.GetType().GetProperty("Bounds")!.GetValue(target)!;
 

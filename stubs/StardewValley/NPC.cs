@@ -280,7 +280,8 @@ public class NPC : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void draw(SpriteBatch b, float alpha = 1f)
     {
-        if (this.IsInvisible || this.Sprite is null)
+        // A character made without a sprite sheet (the mine's slime) has nothing to draw.
+        if (this.IsInvisible || this.Sprite is null || (this.Sprite.spriteTexture is null && string.IsNullOrEmpty(this.Sprite.overrideTextureName ?? this.Sprite.textureName.Value)))
             return;
         Vector2 local = this.getLocalPosition(Game1.viewport);
         b.Draw(this.Sprite.Texture, local + new Vector2(32f, 64f), this.Sprite.SourceRect, Color.White * alpha, 0f, new Vector2(this.Sprite.SpriteWidth / 2f, this.Sprite.SpriteHeight), 4f, SpriteEffects.None, Math.Max(0f, this.StandingPixel.Y / 10000f));
