@@ -95,6 +95,28 @@ public class FixtureJobTests
         }));
     }
 
+    [Fact]
+    public void AnEmptyPosterRackActedOnSaysSoOnTheHud()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            TestStore.PlaceInFarmHouse(host, "PosterRackVariant1");
+            var rack = Game1.currentLocation.objects.Pairs.First(pair => pair.Value.QualifiedItemId == "(BC)bratelio.COS.PosterRackVariant1").Key;
+            try
+            {
+                host.Execute($"select {Slot(null)}");
+                int logged = GameThread.Log.ToString().Length;
+                host.Execute($"action {rack.X} {rack.Y}");
+                Assert.Contains("[hud] Empty poster rack", GameThread.Log.ToString()[logged..]);
+            }
+            finally
+            {
+                Game1.currentLocation.objects.Remove(rack);
+                ServiceHub.Active!.Save.Current.PosterRacks.RemoveAll(state => state.LocationName == Game1.currentLocation.NameOrUniqueName);
+            }
+        }));
+    }
+
     /// <summary>Cooks an egg in the pot on the farm house's gas stove and takes the pot, with the fried egg, in hand.</summary>
     private static void CookAnEgg(Host host)
     {

@@ -99,9 +99,11 @@ public partial class Game1
             soundsPlayed.Add(cueName);
     }
 
+    /// <summary>Shows a message on the HUD; it is also printed as "[hud] TEXT", since the placeholder fonts draw blanks.</summary>
     public static void addHUDMessage(HUDMessage message)
     {
         hudMessages.Add(message);
+        Console.WriteLine($"[hud] {message.message}");
     }
 
     /// <summary>Today is a festival day.</summary>
