@@ -62,6 +62,37 @@ public class FixtureJobTests
     }
 
     [Fact]
+    public void TwoGiftBoxesOfTheSameContentsStackAndOneOfOtherContentsDoesNot()
+    {
+        GameThread.Run(host => KeepingInventory(() => TestStore.KeepingShed(host, () =>
+        {
+            ShelfState counter = TestStore.Place(host, "QueueCounter1");
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {counter.TileX} {counter.TileY + 2}");
+            foreach (string itemId in new[] { "(O)613", "(O)24", Bag, GiftBox })
+                Drop(itemId);
+            host.Execute("add (O)613 7");
+            host.Execute("add (O)24 2");
+            host.Execute($"add {Bag} 3");
+            void Pack(params string[] items)
+            {
+                foreach (string itemId in items.Append(Bag))
+                {
+                    Hold(host, itemId);
+                    host.Execute($"action {counter.TileX} {counter.TileY}");
+                }
+                host.Execute("tick 1500");
+                host.Execute($"action {counter.TileX} {counter.TileY}");
+            }
+
+            Pack("(O)613", "(O)613", "(O)613");
+            Pack("(O)613", "(O)613", "(O)613");
+            Assert.Equal(2, Find(GiftBox)?.Stack);
+            Pack("(O)24", "(O)24", "(O)613");
+            Assert.Equal(new[] { 1, 2 }, Game1.player.Items.Where(item => item?.QualifiedItemId == GiftBox).Select(item => item.Stack).Order());
+        })));
+    }
+
+    [Fact]
     public void APosterRackActedOnWithAnEmptyHandShowsItsPosterAndKnockedOffGivesItBack()
     {
         GameThread.Run(host => KeepingInventory(() =>

@@ -80,7 +80,7 @@ public abstract class Item : ISalable
     /// <summary>The price a shop pays for one of the item.</summary>
     public virtual int sellToStorePrice(long specificPlayerID = -1) => 0;
 
-    /// <summary>Both can share a slot: same qualified id, quality and mod data, and room left.</summary>
+    /// <summary>Both can share a slot, by the item's own fields: same qualified id and quality, both stackable. Mod data is left to the mods.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool canStackWith(ISalable other)
     {
@@ -90,13 +90,6 @@ public abstract class Item : ISalable
             return false;
         if (!string.Equals(this.QualifiedItemId, item.QualifiedItemId, StringComparison.Ordinal) || this.Quality != item.Quality)
             return false;
-        if (this.modData.Count != item.modData.Count)
-            return false;
-        foreach (var pair in this.modData)
-        {
-            if (!item.modData.TryGetValue(pair.Key, out var value) || value != pair.Value)
-                return false;
-        }
 
         return true;
     }
