@@ -1,6 +1,8 @@
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
+using Microsoft.Xna.Framework;
 using StardewValley;
+using StardewValley.Menus;
 using Xunit;
 
 namespace Tests;
@@ -68,6 +70,40 @@ public class TakeoutTests
             Item back = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
             Assert.Equal(1, back.Stack);
             Assert.Equal(1, services.Takeout.ReadBag(back).Slots.Single().Count);
+        }));
+    }
+
+    [Fact]
+    public void APackedBagLeftOnTheCursorWhenTheGameMenuClosesIsBackInTheInventoryWithItsContents()
+    {
+        GameThread.Run(host => TestInventory.KeepingInventory(() =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            TestInventory.Drop("(O)bratelio.COS.TakeoutBag");
+            host.Execute("add (O)bratelio.COS.TakeoutBag");
+            Item bag = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
+            TestInventory.Drop("(O)24");
+            host.Execute("add (O)24");
+            Assert.True(services.Takeout.TryAddItemToBag(Game1.player, bag, TestInventory.Find("(O)24")!));
+            try
+            {
+                // Picked up on the game menu's inventory page, and the menu closed with it still on the cursor.
+                host.Execute("press E");
+                var page = (InventoryPage)((GameMenu)Game1.activeClickableMenu!).GetCurrentPage();
+                Point slot = page.inventory.inventory[Game1.player.Items.IndexOf(bag)].bounds.Center;
+                host.Execute($"press MouseLeft {slot.X} {slot.Y}");
+                Assert.DoesNotContain(bag, Game1.player.Items);
+                host.Execute("press E");
+
+                Assert.Null(Game1.activeClickableMenu);
+                Assert.Contains(bag, Game1.player.Items);
+                Assert.Equal(1, services.Takeout.ReadBag(bag).Slots.Single().Count);
+            }
+            finally
+            {
+                Game1.activeClickableMenu = null;
+                Game1.player.CursorSlotItem = null;
+            }
         }));
     }
 }

@@ -57,6 +57,14 @@ public class GameMenu : IClickableMenu
         this.GetCurrentPage().update(time);
     }
 
+    /// <summary>An item left on the inventory page's cursor slot goes back to the inventory, or is dropped when it is full.</summary>
+    protected override void cleanupBeforeExit()
+    {
+        if (Game1.player.CursorSlotItem is { } held && Game1.player.addItemToInventory(held) is { } left)
+            Game1.createItemDebris(left, Game1.player.getStandingPosition(), Game1.player.FacingDirection, Game1.player.currentLocation);
+        Game1.player.CursorSlotItem = null;
+    }
+
     public override void draw(SpriteBatch b)
     {
         this.drawBackground(b);
