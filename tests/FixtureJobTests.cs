@@ -22,6 +22,8 @@ public class FixtureJobTests
         GameThread.Run(host => KeepingInventory(() =>
         {
             ShelfState counter = TestStore.Place(host, "QueueCounter1");
+            // The player packs standing by the counter: its packing screen closes when drawn with the player out of reach.
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {counter.TileX} {counter.TileY + 2}");
             string action = $"action {counter.TileX} {counter.TileY}";
             foreach (string itemId in new[] { "(O)613", "(O)388", Bag, GiftBox })
                 Drop(itemId);
@@ -60,6 +62,37 @@ public class FixtureJobTests
     }
 
     [Fact]
+    public void TwoGiftBoxesOfTheSameContentsStackAndOneOfOtherContentsDoesNot()
+    {
+        GameThread.Run(host => KeepingInventory(() => TestStore.KeepingShed(host, () =>
+        {
+            ShelfState counter = TestStore.Place(host, "QueueCounter1");
+            host.Execute($"warp {TestStore.Shed.NameOrUniqueName} {counter.TileX} {counter.TileY + 2}");
+            foreach (string itemId in new[] { "(O)613", "(O)24", Bag, GiftBox })
+                Drop(itemId);
+            host.Execute("add (O)613 7");
+            host.Execute("add (O)24 2");
+            host.Execute($"add {Bag} 3");
+            void Pack(params string[] items)
+            {
+                foreach (string itemId in items.Append(Bag))
+                {
+                    Hold(host, itemId);
+                    host.Execute($"action {counter.TileX} {counter.TileY}");
+                }
+                host.Execute("tick 1500");
+                host.Execute($"action {counter.TileX} {counter.TileY}");
+            }
+
+            Pack("(O)613", "(O)613", "(O)613");
+            Pack("(O)613", "(O)613", "(O)613");
+            Assert.Equal(2, Find(GiftBox)?.Stack);
+            Pack("(O)24", "(O)24", "(O)613");
+            Assert.Equal(new[] { 1, 2 }, Game1.player.Items.Where(item => item?.QualifiedItemId == GiftBox).Select(item => item.Stack).Order());
+        })));
+    }
+
+    [Fact]
     public void APosterRackActedOnWithAnEmptyHandShowsItsPosterAndKnockedOffGivesItBack()
     {
         GameThread.Run(host => KeepingInventory(() =>
@@ -88,6 +121,28 @@ public class FixtureJobTests
             {
                 Game1.activeClickableMenu = null;
                 Game1.currentLocation.objects.Remove(rack.Key);
+                ServiceHub.Active!.Save.Current.PosterRacks.RemoveAll(state => state.LocationName == Game1.currentLocation.NameOrUniqueName);
+            }
+        }));
+    }
+
+    [Fact]
+    public void AnEmptyPosterRackActedOnSaysSoOnTheHud()
+    {
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            TestStore.PlaceInFarmHouse(host, "PosterRackVariant1");
+            var rack = Game1.currentLocation.objects.Pairs.First(pair => pair.Value.QualifiedItemId == "(BC)bratelio.COS.PosterRackVariant1").Key;
+            try
+            {
+                host.Execute($"select {Slot(null)}");
+                int logged = GameThread.Log.ToString().Length;
+                host.Execute($"action {rack.X} {rack.Y}");
+                Assert.Contains("[hud] Empty poster rack", GameThread.Log.ToString()[logged..]);
+            }
+            finally
+            {
+                Game1.currentLocation.objects.Remove(rack);
                 ServiceHub.Active!.Save.Current.PosterRacks.RemoveAll(state => state.LocationName == Game1.currentLocation.NameOrUniqueName);
             }
         }));
