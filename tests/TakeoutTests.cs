@@ -68,6 +68,8 @@ public class TakeoutTests
             Item back = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
             Assert.Equal(1, back.Stack);
             Assert.Equal(1, services.Takeout.ReadBag(back).Slots.Single().Count);
+            // The mod's own package is no forage: picking it up tags nothing.
+            Assert.False(TestInventory.Carries(back, "hand_harvested"));
         }));
     }
 }

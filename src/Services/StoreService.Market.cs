@@ -1877,7 +1877,7 @@ public sealed partial class StoreService
     public ItemEligibilitySnapshot GetItemEligibility(ShelfState shelf, CosItemDef item)
     {
         var licensed = this.IsCategoryLicensed(item.Category);
-        var compatible = this.TryCanShelfAcceptItem(shelf, item);
+        var compatible = this.services.Data.Shelves.TryGetValue(shelf.ShelfDefId, out var shelfDef) && shelfDef.Capacity > 0 && !IsRegister(shelfDef.Id) && IsItemCompatibleWithShelf(shelfDef, item);
         var hasCapacity = !this.IsShelfFull(shelf)
             || this.GetShelfSlot(shelf).Batches.Any(batch => batch.Quantity > 0 && batch.ItemId.Equals(item.Id, StringComparison.OrdinalIgnoreCase));
         var displayOnly = IsDisplayOnlyShelf(shelf);

@@ -956,7 +956,7 @@ public sealed partial class StoreService
 
     /// <summary>
     /// Whether a shelf of this definition placed at the tile would overlap another placed shelf,
-    /// an object or furniture on any tile of its collision bounds.
+    /// a building, an object, furniture, a character or a player on any tile of its collision bounds.
     /// </summary>
     public bool WouldShelfPlacementCollide(GameLocation location, Vector2 tile, ShelfDef shelfDef)
     {
@@ -975,7 +975,7 @@ public sealed partial class StoreService
                 // The anchor tile itself is checked by the game's own placement test.
                 if (candidate == tile)
                     continue;
-                if (location.objects.ContainsKey(candidate) || location.GetFurnitureAt(candidate) is not null)
+                if (location.IsTileOccupiedBy(candidate))
                     return true;
             }
         }
@@ -1613,10 +1613,7 @@ public sealed partial class StoreService
             return 0;
 
         var slot = GetShelfSlot(shelf);
-        var room = Math.Max(0, shelfDef.Capacity - slot.Quantity);
-        var units = Math.Min(room, quantity);
-        if (units <= 0)
-            return 0;
+        var units = 1;
 
         var today = Game1.Date.TotalDays;
         var valueTagIds = ReadStoredValueTagsFromItem(source);
@@ -1645,10 +1642,12 @@ public sealed partial class StoreService
             ValueTagData = new Dictionary<string, string>(valueTagData, StringComparer.OrdinalIgnoreCase),
             ItemSnapshot = needsSnapshot ? StorageBagAlgorithms.Clone(snapshot) : null
         });
+        var added = slot.Batches[^1];
+        while (units < quantity && TryCanShelfAcceptItem(shelf, item))
+            added.Quantity = ++units;
 
         // Each stocked batch is a shelf-placed object: the shop types accepting its category claim
         // 1 XP for it once (the smallest grant, which lifts a licensed card to level one).
-        var added = slot.Batches[^1];
         ShelfStockAlgorithms.CoalesceMergeCompatibleBatches(slot.Batches);
         var stockedBatch = slot.Batches.Contains(added) ? added : slot.Batches.First(batch => ShelfStockAlgorithms.AreMergeCompatible(batch, added));
         services.ShopProfiles.ClaimShelfExperience(shelf.LocationName, services.Data.ShopTypes.Values

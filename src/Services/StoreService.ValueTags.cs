@@ -39,6 +39,7 @@ public sealed partial class StoreService
     private const string GiftBoxStateModDataKey = "bratelio.COS.GiftBoxStateV1";
     private const string LegacyGiftBoxValueModDataKey = "bratelio.COS.GiftBoxValue";
     private const string LegacyGroundGiftBoxModDataKey = "bratelio.COS.GroundGiftBox";
+    private const string GroundTakeoutPackageModDataKey = "bratelio.COS.GroundTakeoutPackage";
     private const string CookedModDataKey = "bratelio.COS.Cooked";
     private const string CookedOriginalItemIdModDataKey = "bratelio.COS.CookedOriginalItemId";
     private const string CookedOriginalNameModDataKey = "bratelio.COS.CookedOriginalName";
@@ -483,7 +484,7 @@ public sealed partial class StoreService
                 });
             }
 
-            if (obj.bigCraftable.Value || obj is Chest or Furniture)
+            if (obj.bigCraftable.Value || obj is Chest or Furniture || obj.modData.ContainsKey(GroundTakeoutPackageModDataKey))
                 return 0;
             rawTags.Add("hand_harvested");
             AddWeatherRawTags(rawTags);

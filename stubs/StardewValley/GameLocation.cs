@@ -274,24 +274,24 @@ public class GameLocation
         int y = (int)tile.Y;
         if (!this.isTileOnMap(x, y))
             return false;
-        if (collisionMask.HasFlag(CollisionMask.Buildings))
-        {
-            if (this.doesTileHaveProperty(x, y, "Passable", "Buildings") is null && this.map.GetLayer("Buildings")?.Tiles[x, y] is not null)
-                return false;
-            if (this.getBuildingAt(tile) is not null)
-                return false;
-        }
+        if (collisionMask.HasFlag(CollisionMask.Buildings)
+            && this.doesTileHaveProperty(x, y, "Passable", "Buildings") is null && this.map.GetLayer("Buildings")?.Tiles[x, y] is not null)
+            return false;
+        return !this.IsTileOccupiedBy(tile, itemIsPassable ? collisionMask & ~(CollisionMask.Characters | CollisionMask.Farmers) : collisionMask);
+    }
 
+    /// <summary>Something of the mask stands on the tile: a building, an object, furniture, a character or a player.</summary>
+    public bool IsTileOccupiedBy(Vector2 tile, CollisionMask collisionMask = CollisionMask.All)
+    {
+        if (collisionMask.HasFlag(CollisionMask.Buildings) && this.getBuildingAt(tile) is not null)
+            return true;
         if (collisionMask.HasFlag(CollisionMask.Objects) && this.objects.ContainsKey(tile))
-            return false;
+            return true;
         if (collisionMask.HasFlag(CollisionMask.Furniture) && this.GetFurnitureAt(tile) is not null)
-            return false;
-        var tileBox = new Rectangle(x * 64, y * 64, 64, 64);
-        if (!itemIsPassable && collisionMask.HasFlag(CollisionMask.Characters) && this.characters.Any(npc => npc.GetBoundingBox().Intersects(tileBox)))
-            return false;
-        if (!itemIsPassable && collisionMask.HasFlag(CollisionMask.Farmers) && this.farmers.Any(farmer => farmer.GetBoundingBox().Intersects(tileBox)))
-            return false;
-        return true;
+            return true;
+        var tileBox = new Rectangle((int)tile.X * 64, (int)tile.Y * 64, 64, 64);
+        return (collisionMask.HasFlag(CollisionMask.Characters) && this.characters.Any(npc => npc.GetBoundingBox().Intersects(tileBox)))
+            || (collisionMask.HasFlag(CollisionMask.Farmers) && this.farmers.Any(farmer => farmer.GetBoundingBox().Intersects(tileBox)));
     }
 
     /// <summary>
