@@ -83,6 +83,41 @@ public class PromotionContractExhibitTests
     }
 
     [Fact]
+    public void APosterObjectiveOfferedToTheFruitOrFishGroupNeverNamesTheGrandOpeningPosterWhichNoRuleTriggers()
+    {
+        GameThread.Run(_ =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ProgressionState progress = services.ProgressScopes.GetForViewer();
+            List<ContractState> contracts = progress.ContractStates.ToList();
+            List<string> suppliers = progress.UnlockedSupplierShopIds.ToList();
+            List<string> licenses = progress.UnlockedBusinessLicenseIds.ToList();
+            try
+            {
+                progress.ContractStates = new List<ContractState>();
+                progress.UnlockedSupplierShopIds = new List<string> { "orchard_supplier", "harbor_supplier" };
+                progress.UnlockedBusinessLicenseIds.AddRange(new[] { "fruit_sales", "seafood_sales" });
+                var posters = new List<string>();
+                for (int refresh = 0; refresh < 60; refresh++)
+                {
+                    posters.AddRange(services.Contracts.GetContracts().SelectMany(contract => contract.Objectives)
+                        .Where(objective => objective.Type == "poster_trigger").Select(objective => objective.PosterId));
+                    services.Contracts.RefreshSlot(refresh % ContractService.ContractSlots);
+                }
+
+                Assert.NotEmpty(posters);
+                Assert.DoesNotContain("grand-opening", posters);
+            }
+            finally
+            {
+                progress.ContractStates = contracts;
+                progress.UnlockedSupplierShopIds = suppliers;
+                progress.UnlockedBusinessLicenseIds = licenses;
+            }
+        });
+    }
+
+    [Fact]
     public void AnExhibitVisitPaysAQuarterOfThePriceAndAnOldArtifactATipForEachDecadeOfItsAge()
     {
         GameThread.Run(_ =>
