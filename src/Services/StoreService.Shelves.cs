@@ -2022,7 +2022,8 @@ public sealed partial class StoreService
             ? GetPlacedShelfRenderBounds(location, shelf, shelfDef)
             : new Rectangle(shelf.TileX * Game1.tileSize, shelf.TileY * Game1.tileSize, Game1.tileSize, Game1.tileSize);
         var local = Game1.GlobalToLocal(Game1.viewport, new Vector2(bounds.Center.X, bounds.Top));
-        var height = ShelfHudHeaderHeight + ShelfHudRowHeight;
+        // One row more for the shelf's traffic line when it has one.
+        var height = ShelfHudHeaderHeight + ShelfHudRowHeight * (services.Customers.GetShelfTrafficHudText(shelf).Length > 0 ? 2 : 1);
         var x = (int)local.X - ShelfHudWidth / 2;
         var y = (int)local.Y - height - 8;
         x = Math.Clamp(x, 8, Math.Max(8, Game1.uiViewport.Width - ShelfHudWidth - 8));
@@ -2138,7 +2139,7 @@ public sealed partial class StoreService
     }
 
     /// <summary>
-    /// The panel (shelf name and stock against capacity) and, when open, the batch list with the
+    /// The panel (shelf name, stock against capacity and the shelf's traffic line) and, when open, the batch list with the
     /// selected batch's details.
     /// </summary>
     public void DrawScreenHud(SpriteBatch b)
@@ -2158,6 +2159,9 @@ public sealed partial class StoreService
             new Rectangle(hud.X + 20, hud.Y + ShelfHudHeaderHeight - 8, hud.Width - 40, ShelfHudRowHeight - 8),
             Game1.textColor,
             0.86f);
+        var traffic = services.Customers.GetShelfTrafficHudText(shelf);
+        if (traffic.Length > 0)
+            UiText.DrawBounded(b, Game1.smallFont, traffic, new Rectangle(hud.X + 20, hud.Y + ShelfHudHeaderHeight - 8 + ShelfHudRowHeight, hud.Width - 40, ShelfHudRowHeight - 8), Game1.textColor, 0.86f);
 
         if (!IsShelfInventoryOpen(shelf))
             return;
