@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
 using StardewValley;
@@ -46,6 +47,47 @@ public class CustomerJobTests
             Assert.Contains(receipt.Items, item => item.ItemId == "parsnip");
             Assert.True(receipt.Total > 0);
         });
+    }
+
+    /// <summary>
+    /// A farmhand (peer 2) claims the receipt of the customer first at the register, naming the checkout run the host
+    /// sent it in the customer's intent: the host rings it up once. A claim naming another run is refused.
+    /// </summary>
+    [Fact]
+    public void AFarmhandsReceiptClaimWithTheCustomersRunIdIsAcceptedOnceAndAStaleOneIsRefused()
+    {
+        GameThread.Run(host => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            MirrorCustomerState customer = CustomerWaitingAtTheRegister(host);
+            host.Execute("peer join 2");
+            try
+            {
+                host.Execute("tick");
+                JsonElement intent = host.Mod.Helper.Multiplayer.Sent
+                    .Where(message => message.ToPlayerID == 2 && message.Type == "CosCustomerIntentV1")
+                    .SelectMany(message => JsonDocument.Parse(message.Json).RootElement.GetProperty("Customers").EnumerateArray())
+                    .Last(sent => sent.GetProperty("CustomerId").GetString() == customer.Id);
+                string runId = intent.GetProperty("CheckoutRunId").GetString()!;
+                Assert.NotEmpty(runId);
+                List<CheckoutSnapshotState> receipts = services.ProgressScopes.GetForViewer().CheckoutSnapshots;
+                int checkouts = receipts.Count;
+                string Claim(string run) => $"message 2 CosReceiptClaimRequestV1 {{\"CustomerId\":\"{customer.Id}\",\"CheckoutRunId\":\"{run}\",\"FarmId\":{Game1.uniqueIDForThisGame},\"Day\":{Game1.Date.TotalDays},\"FinalizedTotal\":{intent.GetProperty("ReceiptTotal").GetInt32()}}}";
+
+                host.Execute(Claim(Guid.NewGuid().ToString("N")));
+                Assert.Equal(MirrorCustomerPhase.WaitingForCheckout, customer.Phase);
+                Assert.Equal(checkouts, receipts.Count);
+
+                host.Execute(Claim(runId));
+                host.Execute(Claim(runId));
+                Assert.NotEqual(MirrorCustomerPhase.WaitingForCheckout, customer.Phase);
+                Assert.Equal(checkouts + 1, receipts.Count);
+            }
+            finally
+            {
+                host.Execute("peer leave 2");
+            }
+        }));
     }
 
     [Fact]

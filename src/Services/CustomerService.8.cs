@@ -561,6 +561,9 @@ public sealed partial class CustomerService
         ClearPath(state);
         FaceCustomerTowardRegister(state, npc);
         state.Phase = MirrorCustomerPhase.WaitingForCheckout;
+        // The checkout run a receipt claim names; the host keeps it until the customer leaves.
+        if (string.IsNullOrWhiteSpace(state.CheckoutRunId))
+            state.CheckoutRunId = Guid.NewGuid().ToString("N");
         // Only the customer at the front of the queue, index 0, triggers the checkout-ready
         // notice.
         if (state.RegisterQueueIndex == 0)
