@@ -71,9 +71,10 @@ internal static class TestStore
     }
 
     /// <summary>
-    /// Opens the shed's store with a register and a shelf of parsnips, the villagers invited, at 9:00.
+    /// Opens the shed's store with a register and a shelf of parsnips (or other stock), the villagers invited, at 9:00;
+    /// returns the shelf.
     /// </summary>
-    public static void OpenStockedStore(Host host)
+    public static ShelfState OpenStockedStore(Host host, string shelfFixture = "WoodenShelf", string itemId = "parsnip", int count = 10)
     {
         ServiceHub services = ServiceHub.Active!;
         // Customers and open takeout orders other tests left behind would hold the villagers.
@@ -81,9 +82,10 @@ internal static class TestStore
         foreach (TakeoutOrderState left in services.Save.Current.TakeoutOrders.Where(o => o.Status is TakeoutOrderStatus.Active or TakeoutOrderStatus.Offered))
             left.Status = TakeoutOrderStatus.Failed;
         Place(host, "CashRegister");
-        ShelfState shelf = Place(host, "WoodenShelf");
+        ShelfState shelf = Place(host, shelfFixture);
         services.Store.UnlockBusinessLicense("vegetable_sales");
-        Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["parsnip"], ItemRegistry.Create("(O)24", 10)!));
+        CosItemDef item = services.Data.Items[itemId];
+        Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, item, ItemRegistry.Create(item.QualifiedItemId, count)!));
         host.Execute("cos_customer_invite_all");
         // Customers arrive on their own (the customer debug commands pause that).
         services.Save.Current.CustomerAutoSpawnPaused = false;
@@ -91,5 +93,6 @@ internal static class TestStore
         if (!services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName))
             services.Store.ToggleOpenForCurrentLocation();
         Assert.True(services.Store.IsStoreOpenInLocation(Shed.NameOrUniqueName));
+        return shelf;
     }
 }

@@ -172,8 +172,9 @@ public sealed partial class CustomerService
             state.Phase=MirrorCustomerPhase.Wandering;
             return;
         }
-        // With no line left, a queued entertainment intent can keep the customer in the store.
-        state.DemandActive=TryActivateQueuedEntertainmentIntent(state);
+        // With no line left, a queued forced add-on or entertainment intent can keep the customer in
+        // the store.
+        state.DemandActive=TryActivateForcedIntent(state)||TryActivateQueuedEntertainmentIntent(state);
         if(state.DemandActive)state.Phase=MirrorCustomerPhase.Wandering;
         else
         {

@@ -409,6 +409,25 @@ public sealed partial class CustomerService
     }
 
     /// <summary>
+    /// Takes the forced intent a poster rule queued (an add-on beyond the order) when it is first in
+    /// the queue and makes its need current. One more purchase is allowed for it, even past the
+    /// order's purchase limit.
+    /// </summary>
+    private bool TryActivateForcedIntent(MirrorCustomerState state)
+    {
+        // With an empty queue TakeNextCustomerIntent would draw from the daily pool, so only a
+        // forced intent first in the queue is taken.
+        if (state.Memory?.PendingIntents is not { Count: > 0 } pending || !pending[0].IsForced)
+            return false;
+
+        CustomerIntent intent = services.ShopSimulation.TakeNextCustomerIntent(state, state.LocationName)!;
+        ApplyRefreshedDemand(state, services.Effects.ApplyDemandSelect(services.ShopSimulation.CreateNeed(intent)));
+        state.VisitPurchaseLimit = Math.Max(state.VisitPurchaseLimit, state.Memory.CompletedPurchaseCount + 1);
+        state.LastDecisionReason = "forced-intent:" + intent.SourceId;
+        return true;
+    }
+
+    /// <summary>
     /// Resets every shelf target, score, route memory and path so the customer re-plans from
     /// scratch for the new demand; reservations are invalidated because the old stand tile is
     /// released.

@@ -276,7 +276,17 @@ public sealed partial class CustomerService
             return;
         }
 
-        if (TryActivateQueuedEntertainmentIntent(state))
+        // A forced add-on that found nothing is looked for again until its MaxAttempts are used;
+        // then Skip goes on to the next forced intent and Checkout to the register.
+        var failedIntent = state.CurrentIntent;
+        if (failedIntent?.IsForced == true && ++failedIntent.AttemptCount < failedIntent.MaxAttempts)
+        {
+            state.NextDemandShelfRetryTick = services.WorldSimulationClock.Tick + 30;
+            return;
+        }
+
+        if ((failedIntent?.IsForced != true || failedIntent.FailurePolicy != IntentFailurePolicy.Checkout)
+            && (TryActivateForcedIntent(state) || TryActivateQueuedEntertainmentIntent(state)))
         {
             ClearPath(state);
             return;
@@ -490,6 +500,9 @@ public sealed partial class CustomerService
             // store.
             state.DemandActive = !reachedLimit && orderLine != null;
 
+            // A forced add-on a poster rule queued is taken even past the purchase limit.
+            if (!state.DemandActive)
+                state.DemandActive = TryActivateForcedIntent(state);
             if (!state.DemandActive && !reachedLimit)
                 state.DemandActive = TryActivateQueuedEntertainmentIntent(state);
 

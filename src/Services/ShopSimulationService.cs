@@ -862,11 +862,13 @@ public sealed class ShopSimulationService
                 IntentInsertPosition.Front));
         }
 
-        private static bool IsItemAlias(string itemId, string objectId)
+        private bool IsItemAlias(string itemId, string objectId)
         {
             return itemId.Equals(objectId, StringComparison.OrdinalIgnoreCase) ||
                 itemId.Equals("(O)" + objectId, StringComparison.OrdinalIgnoreCase) ||
-                itemId.EndsWith("(O)" + objectId, StringComparison.OrdinalIgnoreCase);
+                itemId.EndsWith("(O)" + objectId, StringComparison.OrdinalIgnoreCase) ||
+                // Shelf batches and cart lines carry the mod's item id ("apple"), whose data names the object.
+                services.Data.Items.TryGetValue(itemId, out CosItemDef? item) && item.QualifiedItemId.Equals("(O)" + objectId, StringComparison.OrdinalIgnoreCase);
         }
     }
 

@@ -1,0 +1,74 @@
+using CommercializationOfStardewValley.Models;
+using CommercializationOfStardewValley.Services;
+using StardewValley;
+using Xunit;
+using static Tests.TestInventory;
+
+namespace Tests;
+
+/// <summary>A poster's forced intent queued after a purchase: the customer buys the add-on before checking out.</summary>
+public class PosterIntentTests
+{
+    [Fact]
+    public void WithTheAppleADayPosterUpACustomerLeavingOneAppleOnTheShelfBuysItToo()
+    {
+        GameThread.Run(host => KeepingInventory(() => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            bool fruitLicensed = services.ProgressScopes.GetForViewer().UnlockedBusinessLicenseIds.Contains("fruit_sales");
+            try
+            {
+                // The poster goes up on a rack in the shed, as the player installs it.
+                host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 6 11");
+                host.Execute("add (BC)bratelio.COS.PosterRackVariant1");
+                Hold(host, "(BC)bratelio.COS.PosterRackVariant1");
+                host.Execute("place 10 9");
+                host.Execute("cos_poster give an-apple-a-day");
+                Hold(host, "(O)bratelio.COS.Poster.an-apple-a-day");
+                host.Execute("action 10 9");
+                Assert.Contains("an-apple-a-day", services.Posters.GetActivePosterIds());
+                TestStore.License("fruit_sales", true);
+                ShelfState shelf = TestStore.OpenStockedStore(host, "MixedGeneralShelf", "apricot", 4);
+
+                // One apple goes on the shelf while a fruit buyer looks at an apricot (stocked earlier, the
+                // buyer might have taken the apple itself).
+                MirrorCustomerState? customer = null;
+                for (int i = 0; i < 3000 && customer is null; i++)
+                {
+                    host.Execute("tick 10");
+                    if (services.Save.Current.MirrorCustomers.Any(c => c.Phase == MirrorCustomerPhase.WaitingForCheckout && c.RegisterQueueIndex == 0))
+                        host.Execute("press F6");
+                    customer = services.Save.Current.MirrorCustomers.FirstOrDefault(c => c.Phase == MirrorCustomerPhase.InspectingShelf
+                        && c.TargetShelfInstanceId == shelf.InstanceId && c.TargetItemId == "apricot");
+                }
+                Assert.NotNull(customer);
+                Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["apple"], ItemRegistry.Create("(O)613")!));
+
+                // It buys its apricot, then the one apple left beside it.
+                for (int i = 0; i < 40 && !(customer!.Phase == MirrorCustomerPhase.WaitingForCheckout && customer.RegisterQueueIndex == 0); i++)
+                {
+                    host.Execute("tick 300");
+                    if (services.Save.Current.MirrorCustomers.Any(c => c != customer && c.Phase == MirrorCustomerPhase.WaitingForCheckout && c.RegisterQueueIndex == 0))
+                        host.Execute("press F6");
+                }
+                Assert.Contains(customer!.Cart, item => item.ItemId == "apricot");
+                Assert.Contains(customer.Cart, item => item.ItemId == "apple");
+                Assert.Equal(0, shelf.Slots.Sum(slot => slot.Batches.Where(batch => batch.ItemId == "apple").Sum(batch => batch.Quantity)));
+
+                // Rung up, the apple is on the receipt, and the day's takings the settlement pays out rise by both items.
+                ProgressionState progress = services.ProgressScopes.GetForViewer();
+                long takings = progress.DailyRevenue;
+                int checkouts = progress.CheckoutSnapshots.Count;
+                host.Execute("press F6");
+                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Skip(checkouts).Single();
+                Assert.True(receipt.Items.Single(item => item.ItemId == "apple").UnitPrice > 0);
+                Assert.True(progress.DailyRevenue - takings >= receipt.Items.Sum(item => item.UnitPrice * item.Quantity));
+            }
+            finally
+            {
+                TestStore.License("fruit_sales", fruitLicensed);
+                services.Save.Current.PosterRacks.RemoveAll(rack => rack.LocationName == TestStore.Shed.NameOrUniqueName);
+            }
+        })));
+    }
+}
