@@ -29,6 +29,9 @@ public class PosterIntentTests
                 Assert.Contains("an-apple-a-day", services.Posters.GetActivePosterIds());
                 TestStore.License("fruit_sales", true);
                 ShelfState shelf = TestStore.OpenStockedStore(host, "MixedGeneralShelf", "apricot", 4);
+                // An accepted contract asks for the poster's effect once.
+                var objective = new ContractObjectiveState { Type = "poster_trigger", PosterId = "an-apple-a-day", Required = 1 };
+                services.ProgressScopes.GetForViewer().ContractStates.Add(new ContractState { ContractId = "poster-test", Status = "Active", AcceptedDay = Game1.Date.TotalDays, DeadlineDay = Game1.Date.TotalDays + 3, PosterId = "an-apple-a-day", Objectives = { objective } });
 
                 // One apple goes on the shelf while a fruit buyer looks at an apricot (stocked earlier, the
                 // buyer might have taken the apple itself).
@@ -54,6 +57,7 @@ public class PosterIntentTests
                 Assert.Contains(customer!.Cart, item => item.ItemId == "apricot");
                 Assert.Contains(customer.Cart, item => item.ItemId == "apple");
                 Assert.Equal(0, shelf.Slots.Sum(slot => slot.Batches.Where(batch => batch.ItemId == "apple").Sum(batch => batch.Quantity)));
+                Assert.Equal(1, services.Contracts.GetProgress(objective));
 
                 // Rung up, the apple is on the receipt, and the day's takings the settlement pays out rise by both items.
                 ProgressionState progress = services.ProgressScopes.GetForViewer();
@@ -68,6 +72,7 @@ public class PosterIntentTests
             {
                 TestStore.License("fruit_sales", fruitLicensed);
                 services.Save.Current.PosterRacks.RemoveAll(rack => rack.LocationName == TestStore.Shed.NameOrUniqueName);
+                services.ProgressScopes.GetForViewer().ContractStates.RemoveAll(contract => contract.ContractId == "poster-test");
             }
         })));
     }
