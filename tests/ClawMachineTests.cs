@@ -52,14 +52,24 @@ public class ClawMachineTests
         GameThread.Run(host => TestStore.KeepingShed(host, () =>
         {
             ServiceHub services = ServiceHub.Active!;
-            OpenStoreWithClawMachine(host, 30);
-
+            // Parsnip buyers come (the prizes on the machine would also bring grocery buyers, who find nothing to buy).
+            CustomerArchetypeDef buyer = services.Data.CustomerArchetypes["vegetable_customer"];
+            float weight = buyer.Weight;
+            buyer.Weight = 1000;
             MirrorCustomerState? done = null;
-            for (int i = 0; i < 40 && done is null; i++)
+            try
             {
-                host.Execute("tick 300");
-                done = services.Save.Current.MirrorCustomers.FirstOrDefault(customer =>
-                    customer.Phase == MirrorCustomerPhase.WaitingForCheckout && customer.ClawPlayCount > 0 && customer.Cart.Any(item => item.ItemId == "parsnip"));
+                OpenStoreWithClawMachine(host, 30);
+                for (int i = 0; i < 80 && done is null; i++)
+                {
+                    host.Execute("tick 300");
+                    done = services.Save.Current.MirrorCustomers.FirstOrDefault(customer =>
+                        customer.Phase == MirrorCustomerPhase.WaitingForCheckout && customer.ClawPlayCount > 0 && customer.Cart.Any(item => item.ItemId == "parsnip"));
+                }
+            }
+            finally
+            {
+                buyer.Weight = weight;
             }
 
             // One turn: it ends at a win or at the fifth miss.
