@@ -47,11 +47,13 @@ public class PosterIntentTests
                 Assert.NotNull(customer);
                 Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["apple"], ItemRegistry.Create("(O)613")!));
 
-                // It buys its apricot, then the one apple left beside it.
-                for (int i = 0; i < 40 && !(customer!.Phase == MirrorCustomerPhase.WaitingForCheckout && customer.RegisterQueueIndex == 0); i++)
+                // It buys its apricot, then the one apple left beside it (the others in front of it are rung up; F6 rings
+                // the first at any register, so not once it waits first itself).
+                bool First() => customer!.Phase == MirrorCustomerPhase.WaitingForCheckout && customer.RegisterQueueIndex == 0;
+                for (int i = 0; i < 40 && !First(); i++)
                 {
                     host.Execute("tick 300");
-                    if (services.Save.Current.MirrorCustomers.Any(c => c != customer && c.Phase == MirrorCustomerPhase.WaitingForCheckout && c.RegisterQueueIndex == 0))
+                    if (!First() && services.Save.Current.MirrorCustomers.Any(c => c != customer && c.Phase == MirrorCustomerPhase.WaitingForCheckout && c.RegisterQueueIndex == 0))
                         host.Execute("press F6");
                 }
                 Assert.Contains(customer!.Cart, item => item.ItemId == "apricot");
@@ -63,8 +65,11 @@ public class PosterIntentTests
                 ProgressionState progress = services.ProgressScopes.GetForViewer();
                 long takings = progress.DailyRevenue;
                 int checkouts = progress.CheckoutSnapshots.Count;
-                host.Execute("press F6");
-                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Skip(checkouts).Single();
+                for (int i = 0; i < 10 && First(); i++)
+                    host.Execute("press F6");
+                // The last ring was its own.
+                Assert.True(progress.CheckoutSnapshots.Count > checkouts);
+                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Last();
                 Assert.True(receipt.Items.Single(item => item.ItemId == "apple").UnitPrice > 0);
                 Assert.True(progress.DailyRevenue - takings >= receipt.Items.Sum(item => item.UnitPrice * item.Quantity));
             }
