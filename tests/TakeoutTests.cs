@@ -46,6 +46,18 @@ public class TakeoutTests
         });
     }
 
+    /// <summary>A takeout bag in the player's inventory, packed with one parsnip.</summary>
+    private static Item PackedBag(Host host)
+    {
+        TestInventory.Drop("(O)bratelio.COS.TakeoutBag");
+        host.Execute("add (O)bratelio.COS.TakeoutBag");
+        Item bag = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
+        TestInventory.Drop("(O)24");
+        host.Execute("add (O)24");
+        Assert.True(ServiceHub.Active!.Takeout.TryAddItemToBag(Game1.player, bag, TestInventory.Find("(O)24")!));
+        return bag;
+    }
+
     [Fact]
     public void APackedBagSetDownAndPickedUpAgainIsOneBagWithItsContents()
     {
@@ -53,12 +65,7 @@ public class TakeoutTests
         {
             ServiceHub services = ServiceHub.Active!;
             host.Execute("warp Farm 64 16");
-            TestInventory.Drop("(O)bratelio.COS.TakeoutBag");
-            host.Execute("add (O)bratelio.COS.TakeoutBag");
-            Item bag = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
-            TestInventory.Drop("(O)24");
-            host.Execute("add (O)24");
-            Assert.True(services.Takeout.TryAddItemToBag(Game1.player, bag, TestInventory.Find("(O)24")!));
+            Item bag = PackedBag(host);
 
             // A right click on the free tile beside the player sets it down, an action there picks it up.
             TestInventory.Hold(host, "(O)bratelio.COS.TakeoutBag");
@@ -81,12 +88,7 @@ public class TakeoutTests
         GameThread.Run(host => TestInventory.KeepingInventory(() =>
         {
             ServiceHub services = ServiceHub.Active!;
-            TestInventory.Drop("(O)bratelio.COS.TakeoutBag");
-            host.Execute("add (O)bratelio.COS.TakeoutBag");
-            Item bag = TestInventory.Find("(O)bratelio.COS.TakeoutBag")!;
-            TestInventory.Drop("(O)24");
-            host.Execute("add (O)24");
-            Assert.True(services.Takeout.TryAddItemToBag(Game1.player, bag, TestInventory.Find("(O)24")!));
+            Item bag = PackedBag(host);
             try
             {
                 // Picked up on the game menu's inventory page, and the menu closed with it still on the cursor.
