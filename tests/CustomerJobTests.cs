@@ -49,6 +49,28 @@ public class CustomerJobTests
         });
     }
 
+    /// <summary>Once the shelf is sold out, a customer who finds nothing it wants says so at a shelf and leaves, freeing its place.</summary>
+    [Fact]
+    public void ACustomerWhoFindsTheShelfSoldOutLeaves()
+    {
+        GameThread.Run(host => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            TestStore.OpenStockedStore(host, count: 1);
+            MirrorCustomerState? rejected = null;
+            for (int i = 0; i < 200 && rejected is null; i++)
+            {
+                host.Execute("tick 300");
+                host.Execute("press F6");
+                rejected = services.Save.Current.MirrorCustomers.FirstOrDefault(customer => customer.LastDecisionReason is "no-stock-in-store" or "no-demand-stock-in-store");
+            }
+            Assert.True(rejected is not null, "no customer left for want of stock; customers: "
+                + string.Join(", ", services.Save.Current.MirrorCustomers.Select(customer => $"{customer.RealNpcName} {customer.Phase} {customer.LastDecisionReason}")));
+            Assert.Empty(rejected.Cart);
+            Assert.Contains(rejected.Phase, new[] { MirrorCustomerPhase.LeavingStore, MirrorCustomerPhase.WalkingOutFarm, MirrorCustomerPhase.ReturningToRealNpc });
+        }));
+    }
+
     /// <summary>
     /// A farmhand (peer 2) claims the receipt of the customer first at the register, naming the checkout run the host
     /// sent it in the customer's intent: the host rings it up once. A claim naming another run is refused.

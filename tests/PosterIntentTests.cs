@@ -1,12 +1,15 @@
 using CommercializationOfStardewValley.Models;
+using System.Reflection;
 using CommercializationOfStardewValley.Services;
+using CommercializationOfStardewValley.UI;
+using Microsoft.Xna.Framework;
 using StardewValley;
 using Xunit;
 using static Tests.TestInventory;
 
 namespace Tests;
 
-/// <summary>A poster's forced intent queued after a purchase: the customer buys the add-on before checking out.</summary>
+/// <summary>A poster's forced intents queued after a purchase: the customer buys the add-ons before checking out.</summary>
 public class PosterIntentTests
 {
     [Fact]
@@ -78,6 +81,63 @@ public class PosterIntentTests
                 TestStore.License("fruit_sales", fruitLicensed);
                 services.Save.Current.PosterRacks.RemoveAll(rack => rack.LocationName == TestStore.Shed.NameOrUniqueName);
                 services.ProgressScopes.GetForViewer().ContractStates.RemoveAll(contract => contract.ContractId == "poster-test");
+            }
+        })));
+    }
+
+    /// <summary>
+    /// The fruit basket poster takes a photo of the player holding a fruit (not a parsnip); put up, a customer buying
+    /// that fruit buys two more fruit with it.
+    /// </summary>
+    [Fact]
+    public void WithAnApricotPhotoOnTheFruitBasketPosterACustomerBuyingAnApricotBuysMoreFruit()
+    {
+        GameThread.Run(host => KeepingInventory(() => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            bool fruitLicensed = services.ProgressScopes.GetForViewer().UnlockedBusinessLicenseIds.Contains("fruit_sales");
+            string[] Snap(string held)
+            {
+                host.Execute("warp Farm 60 20");
+                host.Execute($"add {held}");
+                Hold(host, held);
+                host.Execute("cos_camera");
+                var ok = (Rectangle)typeof(CameraCaptureMenu).GetField("okBounds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Game1.activeClickableMenu)!;
+                host.Execute($"press MouseLeft {ok.Center.X} {ok.Center.Y}");
+                host.Execute("press Escape");
+                host.Execute("tick 5");
+                return services.Save.Current.Photos.Last().MatchedPosterIds.ToArray();
+            }
+            try
+            {
+                Assert.DoesNotContain("fruit-basket-bundle", Snap("(O)24"));
+                Assert.Contains("fruit-basket-bundle", Snap("(O)634"));
+
+                host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 6 11");
+                host.Execute("add (BC)bratelio.COS.PosterRackVariant1");
+                Hold(host, "(BC)bratelio.COS.PosterRackVariant1");
+                host.Execute("place 10 9");
+                host.Execute("cos_poster give fruit-basket-bundle");
+                Hold(host, "(O)bratelio.COS.Poster.fruit-basket-bundle");
+                host.Execute("action 10 9");
+                TestStore.License("fruit_sales", true);
+                TestStore.OpenStockedStore(host, "MixedGeneralShelf", "apricot", 8);
+
+                ProgressionState progress = services.ProgressScopes.GetForViewer();
+                int checkouts = progress.CheckoutSnapshots.Count;
+                for (int i = 0; i < 60 && progress.CheckoutSnapshots.Count == checkouts; i++)
+                {
+                    host.Execute("tick 300");
+                    host.Execute("press F6");
+                }
+                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Skip(checkouts).First();
+                Assert.True(receipt.Items.Where(item => item.ItemId == "apricot").Sum(item => item.Quantity) >= 3);
+            }
+            finally
+            {
+                TestStore.License("fruit_sales", fruitLicensed);
+                services.Save.Current.PosterRacks.RemoveAll(rack => rack.LocationName == TestStore.Shed.NameOrUniqueName);
+                services.Save.Current.UploadedPosterPhotos.RemoveAll(binding => binding.PosterId == "fruit-basket-bundle");
             }
         })));
     }

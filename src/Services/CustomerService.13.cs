@@ -289,9 +289,9 @@ public sealed partial class CustomerService
         => itemId.StartsWith("vanilla-", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Used when no demand stock matches. It picks a random reachable shelf to browse. Customers
-    /// who have already been rejected never browse, and entertainment shelves are skipped. A shelf
-    /// with no index summary counts as browsable.
+    /// Used when no demand stock matches. It picks a random reachable stocked shelf to browse.
+    /// Customers who have already been rejected never browse, and entertainment shelves are
+    /// skipped. A shelf with no index summary counts as browsable.
     /// </summary>
     private bool TryPickFallbackBrowseShelfTarget(
         MirrorCustomerState state,
@@ -306,7 +306,8 @@ public sealed partial class CustomerService
 
         var candidates = new List<ShelfRouteCandidate>();
         var shelves = services.ShopSimulation.StoreIndex.GetShelves(npc.currentLocation.NameOrUniqueName)
-            .Where(shelf => !state.RouteMemory.VisitedShelfIds.Contains(shelf.InstanceId, StringComparer.OrdinalIgnoreCase)
+            .Where(shelf => services.Store.GetShelfSlot(shelf).Quantity > 0
+                            && !state.RouteMemory.VisitedShelfIds.Contains(shelf.InstanceId, StringComparer.OrdinalIgnoreCase)
                             && (!services.ShopSimulation.StoreIndex.TryGetSummary(shelf.InstanceId, out var summary)
                                 || summary?.IsEntertainmentShelf != true));
         foreach (var shelf in shelves)

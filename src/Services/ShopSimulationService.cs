@@ -186,6 +186,7 @@ public sealed class ShopSimulationService
             CustomerIntent pending = customer.Memory.PendingIntents[0];
             customer.Memory.PendingIntents.RemoveAt(0);
             customer.CurrentIntent = pending;
+            customer.Memory.IntentChainDepth = pending.ChainDepth;
             UpdateTraceIntent(customer, pending);
             return pending;
         }
@@ -194,6 +195,7 @@ public sealed class ShopSimulationService
         if (generated != null)
         {
             customer.CurrentIntent = generated;
+            customer.Memory.IntentChainDepth = generated.ChainDepth;
             customer.Memory.TotalGeneratedIntents++;
             UpdateTraceIntent(customer, generated);
         }
@@ -998,11 +1000,11 @@ public sealed class ShopSimulationService
             }
         }
 
-        private static bool SameItem(string left, string right)
+        private bool SameItem(string left, string right)
         {
             // IDs are compared after removing these prefixes, so qualified, registry and plain
-            // forms of the same id match.
-            static string Normalize(string id) => id.Replace("vanilla-registry-", "", StringComparison.OrdinalIgnoreCase)
+            // forms of the same id match; a mod item id ("apricot") stands for the object its data names.
+            string Normalize(string id) => (services.Data.Items.TryGetValue(id, out CosItemDef? item) ? item.QualifiedItemId : id).Replace("vanilla-registry-", "", StringComparison.OrdinalIgnoreCase)
                 .Replace("(O)", "", StringComparison.OrdinalIgnoreCase)
                 .Replace("vanilla-", "", StringComparison.OrdinalIgnoreCase);
             return Normalize(left).Equals(Normalize(right), StringComparison.OrdinalIgnoreCase);
