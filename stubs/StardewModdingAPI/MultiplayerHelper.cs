@@ -1,4 +1,4 @@
-// Stand-in for the game's mod loader (SMAPI): multiplayer peers and mod messages; a message goes only to connected peers, so with none it goes nowhere, and each one sent is printed (type, to whom, size in bytes).
+// Stand-in for the game's mod loader (SMAPI): multiplayer peers and mod messages; a message goes only to connected peers, so with none it goes nowhere, and each one sent is printed (type, to whom, size in bytes, its JSON on one line).
 using System.Text.Json;
 
 namespace StardewModdingAPI;
@@ -46,6 +46,9 @@ public sealed record SentModMessage(long ToPlayerID, string FromModID, string Ty
 
 public sealed class MultiplayerHelper
 {
+    /// <summary>A message is sent as one line of JSON.</summary>
+    private static readonly JsonSerializerOptions Options = new(JsonFiles.Options) { WriteIndented = false };
+
     private readonly string modId;
 
     public MultiplayerHelper(string modId)
@@ -77,11 +80,11 @@ public sealed class MultiplayerHelper
                 continue;
             if (modIDs is not null && !modIDs.Any(id => peer.GetMod(id) is not null))
                 continue;
-            json ??= JsonSerializer.Serialize(message, JsonFiles.Options);
+            json ??= JsonSerializer.Serialize(message, Options);
             this.Sent.Add(new SentModMessage(peer.PlayerID, this.modId, messageType, json));
             to.Add(peer.PlayerID);
         }
         if (json is not null)
-            Console.WriteLine($"[multiplayer] {this.modId} sent {messageType} to {string.Join(",", to)} ({System.Text.Encoding.UTF8.GetByteCount(json)} bytes)");
+            Console.WriteLine($"[multiplayer] {this.modId} sent {messageType} to {string.Join(",", to)} ({System.Text.Encoding.UTF8.GetByteCount(json)} bytes) {json}");
     }
 }

@@ -248,11 +248,12 @@ public class NPC : Character
         this.Halt();
     }
 
-    /// <summary>Shows text over the villager's head for <paramref name="duration"/> milliseconds.</summary>
+    /// <summary>Shows text over the villager's head for <paramref name="duration"/> milliseconds; it is also printed as "[bubble] NAME: TEXT", since the placeholder fonts draw blanks.</summary>
     public virtual void showTextAboveHead(string text, Color? spriteTextColor = null, int style = 2, int duration = 3000, int preTimer = 0)
     {
         this.textAboveHead = text;
         this.textAboveHeadTimer = duration;
+        Console.WriteLine($"[bubble] {this.displayName}: {text}");
     }
 
     public override void update(GameTime time, GameLocation location)

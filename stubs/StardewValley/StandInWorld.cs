@@ -22,7 +22,7 @@ public static class StandInWorld
     public const int MillisecondsPerTenMinutes = 7000;
 
     /// <summary>The names of the villagers placed in town.</summary>
-    public static readonly string[] VillagerNames = { "Alex", "Emily", "Haley", "Pierre" };
+    public static readonly string[] VillagerNames = { "Alex", "Emily", "Haley", "Pierre", "Willy", "Gus" };
 
     private static double clockMilliseconds;
 
@@ -148,7 +148,7 @@ public static class StandInWorld
             string name = VillagerNames[i];
             var villager = new NPC(new AnimatedSprite("Characters\\" + name, 0, 16, 32), new Vector2(20 + i * 4, 30) * 64f, "Town", 2, name, false, null)
             {
-                Gender = name is "Alex" or "Pierre" ? Gender.Male : Gender.Female,
+                Gender = name is "Emily" or "Haley" ? Gender.Female : Gender.Male,
             };
             town.addCharacter(villager);
         }

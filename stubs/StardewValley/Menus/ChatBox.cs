@@ -1,4 +1,4 @@
-// Stand-in for the game (StardewValley): the chat box (Game1.chatBox); keeps the messages added to it and draws the latest at the screen's lower left.
+// Stand-in for the game (StardewValley): the chat box (Game1.chatBox); keeps the messages added to it (each printed as "[chat] TEXT", since the placeholder fonts draw blanks) and draws the latest at the screen's lower left.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -14,6 +14,7 @@ public class ChatBox : IClickableMenu
     public void addMessage(string message, Color color)
     {
         this.messages.Add((message, color));
+        Console.WriteLine($"[chat] {message}");
     }
 
     public override void draw(SpriteBatch b)

@@ -1,4 +1,4 @@
-// Stand-in for the game (StardewValley): the game menu's crafting page: a button per recipe; clicking one crafts its item onto the cursor.
+// Stand-in for the game (StardewValley): the game menu's crafting page: a button per recipe; clicking one crafts its item onto the cursor; closing it puts that item in the inventory.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StardewValley.Inventories;
@@ -54,6 +54,13 @@ public class CraftingPage : IClickableMenu
             button.draw(b);
         Point mouse = Game1.getMousePosition();
         this.heldItem?.drawInMenu(b, new Vector2(mouse.X + 16, mouse.Y + 16), 1f, 1f, 0.9f, StackDrawType.Draw, Color.White, true);
+    }
+
+    /// <summary>The crafted item left on the cursor goes to the inventory, or is dropped when it is full.</summary>
+    protected override void cleanupBeforeExit()
+    {
+        GameMenu.ReturnToInventory(this.heldItem);
+        this.heldItem = null;
     }
 
     /// <summary>Crafts the button's recipe when its ingredients are there: the new item goes onto the cursor, or joins the stack already there, and the ingredients are used up.</summary>

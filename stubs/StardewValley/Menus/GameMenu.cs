@@ -57,12 +57,23 @@ public class GameMenu : IClickableMenu
         this.GetCurrentPage().update(time);
     }
 
-    /// <summary>An item left on the inventory page's cursor slot goes back to the inventory, or is dropped when it is full.</summary>
+    /// <summary>An item left on the inventory page's cursor slot, or crafted onto the crafting page's cursor, goes back to the inventory, or is dropped when it is full.</summary>
     protected override void cleanupBeforeExit()
     {
-        if (Game1.player.CursorSlotItem is { } held && Game1.player.addItemToInventory(held) is { } left)
-            Game1.createItemDebris(left, Game1.player.getStandingPosition(), Game1.player.FacingDirection, Game1.player.currentLocation);
+        ReturnToInventory(Game1.player.CursorSlotItem);
         Game1.player.CursorSlotItem = null;
+        foreach (CraftingPage page in this.pages.OfType<CraftingPage>())
+        {
+            ReturnToInventory(page.heldItem);
+            page.heldItem = null;
+        }
+    }
+
+    /// <summary>Puts the item in the player's inventory, and drops what does not fit at the player's feet.</summary>
+    internal static void ReturnToInventory(Item? item)
+    {
+        if (item is not null && Game1.player.addItemToInventory(item) is { } left)
+            Game1.createItemDebris(left, Game1.player.getStandingPosition(), Game1.player.FacingDirection, Game1.player.currentLocation);
     }
 
     public override void draw(SpriteBatch b)
