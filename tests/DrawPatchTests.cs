@@ -99,6 +99,8 @@ public class DrawPatchTests
     {
         GameThread.Run(host => WithoutHudMessages(() => Painted(ModArt("assets/furniture/prep_station_world.png"), () =>
         {
+            // Customers other tests brought walk across the farm, and one on the tile would stop the placing.
+            host.Execute("cos_customer_reset");
             host.Execute("warp Farm 60 20");
             host.Execute("add (BC)bratelio.COS.PrepStation");
             host.Execute($"select {Slot("(BC)bratelio.COS.PrepStation")}");

@@ -48,6 +48,8 @@ public class PosterIntentTests
                         && c.TargetShelfInstanceId == shelf.InstanceId && c.TargetItemId == "apricot");
                 }
                 Assert.NotNull(customer);
+                // No more customers come, so none arriving takes the apple first.
+                services.Save.Current.CustomerAutoSpawnPaused = true;
                 Assert.True(services.Store.TryStockShelfFromHeldItem(shelf, services.Data.Items["apple"], ItemRegistry.Create("(O)613")!));
 
                 // It buys its apricot, then the one apple left beside it (the others in front of it are rung up; F6 rings
@@ -70,9 +72,7 @@ public class PosterIntentTests
                 int checkouts = progress.CheckoutSnapshots.Count;
                 for (int i = 0; i < 10 && First(); i++)
                     host.Execute("press F6");
-                // The last ring was its own.
-                Assert.True(progress.CheckoutSnapshots.Count > checkouts);
-                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Last();
+                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Skip(checkouts).Last(snapshot => snapshot.Items.Any(item => item.ItemId == "apple"));
                 Assert.True(receipt.Items.Single(item => item.ItemId == "apple").UnitPrice > 0);
                 Assert.True(progress.DailyRevenue - takings >= receipt.Items.Sum(item => item.UnitPrice * item.Quantity));
             }
@@ -121,17 +121,20 @@ public class PosterIntentTests
                 Hold(host, "(O)bratelio.COS.Poster.fruit-basket-bundle");
                 host.Execute("action 10 9");
                 TestStore.License("fruit_sales", true);
-                TestStore.OpenStockedStore(host, "MixedGeneralShelf", "apricot", 8);
+                TestStore.OpenStockedStore(host, "WoodenShelf", "apricot", 24);
 
+                // The first receipt with an apricot (earlier tests leave other stock in the shed) holds two more fruit.
                 ProgressionState progress = services.ProgressScopes.GetForViewer();
                 int checkouts = progress.CheckoutSnapshots.Count;
-                for (int i = 0; i < 60 && progress.CheckoutSnapshots.Count == checkouts; i++)
+                CheckoutSnapshotState? receipt = null;
+                for (int i = 0; i < 60 && receipt is null; i++)
                 {
                     host.Execute("tick 300");
                     host.Execute("press F6");
+                    receipt = progress.CheckoutSnapshots.Skip(checkouts).FirstOrDefault(snapshot => snapshot.Items.Any(item => item.ItemId == "apricot"));
                 }
-                CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Skip(checkouts).First();
-                Assert.True(receipt.Items.Where(item => item.ItemId == "apricot").Sum(item => item.Quantity) >= 3);
+                Assert.NotNull(receipt);
+                Assert.True(receipt.Items.Where(item => services.Data.Items.TryGetValue(item.ItemId, out CosItemDef? def) && def.Category == CosItemCategory.Fruit).Sum(item => item.Quantity) >= 3);
             }
             finally
             {
