@@ -67,7 +67,7 @@ public sealed partial class CustomerService
     {
         return GetShoppingText(
             state.Need.TextKey,
-            new { category = GetCategoryName(state.Need.TargetCategory) });
+            new { item = GetCategoryName(state.Need.TargetCategory) });
     }
 
     private string GetRejectReasonText(CustomerPurchaseCandidate candidate)
