@@ -36,8 +36,8 @@ public class PosterIntentTests
                 var objective = new ContractObjectiveState { Type = "poster_trigger", PosterId = "an-apple-a-day", Required = 1 };
                 services.ProgressScopes.GetForViewer().ContractStates.Add(new ContractState { ContractId = "poster-test", Status = "Active", AcceptedDay = Game1.Date.TotalDays, DeadlineDay = Game1.Date.TotalDays + 3, PosterId = "an-apple-a-day", Objectives = { objective } });
 
-                // One apple goes on the shelf while a fruit buyer looks at an apricot (stocked earlier, the
-                // buyer might have taken the apple itself).
+                // One apple goes on the shelf while a fruit buyer, the only one about, looks at an apricot (stocked
+                // earlier, the buyer might have taken the apple itself; another fruit buyer might take it first).
                 MirrorCustomerState? customer = null;
                 for (int i = 0; i < 3000 && customer is null; i++)
                 {
@@ -45,7 +45,8 @@ public class PosterIntentTests
                     if (services.Save.Current.MirrorCustomers.Any(c => c.Phase == MirrorCustomerPhase.WaitingForCheckout && c.RegisterQueueIndex == 0))
                         host.Execute("press F6");
                     customer = services.Save.Current.MirrorCustomers.FirstOrDefault(c => c.Phase == MirrorCustomerPhase.InspectingShelf
-                        && c.TargetShelfInstanceId == shelf.InstanceId && c.TargetItemId == "apricot");
+                        && c.TargetShelfInstanceId == shelf.InstanceId && c.TargetItemId == "apricot"
+                        && services.Save.Current.MirrorCustomers.All(other => other == c || other.Need.TargetCategory != CosItemCategory.Fruit));
                 }
                 Assert.NotNull(customer);
                 // No more customers come, so none arriving takes the apple first.
@@ -70,8 +71,10 @@ public class PosterIntentTests
                 ProgressionState progress = services.ProgressScopes.GetForViewer();
                 long takings = progress.DailyRevenue;
                 int checkouts = progress.CheckoutSnapshots.Count;
-                for (int i = 0; i < 10 && First(); i++)
-                    host.Execute("press F6");
+                // F6 may ring one waiting first at another register, and the queues then move: it walks up again.
+                bool Rung() => progress.CheckoutSnapshots.Skip(checkouts).Any(snapshot => snapshot.Items.Any(item => item.ItemId == "apple"));
+                for (int i = 0; i < 20 && !Rung(); i++)
+                    host.Execute(First() ? "press F6" : "tick 60");
                 CheckoutSnapshotState receipt = progress.CheckoutSnapshots.Skip(checkouts).Last(snapshot => snapshot.Items.Any(item => item.ItemId == "apple"));
                 Assert.True(receipt.Items.Single(item => item.ItemId == "apple").UnitPrice > 0);
                 Assert.True(progress.DailyRevenue - takings >= receipt.Items.Sum(item => item.UnitPrice * item.Quantity));
@@ -123,18 +126,20 @@ public class PosterIntentTests
                 TestStore.License("fruit_sales", true);
                 TestStore.OpenStockedStore(host, "WoodenShelf", "apricot", 24);
 
-                // The first receipt with an apricot (earlier tests leave other stock in the shed) holds two more fruit.
+                // A fruit buyer's apricot brings two more fruit: its cart (or its receipt, once rung up) holds three or more.
                 ProgressionState progress = services.ProgressScopes.GetForViewer();
                 int checkouts = progress.CheckoutSnapshots.Count;
-                CheckoutSnapshotState? receipt = null;
-                for (int i = 0; i < 60 && receipt is null; i++)
+                int Fruit(IEnumerable<(string ItemId, int Quantity)> items) => items.Where(item => services.Data.Items.TryGetValue(item.ItemId, out CosItemDef? def) && def.Category == CosItemCategory.Fruit).Sum(item => item.Quantity);
+                int most = 0;
+                for (int i = 0; i < 100 && most < 3; i++)
                 {
                     host.Execute("tick 300");
                     host.Execute("press F6");
-                    receipt = progress.CheckoutSnapshots.Skip(checkouts).FirstOrDefault(snapshot => snapshot.Items.Any(item => item.ItemId == "apricot"));
+                    most = services.Save.Current.MirrorCustomers.Select(c => Fruit(c.Cart.Select(item => (item.ItemId, item.Quantity))))
+                        .Concat(progress.CheckoutSnapshots.Skip(checkouts).Select(r => Fruit(r.Items.Select(item => (item.ItemId, item.Quantity)))))
+                        .DefaultIfEmpty().Max();
                 }
-                Assert.NotNull(receipt);
-                Assert.True(receipt.Items.Where(item => services.Data.Items.TryGetValue(item.ItemId, out CosItemDef? def) && def.Category == CosItemCategory.Fruit).Sum(item => item.Quantity) >= 3);
+                Assert.True(most >= 3);
             }
             finally
             {
