@@ -12,6 +12,18 @@ namespace Tests;
 /// <summary>A poster's forced intents queued after a purchase: the customer buys the add-ons before checking out.</summary>
 public class PosterIntentTests
 {
+    /// <summary>Puts the poster up on a rack in the shed, as the player installs it.</summary>
+    private static void PutUp(Host host, string posterId)
+    {
+        host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 6 11");
+        host.Execute("add (BC)bratelio.COS.PosterRackVariant1");
+        Hold(host, "(BC)bratelio.COS.PosterRackVariant1");
+        host.Execute("place 10 9");
+        host.Execute($"cos_poster give {posterId}");
+        Hold(host, $"(O)bratelio.COS.Poster.{posterId}");
+        host.Execute("action 10 9");
+    }
+
     [Fact]
     public void WithTheAppleADayPosterUpACustomerLeavingOneAppleOnTheShelfBuysItToo()
     {
@@ -21,14 +33,7 @@ public class PosterIntentTests
             bool fruitLicensed = services.ProgressScopes.GetForViewer().UnlockedBusinessLicenseIds.Contains("fruit_sales");
             try
             {
-                // The poster goes up on a rack in the shed, as the player installs it.
-                host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 6 11");
-                host.Execute("add (BC)bratelio.COS.PosterRackVariant1");
-                Hold(host, "(BC)bratelio.COS.PosterRackVariant1");
-                host.Execute("place 10 9");
-                host.Execute("cos_poster give an-apple-a-day");
-                Hold(host, "(O)bratelio.COS.Poster.an-apple-a-day");
-                host.Execute("action 10 9");
+                PutUp(host, "an-apple-a-day");
                 Assert.Contains("an-apple-a-day", services.Posters.GetActivePosterIds());
                 TestStore.License("fruit_sales", true);
                 ShelfState shelf = TestStore.OpenStockedStore(host, "MixedGeneralShelf", "apricot", 4);
@@ -116,13 +121,7 @@ public class PosterIntentTests
                 Assert.DoesNotContain("fruit-basket-bundle", Snap("(O)24"));
                 Assert.Contains("fruit-basket-bundle", Snap("(O)634"));
 
-                host.Execute($"warp {TestStore.Shed.NameOrUniqueName} 6 11");
-                host.Execute("add (BC)bratelio.COS.PosterRackVariant1");
-                Hold(host, "(BC)bratelio.COS.PosterRackVariant1");
-                host.Execute("place 10 9");
-                host.Execute("cos_poster give fruit-basket-bundle");
-                Hold(host, "(O)bratelio.COS.Poster.fruit-basket-bundle");
-                host.Execute("action 10 9");
+                PutUp(host, "fruit-basket-bundle");
                 TestStore.License("fruit_sales", true);
                 TestStore.OpenStockedStore(host, "WoodenShelf", "apricot", 24);
 
