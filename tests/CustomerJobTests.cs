@@ -56,6 +56,7 @@ public class CustomerJobTests
         GameThread.Run(host => TestStore.KeepingShed(host, () =>
         {
             ServiceHub services = ServiceHub.Active!;
+            int logStart = GameThread.Log.ToString().Length;
             TestStore.OpenStockedStore(host, count: 1);
             MirrorCustomerState? rejected = null;
             for (int i = 0; i < 200 && rejected is null; i++)
@@ -68,6 +69,35 @@ public class CustomerJobTests
                 + string.Join(", ", services.Save.Current.MirrorCustomers.Select(customer => $"{customer.RealNpcName} {customer.Phase} {customer.LastDecisionReason}")));
             Assert.Empty(rejected.Cart);
             Assert.Contains(rejected.Phase, new[] { MirrorCustomerPhase.LeavingStore, MirrorCustomerPhase.WalkingOutFarm, MirrorCustomerPhase.ReturningToRealNpc });
+            // What it said fills every token its text names.
+            string said = GameThread.Log.ToString()[logStart..];
+            Assert.Contains($"[bubble] {rejected.DisplayName}: ", said);
+            Assert.DoesNotContain("{{", said);
+        }));
+    }
+
+    /// <summary>Two villagers asked for in a row on a new day both come (the first to appear must not drop the other's request).</summary>
+    [Fact]
+    public void TwoVillagersAskedForInARowBothCome()
+    {
+        GameThread.Run(host => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            TestStore.OpenStockedStore(host);
+            // The store opens again on the next day, as a player does.
+            host.Execute("day");
+            host.Execute("time 900");
+            services.Store.OpenStoreInLocation(TestStore.Shed.NameOrUniqueName);
+            services.Save.Current.CustomerAutoSpawnPaused = true;
+            host.Execute("cos_customer_spawn_npc Willy");
+            host.Execute("cos_customer_spawn_npc Gus");
+            var came = new HashSet<string>();
+            for (int i = 0; i < 20 && came.Count < 2; i++)
+            {
+                host.Execute("tick 300");
+                came.UnionWith(services.Save.Current.MirrorCustomers.Select(customer => customer.RealNpcName).Where(name => name is "Willy" or "Gus"));
+            }
+            Assert.Equal(new[] { "Gus", "Willy" }, came.Order());
         }));
     }
 

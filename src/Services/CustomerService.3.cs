@@ -342,6 +342,7 @@ public sealed partial class CustomerService
 
     public bool SpawnCustomerFromNpcForDebug(string npcSelector)
     {
+        EnsureDebugCustomerTestDay();
         if (!TryFindDebugCustomerNpc(npcSelector, out NPC? realNpc, out string reason))
         {
             services.Monitor.Log($"COS customer spawn npc failed: selector={npcSelector}, reason={reason}", LogLevel.Warn);
