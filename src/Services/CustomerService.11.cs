@@ -109,6 +109,7 @@ namespace CommercializationOfStardewValley.Services
 
         private RouteStepState? TryFindReachableRouteStep(GameLocation start, GameLocation destination, NPC npc, IEnumerable<RouteStepState> steps, int searchLimit = 512)
         {
+            lastRoutePathBuildDeferred = false;
             foreach (var step in steps)
             {
                 var retryKey = GetRouteStepCandidateKey(start, destination, npc.TilePoint, step);
