@@ -106,6 +106,28 @@ public class CustomerJobTests
     /// sent it in the customer's intent: the host rings it up once. A claim naming another run is refused.
     /// </summary>
     [Fact]
+    public void CustomersWaitingAtTwoRegistersKeepTheirRegisters()
+    {
+        GameThread.Run(host => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            TestStore.OpenStockedStore(host);
+            TestStore.Place(host, "CashRegister");
+            List<MirrorCustomerState> Queued() => services.Save.Current.MirrorCustomers
+                .Where(c => c.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout).ToList();
+            for (int i = 0; i < 1000 && Queued().Count(c => c.Phase == MirrorCustomerPhase.WaitingForCheckout) < 2; i++)
+                host.Execute("tick 30");
+            var bound = Queued().ToDictionary(c => c.Id, c => c.RegisterInstanceId);
+            Assert.Equal(2, bound.Values.Distinct().Count());
+
+            // Another customer joins a queue; the two already waiting stay where they are.
+            for (int i = 0; i < 1000 && Queued().Count <= bound.Count; i++)
+                host.Execute("tick 30");
+            Assert.All(Queued().Where(c => bound.ContainsKey(c.Id)), c => Assert.Equal(bound[c.Id], c.RegisterInstanceId));
+        }));
+    }
+
+    [Fact]
     public void AFarmhandsReceiptClaimWithTheCustomersRunIdIsAcceptedOnceAndAStaleOneIsRefused()
     {
         GameThread.Run(host => TestStore.KeepingShed(host, () =>

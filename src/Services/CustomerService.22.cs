@@ -57,10 +57,10 @@ public sealed partial class CustomerService
             foreach (var customer in group.Where(state => state.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout))
             {
                 // This is a greedy balance: counts come from the group's current bindings, which
-                // this loop keeps changing. A customer already bound to a register counts toward
+                // this loop keeps changing. Other customers already bound to a register count toward
                 // that register. Ties go to the lower ShopQueueOrder, then the lower TileX.
                 var register = registers
-                    .OrderBy(candidate => group.Count(queued => StardewIdentity.Matches(queued.RegisterInstanceId, candidate.InstanceId)))
+                    .OrderBy(candidate => group.Count(queued => !ReferenceEquals(queued, customer) && StardewIdentity.Matches(queued.RegisterInstanceId, candidate.InstanceId)))
                     .ThenBy(candidate => candidate.ShopQueueOrder)
                     .ThenBy(candidate => candidate.TileX)
                     .First();
