@@ -194,6 +194,8 @@ public sealed partial class CustomerService
                 case MirrorCustomerPhase.WalkingToRegister:
                 case MirrorCustomerPhase.WalkingOutFarm:
                 case MirrorCustomerPhase.ReturningToRealNpc:
+                case MirrorCustomerPhase.WalkingToOrderCounter:
+                case MirrorCustomerPhase.WalkingToPickup:
                     EnsurePath(state, npc, target, state.Phase);
                     break;
             }
