@@ -133,7 +133,9 @@ public sealed class EmployeeDialogueService
 
             // At most one employee queues a new line per tick. Employees earlier in the visible
             // list get the first chance each time.
-            if (_bubbleQueue.Count > 0)
+            int nowTick = _services.WorldSimulationClock.Tick;
+            if (_bubbleQueue.Any(request => request.EmployeeId.Equals(employee.Id, StringComparison.OrdinalIgnoreCase)
+                                            && request.EnqueuedTick == nowTick))
             {
                 return;
             }
