@@ -262,4 +262,39 @@ public class FixtureJobTests
             }
         }));
     }
+    /// <summary>A tool that knocks objects off their tile, as the game's pickaxe does.</summary>
+    private sealed class HeavyTool : StardewValley.Tools.Tool
+    {
+        public override bool isHeavyHitter() => true;
+    }
+
+    [Fact]
+    public void ADishRackKnockedOffGivesItsPlatesBackOnce()
+    {
+        const string Plate = KitchenFurnitureService.PlateQualifiedItemId;
+        GameThread.Run(host => KeepingInventory(() =>
+        {
+            Drop(Plate);
+            TestStore.PlaceInFarmHouse(host, "DishRack");
+            GameLocation house = Game1.currentLocation;
+            var rack = house.objects.Pairs.First(pair => pair.Value.QualifiedItemId == KitchenFurnitureService.DishRackQualifiedItemId).Key;
+            try
+            {
+                host.Execute($"add {Plate} 2");
+                Hold(host, Plate);
+                host.Execute($"action {rack.X} {rack.Y}");
+                host.Execute($"action {rack.X} {rack.Y}");
+                Assert.Null(Find(Plate));
+
+                new HeavyTool().beginUsing(house, (int)rack.X * 64, (int)rack.Y * 64, Game1.player);
+                Assert.Equal(2, Find(Plate)?.Stack);
+                Assert.DoesNotContain(house.debris, debris => debris.item?.QualifiedItemId == Plate);
+            }
+            finally
+            {
+                house.objects.Remove(rack);
+                house.debris.Clear();
+            }
+        }));
+    }
 }

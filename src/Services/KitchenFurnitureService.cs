@@ -444,7 +444,7 @@ public sealed class KitchenFurnitureService
                 // Falls back to the last tool user and then the local player if no actor is
                 // passed.
                 Farmer dropTarget = actor ?? tool.getLastFarmerToUse() ?? Game1.player;
-                Item? leftover = dropTarget?.addItemToInventory(plateDebris) ?? plateDebris;
+                Item? leftover = dropTarget == null ? plateDebris : dropTarget.addItemToInventory(plateDebris);
                 // Whatever does not fit in the inventory drops at the furniture's centre tile.
                 if (leftover != null && obj.Location != null)
                 {
