@@ -197,7 +197,7 @@ public sealed class PhotoSharingService
             case "Upsert" when Context.IsMainPlayer:
                 ReceivePhotoUpsert(message.Photo, e.FromPlayerID);
                 break;
-            case "Delete" when Context.IsMainPlayer:
+            case "Delete" when Context.IsMainPlayer && FindPhoto(message.PhotoId)?.OwnerPlayerId == e.FromPlayerID:
                 ReceiveDelete(message.PhotoId);
                 break;
             case "Favorite" when Context.IsMainPlayer:
