@@ -93,6 +93,28 @@ public class PosterIntentTests
         })));
     }
 
+    [Fact]
+    public void APosterPutUpOverAnotherGivesTheFirstBack()
+    {
+        GameThread.Run(host => KeepingInventory(() => TestStore.KeepingShed(host, () =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            try
+            {
+                PutUp(host, "an-apple-a-day");
+                host.Execute("cos_poster give fruit-basket-bundle");
+                Hold(host, "(O)bratelio.COS.Poster.fruit-basket-bundle");
+                host.Execute("action 10 9");
+                Assert.Equal(["fruit-basket-bundle"], services.Posters.GetActivePosterIds());
+                Assert.NotNull(Find("(O)bratelio.COS.Poster.an-apple-a-day"));
+            }
+            finally
+            {
+                services.Save.Current.PosterRacks.RemoveAll(rack => rack.LocationName == TestStore.Shed.NameOrUniqueName);
+            }
+        })));
+    }
+
     /// <summary>
     /// The fruit basket poster takes a photo of the player holding a fruit (not a parsnip); put up, a customer buying
     /// that fruit buys two more fruit with it.

@@ -135,6 +135,7 @@ public sealed class PosterService
         var rack = GetOrCreateRackState(location, tile, obj);
         if (TryGetPosterFromItem(who.ActiveItem, out var heldPoster) && heldPoster is not null)
         {
+            var previousPosterId = rack.RemainingDays > 0 ? rack.PosterId : "";
             rack.PosterId = heldPoster.Id;
             // Infinite posters use int.MaxValue so they always pass RemainingDays > 0; finite ones
             // last at least one day even if the data says 0 or less.
@@ -147,6 +148,16 @@ public sealed class PosterService
             // now depends on the game's own inventory being saved.
             services.Save.RequireVanillaSaveBeforeOrdinaryPersist("poster rack install consumes player inventory item");
             ConsumeHeldPoster(who);
+            if (!string.IsNullOrWhiteSpace(previousPosterId))
+            {
+                ReturnInstalledPoster(new PosterRackState
+                {
+                    PosterId = previousPosterId,
+                    LocationName = rack.LocationName,
+                    TileX = rack.TileX,
+                    TileY = rack.TileY
+                }, who);
+            }
             services.Save.Save();
             Game1.addHUDMessage(new HUDMessage(I18n.Get("poster.rack.installed", new { name = I18n.Get(heldPoster.SloganKey) }), HUDMessage.newQuest_type));
             return true;
