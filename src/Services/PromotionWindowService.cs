@@ -217,7 +217,7 @@ public sealed class PromotionWindowService
         slot.PlacedItem = this.CaptureSnapshot(held);
         slot.ChangedDay = StardewValley.Game1.Date.TotalDays;
         slot.GrowthStage = 0;
-        slot.PreorderUnlockDay = -1;
+        slot.PreorderUnlockDay = slot.ActiveItem is null ? -1 : slot.PreorderUnlockDay;
         if (consumeSource && !this.services.Store.ConsumeLeftmostVariant(held))
             sourcePlayer.removeItemFromInventory(held);
         // Placing or taking items moves them between the inventory and the save, so a save is
@@ -257,7 +257,7 @@ public sealed class PromotionWindowService
         slot.PlacedItem = null;
         slot.ChangedDay = StardewValley.Game1.Date.TotalDays;
         slot.GrowthStage = 0;
-        slot.PreorderUnlockDay = -1;
+        slot.PreorderUnlockDay = slot.ActiveItem is null ? -1 : slot.PreorderUnlockDay;
         this.MarkInventoryMutation();
         messageKey = "";
         return true;
