@@ -146,11 +146,11 @@ public sealed class RestaurantService
         {
             IsActive = dishCount > 0,
             QueueSequence = ((long)services.WorldSimulationClock.Tick << 20)
-                + (uint)ShopSimulationAlgorithms.StableSeed(
+                + ((uint)ShopSimulationAlgorithms.StableSeed(
                     Game1.uniqueIDForThisGame,
                     Game1.Date.TotalDays,
                     customer.Id,
-                    "restaurant-order"),
+                    "restaurant-order") & 0xFFFFF),
             PatienceRemainingTicks = PatienceTicks
         };
         Models.CustomerOrderLineState? line =
