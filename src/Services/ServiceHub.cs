@@ -208,8 +208,13 @@ public sealed class SharedSimulationBudget
         long budgetTicks = Math.Max(1L, System.Diagnostics.Stopwatch.Frequency * PathBuildBudgetMilliseconds / 1000L);
         if (pathBuildCount >= MaxPathBuildsPerTick || pathBuildElapsedTicks >= budgetTicks)
         {
-            // The last refused domain wins the reservation for the next tick.
-            nextReservedDomain = domain;
+            // The first refused domain wins the reservation for the next tick, unless it has
+            // already built this tick, so a domain refused after it is not starved.
+            if (nextReservedDomain is not { } pending
+                || (pending == SharedSimulationBudgetDomain.Customer ? customerPathBuildCount : employeePathBuildCount) > 0)
+            {
+                nextReservedDomain = domain;
+            }
             if (domain == SharedSimulationBudgetDomain.Customer)
             {
                 totalCustomerDeferralCount++;
