@@ -414,6 +414,11 @@ public sealed partial class ShopProfileService
         int changedAmount = 0;
         foreach (string shopTypeId in credentialedShopTypeIds)
         {
+            // The grocery row is granted separately below at its slower rate.
+            if (shopTypeId.Equals("grocery_shop", StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
             ShopTypeProgressState progressState = profile.TypeProgress
                 .FirstOrDefault(candidate => candidate.ShopTypeId.Equals(shopTypeId, StringComparison.OrdinalIgnoreCase))
                 ?? new ShopTypeProgressState { ShopTypeId = shopTypeId };
