@@ -62,6 +62,12 @@ public sealed class CheckoutMenu : IClickableMenu
 
         if (this.finishButton.bounds.Contains(x, y))
         {
+            foreach (FlyingItem animation in this.flyingItems)
+            {
+                this.services.Checkout.SettleItem(this.run, animation.Item);
+            }
+
+            this.flyingItems.Clear();
             this.services.Checkout.FinishRun(this.run);
             Game1.exitActiveMenu();
         }
@@ -235,7 +241,7 @@ public sealed class CheckoutMenu : IClickableMenu
                 velocity.X *= -0.6f;
             }
 
-            position.X = Math.Clamp(position.X, bagRect.X + 28, bagRect.Right - 72);
+            position.X = Math.Clamp(position.X, bagRect.X + 28, Math.Max(bagRect.X + 28, bagRect.Right - 72));
             // On the floor, the item bounces back with 35% of its vertical speed and loses 8% of
             // its horizontal speed. Repeated bounces die out.
             if (position.Y > bagRect.Bottom - 82)
