@@ -382,8 +382,13 @@ public sealed class ComprehensiveMenu : IClickableMenu
             return;
         }
 
-        // Other keys go to the base class. Text entry itself is routed through
-        // Game1.keyboardDispatcher to the subscribed text box.
+        // Other keys go to the base class only while the name is not being edited. Text entry
+        // itself is routed through Game1.keyboardDispatcher to the subscribed text box.
+        if (editingStoreName)
+        {
+            return;
+        }
+
         base.receiveKeyPress(key);
     }
 
