@@ -946,10 +946,10 @@ public sealed class ShopAppMenu : IClickableMenu
 
     private static int GetDayOfMonth(int totalDays)
     {
-        int safeTotalDays = Math.Max(1, totalDays);
-        // This assumes 28-day months. Total day 29 shows as 1, and values below 1 are treated as
-        // day 1.
-        return ((safeTotalDays - 1) % 28) + 1;
+        int safeTotalDays = Math.Max(0, totalDays);
+        // This assumes 28-day months and a zero-based total. Total day 28 shows as 1, and values
+        // below 0 are treated as day 1.
+        return (safeTotalDays % 28) + 1;
     }
 
     private static string FormatSignedMoney(long value)
