@@ -117,7 +117,8 @@ public sealed class StorePlanningMenu : IClickableMenu
         }
         if (dialogOpen)
         {
-            if (Game1.options.doesInputListContain(Game1.options.menuButton, key))
+            if (Game1.options.doesInputListContain(Game1.options.menuButton, key)
+                && (key == Keys.Escape || Game1.keyboardDispatcher.Subscriber != branchNameTextBox))
             {
                 CloseBranchDialog();
                 Game1.playSound("smallSelect");
