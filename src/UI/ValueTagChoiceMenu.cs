@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
 using Microsoft.Xna.Framework;
@@ -31,7 +32,8 @@ public sealed class ValueTagChoiceMenu : IClickableMenu
 
     public override void receiveLeftClick(int x, int y, bool playSound = true)
     {
-        foreach (ClickableComponent target in targets)
+        // Targets are tested in reverse drawing order, so the topmost one under the cursor wins.
+        foreach (ClickableComponent target in Enumerable.Reverse(targets))
         {
             if (!target.bounds.Contains(x, y))
             {
@@ -59,8 +61,7 @@ public sealed class ValueTagChoiceMenu : IClickableMenu
                 {
                     Game1.playSound("cancel");
                 }
-                // Only the first target under the cursor is handled; targets do not overlap, so at
-                // most one matches.
+                // Only the topmost target under the cursor is handled, so at most one matches.
                 return;
             }
         }
