@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Parameters that callers name and the mended methods now honour, where the job rests on them (issue 13).</summary>
+/// <summary>Parameters that callers name and the methods honour, where the job rests on them.</summary>
 public class ParameterTests
 {
     private static object? Call(object target, string method, params object?[] args)
