@@ -86,10 +86,10 @@ public static class AntiqueAgeAlgorithms
     {
         int decades = Math.Max(0, ageYears) / 10;
         decimal bonus = Math.Max(0m, (decimal)multiplierPerDecade);
-        // The int product is computed before the decimal cast, so it can overflow for very large
+        // The int product is computed before it turns decimal, so it can overflow for very large
         // fee, quantity or decade values. Example: fee 40, quantity 3, 5 decades, multiplier 0.25
         // gives 150.
-        decimal reward = (decimal)(Math.Max(0, baseVisitFee) * Math.Max(0, quantity) * decades) * bonus;
-        return (int)Math.Min((decimal)int.MaxValue, Math.Ceiling(reward));
+        decimal reward = Math.Max(0, baseVisitFee) * Math.Max(0, quantity) * decades * bonus;
+        return (int)Math.Min(int.MaxValue, Math.Ceiling(reward));
     }
 }

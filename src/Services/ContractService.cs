@@ -1590,7 +1590,7 @@ public sealed class ContractService
             // price 500 × multiplier 4 = 2000, which replaces a base of 12 and is then capped by
             // the maximum.
             long valueRequired = (long)Math.Max(1, item.MarketPrice) * marketMultiplier;
-            required = (int)Math.Min(int.MaxValue, Math.Max((long)required, valueRequired));
+            required = (int)Math.Min(int.MaxValue, Math.Max(required, valueRequired));
         }
         // The cap for the chosen difficulty wins. The shared MaximumRequired applies only when
         // that cap is 0 or negative.

@@ -204,8 +204,8 @@ public sealed partial class CustomerService
         }
 
         // Once a visit, after the demand is out, a placed stocked claw machine is tried first.
-        if (!state.TriedClawMachineAfterDemand && ((Character)npc).currentLocation != null
-            && services.Store.GetPlacedClawMachines(((Character)npc).currentLocation.NameOrUniqueName).Count > 0)
+        if (!state.TriedClawMachineAfterDemand && npc.currentLocation != null
+            && services.Store.GetPlacedClawMachines(npc.currentLocation.NameOrUniqueName).Count > 0)
             state.ClawMachineVisitPending = true;
 
         if (state.ClawMachineVisitPending)
@@ -219,8 +219,8 @@ public sealed partial class CustomerService
 
             // If claw machines exist but no front stand is free, the customer keeps waiting. The
             // pending visit is dropped only when the location has none.
-            if (((Character)npc).currentLocation != null
-                && services.Store.GetPlacedClawMachines(((Character)npc).currentLocation.NameOrUniqueName).Count > 0)
+            if (npc.currentLocation != null
+                && services.Store.GetPlacedClawMachines(npc.currentLocation.NameOrUniqueName).Count > 0)
             {
                 state.LastDecisionReason = "waiting-for-claw-front-stand";
                 return;
@@ -399,7 +399,7 @@ public sealed partial class CustomerService
 
         if (!state.InspectEmoteShown)
         {
-            ((Character)npc).doEmote(CustomerInspectEmoteId, true);
+            npc.doEmote(CustomerInspectEmoteId, true);
             state.InspectEmoteShown = true;
         }
 
@@ -629,9 +629,9 @@ public sealed partial class CustomerService
         var targetLocation = Game1.getLocationFromName(state.LocationName);
         // A customer still in this phase but already outside the store location is repaired here.
         // It either continues to the next branch or moves to the farm or real-NPC exit phase.
-        if (((Character)npc).currentLocation != null
+        if (npc.currentLocation != null
             && targetLocation != null
-            && !((Character)npc).currentLocation.NameOrUniqueName.Equals(targetLocation.NameOrUniqueName, StringComparison.OrdinalIgnoreCase))
+            && !npc.currentLocation.NameOrUniqueName.Equals(targetLocation.NameOrUniqueName, StringComparison.OrdinalIgnoreCase))
         {
             ClearPath(state);
             ResetRouteStall(state);
@@ -639,11 +639,11 @@ public sealed partial class CustomerService
             if (TryContinueShoppingAfterStoreExit(state, npc))
                 return;
 
-            state.Phase = ((Character)npc).currentLocation is Farm
+            state.Phase = npc.currentLocation is Farm
                 ? MirrorCustomerPhase.WalkingOutFarm
                 : MirrorCustomerPhase.ReturningToRealNpc;
             services.Monitor.Log(
-                $"COS repaired customer leaving-store phase outside store: customer={state.Id[..Math.Min(8, state.Id.Length)]}, loc={((Character)npc).currentLocation.NameOrUniqueName}, tile={((Character)npc).TilePoint}, newPhase={state.Phase}",
+                $"COS repaired customer leaving-store phase outside store: customer={state.Id[..Math.Min(8, state.Id.Length)]}, loc={npc.currentLocation.NameOrUniqueName}, tile={npc.TilePoint}, newPhase={state.Phase}",
                 LogLevel.Info);
             return;
         }

@@ -21,7 +21,7 @@ namespace CommercializationOfStardewValley.Services
         {
             int tick = services.WorldSimulationClock.Tick;
             string previousLocationName = (npc as Character)?.currentLocation?.NameOrUniqueName ?? "null";
-            Point previousTile = ((Character)npc).TilePoint;
+            Point previousTile = npc.TilePoint;
             string routeLocationName = employee.OffscreenRouteLocationName;
             string routePhase = employee.OffscreenRoutePhase;
             Point projectedTile = employee.OffscreenRouteTargetTile;
@@ -43,7 +43,7 @@ namespace CommercializationOfStardewValley.Services
             if (!nextRouteLogTicks.TryGetValue(recoveryKey, out int nextRecoveryTick) || tick >= nextRecoveryTick)
             {
                 nextRouteLogTicks[recoveryKey] = tick + 300;
-                services.Monitor.Log($"COS employee offscreen route state recovered: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, role={employee.Role}, phase={employee.Phase}, reason={reason}, previousLoc={previousLocationName}@{previousTile}, offscreen={routeLocationName}:{projectedTile}/{routePhase}, recoveredLoc={(npc as Character)?.currentLocation?.NameOrUniqueName ?? "null"}@{((Character)npc).TilePoint}, retryTicks={(IsProtectedEmployeeOutdoorRoutePhase(employee.Phase) ? 60 : 0)}", LogLevel.Warn);
+                services.Monitor.Log($"COS employee offscreen route state recovered: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, role={employee.Role}, phase={employee.Phase}, reason={reason}, previousLoc={previousLocationName}@{previousTile}, offscreen={routeLocationName}:{projectedTile}/{routePhase}, recoveredLoc={(npc as Character)?.currentLocation?.NameOrUniqueName ?? "null"}@{npc.TilePoint}, retryTicks={(IsProtectedEmployeeOutdoorRoutePhase(employee.Phase) ? 60 : 0)}", LogLevel.Warn);
             }
         }
 
@@ -79,10 +79,10 @@ namespace CommercializationOfStardewValley.Services
                     // it is for this tick.
                     if (projectedTile != Point.Zero && location.isTileOnMap(projectedTile.ToVector2()))
                     {
-                        ((Character)npc).xVelocity = 0f;
-                        ((Character)npc).yVelocity = 0f;
-                        ((Character)npc).setTileLocation(projectedTile.ToVector2());
-                        ForceEmployeeFacing(npc, GetFacingToward(projectedTile, employee.OffscreenRouteTargetTile, ((Character)npc).FacingDirection));
+                        npc.xVelocity = 0f;
+                        npc.yVelocity = 0f;
+                        npc.setTileLocation(projectedTile.ToVector2());
+                        ForceEmployeeFacing(npc, GetFacingToward(projectedTile, employee.OffscreenRouteTargetTile, npc.FacingDirection));
                         // The path cursor follows the projection so that a later reveal or resume
                         // starts from the same node. It is clamped because the projected index may
                         // lie past the end of PathNodes, and Math.Max keeps the upper bound at
@@ -99,7 +99,7 @@ namespace CommercializationOfStardewValley.Services
                 string offscreenRouteKey = GetEmployeeRouteKey(employee, employee.Phase);
                 Point offscreenTarget = employee.OffscreenRouteTargetTile;
                 ClearEmployeeMovementController(npc);
-                ((Character)npc).setTileLocation(offscreenTarget.ToVector2());
+                npc.setTileLocation(offscreenTarget.ToVector2());
                 // At the end of a segment the NPC faces its next leg. When returning home it faces
                 // the commute source; in every other phase it faces the store's exterior door. If
                 // those tiles give no direction, it defaults to facing 2.
@@ -116,7 +116,7 @@ namespace CommercializationOfStardewValley.Services
             // Routes that never went offscreen are only taken over when the vanilla controller
             // still holds more than EmployeeLongOffscreenRouteNodeThreshold nodes; shorter paths
             // are left to finish visibly.
-            var stack = ((Character)npc).controller?.pathToEndPoint;
+            var stack = npc.controller?.pathToEndPoint;
             if (stack == null || stack.Count <= EmployeeLongOffscreenRouteNodeThreshold)
                 return false;
 
@@ -182,7 +182,7 @@ namespace CommercializationOfStardewValley.Services
             if (services.WorldSimulationClock.Tick % 30 != 0)
                 return;
             Point projected = GetProjectedOffscreenEmployeeRouteTile(employee);
-            services.Monitor.Log($"COS employee route reveal deferred: routeWork=reveal, lod=virtual, id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={employee.Phase}, loc={location.NameOrUniqueName}, tile={((Character)npc).TilePoint}, projected={projected}, target={employee.OffscreenRouteTargetTile}, reason={reason}", LogLevel.Trace);
+            services.Monitor.Log($"COS employee route reveal deferred: routeWork=reveal, lod=virtual, id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={employee.Phase}, loc={location.NameOrUniqueName}, tile={npc.TilePoint}, projected={projected}, target={employee.OffscreenRouteTargetTile}, reason={reason}", LogLevel.Trace);
         }
 
         private bool TryStartVisibleEmployeeRouteSlice(EmployeeState employee, NPC npc, GameLocation location, Point requestedTarget, string phase, string reason, bool ignoreViewport = false)
@@ -191,22 +191,22 @@ namespace CommercializationOfStardewValley.Services
             // already running, when a player is on this map, and when the route has at least two
             // nodes. The viewport test can be skipped by the caller, which a forced reveal does.
             if (!IsProtectedEmployeeOutdoorRoutePhase(phase)
-                || ((Character)npc).controller != null
+                || npc.controller != null
                 || !location.farmers.Any()
-                || !ignoreViewport && !IsEmployeeRouteTileNearViewport(((Character)npc).TilePoint)
+                || !ignoreViewport && !IsEmployeeRouteTileNearViewport(npc.TilePoint)
                 || requestedTarget == Point.Zero
                 || employee.PathNodes.Count < 2)
                 return false;
 
-            int index = GetEmployeeRouteCursorIndexForTile(employee, ((Character)npc).TilePoint);
+            int index = GetEmployeeRouteCursorIndexForTile(employee, npc.TilePoint);
             if (index < 0)
                 return false;
 
             // If the cursor node is the NPC's own tile, the window starts at the next node. Any
             // run of duplicate nodes equal to the current tile is skipped as well, so the
             // controller never receives a zero-length first step.
-            int sourceIndex = employee.PathNodes[index] == ((Character)npc).TilePoint ? index + 1 : index;
-            while (sourceIndex < employee.PathNodes.Count && employee.PathNodes[sourceIndex] == ((Character)npc).TilePoint)
+            int sourceIndex = employee.PathNodes[index] == npc.TilePoint ? index + 1 : index;
+            while (sourceIndex < employee.PathNodes.Count && employee.PathNodes[sourceIndex] == npc.TilePoint)
                 sourceIndex++;
             // If the NPC is already on or past the last node there is nothing left to walk, and
             // this counts as success so the caller does not replan.
@@ -236,12 +236,12 @@ namespace CommercializationOfStardewValley.Services
             // this makes window[0] the first node the controller walks to.
             var windowStack = new Stack<Point>(window.AsEnumerable().Reverse());
             ClearEmployeeMovementController(npc);
-            ForceEmployeeFacing(npc, GetFacingToward(((Character)npc).TilePoint, window[0], ((Character)npc).FacingDirection));
-            ((Character)npc).controller = new PathFindController(windowStack, location, (Character)npc, windowTarget)
+            ForceEmployeeFacing(npc, GetFacingToward(npc.TilePoint, window[0], npc.FacingDirection));
+            npc.controller = new PathFindController(windowStack, location, npc, windowTarget)
             {
                 nonDestructivePathing = true,
                 NPCSchedule = true,
-                finalFacingDirection = ((Character)npc).FacingDirection
+                finalFacingDirection = npc.FacingDirection
             };
             services.RuntimeRoutes.ConfigureRuntimeNpc(npc);
 
@@ -263,7 +263,7 @@ namespace CommercializationOfStardewValley.Services
             activeEmployeePathLocations[routeKey] = location.NameOrUniqueName;
             activeEmployeePathReasons[routeKey] = $"visible-window target={requestedTarget} window={windowTarget} cursor={sourceIndex}/{employee.PathNodes.Count} count={window.Count} reason={reason}";
             KeepEmployeePathActive(employee, npc);
-            services.Monitor.Log($"COS visible employee route window: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={phase}, loc={location.NameOrUniqueName}, tile={((Character)npc).TilePoint}, target={requestedTarget}, window={windowTarget}, cursor={sourceIndex}/{employee.PathNodes.Count}, count={window.Count}, reason={reason}", LogLevel.Trace);
+            services.Monitor.Log($"COS visible employee route window: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={phase}, loc={location.NameOrUniqueName}, tile={npc.TilePoint}, target={requestedTarget}, window={windowTarget}, cursor={sourceIndex}/{employee.PathNodes.Count}, count={window.Count}, reason={reason}", LogLevel.Trace);
             return true;
         }
 
@@ -273,15 +273,15 @@ namespace CommercializationOfStardewValley.Services
                 || employee.OffscreenRouteActive
                 || requestedTarget == Point.Zero
                 || employee.PathNodes.Count < 2
-                || !location.isTileOnMap(((Character)npc).TilePoint.ToVector2()))
+                || !location.isTileOnMap(npc.TilePoint.ToVector2()))
                 return false;
             bool playerIsInLocation = location.farmers.Any();
             // When the player is on this map and the NPC is near the viewport, it must walk
             // visibly, so the offscreen cursor is refused.
-            if (playerIsInLocation && IsEmployeeRouteTileNearViewport(((Character)npc).TilePoint))
+            if (playerIsInLocation && IsEmployeeRouteTileNearViewport(npc.TilePoint))
                 return false;
 
-            int cursitn = GetEmployeeRouteCursorIndexForTile(employee, ((Character)npc).TilePoint);
+            int cursitn = GetEmployeeRouteCursorIndexForTile(employee, npc.TilePoint);
             if (cursitn < 0)
                 return false;
 
@@ -290,8 +290,8 @@ namespace CommercializationOfStardewValley.Services
                 return false;
             // The hidden route must begin at the NPC's actual tile. If the cursor node differs,
             // the current tile is prepended so the projection does not jump.
-            if (pathTilesForRemainder[0] != ((Character)npc).TilePoint)
-                pathTilesForRemainder.Insert(0, ((Character)npc).TilePoint);
+            if (pathTilesForRemainder[0] != npc.TilePoint)
+                pathTilesForRemainder.Insert(0, npc.TilePoint);
 
             // The node count minus the start tile is the number of steps left. Zero steps means
             // the NPC has already arrived, which counts as success with no route started.
@@ -312,8 +312,8 @@ namespace CommercializationOfStardewValley.Services
             activeEmployeePathTargets[routeKey] = requestedTarget;
             activeEmployeePathLocations[routeKey] = location.NameOrUniqueName;
             activeEmployeePathReasons[routeKey] = $"offscreen-cursor target={requestedTarget} cursor={cursitn}/{employee.PathNodes.Count} count={remainingDistance} reason={reason}";
-            StartOffscreenProtectedEmployeeRoute(employee, npc, location, ((Character)npc).TilePoint, requestedTarget, remainingDistance, pathTilesForRemainder);
-            services.Monitor.Log($"COS employee route cursor kept offscreen: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={phase}, loc={location.NameOrUniqueName}, tile={((Character)npc).TilePoint}, target={requestedTarget}, cursor={cursitn}/{employee.PathNodes.Count}, count={remainingDistance}, playerInLocation={playerIsInLocation}, reason={reason}", LogLevel.Trace);
+            StartOffscreenProtectedEmployeeRoute(employee, npc, location, npc.TilePoint, requestedTarget, remainingDistance, pathTilesForRemainder);
+            services.Monitor.Log($"COS employee route cursor kept offscreen: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={phase}, loc={location.NameOrUniqueName}, tile={npc.TilePoint}, target={requestedTarget}, cursor={cursitn}/{employee.PathNodes.Count}, count={remainingDistance}, playerInLocation={playerIsInLocation}, reason={reason}", LogLevel.Trace);
             return true;
         }
 
@@ -325,8 +325,8 @@ namespace CommercializationOfStardewValley.Services
                 || employee.OffscreenRouteActive
                 || location.farmers.Any()
                 || target == Point.Zero
-                || Distance(((Character)npc).TilePoint, target) <= 1
-                || !location.isTileOnMap(((Character)npc).TilePoint.ToVector2())
+                || Distance(npc.TilePoint, target) <= 1
+                || !location.isTileOnMap(npc.TilePoint.ToVector2())
                 || !location.isTileOnMap(target.ToVector2()))
                 return EmployeeOutdoorPathResult.NotApplicable;
 
@@ -369,7 +369,7 @@ namespace CommercializationOfStardewValley.Services
             if (path.Count == 0)
                 return EmployeeOutdoorPathResult.Started;
 
-            var routeNodes = new List<Point>(1) { ((Character)npc).TilePoint };
+            var routeNodes = new List<Point>(1) { npc.TilePoint };
             routeNodes.AddRange(path);
             string routeKey = GetEmployeeRouteKey(employee, phase);
             employee.PathPlanId = Guid.NewGuid().ToString("N");
@@ -385,7 +385,7 @@ namespace CommercializationOfStardewValley.Services
             activeEmployeePathTargets[routeKey] = target;
             activeEmployeePathLocations[routeKey] = location.NameOrUniqueName;
             activeEmployeePathReasons[routeKey] = $"offscreen-intent target={target} count={path.Count} reason={reason}";
-            StartOffscreenProtectedEmployeeRoute(employee, npc, location, ((Character)npc).TilePoint, target, path.Count, routeNodes);
+            StartOffscreenProtectedEmployeeRoute(employee, npc, location, npc.TilePoint, target, path.Count, routeNodes);
             return EmployeeOutdoorPathResult.Started;
         }
 
@@ -420,7 +420,7 @@ namespace CommercializationOfStardewValley.Services
             // The vanilla controller is removed and the NPC is halted so that native pathing
             // cannot move it while the route is hidden.
             ClearEmployeeMovementController(npc);
-            ((Character)npc).Halt();
+            npc.Halt();
             activeEmployeePathReasons[routeKey] = $"offscreen-segment-protected target={target} count={pathCount} duration={employee.OffscreenRouteDurationTicks}";
             if (pathCount > EmployeeLongOffscreenRouteNodeThreshold)
                 services.Monitor.Log($"COS offscreen employee route segment protected: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={employee.Phase}, loc={location.NameOrUniqueName}, from={start}, target={target}, pathCount={pathCount}, durationTicks={employee.OffscreenRouteDurationTicks}", LogLevel.Warn);
@@ -445,8 +445,8 @@ namespace CommercializationOfStardewValley.Services
             }
 
             ClearEmployeeMovementController(npc);
-            ((Character)npc).currentLocation = location;
-            ((Character)npc).setTileLocation(projected.ToVector2());
+            npc.currentLocation = location;
+            npc.setTileLocation(projected.ToVector2());
             ForceEmployeeFacing(npc, GetFacingToward(projected, employee.OffscreenRouteTargetTile, 2));
             EnsureCharacterRegistered(npc, location);
             employee.PathNodeIndex = Math.Clamp(projectedIndex, 0, Math.Max(0, employee.PathNodes.Count - 1));
@@ -525,7 +525,7 @@ namespace CommercializationOfStardewValley.Services
             if (employee.PathNodes.Count == 0)
                 return false;
 
-            int cursor = GetEmployeeRouteCursorIndexForTile(employee, ((Character)npc).TilePoint);
+            int cursor = GetEmployeeRouteCursorIndexForTile(employee, npc.TilePoint);
             if (cursor < 0)
                 cursor = Math.Clamp(employee.PathNodeIndex, 0, employee.PathNodes.Count - 1);
 
@@ -541,12 +541,12 @@ namespace CommercializationOfStardewValley.Services
                     return true;
             }
 
-            Point nearby = services.RuntimeRoutes.FindNearbyWalkable(location, ((Character)npc).TilePoint, npc, 2);
+            Point nearby = services.RuntimeRoutes.FindNearbyWalkable(location, npc.TilePoint, npc, 2);
             if (nearby != Point.Zero && IsEmployeeOutdoorRouteTileSafe(employee, npc, location, nearby))
             {
                 ClearEmployeeMovementController(npc);
-                ((Character)npc).currentLocation = location;
-                ((Character)npc).setTileLocation(nearby.ToVector2());
+                npc.currentLocation = location;
+                npc.setTileLocation(nearby.ToVector2());
                 EnsureCharacterRegistered(npc, location);
                 TrackEmployeeRoutePosition(employee, npc);
                 // The nearby tile is off the route, so the cursor is dropped and a replan is
@@ -563,9 +563,9 @@ namespace CommercializationOfStardewValley.Services
             if (!IsEmployeeOutdoorRouteTileSafe(employee, npc, location, tile))
                 return false;
 
-            ((Character)npc).currentLocation = location;
+            npc.currentLocation = location;
             ClearEmployeeMovementController(npc);
-            ((Character)npc).setTileLocation(tile.ToVector2());
+            npc.setTileLocation(tile.ToVector2());
             ForceEmployeeFacing(npc, GetFacingToward(tile, employee.OffscreenRouteTargetTile, 2));
             EnsureCharacterRegistered(npc, location);
             employee.PathNodeIndex = index;
@@ -592,7 +592,7 @@ namespace CommercializationOfStardewValley.Services
         {
             // The NPC's current tile is checked with the viewport rule disabled. The window tiles
             // themselves still have to pass the normal check.
-            if (!IsEmployeeOutdoorRouteTileSafe(employee, npc, location, ((Character)npc).TilePoint))
+            if (!IsEmployeeOutdoorRouteTileSafe(employee, npc, location, npc.TilePoint))
                 return false;
             foreach (var tile in windowNodes)
             {

@@ -60,7 +60,7 @@ internal static class RuntimeNpcGiftProxy
         if (friendship.GiftsThisWeek >= 2 && !doubleGiftPointsPerDay)
         {
             Game1.drawObjectDialogue(Game1.parseText(
-                Game1.content.LoadString("Strings\\StringsFromCSFiles:NPC.cs.3987", (object)realNpc.displayName, (object)2)));
+                Game1.content.LoadString("Strings\\StringsFromCSFiles:NPC.cs.3987", realNpc.displayName, 2)));
             return true;
         }
 
@@ -75,7 +75,7 @@ internal static class RuntimeNpcGiftProxy
         if (friendship.GiftsToday == 1 && !tasteUniversalLiking)
         {
             Game1.drawObjectDialogue(Game1.parseText(
-                Game1.content.LoadString("Strings\\StringsFromCSFiles:NPC.cs.3981", (object)realNpc.displayName)));
+                Game1.content.LoadString("Strings\\StringsFromCSFiles:NPC.cs.3981", realNpc.displayName)));
             return true;
         }
 
