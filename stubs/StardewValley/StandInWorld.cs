@@ -45,7 +45,7 @@ public static class StandInWorld
     public static Farmer CreateNewGame(int seed = 1, int startingMoney = 5000)
     {
         Game1.random = new Random(seed);
-        Game1.uniqueIDForThisGame = (ulong)(uint)seed * 100_003UL + 1UL;
+        Game1.uniqueIDForThisGame = (uint)seed * 100_003UL + 1UL;
         Game1.year = 1;
         Game1.season = Season.Spring;
         Game1.dayOfMonth = 1;
