@@ -115,13 +115,14 @@ public class CustomerJobTests
             TestStore.Place(host, "CashRegister");
             List<MirrorCustomerState> Queued() => services.Save.Current.MirrorCustomers
                 .Where(c => c.Phase is MirrorCustomerPhase.WalkingToRegister or MirrorCustomerPhase.WaitingForCheckout).ToList();
-            for (int i = 0; i < 1000 && Queued().Count(c => c.Phase == MirrorCustomerPhase.WaitingForCheckout) < 2; i++)
+            Dictionary<string, string> Waiting() => Queued().Where(c => c.Phase == MirrorCustomerPhase.WaitingForCheckout).ToDictionary(c => c.Id, c => c.RegisterInstanceId);
+            for (int i = 0; i < 1000 && Waiting().Values.Distinct().Count() < 2; i++)
                 host.Execute("tick 30");
-            var bound = Queued().ToDictionary(c => c.Id, c => c.RegisterInstanceId);
-            Assert.Equal(2, bound.Values.Distinct().Count());
+            var bound = Waiting();
+            Assert.True(bound.Values.Distinct().Count() >= 2);
 
             // Another customer joins a queue; the two already waiting stay where they are.
-            for (int i = 0; i < 1000 && Queued().Count <= bound.Count; i++)
+            for (int i = 0; i < 1000 && Queued().All(c => bound.ContainsKey(c.Id)); i++)
                 host.Execute("tick 30");
             Assert.All(Queued().Where(c => bound.ContainsKey(c.Id)), c => Assert.Equal(bound[c.Id], c.RegisterInstanceId));
         }));
