@@ -450,7 +450,7 @@ namespace CommercializationOfStardewValley.UI
             // and the hover state on the right.
             int stateWidth = texture.Width / 2;
             Rectangle source = new(hovered ? stateWidth : 0, 0, stateWidth, texture.Height);
-            Rectangle animated = UiMotion.AnimateBounds(this, destination, hovered, 1.03f, 0.975f);
+            Rectangle animated = UiMotion.AnimateBounds(this, destination, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
             b.Draw(texture, animated, source, Color.White, 0f, Vector2.Zero, effects, 1f);
         }
 

@@ -159,7 +159,7 @@ public sealed class CameraCaptureMenu : IClickableMenu
     private void DrawOkButton(SpriteBatch b)
     {
         bool hover = this.okBounds.Contains(Game1.getMousePosition(true));
-        Rectangle animated = UiMotion.AnimateBounds(this, this.okBounds, hover, 1.03f, 0.975f);
+        Rectangle animated = UiMotion.AnimateBounds(this, this.okBounds, hover, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         IClickableMenu.drawTextureBox(b, Game1.menuTexture, new Rectangle(0, 256, 60, 60), animated.X, animated.Y, animated.Width, animated.Height, hover ? Color.Wheat : Color.White);
 
         string text = I18n.Get("camera.ok");

@@ -408,7 +408,7 @@ public sealed class CheckoutMenu : IClickableMenu
     {
         Point mouse = Game1.getMousePosition(true);
         bool hover = rect.Contains(mouse);
-        Rectangle animated = UiMotion.AnimateBounds(this, rect, hover, 1.03f, 0.975f);
+        Rectangle animated = UiMotion.AnimateBounds(this, rect, hover, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         b.Draw(Game1.staminaRect, animated, hover ? new Color(130, 220, 132) : new Color(104, 188, 105));
         UiText.DrawBounded(b, Game1.smallFont, text, new Rectangle(animated.X + 10, animated.Y + 6, animated.Width - 20, animated.Height - 12), new Color(18, 45, 24), 1f, minScale: 0.5f, alignment: UiTextAlignment.Center, verticalAlignment: UiTextVerticalAlignment.Center);
     }

@@ -341,7 +341,7 @@ internal sealed class ComprehensiveContractsPage
         // The texture holds two frames side by side. The left half is idle and the right half is
         // active.
         var width = texture.Width / 2;
-        var animatedDestination = UiMotion.AnimateBounds(this, destination, active, 1.03f, 0.975f);
+        var animatedDestination = UiMotion.AnimateBounds(this, destination, active, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         b.Draw(texture, animatedDestination, new Rectangle(active ? width : 0, 0, width, texture.Height), Color.White);
     }
 

@@ -892,7 +892,7 @@ public sealed class EmployeeMenu : IClickableMenu
     {
         var halfWidth = texture.Width / 2;
         var sourceRect = new Rectangle(hovered ? halfWidth : 0, 0, halfWidth, texture.Height);
-        var animatedDestination = UiMotion.AnimateBounds(this, destination, hovered, 1.03f, 0.975f);
+        var animatedDestination = UiMotion.AnimateBounds(this, destination, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         b.Draw(texture, animatedDestination, sourceRect, Color.White, 0f, Vector2.Zero, effects, 1f);
     }
 

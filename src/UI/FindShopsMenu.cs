@@ -294,7 +294,7 @@ public sealed class FindShopsMenu : IClickableMenu
     {
         int stateWidth = texture.Width / 2;
         var source = new Rectangle(hovered ? stateWidth : 0, 0, stateWidth, texture.Height);
-        Rectangle animated = UiMotion.AnimateBounds(this, destination, hovered, 1.03f, 0.975f);
+        Rectangle animated = UiMotion.AnimateBounds(this, destination, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         b.Draw(
             texture,
             animated,

@@ -201,7 +201,7 @@ public sealed class ManagementTerminalDesktopMenu : IClickableMenu
         // Normal state on the left half of the texture, hovered state on the right half.
         int stateWidth = texture.Width / 2;
         Rectangle source = new(hovered ? stateWidth : 0, 0, stateWidth, texture.Height);
-        b.Draw(texture, UiMotion.AnimateBounds(this, destination, hovered, 1.03f, 0.975f), source, Color.White);
+        b.Draw(texture, UiMotion.AnimateBounds(this, destination, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale), source, Color.White);
     }
 
     private static void DrawBorder(SpriteBatch b, Rectangle rect, Color color, int thickness)

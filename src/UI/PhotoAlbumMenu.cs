@@ -175,7 +175,7 @@ public sealed class PhotoAlbumMenu : IClickableMenu
         if (onPhotoChosen is not null && selectedPhoto is not null)
         {
             bool hovered = confirmBounds.Contains(mouse);
-            Rectangle drawn = UiMotion.AnimateBounds(this, confirmBounds, hovered, 1.03f, 0.975f);
+            Rectangle drawn = UiMotion.AnimateBounds(this, confirmBounds, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
             b.Draw(Game1.staminaRect, drawn, hovered ? Color.White : PanelColor);
             DrawBorder(b, drawn, BorderColor, 3);
             UiText.DrawBounded(b, Game1.smallFont, I18n.Get("terminal.tooltip.upload.title"), drawn, TextColor, 0.9f, 0.5f, UiTextAlignment.Center);
@@ -335,7 +335,7 @@ public sealed class PhotoAlbumMenu : IClickableMenu
     {
         int stateWidth = texture.Width / 2;
         Rectangle source = new(hovered ? stateWidth : 0, 0, stateWidth, texture.Height);
-        b.Draw(texture, UiMotion.AnimateBounds(this, destination, hovered, 1.03f, 0.975f), source, Color.White);
+        b.Draw(texture, UiMotion.AnimateBounds(this, destination, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale), source, Color.White);
     }
 
     private static void DrawBorder(SpriteBatch b, Rectangle rect, Color color, int thickness)

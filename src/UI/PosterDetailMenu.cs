@@ -603,7 +603,7 @@ public sealed class PosterDetailMenu : IClickableMenu
 
     private void DrawButton(SpriteBatch b, Rectangle rect, string text, bool hover)
     {
-        var drawRect = UiMotion.AnimateBounds(this, rect, hover, 1.03f, 0.975f);
+        var drawRect = UiMotion.AnimateBounds(this, rect, hover, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         drawTextureBox(b, drawRect.X, drawRect.Y, drawRect.Width, drawRect.Height, hover ? Color.Wheat : Color.White);
         UiText.DrawBounded(
             b,

@@ -116,7 +116,7 @@ public sealed class RenovationAppMenu : IClickableMenu
         // right.
         int stateWidth = texture.Width / 2;
         Rectangle source = new(hovered ? stateWidth : 0, 0, stateWidth, texture.Height);
-        b.Draw(texture, UiMotion.AnimateBounds(this, destination, hovered, 1.03f, 0.975f), source, Color.White);
+        b.Draw(texture, UiMotion.AnimateBounds(this, destination, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale), source, Color.White);
     }
 
     private void DrawBorder(SpriteBatch b, Rectangle rect, Color color, int thickness)

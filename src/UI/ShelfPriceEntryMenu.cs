@@ -162,7 +162,7 @@ public sealed class ShelfPriceEntryMenu : IClickableMenu
 
         Point mouse = Game1.getMousePosition(true);
         bool okHover = ok.Contains(mouse);
-        Rectangle okBounds = UiMotion.AnimateBounds(this, ok, okHover, 1.03f, 0.975f);
+        Rectangle okBounds = UiMotion.AnimateBounds(this, ok, okHover, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         // Recomputed every frame. OK is drawn grey whenever the text is empty or parses to 0,
         // matching the checks in Apply.
         bool valid = int.TryParse(text, out int price) && price > 0;

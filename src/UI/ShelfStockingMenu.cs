@@ -390,7 +390,7 @@ public class ShelfStockingMenu : IClickableMenu
     {
         // Disabled buttons never show hover. They still animate toward their resting bounds.
         bool hover = enabled && rect.Contains(Game1.getMousePosition(true));
-        Rectangle bounds = UiMotion.AnimateBounds(this, rect, hover, 1.03f, 0.975f);
+        Rectangle bounds = UiMotion.AnimateBounds(this, rect, hover, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         b.Draw(Game1.staminaRect, bounds, enabled
             ? (hover ? new Color(126, 220, 238) : new Color(99, 195, 222))
             : new Color(110, 117, 121));

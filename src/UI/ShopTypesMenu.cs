@@ -122,7 +122,7 @@ namespace CommercializationOfStardewValley.UI
             // against the unscaled bounds in receiveLeftClick.
             Rectangle baseBounds = this.closeButton.bounds;
             Point mouse = Game1.getMousePosition(true);
-            this.closeButton.bounds = UiMotion.AnimateBounds(this, baseBounds, baseBounds.Contains(mouse), 1.03f, 0.975f);
+            this.closeButton.bounds = UiMotion.AnimateBounds(this, baseBounds, baseBounds.Contains(mouse), UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
             this.closeButton.draw(b);
             this.closeButton.bounds = baseBounds;
         }

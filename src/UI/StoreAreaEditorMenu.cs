@@ -412,7 +412,7 @@ public sealed class StoreAreaEditorMenu : RenovateMenu
         }
 
         Rectangle clear = this.GetClearButton();
-        Rectangle animatedClear = UiMotion.AnimateBounds(this, clear, clear.Contains(mouse), 1.03f, 0.975f);
+        Rectangle animatedClear = UiMotion.AnimateBounds(this, clear, clear.Contains(mouse), UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         IClickableMenu.drawTextureBox(b, animatedClear.X, animatedClear.Y, animatedClear.Width, animatedClear.Height, Color.White);
         UiText.DrawBounded(
             b,
@@ -438,7 +438,7 @@ public sealed class StoreAreaEditorMenu : RenovateMenu
         // clicks still test the unscaled rectangle.
         Rectangle raw = this.okButton.bounds;
         Point mouse = Game1.getMousePosition(true);
-        this.okButton.bounds = UiMotion.AnimateBounds(this, raw, raw.Contains(mouse), 1.03f, 0.975f);
+        this.okButton.bounds = UiMotion.AnimateBounds(this, raw, raw.Contains(mouse), UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         this.okButton.draw(b);
         this.okButton.bounds = raw;
     }

@@ -668,7 +668,7 @@ public sealed class StorePlanningMenu : IClickableMenu
     private void DrawButton(SpriteBatch b, Rectangle bounds, string text)
     {
         bool hovered = bounds.Contains(Game1.getMousePosition(true));
-        Rectangle animated = UiMotion.AnimateBounds(this, bounds, hovered, 1.03f, 0.975f);
+        Rectangle animated = UiMotion.AnimateBounds(this, bounds, hovered, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         drawTextureBox(b, animated.X, animated.Y, animated.Width, animated.Height, hovered ? Color.Wheat : Color.White);
         DrawCenteredText(b, text, animated, hovered ? new Color(98, 54, 38) : Game1.textColor);
     }

@@ -484,7 +484,7 @@ public sealed class ValueTagBrowserMenu : IClickableMenu
         // The bounce animation follows real mouse hover. The hover flag only picks the default
         // tint, so a selected filter looks highlighted without bouncing.
         bool reactive = rect.Contains(Game1.getMousePosition(true));
-        Rectangle animated = UiMotion.AnimateBounds(this, rect, reactive, 1.03f, 0.975f);
+        Rectangle animated = UiMotion.AnimateBounds(this, rect, reactive, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         drawTextureBox(b, animated.X, animated.Y, animated.Width, animated.Height, tint);
         UiText.DrawBounded(
             b,

@@ -133,7 +133,7 @@ public sealed class ValueTagChoiceMenu : IClickableMenu
 
     private void DrawButton(SpriteBatch b, Rectangle bounds, string text, bool hover)
     {
-        Rectangle animated = UiMotion.AnimateBounds(this, bounds, hover, 1.03f, 0.975f);
+        Rectangle animated = UiMotion.AnimateBounds(this, bounds, hover, UiMotion.DefaultHoverScale, UiMotion.DefaultPressedScale);
         drawTextureBox(b, animated.X, animated.Y, animated.Width, animated.Height, hover ? Color.Wheat : Color.White);
         UiText.DrawBounded(b, Game1.smallFont, text, new Rectangle(animated.X + 8, animated.Y + 5, animated.Width - 16, animated.Height - 10), Game1.textColor, 1f, 0.5f, UiTextAlignment.Center, UiTextVerticalAlignment.Center);
     }
