@@ -808,7 +808,7 @@ public sealed class MarketingManualMenu : IClickableMenu
         int row = index / TagColumns;
         int column = index % TagColumns;
         // The column step of 3 equals TagCardGap, so rows and columns share the same spacing.
-        int x = TagScrollArea.X + column * (TagCardWidth + 3);
+        int x = TagScrollArea.X + column * (TagCardWidth + TagCardGap);
         // Row 2 starts at 62 + 2 * 27 = 116 background pixels, minus the current scroll offset.
         int y = TagScrollArea.Y + row * TagScrollStep - tagScrollPixels;
         return new Rectangle(x, y, TagCardWidth, TagCardHeight);
