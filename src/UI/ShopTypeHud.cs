@@ -806,7 +806,7 @@ public static class ShopTypeHud
         if (entry.IsCustomerPool)
             return new Rectangle(0, 0, 16, 15);
         // Frames are laid out left to right in a single row of 16-pixel cells.
-        return new Rectangle(entry.IconFrame * 16, 0, 16, 16);
+        return new Rectangle(entry.IconFrame * IconRawSize, 0, IconRawSize, IconRawSize);
     }
 
     private static string BuildShopTypeHeader(ShopTypeDef definition, ShopProfileSnapshotState snapshot)
