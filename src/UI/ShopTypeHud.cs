@@ -424,12 +424,12 @@ public static class ShopTypeHud
         // safe area pins to the top instead of making Math.Clamp throw.
         var panelY = Math.Clamp(
             entry.IconBounds.Center.Y - panelHeight / 2,
-            safe.Y + PixelScale * 4,
-            Math.Max(safe.Y + PixelScale * 4, safe.Bottom - PixelScale * 4 - panelHeight));
+            safe.Y + SafeMargin,
+            Math.Max(safe.Y + SafeMargin, safe.Bottom - SafeMargin - panelHeight));
         var x = Math.Clamp(
             preferredX,
-            safe.X + PixelScale * 4,
-            Math.Max(safe.X + PixelScale * 4, safe.Right - PixelScale * 4 - TooltipWidth));
+            safe.X + SafeMargin,
+            Math.Max(safe.X + SafeMargin, safe.Right - SafeMargin - TooltipWidth));
         // The progress bar sits above the nine-slice panel, so the panel is shifted down by the
         // bar height plus its gap.
         var bounds = new Rectangle(x, panelY + progressHeight, TooltipWidth, height);
