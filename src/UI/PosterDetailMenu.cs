@@ -56,7 +56,7 @@ public sealed class PosterDetailMenu : IClickableMenu
         // 1100 is the base width of frame, gap and right panel (576 + 24 + 500), and 832 is the
         // base frame height, so the layout fits the viewport minus a 40-pixel margin on each side.
         float widthScale = (Game1.uiViewport.Width - margin * 2f) / 1100f;
-        float heightScale = (Game1.uiViewport.Height - margin * 2f) / 832f;
+        float heightScale = (Game1.uiViewport.Height - margin * 2f) / BaseFrameHeight;
         // Never enlarged past 1 and never shrunk below 0.45, so on very small screens the layout
         // can overflow the viewport rather than become unreadable.
         layoutScale = MathHelper.Clamp(MathF.Min(1f, MathF.Min(widthScale, heightScale)), 0.45f, 1f);
