@@ -1059,7 +1059,7 @@ public static class CustomerCheckoutHud
 
         if (services.Store.TryResolveStockItemDef(item.ItemId, out var def) && def is not null)
         {
-            VanillaItemIcon.Draw(b, def, itemDrawPosition, scale, true, 1f);
+            VanillaItemIcon.Draw(b, def, itemDrawPosition, scale, true, HudLayerDepth);
         }
     }
 
