@@ -836,8 +836,7 @@ public sealed class ShopAppMenu : IClickableMenu
         // The fallback height in background units: 23 for headings, 18 per item row for one to
         // three rows, 18 for the total, and 18 more for takeout fees. Two store items give 23 + 36
         // + 18 = 77.
-        int totalRows = headingsRaw + (itemRows * itemRowsRaw) + managementRows + 18;
-        return totalRows;
+        return headingsRaw + (itemRows * itemRowsRaw) + managementRows + 18;
     }
 
     private IReadOnlyList<DaySummary> BuildRecentDaySummaries()
