@@ -526,7 +526,7 @@ public sealed class ShopAppMenu : IClickableMenu
 
         Rectangle panel = ScaleFromBackground(background, RightPanelArea);
         b.Draw(unlockedTexture, panel, Color.White);
-        DrawTrafficStatsV2(b, background, mouse);
+        DrawTrafficStats(b, background, mouse);
         DrawMarketHighlights(b, background, mouse);
         DrawPersonalContribution(b, background, mouse);
     }
@@ -555,7 +555,7 @@ public sealed class ShopAppMenu : IClickableMenu
         }
     }
 
-    private void DrawTrafficStatsV2(SpriteBatch b, Rectangle background, Point mouse)
+    private void DrawTrafficStats(SpriteBatch b, Rectangle background, Point mouse)
     {
         CustomerTrafficUiSnapshot panel = trafficSnapshot;
         CustomerTrafficState traffic = panel.Traffic;
