@@ -3032,7 +3032,7 @@ public sealed class KitchenFurnitureService
         messageKey = "";
         if (!IsSpatula(who.ActiveItem)
             || Math.Abs(who.TilePoint.X - (int)stove.TileLocation.X)
-            + Math.Abs(who.TilePoint.Y - (int)stove.TileLocation.Y) > 2
+            + Math.Abs(who.TilePoint.Y - (int)stove.TileLocation.Y) > InteractionDistanceTiles
             || stove.lastInputItem.Value is not { } pot
             || !stove.QualifiedItemId.Equals(GasStoveQualifiedItemId, StringComparison.OrdinalIgnoreCase)
             || !IsPot(pot))
@@ -3098,7 +3098,7 @@ public sealed class KitchenFurnitureService
     public bool CanTakeCompletedPotAt(GameLocation location, Point tile, Farmer who)
     {
         if (!IsSpatula(who.ActiveItem)
-            || Math.Abs(who.TilePoint.X - tile.X) + Math.Abs(who.TilePoint.Y - tile.Y) > 2
+            || Math.Abs(who.TilePoint.X - tile.X) + Math.Abs(who.TilePoint.Y - tile.Y) > InteractionDistanceTiles
             || !location.objects.TryGetValue(tile.ToVector2(), out SObject? stove)
             || !stove.QualifiedItemId.Equals(GasStoveQualifiedItemId, StringComparison.OrdinalIgnoreCase)
             || stove.lastInputItem.Value is not { } pot
@@ -3199,7 +3199,7 @@ public sealed class KitchenFurnitureService
         Vector2 potScreen = Game1.GlobalToLocal(Game1.viewport, potTile);
         // Small epsilons order pot, ingredients and smoke above the stove sprite at the same depth
         // base.
-        spriteBatch.Draw(texture, new Rectangle((int)potScreen.X, (int)potScreen.Y, 16 * Game1.pixelZoom, 16 * Game1.pixelZoom), potSource, Color.White * alpha, 0f, Vector2.Zero, SpriteEffects.None,
+        spriteBatch.Draw(texture, new Rectangle((int)potScreen.X, (int)potScreen.Y, PotDrawSize, PotDrawSize), potSource, Color.White * alpha, 0f, Vector2.Zero, SpriteEffects.None,
             Math.Max(0f, ((y + 1) * 64 - 24) / 10000f) + (x * 0.00001f) + 0.000001f);
     }
 
@@ -3340,7 +3340,7 @@ public sealed class KitchenFurnitureService
             state.TossRevision = Math.Max(0, state.TossRevision);
             state.ProgressPixels = Math.Clamp(state.ProgressPixels, 0, CookingProgressWidth);
             // Keeps the pending toss within the spatula range of 5 to 10.
-            state.PendingTossProgress = Math.Clamp(state.PendingTossProgress, 0, 10);
+            state.PendingTossProgress = Math.Clamp(state.PendingTossProgress, 0, MaximumSpatulaProgress);
             state.Ingredients = state.Ingredients.Where(snapshot => snapshot != null && !string.IsNullOrWhiteSpace(snapshot.QualifiedItemId)).ToList();
             if (state.Ingredients.Count > 0)
             {
@@ -3975,7 +3975,7 @@ public sealed class KitchenFurnitureService
 
     private static void SetDishRackPlateCount(SObject rack, int count)
     {
-        rack.modData[DishRackPlateCountKey] = Math.Clamp(count, 0, 4).ToString(CultureInfo.InvariantCulture);
+        rack.modData[DishRackPlateCountKey] = Math.Clamp(count, 0, DishRackCapacity).ToString(CultureInfo.InvariantCulture);
     }
 
     private static bool ReadFlag(SObject obj, string key)
