@@ -2031,8 +2031,7 @@ public sealed class KitchenFurnitureService
                      (DirtyPlateQualifiedItemId, 1)
                  })
         {
-            Item item = ItemRegistry.Create(id, count);
-            Item? leftover = who.addItemToInventory(item);
+            Item? leftover = who.addItemToInventory(ItemRegistry.Create(id, count));
             if (leftover != null && who.currentLocation != null)
             {
                 Game1.createItemDebris(leftover, who.Position, who.FacingDirection, who.currentLocation);
@@ -2315,8 +2314,7 @@ public sealed class KitchenFurnitureService
             return false;
         }
 
-        Rectangle replacementSource = GetCarriedPotArmSource(renderingCarriedPotFacingDirection);
-        sourceRectangle = replacementSource;
+        sourceRectangle = GetCarriedPotArmSource(renderingCarriedPotFacingDirection);
         position.Y += carriedPotArmYOffsetPixels * scale;
         carriedPotArmDrawPending = false;
         return true;
