@@ -538,9 +538,9 @@ public sealed class DebugCommands
                     return;
                 }
 
-                var customers = 40;
-                var employees = 8;
-                var seconds = 120;
+                var customers = SimulationStressTestService.DefaultCustomers;
+                var employees = SimulationStressTestService.DefaultEmployees;
+                var seconds = SimulationStressTestService.DefaultSeconds;
                 if (args.Length > 1 && (!int.TryParse(args[1], out customers) || customers < 0))
                 {
                     this.services.Monitor.Log("Usage: cos_stress start [customers] [employees] [seconds]", LogLevel.Warn);
