@@ -18,7 +18,7 @@ public sealed class CustomerMessageQueueService
     /// Reused on every update so expired ids are not removed while the dictionary is being
     /// enumerated.
     /// </summary>
-    private readonly List<string> expiredBubbleIds = new(2);
+    private readonly List<string> expiredBubbleIds = new(MaxActiveBubbles);
     private readonly LinkedList<string> pendingChatOrder = new();
     private readonly Dictionary<string, PendingChat> pendingChats = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
