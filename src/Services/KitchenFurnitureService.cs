@@ -3192,8 +3192,8 @@ public sealed class KitchenFurnitureService
 
         Texture2D texture = GetPotTexture(pot);
         Rectangle potSource = GetHorizontalFrameSource(BackPotFrameOneBased, 16, 16);
-        Vector2 base2 = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
-        Vector2 potTile = new(base2.X, base2.Y + GasStovePotOffsetY);
+        Vector2 stoveTile = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
+        Vector2 potTile = new(stoveTile.X, stoveTile.Y + GasStovePotOffsetY);
         Vector2 potScreen = Game1.GlobalToLocal(Game1.viewport, potTile);
         // Small epsilons order pot, ingredients and smoke above the stove sprite at the same depth
         // base.
@@ -3222,8 +3222,8 @@ public sealed class KitchenFurnitureService
         StoveTossAnimationState runtime = SynchronizeStoveTossRuntime(stove, pot, cooking);
         double currentMilliseconds = GetAnimationMilliseconds();
         double elapsedMilliseconds = Math.Max(0d, currentMilliseconds - runtime.TossStartedAtMilliseconds);
-        Vector2 base2 = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
-        Vector2 potTile = new(base2.X, base2.Y + GasStovePotOffsetY);
+        Vector2 stoveTile = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
+        Vector2 potTile = new(stoveTile.X, stoveTile.Y + GasStovePotOffsetY);
         float ingredientDepth = Math.Max(0f, ((y + 1) * 64 - 24) / 10000f) + (x * 0.00001f) + 0.000003f;
 
         for (int i = 0; i < runtime.IngredientItems.Count; i++)
@@ -3269,8 +3269,8 @@ public sealed class KitchenFurnitureService
 
         stoveSmokeAnimationTexture ??= services.Helper.ModContent.Load<Texture2D>("assets/furniture/gas_stove_smoke.png");
         int frame = (int)(GetAnimationMilliseconds() / GasStoveFrameMilliseconds % StoveSmokeFrameCount);
-        Vector2 base2 = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
-        Vector2 smokeTile = new(base2.X, base2.Y + GasStovePotOffsetY);
+        Vector2 stoveTile = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
+        Vector2 smokeTile = new(stoveTile.X, stoveTile.Y + GasStovePotOffsetY);
         Vector2 smokeScreen = Game1.GlobalToLocal(
             Game1.viewport,
             smokeTile + new Vector2(0f, StoveSmokeWorldOffsetY));
