@@ -1611,7 +1611,7 @@ public sealed partial class ShopProfileService
             return 0;
         }
         // With cold_chain_shop active, forage and fruit also count as seafood for revisits.
-        bool applicationSeafood = IsCombinationActive("cold_chain_shop", locationName);
+        bool coldChainActive = IsCombinationActive("cold_chain_shop", locationName);
         int maximum = 0;
         foreach (CustomerCartItem item in cartItems)
         {
@@ -1620,7 +1620,7 @@ public sealed partial class ShopProfileService
                 continue;
             }
             if (itemDefinition.Category != CosItemCategory.Fish
-                && (!applicationSeafood || itemDefinition.Category is not (CosItemCategory.Forage or CosItemCategory.Fruit)))
+                && (!coldChainActive || itemDefinition.Category is not (CosItemCategory.Forage or CosItemCategory.Fruit)))
             {
                 continue;
             }
