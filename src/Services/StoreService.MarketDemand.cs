@@ -222,8 +222,7 @@ public sealed partial class StoreService
     {
         this.EnsureDailyMarketItemDemandIndex(data.DailyMarketItemDemandStates);
 
-        HashSet<string> aliases = this.GetMarketStateItemAliases(item);
-        foreach (string alias in aliases)
+        foreach (string alias in this.GetMarketStateItemAliases(item))
         {
             if (this.dailyMarketItemDemandIndex.TryGetValue(BuildDailyMarketItemDemandKey(family.Day, family.FamilyId, alias), out DailyMarketItemDemandState? state))
             {

@@ -227,8 +227,7 @@ public sealed partial class StoreService
             return true;
         }
 
-        var furniture = location.furniture.FirstOrDefault(candidate => candidate.TileLocation == tile && IsObjectBoundToShelf(candidate, shelf));
-        obj = furniture;
+        obj = location.furniture.FirstOrDefault(candidate => candidate.TileLocation == tile && IsObjectBoundToShelf(candidate, shelf));
         return obj is not null;
     }
 

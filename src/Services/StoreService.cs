@@ -467,8 +467,7 @@ public sealed partial class StoreService
 
     public bool IsNpcPathTileWalkable(StardewValley.GameLocation location, Point tile, StardewValley.Character character)
     {
-        var asVector = tile.ToVector2();
-        if (!location.isTileOnMap(asVector))
+        if (!location.isTileOnMap(tile.ToVector2()))
             return false;
         // A one-pixel inset on each side keeps bounds that only touch neighbouring tiles from
         // registering as collisions.
