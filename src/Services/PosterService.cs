@@ -126,8 +126,7 @@ public sealed class PosterService
 
     public bool TryHandleRackObjectAction(GameLocation location, Vector2 tile, StardewValley.Object obj, Farmer who)
     {
-        var itemId = obj.ItemId;
-        if (!IsPosterRackObjectId(itemId))
+        if (!IsPosterRackObjectId(obj.ItemId))
         {
             return false;
         }
