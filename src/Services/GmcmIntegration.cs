@@ -47,8 +47,8 @@ public sealed class GmcmIntegration
             },
             () => I18n.Get("config.font_size.name"),
             () => I18n.Get("config.font_size.tooltip"),
-            min: 50,
-            max: 200,
+            min: UiText.MinimumFontSizePercent,
+            max: UiText.MaximumFontSizePercent,
             interval: 5);
         api.AddNumberOption(
             services.Manifest,
