@@ -86,9 +86,9 @@ public sealed class MegaphoneService
     /// the player's side, turned the way the player faces, and returns true so the game's own
     /// draw is skipped. Any other object returns false.
     /// </summary>
-    public bool TryDrawMegaphoneWhenHeld(Object obj, SpriteBatch spriteBatch, Vector2 objectPosition, Farmer f, float layerDepth)
+    public bool TryDrawMegaphoneWhenHeld(Object obj, SpriteBatch spriteBatch, Vector2 objectPosition, Farmer farmer, float layerDepth)
     {
-        if (!IsMegaphone(obj) || f is null)
+        if (!IsMegaphone(obj) || farmer is null)
             return false;
 
         var data = ItemRegistry.GetDataOrErrorItem(obj.QualifiedItemId);
@@ -96,16 +96,16 @@ public sealed class MegaphoneService
         Rectangle sourceRect = data.GetSourceRect();
         // The game draws a held object over the head; the megaphone is lowered to the mouth,
         // and to the side the player faces (2 down, 1 right, 3 left, 0 up).
-        float side = f.FacingDirection switch
+        float side = farmer.FacingDirection switch
         {
             1 => 24f,
             3 => -24f,
             _ => 0f
         };
         Vector2 position = objectPosition + new Vector2(side, 56f);
-        SpriteEffects effects = f.FacingDirection == 3 ? SpriteEffects.FlipHorizontally : SpriteEffects.None;
+        SpriteEffects effects = farmer.FacingDirection == 3 ? SpriteEffects.FlipHorizontally : SpriteEffects.None;
         // Facing up, the megaphone is behind the player.
-        float depth = f.FacingDirection == 0 ? Math.Max(0f, layerDepth - 0.0001f) : layerDepth;
+        float depth = farmer.FacingDirection == 0 ? Math.Max(0f, layerDepth - 0.0001f) : layerDepth;
         spriteBatch.Draw(texture, position, sourceRect, Color.White, 0f, Vector2.Zero, 4f, effects, depth);
         return true;
     }
