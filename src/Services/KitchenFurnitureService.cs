@@ -2031,8 +2031,7 @@ public sealed class KitchenFurnitureService
                      (DirtyPlateQualifiedItemId, 1)
                  })
         {
-            Item item = ItemRegistry.Create(id, count);
-            Item? leftover = who.addItemToInventory(item);
+            Item? leftover = who.addItemToInventory(ItemRegistry.Create(id, count));
             if (leftover != null && who.currentLocation != null)
             {
                 Game1.createItemDebris(leftover, who.Position, who.FacingDirection, who.currentLocation);
@@ -2315,8 +2314,7 @@ public sealed class KitchenFurnitureService
             return false;
         }
 
-        Rectangle replacementSource = GetCarriedPotArmSource(renderingCarriedPotFacingDirection);
-        sourceRectangle = replacementSource;
+        sourceRectangle = GetCarriedPotArmSource(renderingCarriedPotFacingDirection);
         position.Y += carriedPotArmYOffsetPixels * scale;
         carriedPotArmDrawPending = false;
         return true;
@@ -3032,7 +3030,7 @@ public sealed class KitchenFurnitureService
         messageKey = "";
         if (!IsSpatula(who.ActiveItem)
             || Math.Abs(who.TilePoint.X - (int)stove.TileLocation.X)
-            + Math.Abs(who.TilePoint.Y - (int)stove.TileLocation.Y) > 2
+            + Math.Abs(who.TilePoint.Y - (int)stove.TileLocation.Y) > InteractionDistanceTiles
             || stove.lastInputItem.Value is not { } pot
             || !stove.QualifiedItemId.Equals(GasStoveQualifiedItemId, StringComparison.OrdinalIgnoreCase)
             || !IsPot(pot))
@@ -3098,7 +3096,7 @@ public sealed class KitchenFurnitureService
     public bool CanTakeCompletedPotAt(GameLocation location, Point tile, Farmer who)
     {
         if (!IsSpatula(who.ActiveItem)
-            || Math.Abs(who.TilePoint.X - tile.X) + Math.Abs(who.TilePoint.Y - tile.Y) > 2
+            || Math.Abs(who.TilePoint.X - tile.X) + Math.Abs(who.TilePoint.Y - tile.Y) > InteractionDistanceTiles
             || !location.objects.TryGetValue(tile.ToVector2(), out SObject? stove)
             || !stove.QualifiedItemId.Equals(GasStoveQualifiedItemId, StringComparison.OrdinalIgnoreCase)
             || stove.lastInputItem.Value is not { } pot
@@ -3194,12 +3192,12 @@ public sealed class KitchenFurnitureService
 
         Texture2D texture = GetPotTexture(pot);
         Rectangle potSource = GetHorizontalFrameSource(BackPotFrameOneBased, 16, 16);
-        Vector2 base2 = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
-        Vector2 potTile = new(base2.X, base2.Y + GasStovePotOffsetY);
+        Vector2 stoveTile = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
+        Vector2 potTile = new(stoveTile.X, stoveTile.Y + GasStovePotOffsetY);
         Vector2 potScreen = Game1.GlobalToLocal(Game1.viewport, potTile);
         // Small epsilons order pot, ingredients and smoke above the stove sprite at the same depth
         // base.
-        spriteBatch.Draw(texture, new Rectangle((int)potScreen.X, (int)potScreen.Y, 16 * Game1.pixelZoom, 16 * Game1.pixelZoom), potSource, Color.White * alpha, 0f, Vector2.Zero, SpriteEffects.None,
+        spriteBatch.Draw(texture, new Rectangle((int)potScreen.X, (int)potScreen.Y, PotDrawSize, PotDrawSize), potSource, Color.White * alpha, 0f, Vector2.Zero, SpriteEffects.None,
             Math.Max(0f, ((y + 1) * 64 - 24) / 10000f) + (x * 0.00001f) + 0.000001f);
     }
 
@@ -3224,8 +3222,8 @@ public sealed class KitchenFurnitureService
         StoveTossAnimationState runtime = SynchronizeStoveTossRuntime(stove, pot, cooking);
         double currentMilliseconds = GetAnimationMilliseconds();
         double elapsedMilliseconds = Math.Max(0d, currentMilliseconds - runtime.TossStartedAtMilliseconds);
-        Vector2 base2 = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
-        Vector2 potTile = new(base2.X, base2.Y + GasStovePotOffsetY);
+        Vector2 stoveTile = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
+        Vector2 potTile = new(stoveTile.X, stoveTile.Y + GasStovePotOffsetY);
         float ingredientDepth = Math.Max(0f, ((y + 1) * 64 - 24) / 10000f) + (x * 0.00001f) + 0.000003f;
 
         for (int i = 0; i < runtime.IngredientItems.Count; i++)
@@ -3271,8 +3269,8 @@ public sealed class KitchenFurnitureService
 
         stoveSmokeAnimationTexture ??= services.Helper.ModContent.Load<Texture2D>("assets/furniture/gas_stove_smoke.png");
         int frame = (int)(GetAnimationMilliseconds() / GasStoveFrameMilliseconds % StoveSmokeFrameCount);
-        Vector2 base2 = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
-        Vector2 smokeTile = new(base2.X, base2.Y + GasStovePotOffsetY);
+        Vector2 stoveTile = new Vector2(x * 64, (y + 1) * 64 - GasStoveFrameHeight);
+        Vector2 smokeTile = new(stoveTile.X, stoveTile.Y + GasStovePotOffsetY);
         Vector2 smokeScreen = Game1.GlobalToLocal(
             Game1.viewport,
             smokeTile + new Vector2(0f, StoveSmokeWorldOffsetY));
@@ -3340,7 +3338,7 @@ public sealed class KitchenFurnitureService
             state.TossRevision = Math.Max(0, state.TossRevision);
             state.ProgressPixels = Math.Clamp(state.ProgressPixels, 0, CookingProgressWidth);
             // Keeps the pending toss within the spatula range of 5 to 10.
-            state.PendingTossProgress = Math.Clamp(state.PendingTossProgress, 0, 10);
+            state.PendingTossProgress = Math.Clamp(state.PendingTossProgress, 0, MaximumSpatulaProgress);
             state.Ingredients = state.Ingredients.Where(snapshot => snapshot != null && !string.IsNullOrWhiteSpace(snapshot.QualifiedItemId)).ToList();
             if (state.Ingredients.Count > 0)
             {
@@ -3975,7 +3973,7 @@ public sealed class KitchenFurnitureService
 
     private static void SetDishRackPlateCount(SObject rack, int count)
     {
-        rack.modData[DishRackPlateCountKey] = Math.Clamp(count, 0, 4).ToString(CultureInfo.InvariantCulture);
+        rack.modData[DishRackPlateCountKey] = Math.Clamp(count, 0, DishRackCapacity).ToString(CultureInfo.InvariantCulture);
     }
 
     private static bool ReadFlag(SObject obj, string key)
