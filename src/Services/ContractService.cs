@@ -1441,8 +1441,8 @@ public sealed class ContractService
             {
                 Id = "fallback_sales",
                 TitleKey = "contracts.generated.title.standard",
-                StandardDurationDays = StandardDurationDays,
-                HardDurationDays = HardDurationDays,
+                StandardDurationDays = ContractService.StandardDurationDays,
+                HardDurationDays = ContractService.HardDurationDays,
                 Objectives = new[]
                 {
                     new ContractTemplateObjectiveDef { Type = "product_stock", StandardRequired = 12, HardRequired = 28 },
