@@ -248,7 +248,7 @@ namespace CommercializationOfStardewValley.Services
             Point target,
             NPC npc,
             int maxRadius,
-            int searchLimit = 512)
+            int searchLimit = MaxPathSearchIterations)
         {
 
             var totalTimer = System.Diagnostics.Stopwatch.StartNew();

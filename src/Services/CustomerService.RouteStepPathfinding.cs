@@ -45,7 +45,7 @@ namespace CommercializationOfStardewValley.Services
         /// fewest hops to the most. Returns null when already at the destination, when nothing is
         /// reachable, or when the search was deferred (check lastRoutePathBuildDeferred).
         /// </summary>
-        private RouteStepState? FindNextRouteStep(GameLocation start, GameLocation destination, NPC npc, string? forbiddenNextLocationName = null, int searchLimit = 512, IReadOnlySet<string>? forbiddenRouteStepIdentities = null)
+        private RouteStepState? FindNextRouteStep(GameLocation start, GameLocation destination, NPC npc, string? forbiddenNextLocationName = null, int searchLimit = MaxPathSearchIterations, IReadOnlySet<string>? forbiddenRouteStepIdentities = null)
         {
             var startName = start.NameOrUniqueName;
             var destinationName = destination.NameOrUniqueName;
@@ -107,7 +107,7 @@ namespace CommercializationOfStardewValley.Services
             return null;
         }
 
-        private RouteStepState? TryFindReachableRouteStep(GameLocation start, GameLocation destination, NPC npc, IEnumerable<RouteStepState> steps, int searchLimit = 512)
+        private RouteStepState? TryFindReachableRouteStep(GameLocation start, GameLocation destination, NPC npc, IEnumerable<RouteStepState> steps, int searchLimit = MaxPathSearchIterations)
         {
             lastRoutePathBuildDeferred = false;
             foreach (var step in steps)
