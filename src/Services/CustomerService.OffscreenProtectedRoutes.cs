@@ -538,7 +538,7 @@ namespace CommercializationOfStardewValley.Services
         {
             // Probes under 250 ms are never reported. Beyond that, the diagnostics object decides
             // how often to report.
-            if (diagnostics == null || diagnostics.ElapsedMilliseconds < 250 || !diagnostics.ShouldLogProgress(SourceRouteProbeWarningInterval, SourceRouteVerySlowWarningMs))
+            if (diagnostics == null || diagnostics.ElapsedMilliseconds < SourceRouteSlowWarningMs || !diagnostics.ShouldLogProgress(SourceRouteProbeWarningInterval, SourceRouteVerySlowWarningMs))
             {
                 return;
             }

@@ -277,7 +277,7 @@ public sealed partial class CustomerService
         CacheSourceRoute(realNpc, routeAnchor, probeResult.RouteSource.Value, $"prewarm:{value.PriorityReason}");
         // A single probe slice taking 250 ms or more is logged as a warning; faster ones stay at
         // trace level.
-        LogLevel prewarmLevel = probeStopwatch.ElapsedMilliseconds >= 250 ? LogLevel.Warn : LogLevel.Trace;
+        LogLevel prewarmLevel = probeStopwatch.ElapsedMilliseconds >= SourceRouteSlowWarningMs ? LogLevel.Warn : LogLevel.Trace;
         services.Monitor.Log($"COS customer source route prewarmed: routeWork=source-chain, lod={GetSourceRouteLod(realNpc)}, realNpc={realNpc.Name}, source={realNpc.currentLocation.NameOrUniqueName}@{realNpc.TilePoint}, spawn={probeResult.RouteSource.Value.Location.NameOrUniqueName}@{probeResult.RouteSource.Value.Tile}, reason={probeResult.RouteSource.Value.Reason}, elapsedMs={probeStopwatch.ElapsedMilliseconds}", prewarmLevel);
     }
 
