@@ -581,7 +581,7 @@ namespace CommercializationOfStardewValley.Services
         {
             stopwatch.Stop();
             // Spawn stages use a lower 32 ms threshold than the 100 ms used for whole operations.
-            if (stopwatch.ElapsedMilliseconds < 32)
+            if (stopwatch.ElapsedMilliseconds < CustomerSpawnStageWarningMs)
             {
                 return;
             }
