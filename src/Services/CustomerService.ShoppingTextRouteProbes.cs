@@ -359,8 +359,8 @@ public sealed partial class CustomerService
             StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, int> pathSuccessCounts = new(
             StringComparer.OrdinalIgnoreCase);
-        private int nextProbeProgressWarning = 25;
-        private long nextElapsedProgressWarning = 1000L;
+        private int nextProbeProgressWarning = SourceRouteProbeWarningInterval;
+        private long nextElapsedProgressWarning = SourceRouteVerySlowWarningMs;
         private string currentStage = "";
         private string lastCandidate = "";
         private string lastPathProbe = "";
