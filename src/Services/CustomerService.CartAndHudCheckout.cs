@@ -305,8 +305,8 @@ public sealed partial class CustomerService
         var state=services.Save.Current.MirrorCustomers.FirstOrDefault(candidate=>candidate.Id.Equals(customerId,StringComparison.OrdinalIgnoreCase));
         // The run id must match so a stale or repeated claim cannot finish a newer checkout.
         if(state==null||!state.CheckoutRunId.Equals(checkoutRunId,StringComparison.OrdinalIgnoreCase)||state.Phase!=MirrorCustomerPhase.WaitingForCheckout||state.RegisterQueueIndex!=0||state.Cart.Count==0||!HasValidRegisterBinding(state))return false;
-        var said=services.Checkout.FinishCustomerCheckout(state,finalizedTotal,claimantPlayerId:claimantPlayerId);
-        Game1.addHUDMessage(new HUDMessage(I18n.Get("customer.checkout_done",new{Items=said}),HUDMessage.newQuest_type));
+        var checkoutTotal=services.Checkout.FinishCustomerCheckout(state,finalizedTotal,claimantPlayerId:claimantPlayerId);
+        Game1.addHUDMessage(new HUDMessage(I18n.Get("customer.checkout_done",new{Items=checkoutTotal}),HUDMessage.newQuest_type));
         BeginCustomerLeavingStore(state);
         // The queue is reconciled after the head leaves so the next customer moves up before
         // saving.
