@@ -450,7 +450,7 @@ public sealed partial class CustomerService
             // and board game items) that are still in stock.
             return item.Category is CosItemCategory.Artifact or CosItemCategory.Entertainment or CosItemCategory.Mineral && batch.Quantity>0;
         // A non-"Loose" line needs the batch's product_form tag to equal the line's form.
-        if(profile!=null&&!profile.ProductForm.Equals("Loose",StringComparison.OrdinalIgnoreCase)&&!(batch.ValueTagData.TryGetValue("product_form",out var body)&&body.Equals(profile.ProductForm,StringComparison.OrdinalIgnoreCase)))
+        if(profile!=null&&!profile.ProductForm.Equals("Loose",StringComparison.OrdinalIgnoreCase)&&!(batch.ValueTagData.TryGetValue("product_form",out var batchForm)&&batchForm.Equals(profile.ProductForm,StringComparison.OrdinalIgnoreCase)))
             return false;
         // A promotion target overrides every other intent and matches item, preserve type and
         // preserved item exactly.
