@@ -203,9 +203,9 @@ public sealed partial class CustomerService
         {
             Rectangle nextPosition = npc.nextPosition(direction);
             bool hardCollision = location.isCollidingPosition(nextPosition, Game1.viewport, false, 0, false, npc);
-            bool softCollisionWithSailing = location.isCollidingPosition(nextPosition, Game1.viewport, false, 0, false, npc, true, false, false, false);
+            bool pathCollision = location.isCollidingPosition(nextPosition, Game1.viewport, false, 0, false, npc, true, false, false, false);
 
-            if (!hardCollision && !softCollisionWithSailing)
+            if (!hardCollision && !pathCollision)
             {
                 return true;
             }
