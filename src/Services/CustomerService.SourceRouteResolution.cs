@@ -17,14 +17,14 @@ namespace CommercializationOfStardewValley.Services
         private string GetSourceRouteLod(NPC realNpc)
         {
             GameLocation location = realNpc.currentLocation;
-            GameLocation player = Game1.currentLocation;
-            if (location is null || player is null)
+            GameLocation playerLocation = Game1.currentLocation;
+            if (location is null || playerLocation is null)
                 return "virtual mapDistance=2+";
             // Locations are compared by NameOrUniqueName with a case-insensitive match, not by
             // reference.
-            if (location.NameOrUniqueName.Equals(player.NameOrUniqueName, StringComparison.OrdinalIgnoreCase))
+            if (location.NameOrUniqueName.Equals(playerLocation.NameOrUniqueName, StringComparison.OrdinalIgnoreCase))
                 return "visible mapDistance=0";
-            return AreRouteMapsAdjacent(player, location, realNpc) ? "prewarm mapDistance=1" : "virtual mapDistance=2+";
+            return AreRouteMapsAdjacent(playerLocation, location, realNpc) ? "prewarm mapDistance=1" : "virtual mapDistance=2+";
         }
         /// <summary>
         /// Tries the sources in a fixed order: exterior door chain (indoor only), current or nearby
