@@ -538,7 +538,7 @@ namespace CommercializationOfStardewValley.Services
         {
             // Probes under 250 ms are never reported. Beyond that, the diagnostics object decides
             // how often to report.
-            if (diagnostics == null || diagnostics.ElapsedMilliseconds < 250 || !diagnostics.ShouldLogProgress(SourceRouteProbeWarningInterval, SourceRouteVerySlowWarningMs))
+            if (diagnostics == null || diagnostics.ElapsedMilliseconds < SourceRouteSlowWarningMs || !diagnostics.ShouldLogProgress(SourceRouteProbeWarningInterval, SourceRouteVerySlowWarningMs))
             {
                 return;
             }
@@ -581,7 +581,7 @@ namespace CommercializationOfStardewValley.Services
         {
             stopwatch.Stop();
             // Spawn stages use a lower 32 ms threshold than the 100 ms used for whole operations.
-            if (stopwatch.ElapsedMilliseconds < 32)
+            if (stopwatch.ElapsedMilliseconds < CustomerSpawnStageWarningMs)
             {
                 return;
             }
