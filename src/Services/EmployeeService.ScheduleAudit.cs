@@ -286,10 +286,10 @@ public sealed partial class EmployeeService
                 if (ok)
                 {
                     observation.Completed = true;
-                    observation.Status = observation.TransitionTicks >= 180 ? "slow" : "ok";
+                    observation.Status = observation.TransitionTicks >= CriticalScheduleTransitionWarningTicks ? "slow" : "ok";
                 }
                 else
-                    observation.Status = observation.TransitionTicks >= 180 ? "late" : "pending";
+                    observation.Status = observation.TransitionTicks >= CriticalScheduleTransitionWarningTicks ? "late" : "pending";
             }
             // The snapshot is logged once per record, and the warning once after the status first
             // becomes late or slow. This keeps a checkpoint from spamming the log every tick.
@@ -301,7 +301,7 @@ public sealed partial class EmployeeService
             if ((observation.Status is "late" or "slow") && !observation.WarningLogged)
             {
                 observation.WarningLogged = true;
-                this.services.Monitor.Log($"COS employee schedule transition {(ok ? "slow" : "invalid")}: checkpoint={timeQuarterHourOfDay / 100:00}:{timeQuarterHourOfDay % 100:00}, elapsedTicks={observation.TransitionTicks}, threshold={180}, id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, role={employee.Role}, expected={observation.Expected}, actual={observation.ActualPhase}, loc={observation.LocationName}@{observation.Tile}, target={employee.TargetTile}, controller={(npc?.controller == null ? "none" : "active")}, reason={observation.Reason}", LogLevel.Warn);
+                this.services.Monitor.Log($"COS employee schedule transition {(ok ? "slow" : "invalid")}: checkpoint={timeQuarterHourOfDay / 100:00}:{timeQuarterHourOfDay % 100:00}, elapsedTicks={observation.TransitionTicks}, threshold={CriticalScheduleTransitionWarningTicks}, id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, role={employee.Role}, expected={observation.Expected}, actual={observation.ActualPhase}, loc={observation.LocationName}@{observation.Tile}, target={employee.TargetTile}, controller={(npc?.controller == null ? "none" : "active")}, reason={observation.Reason}", LogLevel.Warn);
             }
         }
     }
