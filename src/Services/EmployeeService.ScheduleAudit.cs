@@ -370,7 +370,7 @@ public sealed partial class EmployeeService
         stopwatch.Stop();
         // Logs only when a step took 25 ms or more, or when the result is one of the listed
         // failure results.
-        var slow = stopwatch.ElapsedMilliseconds >= 25 || approachMs >= 25 || moveMs >= 25;
+        var slow = stopwatch.ElapsedMilliseconds >= EmployeeRouteDiagnosticSlowWarningMs || approachMs >= EmployeeRouteDiagnosticSlowWarningMs || moveMs >= EmployeeRouteDiagnosticSlowWarningMs;
         if (!slow && result is not "approach-zero" and not "approach-budget-deferred" and not "move-not-started" and not "warp-failed" and not "no-route-step") return;
         var stepDetail = step.HasValue ? $"stepExit={step.Value.ExitTile}, stepApproach={step.Value.ApproachTile}, next={step.Value.NextLocationName}" : "step=null";
         var approachDetail = approach.HasValue ? $"approach={approach.Value}" : "approach=null";
