@@ -18,7 +18,7 @@ public sealed partial class EmployeeService
 
         int commutingInThisIndoorLocation = this.runtimeEmployees.Values.Count(npc => npc.currentLocation == location);
         // Fewer than four employees in one room never throttles, whatever the room size.
-        if (commutingInThisIndoorLocation < 4)
+        if (commutingInThisIndoorLocation < CrowdedIndoorEmployeeThreshold)
         {
             return false;
         }
@@ -26,7 +26,7 @@ public sealed partial class EmployeeService
         // Size comes from layer 0 only, e.g. a 12x15 room is 180 tiles and throttles from four
         // employees up, while a larger room needs six.
         int estimatedTileCount = location.map.Layers[0].LayerWidth * location.map.Layers[0].LayerHeight;
-        return estimatedTileCount <= 180 || commutingInThisIndoorLocation >= 6;
+        return estimatedTileCount <= CrowdedIndoorAreaTiles || commutingInThisIndoorLocation >= 6;
     }
 
     /// <summary>

@@ -426,7 +426,7 @@ namespace CommercializationOfStardewValley.Services
             employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(420, 900);
             if (ShouldThrottleIndoorAmbientRoutine(npc.currentLocation))
             {
-                employee.NextRoutineTick = services.WorldSimulationClock.Tick + 720 + random.Next(0, 360);
+                employee.NextRoutineTick = services.WorldSimulationClock.Tick + CrowdedIndoorAmbientDelayTicks + random.Next(0, 360);
                 LogEmployeeRouteTrace("ambient-throttled-crowded-room", employee, npc, npc.currentLocation, npc.TilePoint, "nextRoutine=" + employee.NextRoutineTick);
                 return false;
             }
