@@ -16,9 +16,9 @@ public sealed partial class EmployeeService
             return false;
         }
 
-        int commutingInThisIndoorLocation = this.runtimeEmployees.Values.Count(npc => npc.currentLocation == location);
+        int employeesInThisIndoorLocation = this.runtimeEmployees.Values.Count(npc => npc.currentLocation == location);
         // Fewer than four employees in one room never throttles, whatever the room size.
-        if (commutingInThisIndoorLocation < CrowdedIndoorEmployeeThreshold)
+        if (employeesInThisIndoorLocation < CrowdedIndoorEmployeeThreshold)
         {
             return false;
         }
@@ -26,7 +26,7 @@ public sealed partial class EmployeeService
         // Size comes from layer 0 only, e.g. a 12x15 room is 180 tiles and throttles from four
         // employees up, while a larger room needs six.
         int estimatedTileCount = location.map.Layers[0].LayerWidth * location.map.Layers[0].LayerHeight;
-        return estimatedTileCount <= CrowdedIndoorAreaTiles || commutingInThisIndoorLocation >= 6;
+        return estimatedTileCount <= CrowdedIndoorAreaTiles || employeesInThisIndoorLocation >= 6;
     }
 
     /// <summary>
