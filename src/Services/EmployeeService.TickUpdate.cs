@@ -145,7 +145,7 @@ public sealed partial class EmployeeService
         if (services.WorldSimulationClock.Tick >= nextEmployeeDialogueTick)
         {
             // Dialogue ticks at most once every 15 simulation ticks.
-            nextEmployeeDialogueTick = services.WorldSimulationClock.Tick + 15;
+            nextEmployeeDialogueTick = services.WorldSimulationClock.Tick + EmployeeDialogueIntervalTicks;
             services.EmployeeDialogue.Tick();
         }
 
