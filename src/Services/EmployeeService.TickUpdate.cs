@@ -287,15 +287,15 @@ public sealed partial class EmployeeService
 
         request.Attempts++;
         // Each request gets three real attempts, 15 ticks apart, before falling back.
-        if (request.Attempts < 3)
+        if (request.Attempts < EmployeeCommutePrewarmMaxAttempts)
         {
-            request.NextAttemptTick = tick + 15;
+            request.NextAttemptTick = tick + EmployeeCommutePrewarmRetryTicks;
             return;
         }
 
         employeeCommutePrewarmQueue.Remove(request.Key);
         // A full cycle of phase/location/topology/tile-coherent bypasses keeps the safety fallback without a compile on each tick.
-        employeeCommutePrewarmBypassRetryTicks[request.Key] = tick + 180;
+        employeeCommutePrewarmBypassRetryTicks[request.Key] = tick + EmployeeCommutePrewarmFailureRetryTicks;
         services.Monitor.Log($"COS employee commute prewarm fallback: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, phase={request.Phase}, kind={request.Kind}, loc={request.LocationName}@{request.StartTile}, target={request.TargetTile}, destination={request.DestinationLocationName}, attempts={request.Attempts}", LogLevel.Info);
     }
 
