@@ -217,7 +217,7 @@ namespace CommercializationOfStardewValley.Services
 
             state.StalledTicks++;
             employee.PathBlockedTicks = state.StalledTicks;
-            if (state.StalledTicks < 480)
+            if (state.StalledTicks < EmployeeOutdoorRouteStallTicks)
             {
                 return;
             }
@@ -236,9 +236,9 @@ namespace CommercializationOfStardewValley.Services
             // A farmer or NPC in the way may move on its own, so the hard reset is held off until
             // 720 ticks. The == 480 test logs that once per stall, since later ticks skip the
             // line-186 path only when it fails.
-            if (dynamicCharacterBlock && state.StalledTicks < 720)
+            if (dynamicCharacterBlock && state.StalledTicks < EmployeeDynamicRouteStallTicks)
             {
-                if (state.StalledTicks == 480)
+                if (state.StalledTicks == EmployeeOutdoorRouteStallTicks)
                 {
                     services.Monitor.Log($"COS employee route temporarily blocked by character: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, role={employee.Role}, phase={employee.Phase}, loc={locationName}@{npc.TilePoint}, target={target}, stalledTicks={state.StalledTicks}, block={blockDescription}", LogLevel.Info);
                 }
@@ -266,9 +266,9 @@ namespace CommercializationOfStardewValley.Services
             ClearEmployeePath(employee);
             // A 60-tick delay before replanning keeps the walker from instantly rebuilding the
             // same blocked route.
-            nextRouteRetryTicks[routeKey] = services.WorldSimulationClock.Tick + 60;
+            nextRouteRetryTicks[routeKey] = services.WorldSimulationClock.Tick + EmployeeRouteStallRetryTicks;
             LogLevel level = recoveries >= 3 ? LogLevel.Warn : LogLevel.Info;
-            services.Monitor.Log($"COS employee route stall recovery: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, role={employee.Role}, phase={phase}, recoveries={recoveries}, stalledTicks={stalledTicks}, loc={locationName}@{npc.TilePoint}, pixel={npc.Position}, target={target}, pathCount={pathCount}, next={nextNode}, dynamicCharacterBlock={dynamicCharacterBlock}, retryTicks={60}, block={blockDescription}", level);
+            services.Monitor.Log($"COS employee route stall recovery: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, role={employee.Role}, phase={phase}, recoveries={recoveries}, stalledTicks={stalledTicks}, loc={locationName}@{npc.TilePoint}, pixel={npc.Position}, target={target}, pathCount={pathCount}, next={nextNode}, dynamicCharacterBlock={dynamicCharacterBlock}, retryTicks={EmployeeRouteStallRetryTicks}, block={blockDescription}", level);
         }
 
         private void ValidateActiveEmployeeRoute(EmployeeState employee, NPC npc)
