@@ -576,7 +576,7 @@ namespace CommercializationOfStardewValley.Services
 
             // Logs for the same employee, phase, location, target and length are throttled to once
             // every 900 ticks.
-            nextLongEmployeeOffscreenRouteLogTicks[logKey] = services.WorldSimulationClock.Tick + 900;
+            nextLongEmployeeOffscreenRouteLogTicks[logKey] = services.WorldSimulationClock.Tick + EmployeeLongOffscreenRouteLogCooldownTicks;
             LogLevel level = pathCount > EmployeeLongOffscreenRouteNodeThreshold ? LogLevel.Warn : LogLevel.Info;
             services.Monitor.Log($"COS long offscreen employee route shortcut: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={employee.Phase}, loc={location.NameOrUniqueName}, from={from}, target={target}, pathCount={pathCount}, map={width}x{height}, routeIntent={employee.RouteIntent}", level);
         }
