@@ -634,13 +634,13 @@ namespace CommercializationOfStardewValley.Services
 
             // Backoff doubles from 180 ticks: 180, 360, 720, then capped at 900 from the fourth
             // failure on.
-            int retryDelayTicks = 180;
+            int retryDelayTicks = RouteStepFailureBaseRetryTicks;
             for (int i = 1; i < Math.Min(failureCount, 4); i++)
             {
                 retryDelayTicks *= 2;
             }
 
-            routeStepFailureRetryTicks[cacheKey] = services.WorldSimulationClock.Tick + Math.Min(900, retryDelayTicks);
+            routeStepFailureRetryTicks[cacheKey] = services.WorldSimulationClock.Tick + Math.Min(RouteStepFailureMaxRetryTicks, retryDelayTicks);
         }
 
         private string GetEmployeeCommuteTransitionKey(EmployeeState employee, string phase)
