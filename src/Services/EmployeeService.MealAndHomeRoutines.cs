@@ -782,10 +782,10 @@ namespace CommercializationOfStardewValley.Services
                     store.NameOrUniqueName,
                     assignment.TargetTile,
                     mealName,
-                    services.WorldSimulationClock.Tick + 480,
+                    services.WorldSimulationClock.Tick + EmployeeMealDwellTicks,
                     usedVanillaAnimation);
                 LogEmployeeRouteTrace("meal-dwell-start", employee, npc, store, assignment.TargetTile,
-                    "period=" + period + ", table=" + assignment.TableTile + ", dwellTicks=" + 480 + ", food=" + mealName + ", vanillaAnimation=" + usedVanillaAnimation);
+                    "period=" + period + ", table=" + assignment.TableTile + ", dwellTicks=" + EmployeeMealDwellTicks + ", food=" + mealName + ", vanillaAnimation=" + usedVanillaAnimation);
                 ShowEmployeeMealBubble(npc, "employee.bubble.eating.good", employee, mealName);
                 activeMealSessions[assignmentKey].FirstBubbleShown = true;
             }
