@@ -284,7 +284,7 @@ namespace CommercializationOfStardewValley.Services
                 && npc.TilePoint == employee.TargetTile)
             {
                 employee.TargetTile = Point.Zero;
-                employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(900, 1801);
+                employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(EmployeeWanderRestMinTicks, EmployeeWanderRestMaxTicks + 1);
             }
 
             bool walkingWander = npc.controller is not null

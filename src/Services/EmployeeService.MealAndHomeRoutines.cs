@@ -459,7 +459,7 @@ namespace CommercializationOfStardewValley.Services
                 employee.TargetTile = Point.Zero;
                 // After arriving, the employee rests for 900 to 1800 ticks, because the upper
                 // bound of Next is exclusive.
-                employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(900, 1801);
+                employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(EmployeeWanderRestMinTicks, EmployeeWanderRestMaxTicks + 1);
                 employee.StatusTextKey = "employee.dialogue.normal";
                 return false;
             }
