@@ -404,7 +404,7 @@ namespace CommercializationOfStardewValley.Services
             // ticks, which is raised to 600.
             employee.OffscreenRouteDurationTicks = Math.Clamp(
                 pathCount * EmployeeOffscreenRouteTicksPerNode,
-                600,
+                EmployeeOffscreenRouteMinDurationTicks,
                 EmployeeOffscreenRouteMaxDurationTicks);
             employee.OffscreenRoutePathCount = pathCount;
             employee.OffscreenRouteRetryCount = 0;

@@ -746,7 +746,7 @@ public sealed partial class EmployeeService
         }
 
         // Durations below 600 ticks or above EmployeeOffscreenRouteMaxDurationTicks are rejected.
-        if (employee.OffscreenRouteDurationTicks < 600
+        if (employee.OffscreenRouteDurationTicks < EmployeeOffscreenRouteMinDurationTicks
             || employee.OffscreenRouteDurationTicks > EmployeeOffscreenRouteMaxDurationTicks)
         {
             return $"route-duration-invalid value={employee.OffscreenRouteDurationTicks}";
