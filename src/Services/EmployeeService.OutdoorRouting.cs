@@ -219,10 +219,10 @@ public sealed partial class EmployeeService
         // Stopwatch.Frequency is ticks per second, so this is 4 ms of stopwatch ticks; at a
         // frequency of 10,000,000 the budget is 40,000 ticks. Max(1, ...) keeps the budget above
         // zero on a very coarse timer.
-        var elapsedBudget = Math.Max(1, Stopwatch.Frequency * 4 / 1000);
+        var elapsedBudget = Math.Max(1, Stopwatch.Frequency * EmployeeRouteWorkPathBuildBudgetMs / 1000);
         // Two caps hold per simulation tick: at most 3 started path builds and under 4 ms of
         // summed build time. Whichever is hit first stops further builds until the tick changes.
-        return employeeRouteWorkPathBuildsThisTick < 3
+        return employeeRouteWorkPathBuildsThisTick < EmployeeRouteWorkMaxPathBuildsPerTick
             && employeeRouteWorkPathBuildElapsedStopwatchTicks < elapsedBudget;
     }
 
