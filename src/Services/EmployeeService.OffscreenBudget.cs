@@ -529,7 +529,7 @@ namespace CommercializationOfStardewValley.Services
             if (cursor < 0)
                 cursor = Math.Clamp(employee.PathNodeIndex, 0, employee.PathNodes.Count - 1);
 
-            int searchRadius = Math.Min(6, employee.PathNodes.Count - 1);
+            int searchRadius = Math.Min(EmployeeVisibleRouteRepairNodeRadius, employee.PathNodes.Count - 1);
             for (int offset = 0; offset <= searchRadius; offset++)
             {
                 int forward = cursor + offset;
