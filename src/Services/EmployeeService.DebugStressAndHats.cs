@@ -62,7 +62,7 @@ public sealed partial class EmployeeService
         // covers slow ticks where it stayed the same, so together they never log the same tick
         // twice.
         if (phaseBefore.Equals(employee.Phase, StringComparison.OrdinalIgnoreCase) ||
-            stopwatch.ElapsedMilliseconds < 50)
+            stopwatch.ElapsedMilliseconds < EmployeeUpdateSlowWarningMs)
         {
             return;
         }
@@ -77,7 +77,7 @@ public sealed partial class EmployeeService
 
         this.nextRouteLogTicks[logKey] = this.services.WorldSimulationClock.Tick + EmployeeService.EmployeeRestockPlanCheckIntervalTicks;
         this.services.Monitor.Log(
-            $"COS employee schedule transition slow: elapsedMs={stopwatch.ElapsedMilliseconds}, thresholdMs={50}, id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, role={employee.Role}, expected={this.DescribeExpectedEmployeeSchedule(employee)}, actual={phaseBefore}->{employee.Phase}, loc={locationBefore}@{tileBefore}->{npc.currentLocation?.NameOrUniqueName ?? "null"}@{npc.TilePoint}, target={employee.TargetTile}, controller={(npc.controller is null ? "none" : "active")}",
+            $"COS employee schedule transition slow: elapsedMs={stopwatch.ElapsedMilliseconds}, thresholdMs={EmployeeUpdateSlowWarningMs}, id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, role={employee.Role}, expected={this.DescribeExpectedEmployeeSchedule(employee)}, actual={phaseBefore}->{employee.Phase}, loc={locationBefore}@{tileBefore}->{npc.currentLocation?.NameOrUniqueName ?? "null"}@{npc.TilePoint}, target={employee.TargetTile}, controller={(npc.controller is null ? "none" : "active")}",
             LogLevel.Warn);
     }
 
@@ -91,7 +91,7 @@ public sealed partial class EmployeeService
     {
         // The caller's stopwatch is stopped here, so it reads as finished after this call.
         stopwatch.Stop();
-        if (stopwatch.ElapsedMilliseconds < 50)
+        if (stopwatch.ElapsedMilliseconds < EmployeeUpdateSlowWarningMs)
         {
             return;
         }
@@ -116,7 +116,7 @@ public sealed partial class EmployeeService
     private void LogEmployeeServiceUpdateIfSlow(Stopwatch stopwatch, int activeCount)
     {
         stopwatch.Stop();
-        if (stopwatch.ElapsedMilliseconds < 50)
+        if (stopwatch.ElapsedMilliseconds < EmployeeServiceSlowWarningMs)
         {
             return;
         }
