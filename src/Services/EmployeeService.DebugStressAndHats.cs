@@ -652,7 +652,7 @@ public sealed partial class EmployeeService
         // The flag is set before the scan, so a partial or failed scan is not retried until
         // InvalidateHatContentCache resets it.
         this.employeeHatMetricsReady = true;
-        for (int hatIndex = 0; hatIndex < 3; hatIndex++)
+        for (int hatIndex = 0; hatIndex < EmployeeService.EmployeeHatFrameCount; hatIndex++)
         {
             Microsoft.Xna.Framework.Rectangle source = employeeHatSourceRects[hatIndex];
             // A frame outside the texture keeps its default bottom row of 15.
