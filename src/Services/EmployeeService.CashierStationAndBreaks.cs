@@ -35,7 +35,7 @@ namespace CommercializationOfStardewValley.Services
             // and retried in 30 ticks.
             if (!tileAvailability.Equals("ok", StringComparison.OrdinalIgnoreCase))
             {
-                cursor.RetryTick = tick + 30;
+                cursor.RetryTick = tick + RestockerDoorwayDispersalRetryTicks;
                 return;
             }
 
@@ -82,7 +82,7 @@ namespace CommercializationOfStardewValley.Services
                     AdvanceRestockerDoorwayDispersalCandidate(cursor);
                     return;
                 }
-                cursor.RetryTick = tick + (lastEmployeeRoutePathBuildDeferred ? 1 : 30);
+                cursor.RetryTick = tick + (lastEmployeeRoutePathBuildDeferred ? 1 : RestockerDoorwayDispersalRetryTicks);
                 return;
             }
 
@@ -91,7 +91,7 @@ namespace CommercializationOfStardewValley.Services
             // is never given a controller that cannot move.
             if (path is null || path.Count <= 0 || !IsIndoorPathAvailable(npc, store, pathController!.pathToEndPoint, out _))
             {
-                cursor.RetryTick = tick + 30;
+                cursor.RetryTick = tick + RestockerDoorwayDispersalRetryTicks;
                 return;
             }
 

@@ -760,7 +760,7 @@ public sealed partial class EmployeeService
                 // When the candidates run out, the search starts again at radius 2 after 60 ticks.
                 cursor.Radius = 2;
                 cursor.PerimeterIndex = 0;
-                cursor.RetryTick = currentTick + 60;
+                cursor.RetryTick = currentTick + RestockerDoorwayDispersalExhaustedRetryTicks;
                 return true;
             }
 
