@@ -752,8 +752,7 @@ public sealed partial class EmployeeService
         }
 
         // At most 8 candidates are probed per tick to limit pathfinding cost.
-        const int maxProbeAttemptsPerTick = 8;
-        for (int attempt = 0; attempt < maxProbeAttemptsPerTick; attempt++)
+        for (int attempt = 0; attempt < RestockerDoorwayDispersalCandidatesPerTick; attempt++)
         {
             if (!TryGetRestockerDoorwayDispersalCandidate(store, cursor, out Point candidate))
             {
