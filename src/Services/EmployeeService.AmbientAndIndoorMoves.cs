@@ -807,7 +807,7 @@ public sealed partial class EmployeeService
         int height = location.map.Layers[0].LayerHeight;
         // The two outermost rows and columns on each side count as boundary: on a 20-wide map, x
         // of 0, 1, 18 and 19.
-        return tile.X <= 1 || tile.Y <= 1 || tile.X >= width - 1 - 1 || tile.Y >= height - 1 - 1;
+        return tile.X <= IndoorBoundaryBufferTiles || tile.Y <= IndoorBoundaryBufferTiles || tile.X >= width - 1 - IndoorBoundaryBufferTiles || tile.Y >= height - 1 - IndoorBoundaryBufferTiles;
     }
 
     /// <summary>
