@@ -644,9 +644,9 @@ public sealed partial class EmployeeService
             maximumY = Math.Max(minimumY + 1, height - 1 - 1);
         }
 
-        var candidates = new List<Point>(4);
+        var candidates = new List<Point>(RandomWalkPathCandidateLimit);
         var checkedCandidates = new HashSet<Point>();
-        for (var attempt = 0; attempt < 80 && candidates.Count < 4; attempt++)
+        for (var attempt = 0; attempt < 80 && candidates.Count < RandomWalkPathCandidateLimit; attempt++)
         {
             var candidate = new Point(this.random.Next(minimumX, maximumX), this.random.Next(minimumY, maximumY));
             if (candidate == npc.TilePoint)
