@@ -640,8 +640,8 @@ public sealed partial class EmployeeService
         {
             minimumX = 2;
             minimumY = 2;
-            maximumX = Math.Max(minimumX + 1, width - 1 - 1);
-            maximumY = Math.Max(minimumY + 1, height - 1 - 1);
+            maximumX = Math.Max(minimumX + 1, width - 1 - IndoorBoundaryBufferTiles);
+            maximumY = Math.Max(minimumY + 1, height - 1 - IndoorBoundaryBufferTiles);
         }
 
         var candidates = new List<Point>(RandomWalkPathCandidateLimit);
