@@ -526,7 +526,7 @@ public sealed partial class EmployeeService
         // At most four seat assignments are active per period and store; further staff wait, and
         // the call reports deferral.
         if (waiting.Count > 0 &&
-            activeSeatAssignments >= 4)
+            activeSeatAssignments >= MealConcurrentAssignmentLimit)
         {
             lastEmployeeRoutePathBuildDeferred = true;
             LogEmployeeRouteTrace(
@@ -589,7 +589,7 @@ public sealed partial class EmployeeService
             {
                 // At most eight candidates are checked per call; the rest wait for a later tick,
                 // and the cursor position is kept.
-                if (consideredCandidates >= 8)
+                if (consideredCandidates >= MealSeatStaticCandidateChecksPerTick)
                 {
                     lastEmployeeRoutePathBuildDeferred = true;
                     LogEmployeeRouteTrace(
