@@ -457,7 +457,7 @@ public sealed partial class EmployeeService
             return;
 
         // Unforced syncs run at most once every 30 simulation ticks.
-        nextRuntimeEmployeeSyncTick = services.WorldSimulationClock.Tick + 30;
+        nextRuntimeEmployeeSyncTick = services.WorldSimulationClock.Tick + RuntimeEmployeeSyncIntervalTicks;
         List<(EmployeeState Employee, NPC Npc, GameLocation Location)> prepared = [];
         List<NPC> newlyCreated = [];
         foreach (EmployeeState employee in GetRuntimeActiveEmployees())
