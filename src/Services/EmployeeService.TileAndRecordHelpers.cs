@@ -595,7 +595,7 @@ public sealed partial class EmployeeService
         if (baseExpected <= 0)
             return false;
 
-        double ratio = level >= 2 ? 4.0 : 2.0;
+        double ratio = level >= 2 ? WelfareTwoSalaryMultiplier : WelfareOneSalaryMultiplier;
         // The salary must be at least twice the base expectation for level 1 and four times it for
         // level 2. A base of 300 needs 600 and 1200.
         int threshold = (int)Math.Ceiling(baseExpected * ratio);
