@@ -204,7 +204,7 @@ namespace CommercializationOfStardewValley.Services
                     // After success the next plan may be checked after 1 tick so batches chain;
                     // after failure wait the full interval. For example, at tick 1000 that gives
                     // 1001 or 1000 plus the interval.
-                    this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + (won ? 1 : EmployeeRestockPlanCheckIntervalTicks);
+                    this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + (won ? EmployeeRestockContinuationDelayTicks : EmployeeRestockPlanCheckIntervalTicks);
                     if (won)
                     {
                         // Completed batch work should not wait for the ordinary ambient schedule,
@@ -243,7 +243,7 @@ namespace CommercializationOfStardewValley.Services
                 // false so the caller may choose another routine.
                 if (planProbe == RestockPlanProbeResult.PendingBudget || planProbe == RestockPlanProbeResult.PendingProbe)
                 {
-                    this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + 1;
+                    this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + EmployeeRestockContinuationDelayTicks;
                 }
                 string decision = planProbe switch
                 {
