@@ -173,10 +173,10 @@ namespace CommercializationOfStardewValley.Services
                 int shelfFacing = this.GetPlannedShelfFacing(employee, location);
                 if (this.MoveEmployeeTo(employee, npc, location, employee.ShelfTile, shelfFacing, "walking_shelf"))
                 {
-                    bool won = this.TryCompletePlannedRestock(employee, location, out int movedCount, out string completeFailureReason);
-                    employee.Phase = won ? "restocking" : "idle";
-                    employee.StatusTextKey = won ? "employee.dialogue.restocking" : "employee.dialogue.normal";
-                    if (won)
+                    bool completed = this.TryCompletePlannedRestock(employee, location, out int movedCount, out string completeFailureReason);
+                    employee.Phase = completed ? "restocking" : "idle";
+                    employee.StatusTextKey = completed ? "employee.dialogue.restocking" : "employee.dialogue.normal";
+                    if (completed)
                     {
                         this.lastRestockPlanDiagnostics[employee.Id] = "stocked-batch:" + this.DescribeRestockPlan(employee, location);
                         this.LogEmployeeRestockDebug(employee, "shelf-stocked", this.DescribeRestockPlan(employee, location) + ", moved=" + movedCount, LogLevel.Info, 0);
@@ -191,7 +191,7 @@ namespace CommercializationOfStardewValley.Services
                         // out, on top of the plan cooldown set below.
                         employee.NextRoutineTick = this.services.WorldSimulationClock.Tick + 600;
                     }
-                    bool clearedCompletedPlan = won
+                    bool clearedCompletedPlan = completed
                         ? this.ClearCompletedRestockPlan(employee)
                         : this.CancelEmployeeRestockPlan(employee, "complete-failed:" + completeFailureReason);
                     // If clearing or cancelling the plan reports false, the plan is still live, so
@@ -204,8 +204,8 @@ namespace CommercializationOfStardewValley.Services
                     // After success the next plan may be checked after 1 tick so batches chain;
                     // after failure wait the full interval. For example, at tick 1000 that gives
                     // 1001 or 1000 plus the interval.
-                    this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + (won ? EmployeeRestockContinuationDelayTicks : EmployeeRestockPlanCheckIntervalTicks);
-                    if (won)
+                    this.nextRestockPlanTicks[employee.Id] = this.services.WorldSimulationClock.Tick + (completed ? EmployeeRestockContinuationDelayTicks : EmployeeRestockPlanCheckIntervalTicks);
+                    if (completed)
                     {
                         // Completed batch work should not wait for the ordinary ambient schedule,
                         // so ask the employee schedule for the next routine immediately.
