@@ -281,11 +281,11 @@ namespace CommercializationOfStardewValley.Services
             if (playerIsInLocation && IsEmployeeRouteTileNearViewport(npc.TilePoint))
                 return false;
 
-            int cursitn = GetEmployeeRouteCursorIndexForTile(employee, npc.TilePoint);
-            if (cursitn < 0)
+            int cursor = GetEmployeeRouteCursorIndexForTile(employee, npc.TilePoint);
+            if (cursor < 0)
                 return false;
 
-            var pathTilesForRemainder = employee.PathNodes.Skip(cursitn).ToList();
+            var pathTilesForRemainder = employee.PathNodes.Skip(cursor).ToList();
             if (pathTilesForRemainder.Count == 0)
                 return false;
             // The hidden route must begin at the NPC's actual tile. If the cursor node differs,
@@ -305,15 +305,15 @@ namespace CommercializationOfStardewValley.Services
             employee.PathNodeIndex = 0;
             employee.PathBlockedTicks = 0;
             employee.PathReplanCount++;
-            employee.RouteIntent = $"target={requestedTarget};driver=offscreen-cursor;reason={reason};cursor={cursitn}/{employee.PathNodes.Count}";
+            employee.RouteIntent = $"target={requestedTarget};driver=offscreen-cursor;reason={reason};cursor={cursor}/{employee.PathNodes.Count}";
             employee.TargetTile = requestedTarget;
             employee.Phase = phase;
             services.RuntimeRoutes.InvalidateReservations();
             activeEmployeePathTargets[routeKey] = requestedTarget;
             activeEmployeePathLocations[routeKey] = location.NameOrUniqueName;
-            activeEmployeePathReasons[routeKey] = $"offscreen-cursor target={requestedTarget} cursor={cursitn}/{employee.PathNodes.Count} count={remainingDistance} reason={reason}";
+            activeEmployeePathReasons[routeKey] = $"offscreen-cursor target={requestedTarget} cursor={cursor}/{employee.PathNodes.Count} count={remainingDistance} reason={reason}";
             StartOffscreenProtectedEmployeeRoute(employee, npc, location, npc.TilePoint, requestedTarget, remainingDistance, pathTilesForRemainder);
-            services.Monitor.Log($"COS employee route cursor kept offscreen: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={phase}, loc={location.NameOrUniqueName}, tile={npc.TilePoint}, target={requestedTarget}, cursor={cursitn}/{employee.PathNodes.Count}, count={remainingDistance}, playerInLocation={playerIsInLocation}, reason={reason}", LogLevel.Trace);
+            services.Monitor.Log($"COS employee route cursor kept offscreen: id={employee.Id[..Math.Min(8, employee.Id.Length)]}, name={employee.DisplayName}, phase={phase}, loc={location.NameOrUniqueName}, tile={npc.TilePoint}, target={requestedTarget}, cursor={cursor}/{employee.PathNodes.Count}, count={remainingDistance}, playerInLocation={playerIsInLocation}, reason={reason}", LogLevel.Trace);
             return true;
         }
 
