@@ -480,17 +480,17 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         GeneratedShelfTextureRevision revision = GetGeneratedTextureRevision(shelf, shelfDef, layout, slot);
         if (TryGetGeneratedTexture(shelf, layout, revision, out Texture2D cached)) return cached;
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, FlowerShelfCapacity);
         FlowerShelfSheet sheet = GetFlowerShelfSheet(layout);
         // The flower sheet uses fixed 32x48 frames. Frame 0 is the base, frames 1 to 3 are item
         // positions, frame 4 is a full overlay, and frame 5 is blended at 65 percent opacity.
-        Color[] result = new Color[32 * 48];
-        CopyFrame(sheet.Pixels, sheet.Width, result, 0, 32, 48);
-        for (int index = 0; index < units.Count && index < 3; index++)
+        Color[] result = new Color[FlowerShelfFrameWidth * FlowerShelfFrameHeight];
+        CopyFrame(sheet.Pixels, sheet.Width, result, 0, FlowerShelfFrameWidth, FlowerShelfFrameHeight);
+        for (int index = 0; index < units.Count && index < FlowerShelfCapacity; index++)
             BlendFlowerItemFrame(result, sheet, index + 1, sheet.ItemMarkers[index], GetItemSprite(units[index].Item, units[index].Chilled));
-        BlendFrame(result, sheet.Pixels, sheet.Width, 4, 32, 48, 1f);
-        BlendFrame(result, sheet.Pixels, sheet.Width, 5, 32, 48, 0.65f);
-        Texture2D texture = CreateTexture(32, 48, result);
+        BlendFrame(result, sheet.Pixels, sheet.Width, 4, FlowerShelfFrameWidth, FlowerShelfFrameHeight, 1f);
+        BlendFrame(result, sheet.Pixels, sheet.Width, 5, FlowerShelfFrameWidth, FlowerShelfFrameHeight, 0.65f);
+        Texture2D texture = CreateTexture(FlowerShelfFrameWidth, FlowerShelfFrameHeight, result);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 
@@ -498,17 +498,17 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         GeneratedShelfTextureRevision revision = GetGeneratedTextureRevision(shelf, shelfDef, layout, slot);
         if (TryGetGeneratedTexture(shelf, layout, revision, out Texture2D cached)) return cached;
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, WineCabinetCapacity);
         WineCabinetSheet sheet = GetWineCabinetSheet(layout);
         // The wine cabinet uses 48x48 frames. Items use frames 1 to 3 and get a bottle sprite, and
         // frame 4 is the front overlay at 65 percent. The loop relies on the sheet providing at
         // least three item markers.
-        Color[] result = new Color[48 * 48];
-        CopyFrame(sheet.Pixels, sheet.Width, result, 0, 48, 48);
-        for (int index = 0; index < units.Count && index < 3; index++)
+        Color[] result = new Color[WineCabinetFrameWidth * WineCabinetFrameHeight];
+        CopyFrame(sheet.Pixels, sheet.Width, result, 0, WineCabinetFrameWidth, WineCabinetFrameHeight);
+        for (int index = 0; index < units.Count && index < WineCabinetCapacity; index++)
             BlendWineCabinetItemFrame(result, sheet, index + 1, sheet.ItemMarkers[index], GetWineBottleSprite(units[index]));
-        BlendFrame(result, sheet.Pixels, sheet.Width, 4, 48, 48, 0.65f);
-        Texture2D texture = CreateTexture(48, 48, result);
+        BlendFrame(result, sheet.Pixels, sheet.Width, 4, WineCabinetFrameWidth, WineCabinetFrameHeight, 0.65f);
+        Texture2D texture = CreateTexture(WineCabinetFrameWidth, WineCabinetFrameHeight, result);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 
@@ -516,15 +516,15 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         GeneratedShelfTextureRevision revision = GetGeneratedTextureRevision(shelf, shelfDef, layout, slot);
         if (TryGetGeneratedTexture(shelf, layout, revision, out Texture2D cached)) return cached;
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, LowVegetableShelfCapacity);
         LowVegetableShelfSheet sheet = GetLowVegetableShelfSheet(layout);
         // The low vegetable shelf is a single 16x32 frame. The three items are placed by marker,
         // with no overlay pass.
-        Color[] result = new Color[16 * 32];
-        CopyFrame(sheet.Pixels, sheet.Width, result, 0, 16, 32);
-        for (int index = 0; index < units.Count && index < 3; index++)
+        Color[] result = new Color[LowVegetableShelfFrameWidth * LowVegetableShelfFrameHeight];
+        CopyFrame(sheet.Pixels, sheet.Width, result, 0, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight);
+        for (int index = 0; index < units.Count && index < LowVegetableShelfCapacity; index++)
             DrawLowVegetableShelfItem(result, index, sheet.Markers[index], GetItemSprite(units[index].Item, units[index].Chilled));
-        Texture2D texture = CreateTexture(16, 32, result);
+        Texture2D texture = CreateTexture(LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, result);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 }
