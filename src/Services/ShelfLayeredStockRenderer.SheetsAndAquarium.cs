@@ -170,14 +170,14 @@ public sealed partial class ShelfLayeredStockRenderer
         {
             // Frames are stacked vertically, 32 pixels apart, and the first frame is skipped; each
             // marker is looked for inside its own frame.
-            int y = (i + 1) * 32;
+            int y = (i + 1) * FlowerShelfFrameWidth;
             markerRects[i] = FindMarkerBoundsInFrame(
                 pixels,
                 texture.Width,
                 texture.Height,
                 y,
-                32,
-                48,
+                FlowerShelfFrameWidth,
+                FlowerShelfFrameHeight,
                 ExhibitionMarkerRed);
         }
 
@@ -203,14 +203,14 @@ public sealed partial class ShelfLayeredStockRenderer
         MarkerBounds[] markerRects = new MarkerBounds[3];
         for (int i = 0; i < 3; i++)
         {
-            int y = (i + 1) * 48;
+            int y = (i + 1) * WineCabinetFrameWidth;
             markerRects[i] = FindMarkerBoundsInFrame(
                 pixels,
                 texture.Width,
                 texture.Height,
                 y,
-                48,
-                48,
+                WineCabinetFrameWidth,
+                WineCabinetFrameHeight,
                 ExhibitionMarkerRed);
         }
 
@@ -235,9 +235,9 @@ public sealed partial class ShelfLayeredStockRenderer
         texture.GetData(pixels);
         MarkerBounds[] markerRects =
         {
-            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 16, 16, 32, ExhibitionMarkerRed),
-            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 32, 16, 32, LowVegetableShelfBlue),
-            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 48, 16, 32, ExhibitionMarkerRed)
+            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 16, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, ExhibitionMarkerRed),
+            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 32, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, LowVegetableShelfBlue),
+            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 48, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, ExhibitionMarkerRed)
         };
 
         if (markerRects[0].Width <= 0 || markerRects[0].Height <= 0)
@@ -279,7 +279,7 @@ public sealed partial class ShelfLayeredStockRenderer
             texture.Width,
             texture.Height,
             32,
-            16,
+            MagicFlowerpotShelfFrameWidth,
             MagicFlowerpotShelfFrameHeight,
             MagicFlowerpotMarkerRed);
         if (marker.Width <= 0 || marker.Height <= 0)
