@@ -168,14 +168,14 @@ public sealed partial class ShelfLayeredStockRenderer
         MarkerBounds[] markerRects = new MarkerBounds[3];
         for (int i = 0; i < 3; i++)
         {
-            // Frames are stacked vertically, 32 pixels apart, and the first frame is skipped; each
+            // Frames sit side by side, 32 pixels apart, and the first frame is skipped; each
             // marker is looked for inside its own frame.
-            int y = (i + 1) * FlowerShelfFrameWidth;
+            int frameX = (i + 1) * FlowerShelfFrameWidth;
             markerRects[i] = FindMarkerBoundsInFrame(
                 pixels,
                 texture.Width,
                 texture.Height,
-                y,
+                frameX,
                 FlowerShelfFrameWidth,
                 FlowerShelfFrameHeight,
                 ExhibitionMarkerRed);
@@ -203,12 +203,12 @@ public sealed partial class ShelfLayeredStockRenderer
         MarkerBounds[] markerRects = new MarkerBounds[3];
         for (int i = 0; i < 3; i++)
         {
-            int y = (i + 1) * WineCabinetFrameWidth;
+            int frameX = (i + 1) * WineCabinetFrameWidth;
             markerRects[i] = FindMarkerBoundsInFrame(
                 pixels,
                 texture.Width,
                 texture.Height,
-                y,
+                frameX,
                 WineCabinetFrameWidth,
                 WineCabinetFrameHeight,
                 ExhibitionMarkerRed);
