@@ -310,17 +310,17 @@ public sealed partial class ShelfLayeredStockRenderer
             pixels,
             texture.Width,
             texture.Height,
-            32,
-            32,
-            32,
+            AquariumShelfFrameSize,
+            AquariumShelfFrameSize,
+            AquariumShelfFrameSize,
             ExhibitionMarkerRed);
         // The marker sits in the second 32-pixel frame, so 32 is subtracted to get coordinates
         // local to a single frame. If no marker is found, the content bounds of frame 1 are used,
         // and after that a fixed default.
-        Rectangle waterViewPort = new(marker.X - 32, marker.Y, marker.Width, marker.Height);
+        Rectangle waterViewPort = new(marker.X - AquariumShelfFrameSize, marker.Y, marker.Width, marker.Height);
         if (waterViewPort.Width <= 0 || waterViewPort.Height <= 0)
         {
-            waterViewPort = GetFrameContentBounds(pixels, texture.Width, texture.Height, 32, 32, 1);
+            waterViewPort = GetFrameContentBounds(pixels, texture.Width, texture.Height, AquariumShelfFrameSize, AquariumShelfFrameSize, 1);
         }
 
         if (waterViewPort.Width <= 0 || waterViewPort.Height <= 0)
@@ -343,7 +343,7 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         // Aquarium frames lie side by side in one 32-pixel-tall row; an index past the sheet is
         // silently skipped.
-        Rectangle source = new(frameIndex * 32, 0, 32, 32);
+        Rectangle source = new(frameIndex * AquariumShelfFrameSize, 0, AquariumShelfFrameSize, AquariumShelfFrameSize);
         if (source.Right > texture.Width || source.Bottom > texture.Height)
         {
             return;
