@@ -20,21 +20,21 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         // A flowerpot shows at most one item, so only the first stocked unit matters.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: 1);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: MagicFlowerpotShelfCapacity);
         MagicFlowerpotShelfSheet sheet = GetMagicFlowerpotShelfSheet(layout);
-        Color[] pixels = new Color[16 * MagicFlowerpotShelfFrameHeight];
+        Color[] pixels = new Color[MagicFlowerpotShelfFrameWidth * MagicFlowerpotShelfFrameHeight];
         // Frame 0 is the empty pot and frame 1 the stocked pot. An item whose crop sprite cannot
         // be resolved still gets frame 1, just with no crop drawn.
         int frameIndex = units.Count > 0 ? 1 : 0;
-        CopyFrame(sheet.Pixels, sheet.Width, pixels, frameIndex, 16, MagicFlowerpotShelfFrameHeight);
+        CopyFrame(sheet.Pixels, sheet.Width, pixels, frameIndex, MagicFlowerpotShelfFrameWidth, MagicFlowerpotShelfFrameHeight);
         if (units.Count > 0 && TryGetCropSprite(units[0].Item, out CropSprite sprite))
         {
             DrawMagicFlowerpotCrop(pixels, sheet.CropMarker, sprite);
             // Frame 3 is blended after the crop so its pixels sit in front of the plant.
-            BlendFrame(pixels, sheet.Pixels, sheet.Width, 3, 16, MagicFlowerpotShelfFrameHeight);
+            BlendFrame(pixels, sheet.Pixels, sheet.Width, 3, MagicFlowerpotShelfFrameWidth, MagicFlowerpotShelfFrameHeight);
         }
 
-        Texture2D texture = CreateTexture(16, MagicFlowerpotShelfFrameHeight, pixels);
+        Texture2D texture = CreateTexture(MagicFlowerpotShelfFrameWidth, MagicFlowerpotShelfFrameHeight, pixels);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 
