@@ -47,7 +47,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         // Wall shelves show at most three units.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: WallShelfCapacity);
         ShelfBaseSprite sheet = GetBaseSprite(layout);
         Color[] pixels = new Color[sheet.Width * sheet.Height];
         Array.Copy(sheet.Pixels, pixels, pixels.Length);
@@ -77,7 +77,7 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // Ten units at five per row fill at most two rows. Units past the last available row are
         // never drawn.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: 10);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: WoodenShelfCapacity);
         ShelfBaseSprite sheet = GetBaseSprite(layout);
         Color[] pixels = new Color[sheet.Width * sheet.Height];
         Array.Copy(sheet.Pixels, pixels, pixels.Length);
@@ -87,7 +87,7 @@ public sealed partial class ShelfLayeredStockRenderer
         for (int rowIndex = 0; rowIndex < rows.Length && cursor < units.Count; rowIndex++)
         {
             // With 7 units, row 0 gets 5 and row 1 gets the remaining 2.
-            int takeCount = Math.Min(5, units.Count - cursor);
+            int takeCount = Math.Min(WoodenShelfRowCapacity, units.Count - cursor);
             DrawWoodenShelfRow(pixels, sheet.Width, sheet.Height, rows[rowIndex], rowIndex, units.GetRange(cursor, takeCount));
             cursor += takeCount;
         }
@@ -109,7 +109,7 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // A dry bucket shows no stock at all, whatever the slot holds.
         List<MixedRenderUnit> units = wateredAtRender
-            ? BuildMixedRenderUnits(slot, maxUnits: 2)
+            ? BuildMixedRenderUnits(slot, maxUnits: ChilledBucketCapacity)
             : new List<MixedRenderUnit>();
         // The empty-look asset is used only when the bucket is dry and an asset is configured.
         // Otherwise the normal world texture is used.
@@ -124,7 +124,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         ChilledBucketSheet sheet = GetChilledBucketSheet(layout);
-        Color[] pixels = new Color[32 * 32];
+        Color[] pixels = new Color[ChilledBucketFrameSize * ChilledBucketFrameSize];
         // Layer order is frame 0 base, frame 1, first item at frame 2, second item at frame 3,
         // then frame 4 on top. Reordering these changes which layer covers which.
         CopyFrame(sheet.Pixels, sheet.Width, pixels, 0);
@@ -141,7 +141,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         BlendFrame(pixels, sheet.Pixels, sheet.Width, 4);
-        Texture2D texture = CreateTexture(32, 32, pixels);
+        Texture2D texture = CreateTexture(ChilledBucketFrameSize, ChilledBucketFrameSize, pixels);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 
@@ -156,7 +156,7 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // As with the chilled bucket, a dry barrel renders empty regardless of stock.
         List<MixedRenderUnit> units = wateredAtRender
-            ? BuildMixedRenderUnits(slot, maxUnits: 2)
+            ? BuildMixedRenderUnits(slot, maxUnits: WaterBarrelShelfCapacity)
             : new List<MixedRenderUnit>();
         string emptyTexture = wateredAtRender || string.IsNullOrWhiteSpace(layout.EmptyTextureAsset)
             ? layout.WorldTextureAsset
@@ -217,7 +217,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         // Watered multi-purpose shelves show two items in the water; dry ones show up to three.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: wateredAtRender ? 2 : 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: wateredAtRender ? MultiPurposeShelfWaterCapacity : MultiPurposeShelfCapacity);
         string emptyTexture = wateredAtRender || string.IsNullOrWhiteSpace(layout.EmptyTextureAsset)
             ? layout.WorldTextureAsset
             : layout.EmptyTextureAsset;

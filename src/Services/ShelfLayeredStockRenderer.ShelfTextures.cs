@@ -458,7 +458,7 @@ public sealed partial class ShelfLayeredStockRenderer
             return cached;
         // The exhibition shelf shows at most three units, limited again by the number of slots
         // found.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, ExhibitionShelfCapacity);
         ShelfBaseSprite baseSprite = GetBaseSprite(layout);
         Color[] result = new Color[baseSprite.Width * baseSprite.Height];
         Array.Copy(baseSprite.Pixels, result, result.Length);
