@@ -171,9 +171,9 @@ public sealed partial class ShelfLayeredStockRenderer
             // The canvas grows 4 pixels taller and the base is copied 4 pixels down. This gives
             // room above the barrel for items that stick out. The returned texture is then 4
             // pixels taller than the empty one.
-            int height = emptyBase.Height + 4;
+            int height = emptyBase.Height + WaterBarrelShelfTopOverflow;
             Color[] lifted = new Color[width * height];
-            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, 0, 4);
+            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, 0, WaterBarrelShelfTopOverflow);
             pixels = lifted;
             DrawWaterBarrelItem(
                 pixels,
