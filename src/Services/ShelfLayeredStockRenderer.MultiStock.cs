@@ -231,7 +231,7 @@ public sealed partial class ShelfLayeredStockRenderer
             int width = emptyBase.Width + 4;
             int height = emptyBase.Height;
             Color[] lifted = new Color[width * height];
-            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, 2, 0);
+            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, MultiPurposeShelfWaterSidePadding, 0);
             if (units.Count > 0)
             {
                 DrawWaterBarrelItem(
