@@ -345,12 +345,12 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // Centres the content in the 12-pixel span starting at x=2. A width of 8 gives x=4; odd
         // widths round left, so 7 also gives 4. Content wider than 12 starts left of x=2.
-        int destinationX = 2 + (12 - content.Width) / 2;
+        int destinationX = MultiPurposeShelfDryBaselineX + (MultiPurposeShelfDryBaselineWidth - content.Width) / 2;
         int destinationY = MultiPurposeShelfDryBaselineY - actualSliceHeight + 1;
         // With clipToBaseline, anything outside the 12-pixel container is cut off; otherwise only
         // the shelf bounds clip.
         Rectangle clip = clipToBaseline
-            ? new Rectangle(2, 0, 12, shelfHeight)
+            ? new Rectangle(MultiPurposeShelfDryBaselineX, 0, MultiPurposeShelfDryBaselineWidth, shelfHeight)
             : new Rectangle(0, 0, shelfWidth, shelfHeight);
         DrawItemContentSlice(
             shelfCanvas,
