@@ -347,7 +347,7 @@ public sealed partial class ShelfLayeredStockRenderer
             .OrderBy(candidate => this.GetShelfStateOrder(candidate))
             .ThenBy(candidate => candidate.TileY)
             .First();
-        return (topShelf.TileY - shelf.TileY) * 16;
+        return (topShelf.TileY - shelf.TileY) * MultiPurposeShelfRenderOffsetPixels;
     }
 
     private int GetShelfStateOrder(ShelfState shelf)
