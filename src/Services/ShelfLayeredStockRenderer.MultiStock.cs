@@ -262,10 +262,10 @@ public sealed partial class ShelfLayeredStockRenderer
             return StoreGeneratedTexture(shelf, layout, revision, liftedTexture);
         }
 
-        // These are the fixed left-edge x positions for the first, second and third dry items.
+        // These are the fixed slice heights for the first, second and third dry items.
         // Units beyond the third are not drawn.
-        int[] wetDryX = { 6, 9, 11 };
-        for (int index = 0; index < units.Count && index < wetDryX.Length; index++)
+        int[] drySliceHeights = { 6, 9, 11 };
+        for (int index = 0; index < units.Count && index < drySliceHeights.Length; index++)
         {
             MixedRenderUnit unit = units[index];
             DrawMultiPurposeDryItem(
@@ -273,7 +273,7 @@ public sealed partial class ShelfLayeredStockRenderer
                 emptyBase.Width,
                 emptyBase.Height,
                 GetItemSprite(unit.Item, unit.Chilled),
-                wetDryX[index],
+                drySliceHeights[index],
                 true);
         }
 
