@@ -426,7 +426,7 @@ public sealed partial class ShelfLayeredStockRenderer
             Game1.viewport,
             new Vector2(x * VanillaBigCraftableWidth, y * VanillaBigCraftableWidth - VanillaBigCraftableWidth));
         int drawX = (int)MathF.Round(local.X + 32f);
-        int drawY = (int)MathF.Round(local.Y + 128f);
+        int drawY = (int)MathF.Round(local.Y + VanillaBigCraftableHeight);
         return new Rectangle(drawX - width / 2, drawY - height, width, height);
     }
 
