@@ -55,12 +55,12 @@ public sealed partial class ShelfLayeredStockRenderer
         AddRestrictedOutline(rowCanvas, row.CanvasWidth, row.CanvasHeight, mask, MixedOutlineOuter);
 
         int width = Math.Min(row.Target.Width, row.CanvasWidth);
-        // Despite its name, this value is a row offset into rowCanvas. Row 0 keeps its full
+        // This value is a row offset into rowCanvas. Row 0 keeps its full
         // height; other rows drop CropTop rows from the top.
-        int sourceX = plan.RowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, row.CanvasHeight - 1);
+        int sourceY = plan.RowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, row.CanvasHeight - 1);
         int height = plan.RowIndex == 0
             ? row.CanvasHeight
-            : Math.Min(row.Target.Height, row.CanvasHeight - sourceX);
+            : Math.Min(row.Target.Height, row.CanvasHeight - sourceY);
         // Row 0 maps GreenBottomY onto Target.Bottom - 1 and keeps the whole canvas height, so
         // items can rise above the target. topOverflow shifts everything down by the space
         // reserved above the shelf.
@@ -72,7 +72,7 @@ public sealed partial class ShelfLayeredStockRenderer
         {
             for (int x = 0; x < width; x++)
             {
-                Color pixel = rowCanvas[(sourceX + y) * row.CanvasWidth + x];
+                Color pixel = rowCanvas[(sourceY + y) * row.CanvasWidth + x];
                 if (pixel.A == 0)
                 {
                     continue;
@@ -555,15 +555,15 @@ public sealed partial class ShelfLayeredStockRenderer
         int width = Math.Min(row.Target.Width, row.CanvasWidth);
         // This is a row offset, not a column. As in the other rows, rows after the first drop
         // CropTop rows from the top.
-        int sourceX = rowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, Math.Max(0, row.CanvasHeight - 1));
-        int height = Math.Max(0, row.CanvasHeight - sourceX);
+        int sourceY = rowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, Math.Max(0, row.CanvasHeight - 1));
+        int height = Math.Max(0, row.CanvasHeight - sourceY);
         int destinationX = row.Target.X;
-        int destinationRowY = row.Target.Y - row.GreenBottomY + sourceX;
+        int destinationRowY = row.Target.Y - row.GreenBottomY + sourceY;
         for (int y = 0; y < height; y++)
         {
             for (int x = 0; x < width; x++)
             {
-                Color pixel = rowCanvas[(sourceX + y) * row.CanvasWidth + x];
+                Color pixel = rowCanvas[(sourceY + y) * row.CanvasWidth + x];
                 if (pixel.A == 0)
                 {
                     continue;
