@@ -206,7 +206,7 @@ public sealed partial class ShelfLayeredStockRenderer
         Rectangle content = sprite.ContentBounds;
         // The slice is the first 9 content rows, or fewer for shorter content. For example,
         // content 14 rows tall at Y=2 gives source rows 2 to 10.
-        int sliceHeight = Math.Min(9, content.Height);
+        int sliceHeight = Math.Min(SquareShelfTopSliceHeight, content.Height);
         if (content.Width <= 0 || sliceHeight <= 0)
         {
             return;
