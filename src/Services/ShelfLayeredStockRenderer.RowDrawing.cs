@@ -529,7 +529,7 @@ public sealed partial class ShelfLayeredStockRenderer
             // Each front item keeps only its source rows above ContentBounds.Bottom - 6, which
             // drops the bottom 6 content rows. For example, Bottom 16 gives a 10-row slice whose
             // last row lands on GreenBottomY.
-            int sliceHeight = Math.Clamp(sprite.ContentBounds.Bottom - 6, 0, sprite.Height);
+            int sliceHeight = Math.Clamp(sprite.ContentBounds.Bottom - WoodenShelfFrontTrimPixels, 0, sprite.Height);
             // Items with 6 or fewer content rows are not drawn at all.
             if (sliceHeight <= 0)
             {
