@@ -498,10 +498,10 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // Items 4 and 5, when present, are the long items. They are drawn first so the three front
         // items cover them. The first is flush to the right edge, the second flush to the left.
-        int longCount = Math.Min(2, Math.Max(0, sprites.Count - 3));
+        int longCount = Math.Min(WoodenShelfBackCapacity, Math.Max(0, sprites.Count - WoodenShelfFrontCapacity));
         for (int i = 0; i < longCount; i++)
         {
-            ShelfItemSprite sprite = sprites[3 + i];
+            ShelfItemSprite sprite = sprites[WoodenShelfFrontCapacity + i];
             int x = i == 0
                 ? row.CanvasWidth - sprite.ContentBounds.Right
                 : -sprite.ContentBounds.X;
@@ -521,7 +521,7 @@ public sealed partial class ShelfLayeredStockRenderer
                 new Rectangle(0, 0, row.CanvasWidth, row.CanvasHeight));
         }
 
-        int frontCount = Math.Min(3, sprites.Count);
+        int frontCount = Math.Min(WoodenShelfFrontCapacity, sprites.Count);
         var frontPlacements = CreateWoodenFrontPlacements(row.CanvasWidth, sprites.Take(frontCount).ToArray());
         for (int i = 0; i < frontCount; i++)
         {
