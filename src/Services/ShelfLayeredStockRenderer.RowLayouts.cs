@@ -29,7 +29,7 @@ public sealed partial class ShelfLayeredStockRenderer
             .OrderBy(component => component.Y)
             .ThenBy(component => component.X)
             .ToArray();
-        var rows = new MixedCanvasRow[3];
+        var rows = new MixedCanvasRow[SquareShelfRowCount];
         for (var rowIndex = 0; rowIndex < rows.Length; rowIndex++)
         {
             // Missing markers fall back to evenly spaced lines, so a template with fewer than
@@ -200,7 +200,7 @@ public sealed partial class ShelfLayeredStockRenderer
         var bottomRedY = sourceRedMarkers.Length == 0
             ? int.MaxValue
             : sourceRedMarkers.Min(component => component.Y);
-        var rows = new MixedCanvasRow[2];
+        var rows = new MixedCanvasRow[WoodenShelfRowCount];
         for (var rowIndex = 0; rowIndex < rows.Length; rowIndex++)
         {
             var marker = rowIndex < sourceGreenMarkers.Length ? sourceGreenMarkers[rowIndex] : greenMarker;
