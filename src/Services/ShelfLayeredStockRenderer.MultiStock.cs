@@ -444,7 +444,7 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         arrangement = new MixedRowArrangement(Array.Empty<MixedItemPlacement>(), false);
         // A row holds at most three items.
-        if (existing.Count >= 3)
+        if (existing.Count >= MixedMaxItemsPerRow)
         {
             return false;
         }
@@ -537,7 +537,7 @@ public sealed partial class ShelfLayeredStockRenderer
         out MixedRowArrangement arrangement)
     {
         arrangement = new MixedRowArrangement(Array.Empty<MixedItemPlacement>(), false);
-        if (existing.Count >= 3)
+        if (existing.Count >= MixedMaxItemsPerRow)
         {
             return false;
         }
