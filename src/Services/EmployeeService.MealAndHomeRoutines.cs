@@ -426,7 +426,7 @@ namespace CommercializationOfStardewValley.Services
             employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(420, 900);
             if (ShouldThrottleIndoorAmbientRoutine(npc.currentLocation))
             {
-                employee.NextRoutineTick = services.WorldSimulationClock.Tick + 720 + random.Next(0, 360);
+                employee.NextRoutineTick = services.WorldSimulationClock.Tick + CrowdedIndoorAmbientDelayTicks + random.Next(0, 360);
                 LogEmployeeRouteTrace("ambient-throttled-crowded-room", employee, npc, npc.currentLocation, npc.TilePoint, "nextRoutine=" + employee.NextRoutineTick);
                 return false;
             }
@@ -459,7 +459,7 @@ namespace CommercializationOfStardewValley.Services
                 employee.TargetTile = Point.Zero;
                 // After arriving, the employee rests for 900 to 1800 ticks, because the upper
                 // bound of Next is exclusive.
-                employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(900, 1801);
+                employee.NextRoutineTick = services.WorldSimulationClock.Tick + random.Next(EmployeeWanderRestMinTicks, EmployeeWanderRestMaxTicks + 1);
                 employee.StatusTextKey = "employee.dialogue.normal";
                 return false;
             }
@@ -782,10 +782,10 @@ namespace CommercializationOfStardewValley.Services
                     store.NameOrUniqueName,
                     assignment.TargetTile,
                     mealName,
-                    services.WorldSimulationClock.Tick + 480,
+                    services.WorldSimulationClock.Tick + EmployeeMealDwellTicks,
                     usedVanillaAnimation);
                 LogEmployeeRouteTrace("meal-dwell-start", employee, npc, store, assignment.TargetTile,
-                    "period=" + period + ", table=" + assignment.TableTile + ", dwellTicks=" + 480 + ", food=" + mealName + ", vanillaAnimation=" + usedVanillaAnimation);
+                    "period=" + period + ", table=" + assignment.TableTile + ", dwellTicks=" + EmployeeMealDwellTicks + ", food=" + mealName + ", vanillaAnimation=" + usedVanillaAnimation);
                 ShowEmployeeMealBubble(npc, "employee.bubble.eating.good", employee, mealName);
                 activeMealSessions[assignmentKey].FirstBubbleShown = true;
             }

@@ -752,15 +752,14 @@ public sealed partial class EmployeeService
         }
 
         // At most 8 candidates are probed per tick to limit pathfinding cost.
-        const int maxProbeAttemptsPerTick = 8;
-        for (int attempt = 0; attempt < maxProbeAttemptsPerTick; attempt++)
+        for (int attempt = 0; attempt < RestockerDoorwayDispersalCandidatesPerTick; attempt++)
         {
             if (!TryGetRestockerDoorwayDispersalCandidate(store, cursor, out Point candidate))
             {
                 // When the candidates run out, the search starts again at radius 2 after 60 ticks.
                 cursor.Radius = 2;
                 cursor.PerimeterIndex = 0;
-                cursor.RetryTick = currentTick + 60;
+                cursor.RetryTick = currentTick + RestockerDoorwayDispersalExhaustedRetryTicks;
                 return true;
             }
 

@@ -20,21 +20,21 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         // A flowerpot shows at most one item, so only the first stocked unit matters.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: 1);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: MagicFlowerpotShelfCapacity);
         MagicFlowerpotShelfSheet sheet = GetMagicFlowerpotShelfSheet(layout);
-        Color[] pixels = new Color[16 * MagicFlowerpotShelfFrameHeight];
+        Color[] pixels = new Color[MagicFlowerpotShelfFrameWidth * MagicFlowerpotShelfFrameHeight];
         // Frame 0 is the empty pot and frame 1 the stocked pot. An item whose crop sprite cannot
         // be resolved still gets frame 1, just with no crop drawn.
         int frameIndex = units.Count > 0 ? 1 : 0;
-        CopyFrame(sheet.Pixels, sheet.Width, pixels, frameIndex, 16, MagicFlowerpotShelfFrameHeight);
+        CopyFrame(sheet.Pixels, sheet.Width, pixels, frameIndex, MagicFlowerpotShelfFrameWidth, MagicFlowerpotShelfFrameHeight);
         if (units.Count > 0 && TryGetCropSprite(units[0].Item, out CropSprite sprite))
         {
             DrawMagicFlowerpotCrop(pixels, sheet.CropMarker, sprite);
             // Frame 3 is blended after the crop so its pixels sit in front of the plant.
-            BlendFrame(pixels, sheet.Pixels, sheet.Width, 3, 16, MagicFlowerpotShelfFrameHeight);
+            BlendFrame(pixels, sheet.Pixels, sheet.Width, 3, MagicFlowerpotShelfFrameWidth, MagicFlowerpotShelfFrameHeight);
         }
 
-        Texture2D texture = CreateTexture(16, MagicFlowerpotShelfFrameHeight, pixels);
+        Texture2D texture = CreateTexture(MagicFlowerpotShelfFrameWidth, MagicFlowerpotShelfFrameHeight, pixels);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 
@@ -47,7 +47,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         // Wall shelves show at most three units.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: WallShelfCapacity);
         ShelfBaseSprite sheet = GetBaseSprite(layout);
         Color[] pixels = new Color[sheet.Width * sheet.Height];
         Array.Copy(sheet.Pixels, pixels, pixels.Length);
@@ -77,7 +77,7 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // Ten units at five per row fill at most two rows. Units past the last available row are
         // never drawn.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: 10);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: WoodenShelfCapacity);
         ShelfBaseSprite sheet = GetBaseSprite(layout);
         Color[] pixels = new Color[sheet.Width * sheet.Height];
         Array.Copy(sheet.Pixels, pixels, pixels.Length);
@@ -87,7 +87,7 @@ public sealed partial class ShelfLayeredStockRenderer
         for (int rowIndex = 0; rowIndex < rows.Length && cursor < units.Count; rowIndex++)
         {
             // With 7 units, row 0 gets 5 and row 1 gets the remaining 2.
-            int takeCount = Math.Min(5, units.Count - cursor);
+            int takeCount = Math.Min(WoodenShelfRowCapacity, units.Count - cursor);
             DrawWoodenShelfRow(pixels, sheet.Width, sheet.Height, rows[rowIndex], rowIndex, units.GetRange(cursor, takeCount));
             cursor += takeCount;
         }
@@ -109,7 +109,7 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // A dry bucket shows no stock at all, whatever the slot holds.
         List<MixedRenderUnit> units = wateredAtRender
-            ? BuildMixedRenderUnits(slot, maxUnits: 2)
+            ? BuildMixedRenderUnits(slot, maxUnits: ChilledBucketCapacity)
             : new List<MixedRenderUnit>();
         // The empty-look asset is used only when the bucket is dry and an asset is configured.
         // Otherwise the normal world texture is used.
@@ -124,7 +124,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         ChilledBucketSheet sheet = GetChilledBucketSheet(layout);
-        Color[] pixels = new Color[32 * 32];
+        Color[] pixels = new Color[ChilledBucketFrameSize * ChilledBucketFrameSize];
         // Layer order is frame 0 base, frame 1, first item at frame 2, second item at frame 3,
         // then frame 4 on top. Reordering these changes which layer covers which.
         CopyFrame(sheet.Pixels, sheet.Width, pixels, 0);
@@ -141,7 +141,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         BlendFrame(pixels, sheet.Pixels, sheet.Width, 4);
-        Texture2D texture = CreateTexture(32, 32, pixels);
+        Texture2D texture = CreateTexture(ChilledBucketFrameSize, ChilledBucketFrameSize, pixels);
         return StoreGeneratedTexture(shelf, layout, revision, texture);
     }
 
@@ -156,7 +156,7 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // As with the chilled bucket, a dry barrel renders empty regardless of stock.
         List<MixedRenderUnit> units = wateredAtRender
-            ? BuildMixedRenderUnits(slot, maxUnits: 2)
+            ? BuildMixedRenderUnits(slot, maxUnits: WaterBarrelShelfCapacity)
             : new List<MixedRenderUnit>();
         string emptyTexture = wateredAtRender || string.IsNullOrWhiteSpace(layout.EmptyTextureAsset)
             ? layout.WorldTextureAsset
@@ -171,9 +171,9 @@ public sealed partial class ShelfLayeredStockRenderer
             // The canvas grows 4 pixels taller and the base is copied 4 pixels down. This gives
             // room above the barrel for items that stick out. The returned texture is then 4
             // pixels taller than the empty one.
-            int height = emptyBase.Height + 4;
+            int height = emptyBase.Height + WaterBarrelShelfTopOverflow;
             Color[] lifted = new Color[width * height];
-            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, 0, 4);
+            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, 0, WaterBarrelShelfTopOverflow);
             pixels = lifted;
             DrawWaterBarrelItem(
                 pixels,
@@ -217,7 +217,7 @@ public sealed partial class ShelfLayeredStockRenderer
         }
 
         // Watered multi-purpose shelves show two items in the water; dry ones show up to three.
-        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: wateredAtRender ? 2 : 3);
+        List<MixedRenderUnit> units = BuildMixedRenderUnits(slot, maxUnits: wateredAtRender ? MultiPurposeShelfWaterCapacity : MultiPurposeShelfCapacity);
         string emptyTexture = wateredAtRender || string.IsNullOrWhiteSpace(layout.EmptyTextureAsset)
             ? layout.WorldTextureAsset
             : layout.EmptyTextureAsset;
@@ -231,7 +231,7 @@ public sealed partial class ShelfLayeredStockRenderer
             int width = emptyBase.Width + 4;
             int height = emptyBase.Height;
             Color[] lifted = new Color[width * height];
-            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, 2, 0);
+            CopyPixels(pixels, emptyBase.Width, emptyBase.Height, lifted, width, height, MultiPurposeShelfWaterSidePadding, 0);
             if (units.Count > 0)
             {
                 DrawWaterBarrelItem(
@@ -262,10 +262,10 @@ public sealed partial class ShelfLayeredStockRenderer
             return StoreGeneratedTexture(shelf, layout, revision, liftedTexture);
         }
 
-        // These are the fixed left-edge x positions for the first, second and third dry items.
+        // These are the fixed slice heights for the first, second and third dry items.
         // Units beyond the third are not drawn.
-        int[] wetDryX = { 6, 9, 11 };
-        for (int index = 0; index < units.Count && index < wetDryX.Length; index++)
+        int[] drySliceHeights = { 6, 9, 11 };
+        for (int index = 0; index < units.Count && index < drySliceHeights.Length; index++)
         {
             MixedRenderUnit unit = units[index];
             DrawMultiPurposeDryItem(
@@ -273,7 +273,7 @@ public sealed partial class ShelfLayeredStockRenderer
                 emptyBase.Width,
                 emptyBase.Height,
                 GetItemSprite(unit.Item, unit.Chilled),
-                wetDryX[index],
+                drySliceHeights[index],
                 true);
         }
 
@@ -444,7 +444,7 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         arrangement = new MixedRowArrangement(Array.Empty<MixedItemPlacement>(), false);
         // A row holds at most three items.
-        if (existing.Count >= 3)
+        if (existing.Count >= MixedMaxItemsPerRow)
         {
             return false;
         }
@@ -537,7 +537,7 @@ public sealed partial class ShelfLayeredStockRenderer
         out MixedRowArrangement arrangement)
     {
         arrangement = new MixedRowArrangement(Array.Empty<MixedItemPlacement>(), false);
-        if (existing.Count >= 3)
+        if (existing.Count >= MixedMaxItemsPerRow)
         {
             return false;
         }

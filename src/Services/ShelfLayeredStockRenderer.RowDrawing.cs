@@ -55,12 +55,12 @@ public sealed partial class ShelfLayeredStockRenderer
         AddRestrictedOutline(rowCanvas, row.CanvasWidth, row.CanvasHeight, mask, MixedOutlineOuter);
 
         int width = Math.Min(row.Target.Width, row.CanvasWidth);
-        // Despite its name, this value is a row offset into rowCanvas. Row 0 keeps its full
+        // This value is a row offset into rowCanvas. Row 0 keeps its full
         // height; other rows drop CropTop rows from the top.
-        int sourceX = plan.RowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, row.CanvasHeight - 1);
+        int sourceY = plan.RowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, row.CanvasHeight - 1);
         int height = plan.RowIndex == 0
             ? row.CanvasHeight
-            : Math.Min(row.Target.Height, row.CanvasHeight - sourceX);
+            : Math.Min(row.Target.Height, row.CanvasHeight - sourceY);
         // Row 0 maps GreenBottomY onto Target.Bottom - 1 and keeps the whole canvas height, so
         // items can rise above the target. topOverflow shifts everything down by the space
         // reserved above the shelf.
@@ -72,7 +72,7 @@ public sealed partial class ShelfLayeredStockRenderer
         {
             for (int x = 0; x < width; x++)
             {
-                Color pixel = rowCanvas[(sourceX + y) * row.CanvasWidth + x];
+                Color pixel = rowCanvas[(sourceY + y) * row.CanvasWidth + x];
                 if (pixel.A == 0)
                 {
                     continue;
@@ -206,7 +206,7 @@ public sealed partial class ShelfLayeredStockRenderer
         Rectangle content = sprite.ContentBounds;
         // The slice is the first 9 content rows, or fewer for shorter content. For example,
         // content 14 rows tall at Y=2 gives source rows 2 to 10.
-        int sliceHeight = Math.Min(9, content.Height);
+        int sliceHeight = Math.Min(SquareShelfTopSliceHeight, content.Height);
         if (content.Width <= 0 || sliceHeight <= 0)
         {
             return;
@@ -345,12 +345,12 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // Centres the content in the 12-pixel span starting at x=2. A width of 8 gives x=4; odd
         // widths round left, so 7 also gives 4. Content wider than 12 starts left of x=2.
-        int destinationX = 2 + (12 - content.Width) / 2;
+        int destinationX = MultiPurposeShelfDryBaselineX + (MultiPurposeShelfDryBaselineWidth - content.Width) / 2;
         int destinationY = MultiPurposeShelfDryBaselineY - actualSliceHeight + 1;
         // With clipToBaseline, anything outside the 12-pixel container is cut off; otherwise only
         // the shelf bounds clip.
         Rectangle clip = clipToBaseline
-            ? new Rectangle(2, 0, 12, shelfHeight)
+            ? new Rectangle(MultiPurposeShelfDryBaselineX, 0, MultiPurposeShelfDryBaselineWidth, shelfHeight)
             : new Rectangle(0, 0, shelfWidth, shelfHeight);
         DrawItemContentSlice(
             shelfCanvas,
@@ -498,10 +498,10 @@ public sealed partial class ShelfLayeredStockRenderer
 
         // Items 4 and 5, when present, are the long items. They are drawn first so the three front
         // items cover them. The first is flush to the right edge, the second flush to the left.
-        int longCount = Math.Min(2, Math.Max(0, sprites.Count - 3));
+        int longCount = Math.Min(WoodenShelfBackCapacity, Math.Max(0, sprites.Count - WoodenShelfFrontCapacity));
         for (int i = 0; i < longCount; i++)
         {
-            ShelfItemSprite sprite = sprites[3 + i];
+            ShelfItemSprite sprite = sprites[WoodenShelfFrontCapacity + i];
             int x = i == 0
                 ? row.CanvasWidth - sprite.ContentBounds.Right
                 : -sprite.ContentBounds.X;
@@ -521,7 +521,7 @@ public sealed partial class ShelfLayeredStockRenderer
                 new Rectangle(0, 0, row.CanvasWidth, row.CanvasHeight));
         }
 
-        int frontCount = Math.Min(3, sprites.Count);
+        int frontCount = Math.Min(WoodenShelfFrontCapacity, sprites.Count);
         var frontPlacements = CreateWoodenFrontPlacements(row.CanvasWidth, sprites.Take(frontCount).ToArray());
         for (int i = 0; i < frontCount; i++)
         {
@@ -529,7 +529,7 @@ public sealed partial class ShelfLayeredStockRenderer
             // Each front item keeps only its source rows above ContentBounds.Bottom - 6, which
             // drops the bottom 6 content rows. For example, Bottom 16 gives a 10-row slice whose
             // last row lands on GreenBottomY.
-            int sliceHeight = Math.Clamp(sprite.ContentBounds.Bottom - 6, 0, sprite.Height);
+            int sliceHeight = Math.Clamp(sprite.ContentBounds.Bottom - WoodenShelfFrontTrimPixels, 0, sprite.Height);
             // Items with 6 or fewer content rows are not drawn at all.
             if (sliceHeight <= 0)
             {
@@ -555,15 +555,15 @@ public sealed partial class ShelfLayeredStockRenderer
         int width = Math.Min(row.Target.Width, row.CanvasWidth);
         // This is a row offset, not a column. As in the other rows, rows after the first drop
         // CropTop rows from the top.
-        int sourceX = rowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, Math.Max(0, row.CanvasHeight - 1));
-        int height = Math.Max(0, row.CanvasHeight - sourceX);
+        int sourceY = rowIndex == 0 ? 0 : Math.Clamp(row.CropTop, 0, Math.Max(0, row.CanvasHeight - 1));
+        int height = Math.Max(0, row.CanvasHeight - sourceY);
         int destinationX = row.Target.X;
-        int destinationRowY = row.Target.Y - row.GreenBottomY + sourceX;
+        int destinationRowY = row.Target.Y - row.GreenBottomY + sourceY;
         for (int y = 0; y < height; y++)
         {
             for (int x = 0; x < width; x++)
             {
-                Color pixel = rowCanvas[(sourceX + y) * row.CanvasWidth + x];
+                Color pixel = rowCanvas[(sourceY + y) * row.CanvasWidth + x];
                 if (pixel.A == 0)
                 {
                     continue;

@@ -168,16 +168,16 @@ public sealed partial class ShelfLayeredStockRenderer
         MarkerBounds[] markerRects = new MarkerBounds[3];
         for (int i = 0; i < 3; i++)
         {
-            // Frames are stacked vertically, 32 pixels apart, and the first frame is skipped; each
+            // Frames sit side by side, 32 pixels apart, and the first frame is skipped; each
             // marker is looked for inside its own frame.
-            int y = (i + 1) * 32;
+            int frameX = (i + 1) * FlowerShelfFrameWidth;
             markerRects[i] = FindMarkerBoundsInFrame(
                 pixels,
                 texture.Width,
                 texture.Height,
-                y,
-                32,
-                48,
+                frameX,
+                FlowerShelfFrameWidth,
+                FlowerShelfFrameHeight,
                 ExhibitionMarkerRed);
         }
 
@@ -203,14 +203,14 @@ public sealed partial class ShelfLayeredStockRenderer
         MarkerBounds[] markerRects = new MarkerBounds[3];
         for (int i = 0; i < 3; i++)
         {
-            int y = (i + 1) * 48;
+            int frameX = (i + 1) * WineCabinetFrameWidth;
             markerRects[i] = FindMarkerBoundsInFrame(
                 pixels,
                 texture.Width,
                 texture.Height,
-                y,
-                48,
-                48,
+                frameX,
+                WineCabinetFrameWidth,
+                WineCabinetFrameHeight,
                 ExhibitionMarkerRed);
         }
 
@@ -235,9 +235,9 @@ public sealed partial class ShelfLayeredStockRenderer
         texture.GetData(pixels);
         MarkerBounds[] markerRects =
         {
-            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 16, 16, 32, ExhibitionMarkerRed),
-            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 32, 16, 32, LowVegetableShelfBlue),
-            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 48, 16, 32, ExhibitionMarkerRed)
+            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 16, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, ExhibitionMarkerRed),
+            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 32, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, LowVegetableShelfBlue),
+            FindMarkerBoundsInFrame(pixels, texture.Width, texture.Height, 48, LowVegetableShelfFrameWidth, LowVegetableShelfFrameHeight, ExhibitionMarkerRed)
         };
 
         if (markerRects[0].Width <= 0 || markerRects[0].Height <= 0)
@@ -279,7 +279,7 @@ public sealed partial class ShelfLayeredStockRenderer
             texture.Width,
             texture.Height,
             32,
-            16,
+            MagicFlowerpotShelfFrameWidth,
             MagicFlowerpotShelfFrameHeight,
             MagicFlowerpotMarkerRed);
         if (marker.Width <= 0 || marker.Height <= 0)
@@ -310,17 +310,17 @@ public sealed partial class ShelfLayeredStockRenderer
             pixels,
             texture.Width,
             texture.Height,
-            32,
-            32,
-            32,
+            AquariumShelfFrameSize,
+            AquariumShelfFrameSize,
+            AquariumShelfFrameSize,
             ExhibitionMarkerRed);
         // The marker sits in the second 32-pixel frame, so 32 is subtracted to get coordinates
         // local to a single frame. If no marker is found, the content bounds of frame 1 are used,
         // and after that a fixed default.
-        Rectangle waterViewPort = new(marker.X - 32, marker.Y, marker.Width, marker.Height);
+        Rectangle waterViewPort = new(marker.X - AquariumShelfFrameSize, marker.Y, marker.Width, marker.Height);
         if (waterViewPort.Width <= 0 || waterViewPort.Height <= 0)
         {
-            waterViewPort = GetFrameContentBounds(pixels, texture.Width, texture.Height, 32, 32, 1);
+            waterViewPort = GetFrameContentBounds(pixels, texture.Width, texture.Height, AquariumShelfFrameSize, AquariumShelfFrameSize, 1);
         }
 
         if (waterViewPort.Width <= 0 || waterViewPort.Height <= 0)
@@ -343,7 +343,7 @@ public sealed partial class ShelfLayeredStockRenderer
     {
         // Aquarium frames lie side by side in one 32-pixel-tall row; an index past the sheet is
         // silently skipped.
-        Rectangle source = new(frameIndex * 32, 0, 32, 32);
+        Rectangle source = new(frameIndex * AquariumShelfFrameSize, 0, AquariumShelfFrameSize, AquariumShelfFrameSize);
         if (source.Right > texture.Width || source.Bottom > texture.Height)
         {
             return;
