@@ -400,7 +400,7 @@ namespace CommercializationOfStardewValley.Services
             employee.OffscreenRouteTargetTile = target;
             employee.OffscreenRouteStartedTick = services.WorldSimulationClock.Tick;
             // The duration grows with the path length but is clamped to at least 600 ticks and at
-            // most the configured maximum. For example, 30 nodes at 8 ticks per node gives 240
+            // most the configured maximum. For example, 15 nodes at 32 ticks per node gives 480
             // ticks, which is raised to 600.
             employee.OffscreenRouteDurationTicks = Math.Clamp(
                 pathCount * EmployeeOffscreenRouteTicksPerNode,

@@ -234,8 +234,7 @@ namespace CommercializationOfStardewValley.Services
             }
 
             // A farmer or NPC in the way may move on its own, so the hard reset is held off until
-            // 720 ticks. The == 480 test logs that once per stall, since later ticks skip the
-            // line-186 path only when it fails.
+            // 720 ticks. The == 480 test logs that once per stall.
             if (dynamicCharacterBlock && state.StalledTicks < EmployeeDynamicRouteStallTicks)
             {
                 if (state.StalledTicks == EmployeeOutdoorRouteStallTicks)
