@@ -1,4 +1,6 @@
+using CommercializationOfStardewValley.Models;
 using CommercializationOfStardewValley.Services;
+using StardewValley;
 using Xunit;
 
 namespace Tests;
@@ -43,5 +45,47 @@ public class EmployeeRuleTests
             Assert.True(built.GetValueOrDefault(SharedSimulationBudgetDomain.Employee) >= 2);
             Assert.True(built.GetValueOrDefault(SharedSimulationBudgetDomain.Customer) >= 2);
         }
+    }
+
+    /// <summary>
+    /// Two restockers the balancer put in the one planned store are spread once a second branch is planned; the
+    /// store chosen when their contracts are renewed holds them both.
+    /// </summary>
+    [Fact]
+    public void TheBalancerSpreadsItsOwnAssignmentsButKeepsAContractChoice()
+    {
+        GameThread.Run(host =>
+        {
+            ServiceHub services = ServiceHub.Active!;
+            ProgressionState progression = services.ProgressScopes.GetForViewer();
+            var saved = (progression.Employees, progression.EmployeeCandidates, services.Save.Current.StoreBranches, services.Save.Current.OpenStores);
+            string shed = TestStore.Shed.NameOrUniqueName;
+            long owner = services.ProgressScopes.UsesSeparateWallets ? Game1.player.UniqueMultiplayerID : ProgressionScopeAlgorithms.SharedScopePlayerId;
+            try
+            {
+                (progression.Employees, progression.EmployeeCandidates) = ([], []);
+                (services.Save.Current.StoreBranches, services.Save.Current.OpenStores) = ([new() { OwnerPlayerId = owner, LocationName = shed, BranchNumber = 1 }], []);
+                host.Execute("cos_staff_register Haley");
+                host.Execute("cos_staff_register Pierre");
+                // Hired yesterday, so both are at work today.
+                progression.Employees.ForEach(e => e.HiredDay--);
+                host.Execute("cos_staff_role Haley restocker");
+                Assert.All(progression.Employees, e => Assert.Equal(shed, e.WorkLocationName));
+
+                services.Save.Current.StoreBranches.Add(new() { OwnerPlayerId = owner, LocationName = "FarmHouse", BranchNumber = 2 });
+                host.Execute("cos_staff_role Pierre restocker");
+                Assert.Equal(new[] { "FarmHouse", shed }.Order(), progression.Employees.Select(e => e.WorkLocationName).Order());
+
+                foreach (EmployeeState employee in progression.Employees)
+                    Assert.True(services.Employees.SignOrRenewEmployee(employee.CandidateId, "restocker", employee.DailySalary, 1, shed, out _));
+                Assert.All(progression.Employees, e => Assert.Equal(shed, e.WorkLocationName));
+            }
+            finally
+            {
+                (progression.Employees, progression.EmployeeCandidates) = (saved.Item1, saved.Item2);
+                (services.Save.Current.StoreBranches, services.Save.Current.OpenStores) = (saved.Item3, saved.Item4);
+                services.Employees.CleanupRuntimeEmployees();
+            }
+        });
     }
 }

@@ -55,6 +55,10 @@ public sealed class EmployeeState
     public bool HasQuit { get; set; }
     public int ConsecutiveCareMissDays { get; set; }
     public string WorkLocationName { get; set; } = "";
+    /// <summary>
+    /// The store branch chosen in the contract; empty when the balancer picks the store.
+    /// </summary>
+    public string ContractStoreChoice { get; set; } = "";
     public string StoreExteriorLocationName { get; set; } = "";
     public Point StoreExteriorDoorTile { get; set; }
     public Point StoreInteriorDoorTile { get; set; }

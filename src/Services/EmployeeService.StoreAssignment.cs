@@ -46,10 +46,9 @@ public sealed partial class EmployeeService
             .ThenBy(employee => employee.HiredDay)
             .ThenBy(employee => employee.Id, StringComparer.OrdinalIgnoreCase))
         {
-            // A work location that names a known store branch is treated as a contract choice and
-            // pinned. It is still counted so the employees after it see that store as occupied,
-            // but it is never moved by the balancer.
-            string contractStoreChoice = NormalizeContractStoreChoice(employee.WorkLocationName);
+            // A store branch chosen in the contract is pinned. It is still counted so the employees
+            // after it see that store as occupied, but it is never moved by the balancer.
+            string contractStoreChoice = NormalizeContractStoreChoice(employee.ContractStoreChoice);
             if (!string.IsNullOrWhiteSpace(contractStoreChoice))
             {
                 if (!employee.WorkLocationName.Equals(contractStoreChoice, StringComparison.OrdinalIgnoreCase))
@@ -172,6 +171,7 @@ public sealed partial class EmployeeService
             return;
         }
 
+        employee.ContractStoreChoice = workLocationName;
         GameLocation? store = Game1.getLocationFromName(workLocationName);
         if (store is not null)
         {
